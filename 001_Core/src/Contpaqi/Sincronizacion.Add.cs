@@ -1,0 +1,5 @@
+namespace Core.Contpaqi;
+
+public static partial class SincronizacionAdd
+{
+}
