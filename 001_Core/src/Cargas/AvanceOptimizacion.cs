@@ -1,4 +1,3 @@
-using Core.Logging.Bitacora;
 using Microsoft.Data.SqlClient;
 
 namespace Core.Cargas;

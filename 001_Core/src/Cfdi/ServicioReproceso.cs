@@ -1,6 +1,6 @@
 using System.Data;
 using Core.Cargas;
-using Core.Logging.Bitacora;
+using Core.Logging;
 using Core.Storage.Empresa;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;

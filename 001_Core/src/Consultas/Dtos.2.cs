@@ -1,4 +1,3 @@
-using Core.Datos;
 
 namespace Core.Consultas;
 

@@ -1,8 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Core.Modelos;
-using Directivas;
-using PelnoDor.Extensiones;
-using Core.Modelos.Catalogos;
 
 namespace Core.Consultas;
 

@@ -1,4 +1,3 @@
-using Core.Env;
 using Core.Storage.Empresa;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,3 @@
-using Core.Catalogos;
 using Core.Storage.Empresa;
 using Microsoft.EntityFrameworkCore;
 

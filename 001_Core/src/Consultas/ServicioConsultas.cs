@@ -1,5 +1,3 @@
-using Core.Modelos;
-using Core.Negocio.Cfdi;
 using Core.Storage.Empresa;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;

@@ -1,8 +1,5 @@
 using System.Data;
-using Core.Auditoria;
 using Core.Logging;
-using Core.Models;
-using Core.Parsing;
 using Core.Storage;
 using Core.Storage.Empresa;
 using Core.Storage.General;

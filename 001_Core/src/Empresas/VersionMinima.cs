@@ -1,3 +1,5 @@
+using Core.Storage;
+using Microsoft.EntityFrameworkCore;
 using Core.Storage.General;
 
 namespace Core.Empresas;

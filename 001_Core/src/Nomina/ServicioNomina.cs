@@ -1,4 +1,3 @@
-using Core.SAT;
 using Core.Storage;
 using Core.Storage.Empresa;
 using Microsoft.EntityFrameworkCore;

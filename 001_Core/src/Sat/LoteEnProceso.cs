@@ -1,5 +1,5 @@
 using Core.Conciliacion;
-using Core.Logging.Bitacora;
+using static Core.Logging.Bitacora;
 using Core.Storage.Empresa;
 using Microsoft.EntityFrameworkCore;
 

@@ -7,7 +7,7 @@ namespace Core.Seguridad;
 /// <c>Tipos</c> es la lista de tipos de comprobante
 /// (<c>'I'</c> ingreso, <c>'E'</c> egreso, <c>'P'</c> pago, <c>'N'</c> nómina, <c>'T'</c> traslado).</para>
 /// </summary>
-public sealed record Alcance(bool? Emitido, IReadOnlySet<string> Tipos)
+public sealed record Alcance(bool? Emitido, ISet<string> Tipos)
 {
     /// <summary>Lo ve todo.</summary>
     public static readonly Alcance Total = new(null, new HashSet<string> { "I", "E", "P", "N", "T" });

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Core.Seguridad;
 using Core.Storage;
-using Core.Configuracion;
 
 namespace UI.Bridge;
 

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Core.Configuracion;
 using Core.Consultas;
 using Core.Empresas;
 using Core.Sat;

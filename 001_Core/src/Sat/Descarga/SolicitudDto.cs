@@ -1,4 +1,3 @@
-using Core.Sat.Verificacion;
 
 namespace Core.Sat.Descarga;
 

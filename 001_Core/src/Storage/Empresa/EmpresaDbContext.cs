@@ -209,7 +209,7 @@ public class EmpresaDbContext(DbContextOptions<EmpresaDbContext> opciones) : DbC
             e.Property(x => x.TipoPago).HasMaxLength(30);
             Montos(e.Property(x => x.Monto));
             // Base gets the same decimal(19,6) that Montos applies to Monto.
-            e.Property(x => x.Base).HasPrecision(19, 6);
+            e.Property(x => x.Base).HasColumnType("decimal(19,6)");
             e.HasIndex(x => x.Uuid);
         });
         m.Entity<EstatusSistema>(e =>
@@ -378,7 +378,7 @@ public class EmpresaDbContext(DbContextOptions<EmpresaDbContext> opciones) : DbC
     /// </summary>
     private static void Montos(params Microsoft.EntityFrameworkCore.Metadata.Builders.PropertyBuilder[] propiedades)
     {
-        foreach (var p in propiedades) p.HasPrecision(19, 6);
+        foreach (var p in propiedades) p.HasColumnType("decimal(19,6)");
     }
 
     /// <summary>Crea un contexto apuntando a una empresa (base de datos).</summary>

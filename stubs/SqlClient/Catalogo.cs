@@ -1,0 +1,181 @@
+// Parte del sustituto de SQL Server: lo que cada base de PostgreSQL necesita para entender el T-SQL
+// traducido (funciones de SQL Server que PostgreSQL no tiene), y los nombres exactos de sus
+// esquemas, tablas y columnas (SQL Server no distingue mayúsculas; PostgreSQL sí, entre comillas).
+using System.Collections.Concurrent;
+using Npgsql;
+
+namespace Microsoft.Data.SqlClient;
+
+internal static class Catalogo
+{
+    /// <summary>Sube cuando cambia <see cref="Funciones"/>, para que cada base la instale de nuevo.</summary>
+    private const int Version = 1;
+
+    private static readonly ConcurrentDictionary<string, bool> Preparadas = new();
+    private static readonly ConcurrentDictionary<string, Dictionary<string, string>> Nombres = new();
+
+    private static string Clave(NpgsqlConnection cn) => $"{cn.Host}:{cn.Port}/{cn.Database}";
+
+    /// <summary>Instala las funciones de SQL Server en la base, una vez por proceso.</summary>
+    public static void Preparar(SqlConnection cn)
+    {
+        var clave = Clave(cn.Interna);
+        if (Preparadas.ContainsKey(clave)) return;
+        lock (Preparadas)
+        {
+            if (Preparadas.ContainsKey(clave)) return;
+            if (InstaladaVersion(cn.Interna) < Version)
+            {
+                // Dos procesos pueden llegar a la vez: el candado de la base los forma.
+                using var tx = cn.Interna.BeginTransaction();
+                using var candado = new NpgsqlCommand("SELECT pg_advisory_xact_lock(7310021)", cn.Interna, tx);
+                candado.ExecuteNonQuery();
+                using var instalar = new NpgsqlCommand(Funciones.Replace("{version}", Version.ToString()), cn.Interna, tx);
+                instalar.ExecuteNonQuery();
+                tx.Commit();
+            }
+            Preparadas[clave] = true;
+        }
+    }
+
+    private static int InstaladaVersion(NpgsqlConnection cn)
+    {
+        using var hay = new NpgsqlCommand("SELECT to_regproc('public._sustituto_sql') IS NOT NULL", cn);
+        if (!(bool)hay.ExecuteScalar()!) return 0;
+        using var cual = new NpgsqlCommand("SELECT public._sustituto_sql()", cn);
+        return (int)cual.ExecuteScalar()!;
+    }
+
+    /// <summary>El nombre exacto de un esquema, tabla o columna de la base, o null.</summary>
+    public static string? NombreReal(NpgsqlConnection cn, string nombre)
+    {
+        var clave = Clave(cn);
+        if (!Nombres.TryGetValue(clave, out var nombres))
+        {
+            nombres = Cargar(cn);
+            Nombres[clave] = nombres;
+        }
+        return nombres.TryGetValue(nombre, out var real) ? real : null;
+    }
+
+    /// <summary>Olvida los nombres tras un cambio de estructura (se vuelven a leer al usarse).</summary>
+    public static void Invalidar(NpgsqlConnection cn) => Nombres.TryRemove(Clave(cn), out _);
+
+    public static void InvalidarTodo()
+    {
+        Nombres.Clear();
+        Preparadas.Clear();
+    }
+
+    private static Dictionary<string, string> Cargar(NpgsqlConnection cn)
+    {
+        var r = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        const string sql = @"
+SELECT n.nspname FROM pg_namespace n
+WHERE n.nspname NOT LIKE 'pg\_%' AND n.nspname <> 'information_schema'
+UNION SELECT c.relname FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
+WHERE c.relkind IN ('r','v','m','f','p') AND n.nspname NOT LIKE 'pg\_%' AND n.nspname <> 'information_schema'
+UNION SELECT a.attname FROM pg_attribute a JOIN pg_class c ON c.oid = a.attrelid JOIN pg_namespace n ON n.oid = c.relnamespace
+WHERE a.attnum > 0 AND NOT a.attisdropped AND c.relkind IN ('r','v','m','f','p')
+  AND n.nspname NOT LIKE 'pg\_%' AND n.nspname <> 'information_schema'";
+        using var cmd = new NpgsqlCommand(sql, cn);
+        using var rd = cmd.ExecuteReader();
+        while (rd.Read())
+        {
+            var n = rd.GetString(0);
+            // Si hay dos formas del mismo nombre, gana la que trae mayúsculas (la de EF).
+            if (!r.TryGetValue(n, out var ya) || ya == ya.ToLowerInvariant()) r[n] = n;
+        }
+        return r;
+    }
+
+    /// <summary>Funciones de SQL Server, en el esquema public de cada base.</summary>
+    private const string Funciones = @"
+-- bit de SQL Server: 1 y 0 valen como verdadero y falso
+UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
+
+CREATE OR REPLACE FUNCTION public.sp_getapplock(""Resource"" text, ""LockMode"" text DEFAULT 'Exclusive',
+    ""LockOwner"" text DEFAULT 'Transaction', ""LockTimeout"" integer DEFAULT -1, ""DbPrincipal"" text DEFAULT 'public')
+RETURNS integer LANGUAGE plpgsql AS $f$
+DECLARE
+    clave bigint := hashtextextended(""Resource"", 0);
+    compartido boolean := lower(""LockMode"") IN ('shared', 'intentshared');
+    sesion boolean := lower(""LockOwner"") = 'session';
+    limite timestamptz;
+    ok boolean;
+    espero boolean := false;
+BEGIN
+    IF ""LockTimeout"" >= 0 THEN limite := clock_timestamp() + make_interval(secs => ""LockTimeout"" / 1000.0); END IF;
+    LOOP
+        IF sesion THEN
+            ok := CASE WHEN compartido THEN pg_try_advisory_lock_shared(clave) ELSE pg_try_advisory_lock(clave) END;
+        ELSE
+            ok := CASE WHEN compartido THEN pg_try_advisory_xact_lock_shared(clave) ELSE pg_try_advisory_xact_lock(clave) END;
+        END IF;
+        IF ok THEN RETURN CASE WHEN espero THEN 1 ELSE 0 END; END IF;
+        IF limite IS NOT NULL AND clock_timestamp() >= limite THEN RETURN -1; END IF;
+        espero := true;
+        PERFORM pg_sleep(0.05);
+    END LOOP;
+END $f$;
+
+CREATE OR REPLACE FUNCTION public.sp_releaseapplock(""Resource"" text, ""LockOwner"" text DEFAULT 'Transaction',
+    ""DbPrincipal"" text DEFAULT 'public')
+RETURNS integer LANGUAGE plpgsql AS $f$
+BEGIN
+    IF pg_advisory_unlock(hashtextextended(""Resource"", 0)) OR pg_advisory_unlock_shared(hashtextextended(""Resource"", 0)) THEN
+        RETURN 0;
+    END IF;
+    RETURN -999;
+END $f$;
+
+CREATE OR REPLACE FUNCTION public.len(text) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT length(rtrim($1)) $f$;
+CREATE OR REPLACE FUNCTION public.len(bytea) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT length($1) $f$;
+CREATE OR REPLACE FUNCTION public.datalength(bytea) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT length($1) $f$;
+CREATE OR REPLACE FUNCTION public.datalength(text) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT octet_length($1) $f$;
+CREATE OR REPLACE FUNCTION public.charindex(text, text, integer DEFAULT 1) RETURNS integer IMMUTABLE LANGUAGE sql AS
+$f$ SELECT CASE WHEN strpos(substr($2, greatest($3, 1)), $1) = 0 THEN 0 ELSE strpos(substr($2, greatest($3, 1)), $1) + greatest($3, 1) - 1 END $f$;
+CREATE OR REPLACE FUNCTION public.year(timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT extract(year FROM $1)::int $f$;
+CREATE OR REPLACE FUNCTION public.month(timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT extract(month FROM $1)::int $f$;
+CREATE OR REPLACE FUNCTION public.day(timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT extract(day FROM $1)::int $f$;
+CREATE OR REPLACE FUNCTION public.dateadd(text, double precision, timestamp) RETURNS timestamp IMMUTABLE LANGUAGE sql AS $f$
+SELECT $3 + CASE lower($1)
+    WHEN 'year' THEN make_interval(years => $2::int) WHEN 'yy' THEN make_interval(years => $2::int) WHEN 'yyyy' THEN make_interval(years => $2::int)
+    WHEN 'quarter' THEN make_interval(months => 3 * $2::int) WHEN 'month' THEN make_interval(months => $2::int)
+    WHEN 'mm' THEN make_interval(months => $2::int) WHEN 'm' THEN make_interval(months => $2::int)
+    WHEN 'week' THEN make_interval(weeks => $2::int) WHEN 'wk' THEN make_interval(weeks => $2::int)
+    WHEN 'day' THEN make_interval(days => $2::int) WHEN 'dd' THEN make_interval(days => $2::int) WHEN 'd' THEN make_interval(days => $2::int)
+    WHEN 'hour' THEN make_interval(hours => $2::int) WHEN 'hh' THEN make_interval(hours => $2::int)
+    WHEN 'minute' THEN make_interval(mins => $2::int) WHEN 'mi' THEN make_interval(mins => $2::int) WHEN 'n' THEN make_interval(mins => $2::int)
+    WHEN 'second' THEN make_interval(secs => $2::int) WHEN 'ss' THEN make_interval(secs => $2::int) WHEN 's' THEN make_interval(secs => $2::int)
+    WHEN 'millisecond' THEN make_interval(secs => $2 / 1000.0) WHEN 'ms' THEN make_interval(secs => $2 / 1000.0)
+END $f$;
+CREATE OR REPLACE FUNCTION public.datediff(text, timestamp, timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$
+SELECT CASE lower($1)
+    WHEN 'year' THEN extract(year FROM $3)::int - extract(year FROM $2)::int
+    WHEN 'month' THEN (extract(year FROM $3)::int - extract(year FROM $2)::int) * 12 + extract(month FROM $3)::int - extract(month FROM $2)::int
+    WHEN 'day' THEN $3::date - $2::date
+    WHEN 'hour' THEN floor(extract(epoch FROM date_trunc('hour', $3) - date_trunc('hour', $2)) / 3600)::int
+    WHEN 'minute' THEN floor(extract(epoch FROM date_trunc('minute', $3) - date_trunc('minute', $2)) / 60)::int
+    WHEN 'second' THEN floor(extract(epoch FROM date_trunc('second', $3) - date_trunc('second', $2)))::int
+    WHEN 'millisecond' THEN floor(extract(epoch FROM $3 - $2) * 1000)::int
+END $f$;
+CREATE OR REPLACE FUNCTION public.db_name() RETURNS text STABLE LANGUAGE sql AS $f$ SELECT current_database()::text $f$;
+CREATE OR REPLACE FUNCTION public.db_id(text) RETURNS integer STABLE LANGUAGE sql AS
+$f$ SELECT oid::int FROM pg_database WHERE lower(datname) = lower($1) $f$;
+CREATE OR REPLACE FUNCTION public.db_id() RETURNS integer STABLE LANGUAGE sql AS
+$f$ SELECT oid::int FROM pg_database WHERE datname = current_database() $f$;
+CREATE OR REPLACE FUNCTION public.object_id(text, text DEFAULT NULL) RETURNS integer STABLE LANGUAGE sql AS
+$f$ SELECT c.oid::int FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
+    WHERE lower(n.nspname || '.' || c.relname) = lower(replace(replace(replace(CASE WHEN position('.' IN $1) = 0 THEN 'dbo.' || $1 ELSE $1 END, '[', ''), ']', ''), '""', ''))
+    LIMIT 1 $f$;
+
+DO $f$ BEGIN
+    IF NOT EXISTS (SELECT 1 FROM pg_operator WHERE oprname = '+' AND oprleft = 'text'::regtype AND oprright = 'text'::regtype) THEN
+        CREATE OPERATOR public.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
+    END IF;
+END $f$;
+
+CREATE OR REPLACE FUNCTION public._sustituto_sql() RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT {version} $f$;
+";
+}

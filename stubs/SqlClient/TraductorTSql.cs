@@ -1,0 +1,489 @@
+// Parte del sustituto de SQL Server: traduce el texto T-SQL que el programa escribe al dialecto de
+// PostgreSQL en su camino al servidor. El texto que EF Core genera para PostgreSQL pasa sin cambio
+// (sus identificadores ya van entre comillas dobles).
+using System.Text;
+
+namespace Microsoft.Data.SqlClient;
+
+internal enum TipoToken { Espacio, Comentario, Cadena, Identificador, Palabra, Numero, Variable, Simbolo }
+
+internal sealed class Token(TipoToken tipo, string texto)
+{
+    public TipoToken Tipo { get; set; } = tipo;
+    public string Texto { get; set; } = texto;
+    /// <summary>No se toca al traducir nombres (un tipo de dato).</summary>
+    public bool Fijo { get; set; }
+    public bool Es(string palabra) => Tipo == TipoToken.Palabra && Texto.Equals(palabra, StringComparison.OrdinalIgnoreCase);
+    public bool EsSimbolo(string s) => Tipo == TipoToken.Simbolo && Texto == s;
+    public override string ToString() => Texto;
+}
+
+internal static partial class TraductorTSql
+{
+    /// <summary>Palabras reservadas que nunca son nombres de tabla ni de columna.</summary>
+    private static readonly HashSet<string> Reservadas = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "ADD", "ALL", "ALTER", "AND", "ANY", "AS", "ASC", "BEGIN", "BETWEEN", "BY", "CASE", "CAST", "CHECK",
+        "COLUMN", "COMMIT", "CONSTRAINT", "CREATE", "CROSS", "CURRENT", "DECLARE", "DEFAULT", "DELETE",
+        "DESC", "DISTINCT", "DROP", "ELSE", "END", "ESCAPE", "EXCEPT", "EXEC", "EXECUTE", "EXISTS", "FETCH",
+        "FOR", "FOREIGN", "FROM", "FULL", "GROUP", "HAVING", "IF", "IN", "INDEX", "INNER", "INSERT",
+        "INTERSECT", "INTO", "IS", "JOIN", "KEY", "LEFT", "LIKE", "ILIKE", "LIMIT", "MERGE", "NOT", "NULL",
+        "OF", "OFFSET", "ON", "OR", "ORDER", "OUTER", "OVER", "PARTITION", "PRIMARY", "REFERENCES",
+        "RETURNING", "RIGHT", "ROLLBACK", "ROWS", "ROW", "SELECT", "SET", "TABLE", "THEN", "TOP", "TRAN",
+        "TRANSACTION", "UNION", "UNIQUE", "UPDATE", "USING", "VALUES", "WHEN", "WHERE", "WHILE", "WITH",
+        "TRUE", "FALSE", "ONLY", "NEXT", "FIRST", "APPLY", "OUTPUT", "THROW", "RETURN", "PRINT", "GO",
+        "NOCOUNT", "OFF", "COLLATE", "LATERAL", "CONFLICT", "DO", "NOTHING", "IDENTITY", "INTERVAL",
+    };
+
+    /// <summary>Tipos de T-SQL y su equivalente en PostgreSQL.</summary>
+    private static readonly Dictionary<string, string> Tipos = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["nvarchar"] = "varchar", ["varchar"] = "varchar", ["nchar"] = "char", ["char"] = "char",
+        ["ntext"] = "text", ["text"] = "text", ["sysname"] = "varchar(128)",
+        ["uniqueidentifier"] = "uuid", ["datetime"] = "timestamp", ["datetime2"] = "timestamp",
+        ["smalldatetime"] = "timestamp", ["date"] = "date", ["time"] = "time", ["datetimeoffset"] = "timestamptz",
+        ["bit"] = "boolean", ["tinyint"] = "smallint", ["smallint"] = "smallint", ["int"] = "integer",
+        ["bigint"] = "bigint", ["decimal"] = "numeric", ["numeric"] = "numeric", ["money"] = "numeric(19,4)",
+        ["float"] = "double precision", ["real"] = "real", ["varbinary"] = "bytea", ["binary"] = "bytea",
+        ["image"] = "bytea", ["xml"] = "xml",
+    };
+
+    /// <summary>Sugerencias de tabla de SQL Server que PostgreSQL no necesita.</summary>
+    private static readonly HashSet<string> Sugerencias = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "NOLOCK", "UPDLOCK", "HOLDLOCK", "ROWLOCK", "READPAST", "TABLOCK", "TABLOCKX", "XLOCK", "PAGLOCK",
+        "READCOMMITTED", "READUNCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "NOWAIT", "FORCESEEK",
+    };
+
+    /// <summary>Traduce un lote T-SQL. <paramref name="nombreReal"/> da el nombre exacto de un
+    /// esquema, tabla o columna de la base (o null si no lo es).</summary>
+    public static string Traducir(string sql, Func<string, string?> nombreReal)
+    {
+        var t = Tokens(sql);
+        Lexico(t);
+        Funciones(t);
+        Nombres(t, nombreReal);
+        Top(t);
+        t = Sentencias(t);
+        return Texto(t);
+    }
+
+    internal static string Texto(IEnumerable<Token> t)
+    {
+        var sb = new StringBuilder();
+        foreach (var x in t) sb.Append(x.Texto);
+        return sb.ToString();
+    }
+
+    internal static List<Token> Tokens(string s)
+    {
+        var r = new List<Token>();
+        int i = 0;
+        while (i < s.Length)
+        {
+            char c = s[i];
+            int ini = i;
+            if (char.IsWhiteSpace(c))
+            {
+                while (i < s.Length && char.IsWhiteSpace(s[i])) i++;
+                r.Add(new Token(TipoToken.Espacio, s.Substring(ini, i - ini)));
+            }
+            else if (c == '-' && At(s, i + 1) == '-')
+            {
+                while (i < s.Length && s[i] != '\n') i++;
+                r.Add(new Token(TipoToken.Comentario, " "));
+            }
+            else if (c == '/' && At(s, i + 1) == '*')
+            {
+                var fin = s.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                i = fin < 0 ? s.Length : fin + 2;
+                r.Add(new Token(TipoToken.Comentario, " "));
+            }
+            else if (c == '\'' || ((c == 'N' || c == 'n' || c == 'E' || c == 'e') && At(s, i + 1) == '\'' && !Pegado(s, i)))
+            {
+                if (c != '\'') i++;
+                var sb = new StringBuilder("'");
+                i++;
+                while (i < s.Length)
+                {
+                    if (s[i] == '\'' && At(s, i + 1) == '\'') { sb.Append("''"); i += 2; continue; }
+                    if (s[i] == '\'') { i++; break; }
+                    sb.Append(s[i++]);
+                }
+                sb.Append('\'');
+                // E'..' de PostgreSQL conserva su prefijo; N'..' de T-SQL lo pierde.
+                r.Add(new Token(TipoToken.Cadena, (c is 'E' or 'e' ? "E" : "") + sb));
+            }
+            else if (c == '"')
+            {
+                var fin = s.IndexOf('"', i + 1);
+                while (fin >= 0 && At(s, fin + 1) == '"') fin = s.IndexOf('"', fin + 2);
+                i = fin < 0 ? s.Length : fin + 1;
+                r.Add(new Token(TipoToken.Identificador, s.Substring(ini, i - ini)));
+            }
+            else if (c == '[')
+            {
+                var sb = new StringBuilder();
+                i++;
+                while (i < s.Length)
+                {
+                    if (s[i] == ']' && At(s, i + 1) == ']') { sb.Append(']'); i += 2; continue; }
+                    if (s[i] == ']') { i++; break; }
+                    sb.Append(s[i++]);
+                }
+                r.Add(new Token(TipoToken.Identificador, "[" + sb + "]"));
+            }
+            else if (c == '0' && (At(s, i + 1) == 'x' || At(s, i + 1) == 'X'))
+            {
+                i += 2;
+                while (i < s.Length && Uri.IsHexDigit(s[i])) i++;
+                r.Add(new Token(TipoToken.Cadena, $"'\\x{s.Substring(ini + 2, i - ini - 2)}'::bytea"));
+            }
+            else if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(s, i + 1))))
+            {
+                while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
+                if (i < s.Length && (s[i] == 'e' || s[i] == 'E') && (char.IsDigit(At(s, i + 1)) || At(s, i + 1) is '-' or '+'))
+                {
+                    i += 2;
+                    while (i < s.Length && char.IsDigit(s[i])) i++;
+                }
+                r.Add(new Token(TipoToken.Numero, s.Substring(ini, i - ini)));
+            }
+            else if (c == '@' || (c == '#' && EsLetra(At(s, i + 1))))
+            {
+                i++;
+                if (At(s, i) == '@' || At(s, i) == '#') i++;
+                while (i < s.Length && (EsLetra(s[i]) || char.IsDigit(s[i]) || s[i] == '_')) i++;
+                var texto = s.Substring(ini, i - ini);
+                r.Add(c == '#' ? new Token(TipoToken.Identificador, "[" + texto + "]") : new Token(TipoToken.Variable, texto));
+            }
+            else if (EsLetra(c) || c == '_')
+            {
+                while (i < s.Length && (EsLetra(s[i]) || char.IsDigit(s[i]) || s[i] == '_' || s[i] == '$')) i++;
+                r.Add(new Token(TipoToken.Palabra, s.Substring(ini, i - ini)));
+            }
+            else
+            {
+                var dos = i + 1 < s.Length ? s.Substring(i, 2) : "";
+                if (dos is "::" or "<>" or "!=" or ">=" or "<=" or "||" or "=>" or "+=" or "-=") i += 2;
+                else i++;
+                r.Add(new Token(TipoToken.Simbolo, s.Substring(ini, i - ini)));
+            }
+        }
+        return r;
+    }
+
+    private static char At(string s, int i) => i < s.Length ? s[i] : '\0';
+    private static bool Pegado(string s, int i) => i > 0 && (EsLetra(s[i - 1]) || char.IsDigit(s[i - 1]) || s[i - 1] == '_');
+    private static bool EsLetra(char c) => char.IsLetter(c);
+    internal static string Comillas(string nombre) => "\"" + nombre.Replace("\"", "\"\"") + "\"";
+
+    /// <summary>Índice del siguiente token que no es espacio ni comentario (o -1).</summary>
+    internal static int Sig(List<Token> t, int i)
+    {
+        for (int j = i + 1; j < t.Count; j++)
+            if (t[j].Tipo is not (TipoToken.Espacio or TipoToken.Comentario)) return j;
+        return -1;
+    }
+
+    internal static int Ant(List<Token> t, int i)
+    {
+        for (int j = i - 1; j >= 0; j--)
+            if (t[j].Tipo is not (TipoToken.Espacio or TipoToken.Comentario)) return j;
+        return -1;
+    }
+
+    /// <summary>Índice del paréntesis que cierra el que abre en <paramref name="i"/>.</summary>
+    internal static int Cierre(List<Token> t, int i)
+    {
+        int nivel = 0;
+        for (int j = i; j < t.Count; j++)
+        {
+            if (t[j].EsSimbolo("(")) nivel++;
+            else if (t[j].EsSimbolo(")") && --nivel == 0) return j;
+        }
+        return t.Count - 1;
+    }
+
+    private static bool EsSimbolo(List<Token> t, int i, string s) => i >= 0 && i < t.Count && t[i].EsSimbolo(s);
+    private static bool Es(List<Token> t, int i, string p) => i >= 0 && i < t.Count && t[i].Es(p);
+
+    /// <summary>Sugerencias de tabla, INSERT sin INTO.</summary>
+    private static void Lexico(List<Token> t)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            var x = t[i];
+            if (x.Es("WITH") && EsSimbolo(t, Sig(t, i), "("))
+            {
+                var a = Sig(t, i);
+                var b = Sig(t, a);
+                if (b >= 0 && t[b].Tipo == TipoToken.Palabra && Sugerencias.Contains(t[b].Texto))
+                {
+                    var fin = Cierre(t, a);
+                    for (int j = i; j <= fin; j++) t[j] = new Token(TipoToken.Espacio, j == i ? " " : "");
+                }
+            }
+            else if (x.Es("INSERT"))
+            {
+                var s = Sig(t, i);
+                if (s >= 0 && !t[s].Es("INTO")) x.Texto = "INSERT INTO";
+            }
+        }
+    }
+
+    /// <summary>Funciones de SQL Server sin gemelo directo.</summary>
+    private static void Funciones(List<Token> t)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            var x = t[i];
+            if (x.Tipo != TipoToken.Palabra) continue;
+            var a = Sig(t, i);
+            bool llamada = EsSimbolo(t, a, "(");
+            if (EsSimbolo(t, Ant(t, i), ".")) continue;
+            switch (x.Texto.ToUpperInvariant())
+            {
+                case "ISNULL" when llamada: x.Texto = "COALESCE"; break;
+                case "GETDATE" or "SYSDATETIME" when llamada:
+                    x.Texto = "LOCALTIMESTAMP";
+                    Quitar(t, a, Cierre(t, a));
+                    break;
+                case "GETUTCDATE" or "SYSUTCDATETIME" when llamada:
+                    x.Texto = "(now() AT TIME ZONE 'UTC')";
+                    Quitar(t, a, Cierre(t, a));
+                    break;
+                case "NEWID" when llamada: x.Texto = "gen_random_uuid"; break;
+                case "COUNT" when llamada:
+                    {
+                        var c = Cierre(t, a);
+                        if (!Es(t, Sig(t, c), "OVER")) t[c].Texto = ")::int";
+                        break;
+                    }
+                case "CAST" when llamada:
+                    {
+                        // El tipo va después del AS del nivel del paréntesis.
+                        var c = Cierre(t, a);
+                        int nivel = 0;
+                        for (int j = a + 1; j < c; j++)
+                        {
+                            if (t[j].EsSimbolo("(")) nivel++;
+                            else if (t[j].EsSimbolo(")")) nivel--;
+                            else if (nivel == 0 && t[j].Es("AS"))
+                            {
+                                Tipo(t, Sig(t, j));
+                                for (int k = j + 1; k < c; k++) t[k].Fijo = true;
+                                break;
+                            }
+                        }
+                        break;
+                    }
+                case "DATEADD" or "DATEDIFF" or "DATEPART" or "DATENAME" when llamada:
+                    {
+                        // La unidad es una palabra: pasa a texto.
+                        var u = Sig(t, a);
+                        if (u >= 0 && t[u].Tipo == TipoToken.Palabra) t[u] = new Token(TipoToken.Cadena, "'" + t[u].Texto.ToLowerInvariant() + "'");
+                        break;
+                    }
+            }
+        }
+    }
+
+    /// <summary>Convierte el tipo T-SQL que empieza en <paramref name="i"/> al de PostgreSQL.</summary>
+    internal static void Tipo(List<Token> t, int i)
+    {
+        if (i < 0 || t[i].Tipo != TipoToken.Palabra || !Tipos.TryGetValue(t[i].Texto, out var pg)) return;
+        var a = Sig(t, i);
+        if (EsSimbolo(t, a, "("))
+        {
+            var c = Cierre(t, a);
+            bool max = Es(t, Sig(t, a), "MAX");
+            if (max || pg is "bytea" or "text" or "uuid" or "timestamp" or "boolean" or "integer" or "double precision" or "numeric(19,4)")
+                Quitar(t, a, c);
+            if (max && pg == "varchar") pg = "text";
+        }
+        t[i].Texto = pg;
+        t[i].Tipo = TipoToken.Simbolo;
+    }
+
+    internal static void Quitar(List<Token> t, int desde, int hasta)
+    {
+        if (desde < 0) return;
+        for (int j = desde; j <= hasta && j < t.Count; j++) t[j] = new Token(TipoToken.Espacio, "");
+    }
+
+    /// <summary>Nombres: [x] y las palabras que son nombres de la base van entre comillas con su
+    /// forma exacta; los alias tras AS conservan su forma.</summary>
+    private static void Nombres(List<Token> t, Func<string, string?> nombreReal)
+    {
+        var ddl = t.Any(x => x.Es("CREATE") || x.Es("ALTER"));
+        for (int i = 0; i < t.Count; i++)
+        {
+            var x = t[i];
+            if (x.Tipo == TipoToken.Identificador && x.Texto.StartsWith("[", StringComparison.Ordinal))
+            {
+                var n = x.Texto.Substring(1, x.Texto.Length - 2);
+                x.Texto = Comillas(nombreReal(n) ?? n);
+                continue;
+            }
+            if (x.Tipo != TipoToken.Palabra || x.Fijo || Reservadas.Contains(x.Texto)) continue;
+            var antes = Ant(t, i);
+            if (EsSimbolo(t, antes, "::")) continue;
+            // Tras un nombre entre comillas dobles (texto de EF Core) viene su tipo, no un alias.
+            if (antes >= 0 && t[antes].Tipo == TipoToken.Identificador && t[antes].Texto.StartsWith("\"", StringComparison.Ordinal)
+                && !EsSimbolo(t, Ant(t, antes), ".") && ddl) continue;
+            var despues = Sig(t, i);
+            if (EsSimbolo(t, despues, "(") && !EsSimbolo(t, antes, ".")) continue;
+            if (Es(t, antes, "AS"))
+            {
+                x.Texto = Comillas(x.Texto);
+                continue;
+            }
+            var real = nombreReal(x.Texto);
+            if (real is not null) x.Texto = Comillas(real);
+        }
+    }
+
+    /// <summary>SELECT TOP (n) ... pasa a ... LIMIT n al final de esa consulta.</summary>
+    private static void Top(List<Token> t)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            if (!t[i].Es("TOP")) continue;
+            var a = Sig(t, i);
+            if (a < 0) continue;
+            int fin;
+            string n;
+            if (EsSimbolo(t, a, "("))
+            {
+                fin = Cierre(t, a);
+                n = "(" + Texto(t.GetRange(a + 1, fin - a - 1)) + ")";
+            }
+            else
+            {
+                fin = a;
+                n = t[a].Texto;
+            }
+            Quitar(t, i, fin);
+            var limite = FinConsulta(t, fin + 1);
+            t.Insert(limite, new Token(TipoToken.Simbolo, " LIMIT " + n + " "));
+        }
+    }
+
+    /// <summary>Dónde termina la consulta que sigue en <paramref name="i"/>: el ';' o el ')' de su nivel,
+    /// o la palabra que abre otra sentencia.</summary>
+    internal static int FinConsulta(List<Token> t, int i)
+    {
+        int nivel = 0;
+        for (int j = i; j < t.Count; j++)
+        {
+            var x = t[j];
+            if (x.EsSimbolo("(")) nivel++;
+            else if (x.EsSimbolo(")")) { if (nivel-- == 0) return j; }
+            else if (nivel == 0 && (x.EsSimbolo(";") || x.Es("INSERT") || x.Es("UPDATE") || x.Es("DELETE")
+                     || x.Es("IF") || x.Es("DECLARE") || x.Es("SET")
+                     || x.Es("UNION") || x.Es("EXCEPT") || x.Es("INTERSECT") || x.Es("SELECT") && EsNuevaSentencia(t, j)))
+                return j;
+        }
+        return t.Count;
+    }
+
+    /// <summary>Un SELECT que empieza sentencia (no sigue a '(' ni a UNION/INSERT...).</summary>
+    private static bool EsNuevaSentencia(List<Token> t, int j)
+    {
+        var a = Ant(t, j);
+        return a >= 0 && t[a].Tipo is not TipoToken.Simbolo && !t[a].Es("UNION") && !t[a].Es("ALL")
+               && !t[a].Es("EXCEPT") && !t[a].Es("INTERSECT") && !t[a].Es("AS") && !t[a].Es("EXISTS")
+               && !t[a].Es("IN") && !t[a].Es("THEN") && !t[a].Es("ELSE");
+    }
+
+    /// <summary>Construcciones de sentencia: IF [NOT] EXISTS (...) sentencia.</summary>
+    private static List<Token> Sentencias(List<Token> t)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            if (!t[i].Es("IF")) continue;
+            var a = Sig(t, i);
+            bool no = Es(t, a, "NOT");
+            var e = no ? Sig(t, a) : a;
+            if (!Es(t, e, "EXISTS")) continue;
+            var p = Sig(t, e);
+            var c = Cierre(t, p);
+            var condicion = (no ? "NOT " : "") + "EXISTS " + Texto(t.GetRange(p, c - p + 1));
+            var s = Sig(t, c);
+            if (s < 0) continue;
+            var fin = FinSentencia(t, s);
+            var cuerpo = t.GetRange(s, fin - s);
+            var nuevo = ConCondicion(cuerpo, condicion);
+            if (nuevo is null) continue;
+            t.RemoveRange(i, fin - i);
+            t.InsertRange(i, nuevo);
+        }
+        return t;
+    }
+
+    /// <summary>Fin de la sentencia que empieza en <paramref name="s"/>.</summary>
+    internal static int FinSentencia(List<Token> t, int s)
+    {
+        int nivel = 0;
+        for (int j = s + 1; j < t.Count; j++)
+        {
+            var x = t[j];
+            if (x.EsSimbolo("(")) nivel++;
+            else if (x.EsSimbolo(")")) nivel--;
+            else if (nivel == 0 && (x.EsSimbolo(";") || x.Es("IF") || x.Es("DECLARE") || x.Es("ELSE")
+                     || (x.Es("INSERT") || x.Es("DELETE") || x.Es("UPDATE")) && !Es(t, Ant(t, j), "FOR")
+                     || x.Es("SELECT") && EsNuevaSentencia(t, j) && !EsInsertSelect(t, s)))
+                return j;
+        }
+        return t.Count;
+    }
+
+    private static bool EsInsertSelect(List<Token> t, int s) => t[s].Es("INSERT") || t[s].Texto.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Una sentencia que solo corre si se cumple la condición, en una sola orden.</summary>
+    private static List<Token>? ConCondicion(List<Token> cuerpo, string condicion)
+    {
+        var primero = cuerpo.FindIndex(x => x.Tipo is not (TipoToken.Espacio or TipoToken.Comentario));
+        if (primero < 0) return null;
+        var inicio = cuerpo[primero];
+        if (inicio.Texto.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
+        {
+            var v = cuerpo.FindIndex(x => x.Es("VALUES"));
+            if (v >= 0)
+            {
+                var a = Sig(cuerpo, v);
+                var c = Cierre(cuerpo, a);
+                var valores = Texto(cuerpo.GetRange(a + 1, c - a - 1));
+                var r = cuerpo.GetRange(0, v);
+                r.Add(new Token(TipoToken.Simbolo, "SELECT " + valores + " WHERE " + condicion));
+                r.AddRange(cuerpo.GetRange(c + 1, cuerpo.Count - c - 1));
+                return r;
+            }
+            var sel = cuerpo.FindIndex(x => x.Es("SELECT"));
+            if (sel >= 0) return Envolver(cuerpo, sel, condicion);
+        }
+        if (inicio.Es("UPDATE") || inicio.Es("DELETE") || inicio.Es("SELECT"))
+        {
+            var w = cuerpo.FindIndex(x => x.Es("WHERE"));
+            if (w >= 0)
+            {
+                var r = new List<Token>(cuerpo);
+                r[w] = new Token(TipoToken.Simbolo, "WHERE (" + condicion + ") AND ");
+                return r;
+            }
+            var r2 = new List<Token>(cuerpo) { new Token(TipoToken.Simbolo, " WHERE " + condicion + " ") };
+            return r2;
+        }
+        return null;
+    }
+
+    private static List<Token> Envolver(List<Token> cuerpo, int sel, string condicion)
+    {
+        var r = cuerpo.GetRange(0, sel);
+        r.Add(new Token(TipoToken.Simbolo, "SELECT * FROM ("));
+        r.AddRange(cuerpo.GetRange(sel, cuerpo.Count - sel));
+        r.Add(new Token(TipoToken.Simbolo, ") AS _si WHERE " + condicion));
+        return r;
+    }
+}

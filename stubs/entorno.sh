@@ -1,0 +1,59 @@
+#!/usr/bin/env bash
+# Prepara lo que el programa necesita en esta máquina y corre el comando que se le pase:
+#   bash stubs/entorno.sh dotnet test Program.sln
+# Instala lo que falte (mono-complete, xvfb, postgresql), levanta un PostgreSQL propio en
+# 127.0.0.1 y un puerto libre (el sustituto de SQL Server, con el inicio de sesión "sa"), levanta
+# Xvfb si no hay pantalla, y al terminar detiene todo lo que levantó.
+set -euo pipefail
+raiz=$(cd "$(dirname "$0")/.." && pwd)
+[ "$(id -u)" = 0 ] && sudo="" || sudo="sudo"
+
+faltan=()
+command -v mono >/dev/null 2>&1 || faltan+=(mono-complete)
+command -v Xvfb >/dev/null 2>&1 || faltan+=(xvfb)
+ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1 || faltan+=(postgresql)
+if [ ${#faltan[@]} -gt 0 ]; then
+  $sudo apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive $sudo apt-get install -y -qq "${faltan[@]}" >/dev/null
+fi
+pgbin=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -n 1)
+
+libre() { python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])'; }
+
+datos=$(mktemp -d /tmp/sqlsustituto.XXXXXX)
+como=()
+if [ "$(id -u)" = 0 ]; then
+  # PostgreSQL no corre como root: corre como el usuario postgres.
+  chown postgres "$datos"
+  como=(su postgres -s /bin/sh -c)
+else
+  como=(sh -c)
+fi
+puerto=$(libre)
+xvfb_pid=""
+terminar() {
+  "${como[@]}" "$pgbin/pg_ctl -D '$datos/pg' -m fast stop" >/dev/null 2>&1 || true
+  [ -n "$xvfb_pid" ] && kill "$xvfb_pid" 2>/dev/null || true
+  rm -rf "$datos"
+}
+trap terminar EXIT
+
+"${como[@]}" "$pgbin/initdb -D '$datos/pg' -A trust -U postgres -E UTF8 --locale=C.UTF-8" >/dev/null
+"${como[@]}" "$pgbin/pg_ctl -D '$datos/pg' -l '$datos/pg.log' -w -o \"-p $puerto -k '$datos' -c listen_addresses=127.0.0.1 -c max_connections=300\" start" >/dev/null
+psql -h 127.0.0.1 -p "$puerto" -U postgres -d postgres -qc "CREATE ROLE sa SUPERUSER LOGIN PASSWORD 'sa'" >/dev/null
+
+if [ -z "${DISPLAY:-}" ]; then
+  pantalla=99
+  while [ -e "/tmp/.X$pantalla-lock" ]; do pantalla=$((pantalla + 1)); done
+  Xvfb ":$pantalla" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+  xvfb_pid=$!
+  export DISPLAY=":$pantalla"
+fi
+
+# "127.0.0.1,puerto" es el servidor SQL que las pruebas y el ejemplo usan, con el inicio "sa".
+export SQL_SERVIDOR="127.0.0.1,$puerto" PGPORT="$puerto" MONO_IOMAP=all
+cd "$raiz"
+set +e
+"$@"
+rc=$?
+exit $rc

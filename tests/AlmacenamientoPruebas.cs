@@ -1,0 +1,95 @@
+using System.Data;
+using System.Security.Cryptography;
+using Core.Storage;
+using Core.Storage.Empresa;
+using Core.Storage.General;
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace Pruebas;
+
+/// <summary>Las bases del programa sobre el sustituto de SQL Server.</summary>
+public class AlmacenamientoPruebas
+{
+    public AlmacenamientoPruebas() => Base.Conectar();
+
+    [Fact]
+    public void Migrate_crea_las_bases_y_un_comprobante_se_guarda_con_sus_importes()
+    {
+        const string baseEmpresa = "XMLAuditorPro_AAA010101AAA_2020";
+        Base.Borrar(baseEmpresa);
+        using (var general = GeneralDbContext.Crear()) general.Database.Migrate();
+        using (var db = EmpresaDbContext.Crear(baseEmpresa)) db.Database.Migrate();
+
+        var uuid = Guid.NewGuid();
+        using (var db = EmpresaDbContext.Crear(baseEmpresa))
+        {
+            var lote = new Lote { Fecha = DateTime.Now, Usuario = "prueba", Origen = OrigenLote.Manual };
+            db.Lotes.Add(lote);
+            db.SaveChanges();
+            db.Comprobantes.Add(new Comprobante
+            {
+                Uuid = uuid, Version = "4.0", Tipo = "I", Emitido = true, RfcEmisor = "AAA010101AAA",
+                NombreEmisor = "Emisor", RfcReceptor = "BBB010101BBB", NombreReceptor = "Receptor",
+                Fecha = new DateTime(2020, 5, 1), FechaTimbrado = new DateTime(2020, 5, 1, 10, 0, 0),
+                SubTotal = 1000m, IvaTrasladado = 160m, Total = 1160.123456m, SelloUltimos8 = "12345678", LoteId = lote.Id,
+            });
+            db.SaveChanges();
+        }
+
+        using (var db = EmpresaDbContext.Crear(baseEmpresa))
+        {
+            var c = db.Comprobantes.AsNoTracking().Single(x => x.Uuid == uuid);
+            Assert.Equal(1160.123456m, c.Total);
+            Assert.Equal(160m, c.IvaTrasladado);
+            Assert.True(c.Emitido);
+        }
+    }
+
+    [Fact]
+    public void El_TSql_de_los_certificados_corre_y_una_llave_repetida_es_el_error_2627()
+    {
+        const string baseEmpresa = "XMLAuditorPro_CCC010101CCC_2020";
+        Base.Borrar(baseEmpresa);
+        using (var db = EmpresaDbContext.Crear(baseEmpresa)) db.Database.Migrate();
+
+        using var cn = new SqlConnection(ConfiguracionSql.CadenaEmpresa(baseEmpresa));
+        cn.Open();
+        var certificado = new byte[] { 1, 2, 3, 4 };
+        // El texto de AlmacenXml.AsegurarCertificados: la segunda vez no inserta nada.
+        for (var vez = 0; vez < 2; vez++)
+        {
+            using var tx = cn.BeginTransaction();
+            using var cmd = new SqlCommand(
+                "IF NOT EXISTS (SELECT 1 FROM Cfdi.Certificados WITH (UPDLOCK, HOLDLOCK) WHERE Huella = @h) " +
+                "INSERT Cfdi.Certificados (Huella, Contenido) VALUES (@h, @c)", cn, tx);
+            cmd.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.HashData(certificado);
+            cmd.Parameters.Add("@c", SqlDbType.VarBinary, -1).Value = certificado;
+            cmd.ExecuteNonQuery();
+            tx.Commit();
+        }
+        using (var cuenta = new SqlCommand("SELECT COUNT(*) FROM [Cfdi].[Certificados]", cn))
+            Assert.Equal(1, (int)cuenta.ExecuteScalar()!);
+
+        using var repetido = new SqlCommand("INSERT Cfdi.Certificados (Huella, Contenido) VALUES (@h, @c)", cn);
+        repetido.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.HashData(certificado);
+        repetido.Parameters.Add("@c", SqlDbType.VarBinary, -1).Value = certificado;
+        var ex = Assert.Throws<SqlException>(() => repetido.ExecuteNonQuery());
+        Assert.Equal(2627, ex.Number);
+    }
+
+    [Fact]
+    public void TurnoSql_tomado_hace_esperar_al_segundo_hasta_vencer()
+    {
+        var cadena = ConfiguracionSql.CadenaServidor();
+        using (TurnoSql.Tomar(cadena, "Pruebas.Turno", TimeSpan.FromSeconds(5)))
+        {
+            var inicio = DateTime.UtcNow;
+            Assert.Throws<TimeoutException>(() => TurnoSql.Tomar(cadena, "Pruebas.Turno", TimeSpan.FromSeconds(1)));
+            Assert.True(DateTime.UtcNow - inicio >= TimeSpan.FromSeconds(0.9));
+        }
+        // Suelto, el siguiente lo toma al momento.
+        using (TurnoSql.Tomar(cadena, "Pruebas.Turno", TimeSpan.Zero)) { }
+    }
+}
