@@ -44,8 +44,7 @@ public static partial class ServicioConciliacion
     /// This matches 1 to 3 digits, optional spaces, and "dia"/"día" with an optional "s", ignoring
     /// case. The first match wins, so "Crédito a 15 días" gives 15.
     /// </summary>
-    [GeneratedRegex(@"(\d{1,3})\s*d[ií]as?", RegexOptions.IgnoreCase)]
-    private static partial Regex DiasEnCondiciones();
+    private static readonly Regex DiasEnCondiciones = new(@"(\d{1,3})\s*d[ií]as?", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Recalcula la conciliación y los hallazgos de las reglas propias. Recibe la base
@@ -424,7 +423,7 @@ public static partial class ServicioConciliacion
             return null;
         }
 
-        var match = DiasEnCondiciones().Match(condiciones);
+        var match = DiasEnCondiciones.Match(condiciones);
         // The group holds at most three digits, so int.Parse cannot overflow.
         return match.Success ? int.Parse(match.Groups[1].Value) : null;
     }

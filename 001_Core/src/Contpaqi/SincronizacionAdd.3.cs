@@ -45,7 +45,7 @@ public static partial class SincronizacionAdd
 		var sufijo = "@" + Sufijo(enlace);
 		// This wipes every "Contpaqi." key of this link, including the send and read settings,
 		// before the new guid is written. No counter from the old base survives next to it.
-		db.Parametros.Where(x => x.Clave.StartsWith("Contpaqi.") && x.Clave.EndsWith(sufijo)).ExecuteDelete();
+		db.Parametros.Where(x => x.Clave.StartsWith("Contpaqi.") && x.Clave.EndsWith(sufijo)).ExecuteDelete(db);
 		db.Parametros.Add(new ParametroEmpresa { Clave = kGuid, Valor = add.GuidAdd.ToString() });
 		db.SaveChanges();
 	}
@@ -102,7 +102,7 @@ public static partial class SincronizacionAdd
 		using var db = EmpresaDbContext.Crear(baseDatos);
 		// The guid and the read marks stay, so forgetting sending doesn't force a new read.
 		string[] claves = [K(ClaveEnvioActivo, enlace), K(ClaveEnvioDesde, enlace), K(ClaveLeerDesde, enlace)];
-		db.Parametros.Where(x => claves.Contains(x.Clave)).ExecuteDelete();
+		db.Parametros.Where(x => claves.Contains(x.Clave)).ExecuteDelete(db);
 	}
 
 	/// <summary>Lo que se trae del ADD. Mientras no se decide, propone desde el inicio del año
@@ -131,7 +131,7 @@ public static partial class SincronizacionAdd
 			using (var db = EmpresaDbContext.Crear(baseDatos))
 			{
 				var k = K(ClaveLeidoHasta, enlace);
-				db.Parametros.Where(x => x.Clave == k).ExecuteDelete();
+				db.Parametros.Where(x => x.Clave == k).ExecuteDelete(db);
 			}
 	}
 

@@ -97,7 +97,7 @@ public static partial class SincronizacionAdd
         {
             // Los rechazados por un XML que llegó incompleto (fnBase64, COMPRESS) se reintentan: ese rechazo no es definitivo.
             var reabiertos = db.EnviosAdd.Where(e => e.GuidAdd == add.GuidAdd && e.Resultado == "Rechazado" && (e.Detalle != null) && (e.Detalle.Contains("fnBase64") || e.Detalle.Contains("COMPRESS")))
-                .ExecuteDelete();
+                .ExecuteDelete(db);
             if (reabiertos > 0)
                 Bitacora.Log.Information("{N} rechazados por la falta de fnBase64 vuelven a quedar pendientes en {Base}", reabiertos, baseDatos);
             // Results in SinReintento are not tried again, except NoSoportado, which stays a

@@ -183,7 +183,7 @@ public static class CatalogoColumnas
     };
 
     /// <summary>Columnas cuyos valores se listan para sugerir valores en el filtro.</summary>
-    public static readonly IReadOnlySet<string> ConSugerencias = new HashSet<string>
+    public static readonly ISet<string> ConSugerencias = new HashSet<string>
     {
         "Tipo", "Version", "Anio", "MetodoPago", "FormaPago", "CondicionesDePago", "Moneda",
         "UsoCfdi", "Exportacion", "RegimenEmisor", "RegimenReceptor", "EstatusSat", "EstadoComplemento",

@@ -17,8 +17,7 @@ public static partial class ServicioEmpresas
     /// 3–4 letters (Ñ and &amp; allowed), 6 digits and 3 alphanumerics: 3+6+3 = 12 characters for a
     /// legal entity, 4+6+3 = 13 for an individual.
     /// </summary>
-    [GeneratedRegex(@"^[A-ZÑ&]{3,4}\d{6}[A-Z0-9]{3}$")]
-    private static partial Regex FormatoRfc();
+    private static readonly Regex FormatoRfc = new(@"^[A-ZÑ&]{3,4}\d{6}[A-Z0-9]{3}$");
 
     /// <summary>Asegura la base general (la migra si hace falta).</summary>
     public static void PrepararBaseGeneral()
@@ -421,7 +420,7 @@ public static partial class ServicioEmpresas
         // Null becomes empty, fails the pattern and throws. Lowercase input is accepted after
         // upper-casing.
         rfc = (rfc ?? "").Trim().ToUpperInvariant();
-        if (!FormatoRfc().IsMatch(rfc))
+        if (!FormatoRfc.IsMatch(rfc))
             throw new InvalidOperationException("El RFC no tiene un formato válido (12 caracteres persona moral, 13 persona física).");
         return rfc;
     }

@@ -62,7 +62,7 @@ public static class ServicioRevisionSellos
             // Se reemplazan los hallazgos de sello de CADA XML que se volvió a revisar — incluso si no quedó
             // con hallazgos de sello: un sello reparado NO tiene hallazgo, y sin esto seguiría diciendo que no coincide.
             db.Hallazgos.Where(h => h.Uuid != null && conXml.Contains(h.Uuid.Value)
-                                   && ValidadorSello.Reglas.Contains(h.Regla)).ExecuteDelete();
+                                   && ValidadorSello.Reglas.Contains(h.Regla)).ExecuteDelete(db);
             db.Hallazgos.AddRange(nuevos);
             db.SaveChanges();
             tx.Commit();

@@ -229,12 +229,3 @@ public static partial class ServicioCancelacionesEnProceso
     public sealed record CandidatoEnProceso(
         Guid Uuid, string RfcEmisor, string RfcReceptor, decimal Total, string SelloUltimos8);
 }
-
-/// <summary>
-/// CFDI que el SAT reportó como «en proceso de cancelación» y que todavía no se ha
-/// cancelado, con la fecha límite de su plazo.
-/// </summary>
-public sealed record SolicitudCancelacionPendiente(
-    Guid Uuid, string Serie, string Folio, DateTime Fecha,
-    string RfcEmisor, string NombreEmisor, string Moneda, decimal Total,
-    string Tipo, DateTime Desde, DateTime Limite);

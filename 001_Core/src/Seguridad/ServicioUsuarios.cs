@@ -308,7 +308,7 @@ public static class ServicioUsuarios
 
     private static void PonerEmpresas(GeneralDbContext db, int usuarioId, string rol, PermisosUsuario p)
     {
-        db.UsuariosEmpresas.Where(x => x.UsuarioId == usuarioId).ExecuteDelete();
+        db.UsuariosEmpresas.Where(x => x.UsuarioId == usuarioId).ExecuteDelete(db);
         if (rol == Roles.Administrador) return; // el administrador ve todo
         foreach (var rfc in p.Rfcs.Select(x => x.Trim().ToUpperInvariant()).Where(x => x.Length > 0).Distinct())
             db.UsuariosEmpresas.Add(new UsuarioEmpresa { UsuarioId = usuarioId, Rfc = rfc });

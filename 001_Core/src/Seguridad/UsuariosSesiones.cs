@@ -84,9 +84,7 @@ public static class SesionesSimultaneas
 
         var nueva = Guid.NewGuid();
         db.Database.ExecuteSqlInterpolated(
-            $"INSERT INTO Seguridad.SesionesActivas (Id, Serie, Usuario, Equipo, UsuarioWindows, Inicio, UltimoLatido)\n" +
-            $"VALUES ({nueva}, {serie}, {Recortar(usuario, 50)}, {Recortar(Environment.MachineName, 100)}, " +
-            $"{Recortar(Environment.UserName, 150)}, SYSUTCDATETIME(), SYSUTCDATETIME())");
+            $"INSERT INTO Seguridad.SesionesActivas (Id, Serie, Usuario, Equipo, UsuarioWindows, Inicio, UltimoLatido)\nVALUES ({nueva}, {serie}, {Recortar(usuario, 50)}, {Recortar(Environment.MachineName, 100)}, {Recortar(Environment.UserName, 150)}, SYSUTCDATETIME(), SYSUTCDATETIME())");
 
         tx.Commit();
         // On success this list holds only the others already inside, not the seat just taken.

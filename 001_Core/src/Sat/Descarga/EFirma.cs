@@ -131,7 +131,7 @@ public sealed class EFirma : IDisposable
     /// <summary>
     /// El número de serie del certificado en decimal.
     /// </summary>
-    public string SerieDecimal => new BigInteger(Certificado.GetSerialNumber(), isUnsigned: true, isBigEndian: false).ToString();
+    public string SerieDecimal => new BigInteger([.. Certificado.GetSerialNumber(), 0]).ToString();
 
     /// <summary>
     /// El nombre del emisor del certificado, tal como lo da .NET.

@@ -17,11 +17,3 @@ public interface IClienteDescargaSat
 	Task<RespuestaVerificacion> VerificarAsync(EFirma efirma, string idSolicitud, CancellationToken cancelar, bool retenciones = false);
 	Task<RespuestaDescarga> DescargarAsync(EFirma efirma, string idPaquete, CancellationToken cancelar, bool retenciones = false);
 }
-
-/// <summary>
-/// Emitidos o recibidos.
-/// </summary>
-public enum TipoDescarga { Emitidos, Recibidos }
-
-/// <summary>Contenido de la descarga: los XML o solo su Metadata.</summary>
-public enum ContenidoDescarga { CFDI, Metadata }

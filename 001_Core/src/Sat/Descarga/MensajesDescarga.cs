@@ -42,7 +42,7 @@ public static class MensajesDescarga {
     /// A folio takes precedence over Tipo, so a folio request never goes by issued or received.
     /// </summary>
     public static string Operacion(PeticionDescarga p) => p.Folio is not null ? "SolicitaDescargaFolio"
-        : p.Tipo == TipoComprobanteDescarga.Emitidos ? "SolicitaDescargaEmitidos" : "SolicitaDescargaRecibidos";
+        : p.Tipo == TipoDescarga.Emitidos ? "SolicitaDescargaEmitidos" : "SolicitaDescargaRecibidos";
 
     public static string Solicitud(EFirma efirma, PeticionDescarga p) {
         var rfc = efirma.Rfc;
@@ -52,11 +52,11 @@ public static class MensajesDescarga {
             ["Folio"] = folio.ToString(), ["RfcSolicitante"] = rfc });
         var a = new SortedDictionary<string, string>(StringComparer.Ordinal) {
             ["RfcSolicitante"] = rfc,
-            ["TipoSolicitud"] = p.Contenido == ContenidoDescarga.Cfdi ? "CFDI" : "Metadata",
+            ["TipoSolicitud"] = p.Contenido == ContenidoDescarga.CFDI ? "CFDI" : "Metadata",
             ["FechaInicial"] = FechaPeriodo(p.Desde), ["FechaFinal"] = FechaPeriodo(p.Hasta),
             ["EstadoComprobante"] = p.EstadoComprobante };
         // Added after creation; the sorted dictionary still places it in name order.
-        a[p.Tipo == TipoComprobanteDescarga.Emitidos ? "RfcEmisor" : "RfcReceptor"] = rfc;
+        a[p.Tipo == TipoDescarga.Emitidos ? "RfcEmisor" : "RfcReceptor"] = rfc;
         return Sobre(efirma, Operacion(p), "solicitud", a);
     }
 

@@ -22,9 +22,9 @@ public enum TipoDescarga
 public enum ContenidoDescarga
 {
     /// <summary>
-    /// Xml narrows EstadoComprobante to Vigente only when combined with Recibidos.
+    /// CFDI narrows EstadoComprobante to Vigente only when combined with Recibidos.
     /// </summary>
-    Xml,
+    CFDI,
     Metadata
 }
 
@@ -48,7 +48,7 @@ public sealed record PeticionDescarga(
     bool Retenciones = false)
 {
     /// <summary>Estado de los comprobantes que incluirá la solicitud: Vigente cuando se piden XML recibidos y Todos en cualquier otro caso.</summary>
-    public string EstadoComprobante => Tipo == TipoDescarga.Recibidos && Contenido == ContenidoDescarga.Xml ? "Vigente" : "Todos";
+    public string EstadoComprobante => Tipo == TipoDescarga.Recibidos && Contenido == ContenidoDescarga.CFDI ? "Vigente" : "Todos";
 }
 
 /// <summary>

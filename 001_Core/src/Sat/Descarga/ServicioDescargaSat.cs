@@ -1328,7 +1328,7 @@ public static partial class ServicioDescargaSat
     /// Null or empty gives an empty list; blank entries between commas are skipped.
     /// </summary>
     private static List<string> Lista(string? texto) => texto is null or ""
-        ? [] : [.. texto.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
+        ? [] : [.. texto.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)];
 
     /// <summary>Al segundo: el SAT no acepta fracciones.</summary>
     private static DateTime Truncar(DateTime f) => new(f.Year, f.Month, f.Day, f.Hour, f.Minute, f.Second);

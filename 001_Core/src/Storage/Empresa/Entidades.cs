@@ -355,7 +355,7 @@ public class EstadoFactura
 public class Hallazgo
 {
     public long Id { get; set; }
-    public Guid Uuid { get; set; }
+    public Guid? Uuid { get; set; }
     public int? LoteId { get; set; }
     public string Regla { get; set; } = "";
     public string Gravedad { get; set; } = "";
@@ -391,7 +391,8 @@ public class SolicitudSat
     public string? Proposito { get; set; }
     public DateTime Desde { get; set; }
     public DateTime Hasta { get; set; }
-    public string? Folio { get; set; }
+    /// <summary>El UUID pedido en una descarga por folio.</summary>
+    public Guid? Folio { get; set; }
     public string? IdSolicitud { get; set; }
     /// <summary><see cref="EstadoSolicitudSat"/>.</summary>
     public string Estado { get; set; } = EstadoSolicitudSat.PorPedir;
