@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Core.Seguridad;
 using LicenseCore.Online;
+using Timer = System.Threading.Timer;
 
 namespace UI.Bridge;
 
