@@ -169,7 +169,7 @@ public static class ServicioDocumentos
                 };
                 // With more than one currency, amounts keep the money type but are not marked as
                 // pesos.
-                return new ColumnaExcel(c.Nombre, tipo, EnPesos: c.Tipo == "moneda" && todo.Monedas.Count <= 1);
+                return new ColumnaExcel(c.Nombre, tipo, Sumar: c.Tipo == "moneda" && todo.Monedas.Count <= 1);
             })
             .ToList();
 

@@ -1,8 +1,12 @@
+using System.Globalization;
 using System.IO.Compression;
+using Core.Logging;
 using NPOI.HSSF.UserModel;
 using NPOI.OpenXmlFormats.Dml;
 using NPOI.OpenXmlFormats.Dml.Spreadsheet;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
+using NPOI.XSSF.Streaming;
 using NPOI.XSSF.UserModel;
 
 namespace Core.Reportes;
@@ -12,6 +16,149 @@ namespace Core.Reportes;
 /// </summary>
 public static class ExportadorTablaExcel
 {
+    /// <summary>
+    /// Escribe en <paramref name="ruta"/> un libro <c>.xlsx</c> con una hoja por cada
+    /// <see cref="HojaExcel"/>: el título (si lo trae), los encabezados, las filas con el formato
+    /// de su columna y, si alguna columna lleva <c>Sumar</c>, una fila de totales al pie.
+    /// El libro se arma completo antes de abrir el archivo, así que uno abierto en Excel falla
+    /// con <see cref="IOException"/> sin quedar a medias.
+    /// </summary>
+    public static void Exportar(string ruta, IEnumerable<HojaExcel> hojas)
+    {
+        // El libro en streaming baja a disco las filas ya escritas: un millón de filas no cabe en memoria.
+        var libro = new SXSSFWorkbook(100);
+        try
+        {
+            var estilos = new Estilos(libro);
+            var nombres = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            int totalHojas = 0, totalFilas = 0;
+            foreach (var hoja in hojas)
+            {
+                totalFilas += EscribirHoja(libro, hoja, estilos, nombres);
+                totalHojas++;
+            }
+            // Excel no abre un libro sin hojas.
+            if (totalHojas == 0)
+                libro.CreateSheet(NombreValido(""));
+
+            using (var archivo = new FileStream(ruta, FileMode.Create, FileAccess.Write))
+                libro.Write(archivo);
+            Bitacora.Log.Information("Excel exportado a {Ruta}: {Hojas} hoja(s), {Filas} fila(s)", ruta, totalHojas, totalFilas);
+        }
+        finally
+        {
+            // Borra los temporales del libro en streaming.
+            libro.Dispose();
+        }
+    }
+
+    /// <summary>Una hoja: título, encabezados, filas y totales. Devuelve cuántas filas de datos escribió.</summary>
+    private static int EscribirHoja(IWorkbook libro, HojaExcel hoja, Estilos estilos, ISet<string> nombres)
+    {
+        // Excel no admite dos hojas con el mismo nombre (sin distinguir mayúsculas): la repetida
+        // lleva " (2)", " (3)"… dentro de los 31 caracteres.
+        var nombreBase = NombreValido(hoja.Nombre ?? "");
+        var nombre = nombreBase;
+        for (int n = 2; !nombres.Add(nombre); n++)
+        {
+            var sufijo = $" ({n})";
+            nombre = nombreBase[..Math.Min(nombreBase.Length, 31 - sufijo.Length)] + sufijo;
+        }
+        var sheet = libro.CreateSheet(nombre);
+        var columnas = hoja.Columnas ?? [];
+        int fila = 0;
+
+        if (!string.IsNullOrWhiteSpace(hoja.Titulo))
+        {
+            var titulo = sheet.CreateRow(fila).CreateCell(0);
+            titulo.SetCellValue(hoja.Titulo);
+            titulo.CellStyle = estilos.Titulo;
+            fila += 2;   // una fila en blanco entre el título y la tabla
+        }
+
+        // Ancho de cada columna en caracteres, según el texto más largo que lleva.
+        var anchos = new List<int>();
+        void Medir(int i, int largo)
+        {
+            while (anchos.Count <= i) anchos.Add(0);
+            anchos[i] = Math.Max(anchos[i], largo);
+        }
+
+        int filaEncabezado = fila;
+        var encabezados = sheet.CreateRow(fila++);
+        for (int i = 0; i < columnas.Count; i++)
+        {
+            var celda = encabezados.CreateCell(i);
+            celda.SetCellValue(columnas[i].Encabezado);
+            celda.CellStyle = estilos.Encabezado;
+            Medir(i, (columnas[i].Encabezado ?? "").Length);
+        }
+
+        int primeraDatos = fila;
+        var sumas = new decimal[columnas.Count];
+        foreach (var valores in hoja.Filas ?? [])
+        {
+            var renglon = sheet.CreateRow(fila++);
+            if (valores is null) continue;
+            for (int i = 0; i < valores.Length; i++)
+            {
+                var valor = valores[i];
+                // Un valor nulo deja la celda vacía.
+                if (valor is null or DBNull) continue;
+                // Las celdas de más allá de las columnas declaradas van como texto.
+                var tipo = i < columnas.Count ? columnas[i].Tipo : TipoColumnaExcel.Texto;
+                Escribir(renglon.CreateCell(i), valor, tipo, estilos);
+                Medir(i, valor switch
+                {
+                    DateTime => 10,
+                    decimal or double or int or long or float =>
+                        Convert.ToDouble(valor).ToString("#,##0.00", CultureInfo.InvariantCulture).Length + 1,
+                    bool => 2,
+                    _ => valor.ToString()?.Length ?? 0
+                });
+                if (i < columnas.Count && columnas[i].Sumar && valor is decimal or double or int or long or float)
+                    sumas[i] += Convert.ToDecimal(valor);
+            }
+        }
+        int filasDatos = fila - primeraDatos;
+
+        // Totales al pie de las columnas marcadas con Sumar: una fórmula SUM con su valor ya calculado.
+        if (filasDatos > 0 && columnas.Any(c => c.Sumar))
+        {
+            var totales = sheet.CreateRow(fila);
+            for (int i = 0; i < columnas.Count; i++)
+            {
+                var celda = totales.CreateCell(i);
+                if (columnas[i].Sumar)
+                {
+                    var letra = CellReference.ConvertNumToColString(i);
+                    celda.SetCellFormula($"SUM({letra}{primeraDatos + 1}:{letra}{fila})");
+                    celda.SetCellValue((double)sumas[i]);
+                    celda.CellStyle = columnas[i].Tipo == TipoColumnaExcel.Moneda ? estilos.TotalMoneda : estilos.Total;
+                    Medir(i, ((double)sumas[i]).ToString("#,##0.00", CultureInfo.InvariantCulture).Length + 1);
+                }
+                else
+                {
+                    // La leyenda va en la primera columna cuando ésa no se suma.
+                    if (i == 0) celda.SetCellValue("Total");
+                    celda.CellStyle = estilos.Total;
+                }
+            }
+        }
+
+        // Los encabezados quedan fijos y con filtro al desplazarse por la tabla.
+        if (columnas.Count > 0)
+        {
+            sheet.CreateFreezePane(0, filaEncabezado + 1);
+            sheet.SetAutoFilter(new CellRangeAddress(filaEncabezado, filaEncabezado + filasDatos, 0, columnas.Count - 1));
+        }
+        // Ancho en 1/256 de carácter, entre 8 y 60 caracteres.
+        for (int i = 0; i < anchos.Count; i++)
+            sheet.SetColumnWidth(i, Math.Min(60, Math.Max(8, anchos[i] + 2)) * 256);
+
+        return filasDatos;
+    }
+
     private static void Escribir(ICell celda, object? valor, TipoColumnaExcel tipo, Estilos estilos)
     {
         switch (valor)

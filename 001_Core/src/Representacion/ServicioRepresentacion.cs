@@ -163,7 +163,7 @@ public static class ServicioRepresentacion
             cfdi.Total,
             // Los comprobantes de pago no llevan el importe con letra.
             cfdi.Tipo == "P" ? "" : NumeroALetra.Convertir(cfdi.Total, cfdi.Moneda),
-            cfdi.Relaciones.Select(r => new RelacionadoDto(
+            cfdi.Relaciones.Select(((string Tipo, Guid Uuid) r) => new RelacionadoDto(
                 CatalogosSat.Con(CatalogosSat.TipoRelacion, r.Tipo) ?? r.Tipo,
                 r.Uuid.ToString().ToUpperInvariant())).ToList(),
             pagos,
