@@ -19,6 +19,8 @@ using WebViewInitializingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2Ini
 using WebNavigationStartingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs;
 using WebNewWindowRequestedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs;
 using HostResourceAccessKind = Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind;
+using Timer = System.Windows.Forms.Timer;
+using LicenseManager = LicenseCore.LicenseManager;
 
 namespace UI.Forms;
 

@@ -107,7 +107,7 @@ public sealed class GeneradorPdfMasivo
             ajustes.ShouldPrintBackgrounds = true;
             ajustes.ShouldPrintHeaderAndFooter = false;
 
-            await using var archivo = new FileStream(rutaZip, FileMode.Create);
+            using var archivo = new FileStream(rutaZip, FileMode.Create);
             // The ZIP is disposed before the FileStream, which writes its central directory. A
             // cancelled run still yields a readable ZIP with what was finished.
             using (var zip = new ZipArchive(archivo, ZipArchiveMode.Create))
@@ -170,7 +170,7 @@ public sealed class GeneradorPdfMasivo
                         {
                             byte[] contenido = await Task.Run(() => XmlDe(baseDatos, uuid));
                             ZipArchiveEntry entrada = zip.CreateEntry(ruta + ".xml", CompressionLevel.Optimal);
-                            await using Stream s = entrada.Open();
+                            using Stream s = entrada.Open();
                             await s.WriteAsync(contenido);
                             xml++;
                         }
@@ -187,7 +187,7 @@ public sealed class GeneradorPdfMasivo
 
                         // Deja constancia de cuál falló y por qué, adentro del ZIP.
                         ZipArchiveEntry nota = zip.CreateEntry($"No se pudieron generar/{uuid}.txt");
-                        await using var s = new StreamWriter(nota.Open());
+                        using var s = new StreamWriter(nota.Open());
                         await s.WriteAsync($"{ruta}\r\n{ex.Message}");
                     }
                 }

@@ -1,0 +1,15 @@
+// Sustituto de Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind (WebView2 de
+// Microsoft): qué tanto deja un host virtual que otras páginas pidan sus archivos.
+namespace Microsoft.Web.WebView2.Core;
+
+public enum CoreWebView2HostResourceAccessKind
+{
+    /// <summary>Solo la página del mismo host virtual alcanza sus archivos.</summary>
+    Deny = 0,
+
+    /// <summary>Cualquier página alcanza los archivos del host virtual.</summary>
+    Allow = 1,
+
+    /// <summary>Como <see cref="Allow"/>, salvo las peticiones con CORS.</summary>
+    DenyCors = 2,
+}
