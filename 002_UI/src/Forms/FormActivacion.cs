@@ -649,7 +649,6 @@ namespace UI.Forms
             _txtSerie = new TextBox { Width = AnchoContenido, Font = new Font("Consolas", 13F, FontStyle.Bold),
                                       ForeColor = MarcaActivacion.AzulOscuro,
                                       CharacterCasing = CharacterCasing.Upper, MaxLength = 19,  // 16 caracteres + 3 guiones
-                                      PlaceholderText = "XXXX-XXXX-XXXX-XXXX",
                                       Margin = new Padding(0, 0, 0, 16) };
             _txtSerie.TextChanged += (_, _) => FormatearSerie();
             v.Controls.Add(_txtSerie);
@@ -659,7 +658,7 @@ namespace UI.Forms
             v.Controls.Add(Texto("¿Cómo identificas este equipo? Por ejemplo \"Laptop Contabilidad\". Nos servirá para identificar problemas a futuro.",
                 9F, color: MarcaActivacion.TextoSuave, bajo: 4));
             _txtNombreEquipo = new TextBox { Width = AnchoContenido, Font = new Font("Segoe UI", 10.5F),
-                                              PlaceholderText = "Ej. " + EjemploEquipo, Margin = new Padding(0, 0, 0, 8) };
+                                              Margin = new Padding(0, 0, 0, 8) };
             v.Controls.Add(_txtNombreEquipo);
             return v;
         }
