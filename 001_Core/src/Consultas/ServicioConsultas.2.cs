@@ -45,17 +45,17 @@ public static partial class ServicioConsultas
         var antiguedad = new (string Nombre, int Desde, int Hasta)[] {
             ("0 a 30 días", 0, 30), ("31 a 60 días", 31, 60),
             ("61 a 90 días", 61, 90), ("Más de 90 días", 91, int.MaxValue) }
-            .Select(b => new AntiguedadDto(b.Nombre,
-                SaldosPorMoneda(pendientes.Where(f => f.OrigenFecha != "SinFecha"
+            .Select(b => (b.Nombre, Facturas: pendientes.Where(f => f.OrigenFecha != "SinFecha"
                                                       && DiasEnMora(f.Fecha, fechaHoy) >= b.Desde
-                                                      && DiasEnMora(f.Fecha, fechaHoy) <= b.Hasta),
-                    x => x.Moneda, x => x.Saldo, x => x.IvaPendiente))).ToList();
+                                                      && DiasEnMora(f.Fecha, fechaHoy) <= b.Hasta).ToList()))
+            .Select(b => new AntiguedadDto(b.Nombre, b.Facturas.Count,
+                SaldosPorMoneda(b.Facturas, x => x.Moneda, x => x.Saldo, x => x.IvaPendiente))).ToList();
         // The ranking uses only the MXN balance, so a counterparty with balances only in other
         // currencies sorts as zero and is ordered by invoice count. The name and RFC shown come
         // from the first invoice in the group.
         var topPendientes = pendientes.GroupBy(f => ServicioCargas.ClaveTercero(f.Rfc, f.Nombre))
-            .Select(g => new TerceroPendienteDto(g.First().Nombre, g.First().Rfc, g.Count(),
-                SaldosPorMoneda(g, x => x.Moneda, x => x.Saldo, x => x.IvaPendiente)))
+            .Select(g => new TerceroPendienteDto(g.First().Rfc, g.First().Nombre, g.Count(), g.Count(x => x.ComplementoVencido),
+                SaldosPorMoneda(g, x => x.Moneda, x => x.Saldo, x => x.IvaPendiente), lista69B(g.First().Rfc).Existe69B))
             .OrderByDescending(t => t.Totales.Where(x => x.Moneda == "MXN").Sum(x => x.Saldo))
             .ThenByDescending(t => t.Facturas)
             .Take(10)
@@ -94,7 +94,8 @@ public static partial class ServicioConsultas
         }).ToList();
         var granTotal = ingresos.Sum(x => x.Mxn);
         var principales = ingresos.GroupBy(x => ServicioCargas.ClaveTercero(x.Rfc, x.Nombre))
-            .Select(g => new TopTerceroDto(g.First().Nombre, g.First().Rfc, g.Count(), g.Sum(x => x.Mxn)))
+            .Select(g => new TopTerceroDto(g.First().Rfc, g.First().Nombre, g.Count(), g.Sum(x => x.Mxn),
+                granTotal == 0m ? 0m : Math.Round(g.Sum(x => x.Mxn) * 100m / granTotal, 2)))
             .OrderByDescending(t => t.TotalMxn).Take(10).ToList();
 
         var formasDePago = db.Comprobantes.AsNoTracking()

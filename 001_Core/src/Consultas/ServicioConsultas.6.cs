@@ -85,14 +85,15 @@ namespace Core.Consultas
                     x.e.ComplementoVencido,
                 })
                 .ToList()
-                .ToLookup(x => Cargas.ServicioCargas.ClaveTercero(x.Rfc, x.Nombre));
+                .ToLookup(x => Cargas.ServicioCargas.ClaveTercero(x.Rfc, x.Nombre),
+                          x => new SaldoTercero(x.Estado, x.Moneda, x.Saldo, x.IvaPendiente, x.ComplementoVencido));
 
             // A third party without a suggestion gets the default value.
             var sugeridos = DiasSugeridos(db, clientes);
             // TerceroDto is given the same key function as the lookup, so both sides group a third
             // party identically.
             return lista
-                .Select(t => new TerceroDto(t, lista69B, stats, Cargas.ServicioCargas.ClaveTercero, sugeridos.GetValueOrDefault(t.Id)))
+                .Select(t => new TerceroDto(t, lista69B, stats, Cargas.ServicioCargas.ClaveTercero, sugeridos.GetValueOrDefault(t.Clave)))
                 .OrderByDescending(t => t.Pendientes)
                 .ThenBy(t => t.Nombre)
                 .ToList();

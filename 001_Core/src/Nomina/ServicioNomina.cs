@@ -27,6 +27,77 @@ public static class ServicioNomina
     private static DateTime Fecha(Fila f) => f.R.FechaPago ?? f.FechaTimbrado.Date;
 
     /// <summary>
+    /// La revisión de la nómina timbrada por la empresa en un año (por fecha de pago): el total de
+    /// cada mes, el de cada empleado, las alertas y cuántos recibos vigentes reporta el SAT que no
+    /// están cargados. Sin <paramref name="anio"/>, el año más reciente con recibos.
+    /// </summary>
+    public static RevisionNomina Revisar(string baseDatos, int? anio)
+    {
+        using var db = EmpresaDbContext.Crear(baseDatos);
+
+        // Cada recibo con su fecha de timbrado y su estatus ante el SAT (si se consultó).
+        var todos = (from r in db.RecibosNomina.AsNoTracking()
+                     join c in db.Comprobantes.AsNoTracking() on r.Uuid equals c.Uuid
+                     join e in db.EstatusSat.AsNoTracking() on r.Uuid equals e.Uuid into es
+                     from e in es.DefaultIfEmpty()
+                     where c.Emitido
+                     select new { R = r, c.FechaTimbrado, Estado = e == null ? null : e.Estado })
+            .ToList()
+            .Select(x => new Fila(x.R, x.FechaTimbrado, x.Estado == "Cancelado",
+                SinEstatus: x.Estado is not ("Vigente" or "Cancelado")))
+            .ToList();
+
+        // Los recibos que otro CFDI vigente sustituye (relación 04).
+        var deNomina = todos.Select(f => f.R.Uuid).ToHashSet();
+        var sustituidos = db.Relaciones.AsNoTracking()
+            .Where(r => r.TipoRelacion == "04"
+                        && !db.EstatusSat.Any(e => e.Uuid == r.Uuid && e.Estado == "Cancelado"))
+            .Select(r => r.UuidRelacionado)
+            .ToList()
+            .Where(deNomina.Contains)
+            .ToHashSet();
+
+        var anios = todos.Select(f => Fecha(f).Year).Distinct().OrderByDescending(a => a).ToList();
+        var elAnio = anio ?? (anios.Count > 0 ? anios[0] : DateTime.Today.Year);
+        var delAnio = todos.Where(f => Fecha(f).Year == elAnio).ToList();
+
+        // Los importes suman solo los recibos vigentes; los cancelados se cuentan aparte.
+        var meses = delAnio.GroupBy(f => Fecha(f).Month).OrderBy(g => g.Key)
+            .Select(g =>
+            {
+                var v = g.Where(f => !f.Cancelado).Select(f => f.R).ToList();
+                return new ResumenMesNomina(elAnio, g.Key, v.Count, v.Select(r => r.RfcEmpleado).Distinct().Count(),
+                    g.Count(f => f.Cancelado), v.Sum(r => r.TotalPercepciones), v.Sum(r => r.TotalGravado),
+                    v.Sum(r => r.TotalExento), v.Sum(r => r.TotalDeducciones), v.Sum(r => r.IsrRetenido),
+                    v.Sum(r => r.SubsidioEntregado), v.Sum(r => r.Neto));
+            })
+            .ToList();
+
+        // Nombre, CURP y número de empleado, los del recibo más reciente.
+        var empleados = delAnio.Where(f => !f.Cancelado).GroupBy(f => f.R.RfcEmpleado)
+            .Select(g =>
+            {
+                var ultimo = g.OrderBy(Fecha).Last().R;
+                return new EmpleadoNomina(g.Key, ultimo.NombreEmpleado, ultimo.Curp, ultimo.NumEmpleado, g.Count(),
+                    g.Sum(f => f.R.TotalPercepciones), g.Sum(f => f.R.TotalGravado), g.Sum(f => f.R.TotalExento),
+                    g.Sum(f => f.R.IsrRetenido), g.Sum(f => f.R.SubsidioEntregado), g.Sum(f => f.R.Neto),
+                    g.Min(f => f.R.FechaPago), g.Max(f => f.R.FechaPago));
+            })
+            .OrderBy(e => e.Nombre)
+            .ToList();
+
+        // Nóminas vigentes emitidas en el año que el SAT reporta y que no están cargadas.
+        var inicio = new DateTime(elAnio, 1, 1);
+        var fin = inicio.AddYears(1);
+        var faltantes = db.EstatusSat.AsNoTracking()
+            .Count(e => e.Efecto == "N" && e.Emitido == true && e.Estado == "Vigente"
+                        && e.FechaEmision >= inicio && e.FechaEmision < fin
+                        && !db.Comprobantes.Any(c => c.Uuid == e.Uuid));
+
+        return new RevisionNomina(elAnio, anios, meses, Alertas(delAnio, todos, sustituidos), empleados, faltantes);
+    }
+
+    /// <summary>
     /// Taxable pay is scaled to a month as TotalGravado / NumDiasPagados * 30.4. For example, 6,000
     /// over 15 days gives 12,160 and is flagged.
     /// </summary>

@@ -83,4 +83,28 @@ public static class ServicioValidacion
             .Select(x => new CertificadoFaltante(x.No, x.Cuantos))
             .ToList();
     }
+
+    /// <summary>
+    /// Los CFDI cuyo sello del SAT lleva más de <paramref name="dias"/> días pendiente porque su
+    /// certificado de timbrado sigue sin estar en el catálogo: cuántos certificados, cuántos CFDI y
+    /// desde cuándo. Null si no hay ninguno atorado.
+    /// </summary>
+    public static CertificadosAtorados? Atorados(string baseDatos, int dias)
+    {
+        using var ctx = EmpresaDbContext.Crear(baseDatos);
+        var limite = DateTime.Now.AddDays(-dias);
+
+        // El catálogo se consulta en memoria, como en CertificadosQueFaltan.
+        var atorados = ctx.Hallazgos.AsNoTracking()
+            .Where(h => h.Regla == "SelloSatPendiente" && h.Fecha <= limite)
+            .Join(ctx.Encabezados.AsNoTracking().Where(e => e.NoCertificadoSat != null),
+                h => h.Uuid, e => (Guid?)e.Uuid, (h, e) => new { e.Uuid, No = e.NoCertificadoSat!, h.Fecha })
+            .ToList()
+            .Where(x => CertificadosSat.DeTimbrado(x.No) == null)
+            .ToList();
+        if (atorados.Count == 0) return null;
+
+        return new CertificadosAtorados(atorados.Select(x => x.No).Distinct().Count(),
+            atorados.Select(x => x.Uuid).Distinct().Count(), atorados.Min(x => x.Fecha));
+    }
 }
