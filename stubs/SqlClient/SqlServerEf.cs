@@ -8,6 +8,9 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using Microsoft.EntityFrameworkCore.Query;
+using Microsoft.EntityFrameworkCore.Query.Internal;
+using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Update;
 using Npgsql;
@@ -34,6 +37,7 @@ public static class SqlServerDbContextOptionsExtensions
         optionsBuilder.ReplaceService<IRelationalDatabaseCreator, CreadorBase>();
         optionsBuilder.ReplaceService<IModificationCommandBatchFactory, FabricaLotes>();
         optionsBuilder.ReplaceService<IMigrationsSqlGenerator, GeneradorMigraciones>();
+        optionsBuilder.ReplaceService<IQueryCompiler, CompiladorConsultas>();
         optionsBuilder.ConfigureWarnings(w => w.Ignore(CoreEventId.ManyServiceProvidersCreatedWarning));
         return optionsBuilder;
     }
@@ -145,5 +149,43 @@ internal sealed class GeneradorMigraciones(MigrationsSqlGeneratorDependencies de
         if (operation["SqlServer:Identity"] is not null && operation["Npgsql:ValueGenerationStrategy"] is null)
             operation.AddAnnotation("Npgsql:ValueGenerationStrategy", NpgsqlValueGenerationStrategy.IdentityByDefaultColumn);
         base.ColumnDefinition(schema, table, name, operation, model, builder);
+    }
+}
+
+/// <summary>
+/// Con C# 14, <c>arreglo.Contains(x)</c> dentro de una consulta se compila como
+/// MemoryExtensions.Contains sobre un ReadOnlySpan, que EF Core 3.1 no sabe traducir (el EF de
+/// SQL Server de hoy sí): se vuelve Enumerable.Contains antes de traducir.
+/// </summary>
+internal sealed class CompiladorConsultas(IQueryContextFactory fabrica, ICompiledQueryCache cache, ICompiledQueryCacheKeyGenerator llaves,
+    IDatabase database, IDiagnosticsLogger<DbLoggerCategory.Query> logger, ICurrentDbContext contexto,
+    IEvaluatableExpressionFilter filtro, IModel model)
+    : QueryCompiler(fabrica, cache, llaves, database, logger, contexto, filtro, model)
+{
+    public override Expression ExtractParameters(Expression query, IParameterValues parameterValues,
+        IDiagnosticsLogger<DbLoggerCategory.Query> logger, bool parameterize = true, bool generateContextAccessors = false)
+        => base.ExtractParameters(new SinSpans().Visit(query), parameterValues, logger, parameterize, generateContextAccessors);
+
+    private sealed class SinSpans : ExpressionVisitor
+    {
+        protected override Expression VisitMethodCall(MethodCallExpression m)
+        {
+            if (m.Method.DeclaringType == typeof(MemoryExtensions) && m.Method.Name == "Contains" && m.Arguments.Count == 2
+                && Origen(m.Arguments[0]) is { } coleccion)
+            {
+                var tipo = m.Method.GetGenericArguments()[0];
+                var contains = typeof(Enumerable).GetMethods().First(x => x.Name == "Contains" && x.GetParameters().Length == 2).MakeGenericMethod(tipo);
+                return Expression.Call(contains, Visit(coleccion), Visit(m.Arguments[1]));
+            }
+            return base.VisitMethodCall(m);
+        }
+
+        /// <summary>El arreglo detrás de la conversión implícita a (ReadOnly)Span.</summary>
+        private static Expression? Origen(Expression e) => e switch
+        {
+            MethodCallExpression { Method.Name: "op_Implicit" } c when c.Arguments.Count == 1 => c.Arguments[0],
+            UnaryExpression { NodeType: ExpressionType.Convert, Method.Name: "op_Implicit" } u => u.Operand,
+            _ => null,
+        };
     }
 }

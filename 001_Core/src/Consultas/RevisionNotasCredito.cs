@@ -13,7 +13,7 @@ public static class RevisionNotasCredito
     /// Effective retention rates may differ by half a point, so 0.10 and 0.104 still match.
     /// </summary>
     private const decimal ToleranciaTasa = 0.005m;
-    private static readonly List<string> TiposQueAcreditan = ["01", "03"]; // Tipos de relación del SAT que acreditan.
+    private static readonly string[] TiposQueAcreditan = ["01", "03"]; // Tipos de relación del SAT que acreditan.
 
     public static List<NotaNoCuadraDto> NoCuadran(string baseDatos, bool? emitido = null, DateTime? desde = null)
     {

@@ -51,9 +51,9 @@ public static partial class ServicioConsultas
             .ToList();
     }
 
-    private static readonly List<string> Pendientes = ["SinComplemento", "PagoParcial"];
+    private static readonly string[] Pendientes = ["SinComplemento", "PagoParcial"];
 
-    private static readonly List<string> ReglasFormaMetodo = ["PpdFormaPago", "PueForma99"];
+    private static readonly string[] ReglasFormaMetodo = ["PpdFormaPago", "PueForma99"];
 
     /// <summary>Los montos nunca se mezclan entre monedas: una fila por moneda.</summary>
     internal static List<TotalMoneda> TotalesPorMoneda<T>(IEnumerable<T> xs, Func<T, string> moneda, Func<T, decimal> saldo, Func<T, decimal> iva) =>
