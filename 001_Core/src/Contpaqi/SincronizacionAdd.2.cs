@@ -204,7 +204,7 @@ public static partial class SincronizacionAdd
                     var prog = (rd.IsDBNull(2) ? "" : rd.GetString(2)).Trim().ToUpperInvariant();
                     // The three known types are mapped to the names the catalogs use. Any other
                     // value passes through trimmed and uppercased.
-                    ownersL.Add(new Dueno(rd.GetGuid(0), rd.GetGuid(1), prog is "COMERCIAL" ? "Comercial" : prog is "NOMINAS" ? "Nóminas" : prog is "CONTABILIDAD" ? "Contabilidad" : prog));
+                    ownersL.Add(ConAddActivo(new Dueno(rd.GetGuid(0), rd.GetGuid(1), prog is "COMERCIAL" ? "Comercial" : prog is "NOMINAS" ? "Nóminas" : prog is "CONTABILIDAD" ? "Contabilidad" : prog), empresas));
                 }
         }
         catch (SqlException ex) { Bitacora.Log.Warning(ex, "No se pudo leer DB_Directory.Owners"); }

@@ -237,6 +237,6 @@ public static partial class SincronizacionAdd
         avance?.Report(new AvanceSincronizacion("Enviar", pendiente.Count, pendiente.Count, "Listo."));
         // The total counts pendiente after held items were removed.
         return new ResumenEnvioAdd(pendiente.Count, subidos, duplicados, fallos, marcadas, respaldo, DateTime.Now - arranco,
-            vanoDesaparecidos.Count, reparados, null, ReintentosPosterga: fueron, RetenidosSubtotal: retenidos.Count);
+            vanoDesaparecidos.Count, reparados, null, Reintentar: fueron, Retenidos: retenidos.Count);
     }
 }

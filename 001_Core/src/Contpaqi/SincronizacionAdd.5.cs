@@ -176,7 +176,7 @@ public static partial class SincronizacionAdd
             var r = CargadorAdd.MarcarCancelado(cn, add, uuid.ToString(), fecha, cancelable, false, false, estatusCan);
             // Only results of Cargado are counted. Other results are neither counted nor recorded
             // here.
-            if (r.Resultado == ResultadoAdd.Cargado) hechas++;
+            if (r.Resultado == ResultadoCargaAdd.Cargado) hechas++;
         }
         return hechas;
     }

@@ -68,7 +68,7 @@ public static partial class SincronizacionAdd
     public sealed record FallaCatalogo(string Sistema, string Base, string Mensaje, bool NoExiste = false);
 
     /// <summary>Empresa dueña de un <c>Add</c> en un sistema.</summary>
-    public sealed record Dueno(Guid Empresa, Guid Add, string Sistema);
+    public sealed record Dueno(Guid Empresa, Guid Add, string Sistema, Guid? AddActivo = null);
 
     private sealed record DatosCatalogos(
         List<EmpresaContpaqi> Empresas, List<FallaCatalogo> Fallas, List<Dueno> Duenos, Dictionary<Guid, string> RfcPorAdd);

@@ -28,7 +28,7 @@ public static partial class SincronizacionAdd
     private const string ClaveBasesIgnoradas = "Contpaqi.BasesIgnoradas";
 
     // Los catálogos leídos y desde cuándo.
-    private static (DateTime Desde, DatosCatalogos Catalogos)? _catalogos;
+    private static (DateTime Hecho, DatosCatalogos Datos)? _catalogos;
 
     private const string Autorizado = "Autorizado";
 
