@@ -104,7 +104,7 @@ public static class CertificadosSat
         // Se valida un minuto después de que empezó su vigencia.
         cadena.ChainPolicy.VerificationTime = certificado.NotBefore.AddMinutes(1);
 
-        bool valida = cadena.Build(certificado);
+        bool valida = cadena.Build(certificado) && cadena.TerminaEn(raices);
         if (!valida)
         {
             motivo = string.Join(", ", cadena.ChainStatus.Select(s => s.StatusInformation.Trim()).Where(s => s.Length > 0).Distinct());

@@ -574,10 +574,10 @@ public class DescargasBridge
                     ?? throw new InvalidOperationException("No se pudo abrir la e.firma guardada. Vuelve a capturarla.");
                 r = await ServicioDescargaSat.EjecutarAsync(
                     empresa.BaseDatos, empresa.Rfc, usuario.Clave, efirma, new ClienteDescargaSat(),
-                    automatica: automatica, espera: automatica ? EsperaAutomatica : EsperaManual,
+                    automatica: automatica, esperar: automatica ? EsperaAutomatica : EsperaManual,
                     avance: new Progreso<AvanceDescarga>(a => avance(a.Hechos, a.Total, a.Texto)),
-                    cancelar: cancelar, horario: ServicioDescargaSat.HoraServidor(empresa.BaseDatos), soloRevision: soloRevision,
-                    soloCancelacion: true);
+                    cancelar: cancelar, ahora: ServicioDescargaSat.HoraServidor(empresa.BaseDatos), soloRevision: soloRevision,
+                    retenciones: true);
                 // Acabó bien: si antes había un error guardado, ya se fue.
                 ServicioDescargaSat.RegistrarResultado(empresa.BaseDatos, null);
             }

@@ -301,7 +301,7 @@ namespace Core.Migrations.Empresa
                     Proposito = table.Column<string>(maxLength: 20, nullable: true, defaultValue: "Descarga"),
                     Desde = table.Column<DateTime>(nullable: false),
                     Hasta = table.Column<DateTime>(nullable: false),
-                    Folio = table.Column<string>(nullable: true),
+                    Folio = table.Column<Guid>(nullable: true),
                     IdSolicitud = table.Column<string>(maxLength: 60, nullable: true),
                     Estado = table.Column<string>(maxLength: 20, nullable: false),
                     Codigo = table.Column<int>(nullable: true),
