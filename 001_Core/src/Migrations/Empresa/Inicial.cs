@@ -239,7 +239,7 @@ namespace Core.Migrations.Empresa
                 {
                     Id = table.Column<long>(nullable: false)
                         .Annotation("SqlServer:Identity", "1, 1"),
-                    Uuid = table.Column<Guid>(nullable: false),
+                    Uuid = table.Column<Guid>(nullable: true),
                     LoteId = table.Column<int>(nullable: true),
                     Regla = table.Column<string>(maxLength: 60, nullable: false),
                     Gravedad = table.Column<string>(maxLength: 15, nullable: false),
