@@ -2,8 +2,9 @@
 # Prepara lo que el programa necesita en esta máquina y corre el comando que se le pase:
 #   bash stubs/entorno.sh dotnet test Program.sln
 # Instala lo que falte (mono-complete, xvfb, postgresql), levanta un PostgreSQL propio en
-# 127.0.0.1 y un puerto libre (el sustituto de SQL Server, con el inicio de sesión "sa"), levanta
-# Xvfb si no hay pantalla, y al terminar detiene todo lo que levantó.
+# 127.0.0.1 y un puerto libre (el sustituto de SQL Server, con el inicio de sesión "sa"), el
+# servidor de licencias sustituto (rechaza todo), Xvfb si no hay pantalla, y al terminar detiene
+# todo lo que levantó.
 set -euo pipefail
 raiz=$(cd "$(dirname "$0")/.." && pwd)
 [ "$(id -u)" = 0 ] && sudo="" || sudo="sudo"
@@ -31,9 +32,11 @@ else
 fi
 puerto=$(libre)
 xvfb_pid=""
+licencias_pid=""
 terminar() {
   "${como[@]}" "$pgbin/pg_ctl -D '$datos/pg' -m fast stop" >/dev/null 2>&1 || true
   [ -n "$xvfb_pid" ] && kill "$xvfb_pid" 2>/dev/null || true
+  [ -n "$licencias_pid" ] && kill "$licencias_pid" 2>/dev/null || true
   rm -rf "$datos"
 }
 trap terminar EXIT
@@ -49,6 +52,13 @@ if [ -z "${DISPLAY:-}" ]; then
   xvfb_pid=$!
   export DISPLAY=":$pantalla"
 fi
+
+dotnet build "$raiz/stubs/ServidorLicencias/ServidorLicencias.csproj" -nologo -v q >/dev/null
+puerto_licencias=$(libre)
+mono "$raiz/stubs/ServidorLicencias/bin/Debug/net48/ServidorLicencias.exe" "$puerto_licencias" >"$datos/licencias.log" 2>&1 &
+licencias_pid=$!
+for _ in $(seq 100); do grep -q "127.0.0.1" "$datos/licencias.log" 2>/dev/null && break; sleep 0.2; done
+export XMLAUDITOR_LICENCIAS="http://127.0.0.1:$puerto_licencias/api/v1/"
 
 # "127.0.0.1,puerto" es el servidor SQL que las pruebas y el ejemplo usan, con el inicio "sa".
 export SQL_SERVIDOR="127.0.0.1,$puerto" PGPORT="$puerto" MONO_IOMAP=all

@@ -64,7 +64,7 @@ public class AlmacenamientoPruebas
             using var cmd = new SqlCommand(
                 "IF NOT EXISTS (SELECT 1 FROM Cfdi.Certificados WITH (UPDLOCK, HOLDLOCK) WHERE Huella = @h) " +
                 "INSERT Cfdi.Certificados (Huella, Contenido) VALUES (@h, @c)", cn, tx);
-            cmd.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.HashData(certificado);
+            cmd.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.Create().ComputeHash(certificado);
             cmd.Parameters.Add("@c", SqlDbType.VarBinary, -1).Value = certificado;
             cmd.ExecuteNonQuery();
             tx.Commit();
@@ -73,7 +73,7 @@ public class AlmacenamientoPruebas
             Assert.Equal(1, (int)cuenta.ExecuteScalar()!);
 
         using var repetido = new SqlCommand("INSERT Cfdi.Certificados (Huella, Contenido) VALUES (@h, @c)", cn);
-        repetido.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.HashData(certificado);
+        repetido.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.Create().ComputeHash(certificado);
         repetido.Parameters.Add("@c", SqlDbType.VarBinary, -1).Value = certificado;
         var ex = Assert.Throws<SqlException>(() => repetido.ExecuteNonQuery());
         Assert.Equal(2627, ex.Number);

@@ -135,7 +135,7 @@ static class InstanciaUnica
             // The handle is zero when the other copy has no main window; then there is nothing to
             // bring forward.
             nint ventana = otra.MainWindowHandle;
-            if (ventana == nint.Zero)
+            if (ventana == IntPtr.Zero)
             {
                 return;
             }

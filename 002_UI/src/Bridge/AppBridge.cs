@@ -258,7 +258,7 @@ public class AppBridge
         var pedido = Puente.Leer<ExportacionDto>(json);
         // Invoke blocks this call until the dialog closes, because the dialog must run on the
         // window's thread.
-        var ruta = _ventana.Invoke(() =>
+        var ruta = (string?)_ventana.Invoke(() =>
         {
             using var dlg = new SaveFileDialog
             {
@@ -301,7 +301,7 @@ public class AppBridge
     /// <summary>Guarda la ventana como PDF tamaño carta con el motor del propio navegador.</summary>
     public Task<string> GuardarPdf(string nombreArchivo) => Puente.EjecutarAsync(async () =>
     {
-        var ruta = _ventana.Invoke(() =>
+        var ruta = (string?)_ventana.Invoke(() =>
         {
             using var dlg = new SaveFileDialog
             {

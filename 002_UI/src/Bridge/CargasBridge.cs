@@ -31,7 +31,6 @@ public class CargasBridge
         using var dialogo = new FolderBrowserDialog
         {
             Description = "Carpeta con los XML (se incluyen subcarpetas y archivos ZIP)",
-            UseDescriptionForTitle = true,
         };
         // A cancelled dialog returns null, so the page must handle "no folder" as well as a path.
         return dialogo.ShowDialog(_ventana) == DialogResult.OK ? dialogo.SelectedPath : null;

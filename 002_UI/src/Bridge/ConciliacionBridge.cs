@@ -130,7 +130,7 @@ public class ConciliacionBridge
         // asked for a path.
         byte[] contenido = await Task.Run(() => ServicioConsultas.XmlOriginal(empresa.BaseDatos, id));
 
-        string ruta = _ventana.Invoke(() =>
+        string ruta = (string)_ventana.Invoke(() =>
         {
             // The suggested file name is the CFDI's UUID.
             using var dialogo = new SaveFileDialog { Title = "Guardar XML", Filter = "XML (*.xml)|*.xml", FileName = $"{id}.xml" };

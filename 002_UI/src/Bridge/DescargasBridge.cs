@@ -438,7 +438,7 @@ public class DescargasBridge
             var empresa = ContextoUI.Empresa;
             // The dialog has to run on the window's UI thread, so it goes through Invoke even
             // inside this async method.
-            var ruta = _ventana.Invoke(() =>
+            var ruta = (string?)_ventana.Invoke(() =>
             {
                 using var d = new OpenFileDialog
                 {

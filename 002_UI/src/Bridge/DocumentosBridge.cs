@@ -214,7 +214,7 @@ public class DocumentosBridge
             // inside the background job. IniciarPdf returns the count without waiting for the PDFs
             // to be written.
             TrabajoEnCurso.Local.Iniciar("Pdf", async (avance, cancelar) =>
-                await _ventana.Invoke(() =>
+                await (Task<Pdf.ResumenPdf>)_ventana.Invoke(() =>
                     new Pdf.GeneradorPdfMasivo(principal).GenerarAsync(empresa.BaseDatos, uuids, ruta, incluirXml, avance, cancelar)));
 
             return uuids.Count;
@@ -241,7 +241,7 @@ public class DocumentosBridge
 
     /// <summary>Cuadro guardar de Windows Forms, en el hilo de la ventana.</summary>
     private string? Preguntar(string titulo, string filtro, string nombre) =>
-        _ventana.Invoke(() =>
+        (string?)_ventana.Invoke(() =>
         {
             using var dialogo = new System.Windows.Forms.SaveFileDialog
             {
