@@ -3,8 +3,8 @@
 #   bash stubs/entorno.sh dotnet test Program.sln
 # Instala lo que falte (mono-complete, xvfb, postgresql), levanta un PostgreSQL propio en
 # 127.0.0.1 y un puerto libre (el sustituto de SQL Server, con el inicio de sesión "sa"), el
-# servidor de licencias sustituto (rechaza todo), Xvfb si no hay pantalla, y al terminar detiene
-# todo lo que levantó.
+# SQL Server Browser sustituto que lo anuncia como la instancia SQLEXPRESS, el servidor de licencias
+# sustituto (rechaza todo), Xvfb si no hay pantalla, y al terminar detiene todo lo que levantó.
 set -euo pipefail
 raiz=$(cd "$(dirname "$0")/.." && pwd)
 [ "$(id -u)" = 0 ] && sudo="" || sudo="sudo"
@@ -33,7 +33,9 @@ fi
 puerto=$(libre)
 xvfb_pid=""
 licencias_pid=""
+navegador_pid=""
 terminar() {
+  [ -n "$navegador_pid" ] && kill "$navegador_pid" 2>/dev/null || true
   "${como[@]}" "$pgbin/pg_ctl -D '$datos/pg' -m fast stop" >/dev/null 2>&1 || true
   [ -n "$xvfb_pid" ] && kill "$xvfb_pid" 2>/dev/null || true
   [ -n "$licencias_pid" ] && kill "$licencias_pid" 2>/dev/null || true
@@ -54,6 +56,10 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 dotnet build "$raiz/stubs/ServidorLicencias/ServidorLicencias.csproj" -nologo -v q >/dev/null
+dotnet build "$raiz/stubs/NavegadorSql/NavegadorSql.csproj" -nologo -v q >/dev/null
+# La instancia SQLEXPRESS de este equipo, como la anuncia SQL Server Browser (UDP 1434).
+mono "$raiz/stubs/NavegadorSql/bin/Debug/net48/NavegadorSql.exe" SQLEXPRESS "$puerto" >"$datos/navegador.log" 2>&1 &
+navegador_pid=$!
 puerto_licencias=$(libre)
 mono "$raiz/stubs/ServidorLicencias/bin/Debug/net48/ServidorLicencias.exe" "$puerto_licencias" >"$datos/licencias.log" 2>&1 &
 licencias_pid=$!

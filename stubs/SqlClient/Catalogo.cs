@@ -9,10 +9,10 @@ namespace Microsoft.Data.SqlClient;
 internal static class Catalogo
 {
     /// <summary>Sube cuando cambia <see cref="Funciones"/>, para que cada base la instale de nuevo.</summary>
-    private const int Version = 1;
+    private const int Version = 2;
 
     private static readonly ConcurrentDictionary<string, bool> Preparadas = new();
-    private static readonly ConcurrentDictionary<string, Dictionary<string, string>> Nombres = new();
+    private static readonly ConcurrentDictionary<string, (HashSet<string> Exactos, Dictionary<string, string> SinMayusculas)> Nombres = new();
 
     private static string Clave(NpgsqlConnection cn) => $"{cn.Host}:{cn.Port}/{cn.Database}";
 
@@ -40,7 +40,9 @@ internal static class Catalogo
 
     private static int InstaladaVersion(NpgsqlConnection cn)
     {
-        using var hay = new NpgsqlCommand("SELECT to_regproc('public._sustituto_sql') IS NOT NULL", cn);
+        // El bit de SQL Server (1 y 0 como verdadero y falso) vive en pg_cast, que un respaldo no lleva.
+        using var hay = new NpgsqlCommand("SELECT to_regproc('public._sustituto_sql') IS NOT NULL AND " +
+            "(SELECT castcontext = 'i' FROM pg_cast WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype)", cn);
         if (!(bool)hay.ExecuteScalar()!) return 0;
         using var cual = new NpgsqlCommand("SELECT public._sustituto_sql()", cn);
         return (int)cual.ExecuteScalar()!;
@@ -55,20 +57,78 @@ internal static class Catalogo
             nombres = Cargar(cn);
             Nombres[clave] = nombres;
         }
-        return nombres.TryGetValue(nombre, out var real) ? real : null;
+        // Escrito tal cual existe, gana; si no, el que coincida sin ver mayúsculas.
+        if (nombres.Exactos.Contains(nombre)) return nombre;
+        return nombres.SinMayusculas.TryGetValue(nombre, out var real) ? real : null;
     }
 
     /// <summary>Olvida los nombres tras un cambio de estructura (se vuelven a leer al usarse).</summary>
     public static void Invalidar(NpgsqlConnection cn) => Nombres.TryRemove(Clave(cn), out _);
 
-    public static void InvalidarTodo()
+    /// <summary>Olvida lo que se sabía de otra base del servidor (se creó o restauró de nuevo).</summary>
+    public static void Olvidar(NpgsqlConnection cn, string baseDatos)
     {
-        Nombres.Clear();
-        Preparadas.Clear();
+        var clave = $"{cn.Host}:{cn.Port}/{baseDatos}";
+        Nombres.TryRemove(clave, out _);
+        Preparadas.TryRemove(clave, out _);
+        foreach (var k in Importados.Keys.Where(k => k.EndsWith("|" + baseDatos, StringComparison.Ordinal) || k.StartsWith(clave + "|", StringComparison.Ordinal)))
+            Importados.TryRemove(k, out _);
     }
 
-    private static Dictionary<string, string> Cargar(NpgsqlConnection cn)
+    private static readonly ConcurrentDictionary<string, bool> Importados = new();
+
+    /// <summary>
+    /// Deja listo, en la base de <paramref name="cn"/>, el esquema local "base.esquema" con las tablas
+    /// de otra base del mismo servidor (postgres_fdw). Null si no existe esa base.
+    /// </summary>
+    public static string? Remoto(NpgsqlConnection cn, string baseDatos, string esquema, bool renovar = false)
     {
+        var real = BaseReal(cn, baseDatos);
+        if (real is null) return null;
+        if (real == cn.Database) return "";
+        var local = $"{real}.{esquema}";
+        var clave = $"{Clave(cn)}|{local}|{real}";
+        if (!renovar && Importados.ContainsKey(clave)) return local;
+        lock (Importados)
+        {
+            var servidor = "sustituto_" + real;
+            var b = new NpgsqlConnectionStringBuilder(cn.ConnectionString);
+            using var cmd = new NpgsqlCommand($@"
+CREATE EXTENSION IF NOT EXISTS postgres_fdw;
+DO $f$ BEGIN
+    IF NOT EXISTS (SELECT 1 FROM pg_foreign_server WHERE srvname = {Literal(servidor)}) THEN
+        CREATE SERVER {TraductorTSql.Comillas(servidor)} FOREIGN DATA WRAPPER postgres_fdw
+            OPTIONS (host {Literal(b.Host!)}, port {Literal(b.Port.ToString())}, dbname {Literal(real)});
+    END IF;
+END $f$;
+CREATE USER MAPPING IF NOT EXISTS FOR CURRENT_USER SERVER {TraductorTSql.Comillas(servidor)}
+    OPTIONS (user {Literal(b.Username ?? "postgres")}, password {Literal(b.Password ?? "")});
+DROP SCHEMA IF EXISTS {TraductorTSql.Comillas(local)} CASCADE;
+CREATE SCHEMA {TraductorTSql.Comillas(local)};
+IMPORT FOREIGN SCHEMA {TraductorTSql.Comillas(esquema)} FROM SERVER {TraductorTSql.Comillas(servidor)} INTO {TraductorTSql.Comillas(local)};", cn);
+            try { cmd.ExecuteNonQuery(); }
+            catch (PostgresException ex) { throw SqlException.Desde(ex); }
+            Importados[clave] = true;
+            Invalidar(cn);
+        }
+        return local;
+    }
+
+    /// <summary>El nombre exacto de una base del servidor (master es la de sistema), o null.</summary>
+    private static string? BaseReal(NpgsqlConnection cn, string baseDatos)
+    {
+        if (baseDatos.Equals("master", StringComparison.OrdinalIgnoreCase)) return "postgres";
+        if (baseDatos.Equals(cn.Database, StringComparison.OrdinalIgnoreCase)) return cn.Database;
+        using var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE lower(datname) = lower(@n) ORDER BY datname = @n DESC LIMIT 1", cn);
+        cmd.Parameters.AddWithValue("n", baseDatos);
+        return cmd.ExecuteScalar() as string;
+    }
+
+    private static string Literal(string s) => "'" + s.Replace("'", "''") + "'";
+
+    private static (HashSet<string>, Dictionary<string, string>) Cargar(NpgsqlConnection cn)
+    {
+        var exactos = new HashSet<string>(StringComparer.Ordinal);
         var r = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         const string sql = @"
 SELECT n.nspname FROM pg_namespace n
@@ -83,10 +143,11 @@ WHERE a.attnum > 0 AND NOT a.attisdropped AND c.relkind IN ('r','v','m','f','p')
         while (rd.Read())
         {
             var n = rd.GetString(0);
+            exactos.Add(n);
             // Si hay dos formas del mismo nombre, gana la que trae mayúsculas (la de EF).
             if (!r.TryGetValue(n, out var ya) || ya == ya.ToLowerInvariant()) r[n] = n;
         }
-        return r;
+        return (exactos, r);
     }
 
     /// <summary>Funciones de SQL Server, en el esquema public de cada base.</summary>
@@ -162,7 +223,7 @@ SELECT CASE lower($1)
 END $f$;
 CREATE OR REPLACE FUNCTION public.db_name() RETURNS text STABLE LANGUAGE sql AS $f$ SELECT current_database()::text $f$;
 CREATE OR REPLACE FUNCTION public.db_id(text) RETURNS integer STABLE LANGUAGE sql AS
-$f$ SELECT oid::int FROM pg_database WHERE lower(datname) = lower($1) $f$;
+$f$ SELECT oid::int FROM pg_database WHERE lower(datname) = lower(CASE WHEN lower($1) = 'master' THEN 'postgres' ELSE $1 END) $f$;
 CREATE OR REPLACE FUNCTION public.db_id() RETURNS integer STABLE LANGUAGE sql AS
 $f$ SELECT oid::int FROM pg_database WHERE datname = current_database() $f$;
 CREATE OR REPLACE FUNCTION public.object_id(text, text DEFAULT NULL) RETURNS integer STABLE LANGUAGE sql AS
@@ -176,6 +237,55 @@ DO $f$ BEGIN
     END IF;
 END $f$;
 
+CREATE OR REPLACE FUNCTION public.db_name(integer) RETURNS text STABLE LANGUAGE sql AS
+$f$ SELECT datname::text FROM pg_database WHERE oid = $1 $f$;
+CREATE OR REPLACE FUNCTION public.is_srvrolemember(text) RETURNS integer STABLE LANGUAGE sql AS
+$f$ SELECT CASE lower($1) WHEN 'sysadmin' THEN rolsuper::int WHEN 'dbcreator' THEN (rolsuper OR rolcreatedb)::int ELSE 0 END
+    FROM pg_roles WHERE rolname = current_user $f$;
+CREATE OR REPLACE FUNCTION public.suser_sid() RETURNS bytea STABLE LANGUAGE sql AS
+$f$ SELECT int4send(oid::int) FROM pg_roles WHERE rolname = current_user $f$;
+CREATE OR REPLACE FUNCTION public.serverproperty(text) RETURNS text STABLE LANGUAGE sql AS
+$f$ SELECT CASE lower($1)
+    WHEN 'instancedefaultbackuppath' THEN regexp_replace(current_setting('data_directory'), '/[^/]*$', '') || '/Respaldos'
+    WHEN 'instancedefaultdatapath' THEN current_setting('data_directory')
+    WHEN 'productversion' THEN '15.0.2000.5'
+    WHEN 'edition' THEN 'Express Edition (64-bit)'
+    WHEN 'machinename' THEN inet_server_addr()::text
+    WHEN 'servername' THEN inet_server_addr()::text
+    WHEN 'instancename' THEN 'SQLEXPRESS'
+    END $f$;
+CREATE OR REPLACE FUNCTION public.databasepropertyex(text, text) RETURNS text STABLE LANGUAGE sql AS
+$f$ SELECT CASE lower($2) WHEN 'status' THEN CASE WHEN datallowconn THEN 'ONLINE' ELSE 'OFFLINE' END
+    WHEN 'updateability' THEN 'READ_WRITE' WHEN 'recovery' THEN 'SIMPLE' END
+    FROM pg_database WHERE lower(datname) = lower($1) $f$;
+
+-- Vistas de catálogo de SQL Server, sobre las de PostgreSQL.
+CREATE SCHEMA IF NOT EXISTS sys;
+CREATE OR REPLACE VIEW sys.databases AS
+    SELECT CASE WHEN datname = 'postgres' THEN 'master' ELSE datname::text END AS name, oid::int AS database_id,
+        CASE WHEN datallowconn THEN 0 ELSE 6 END AS state,
+        CASE WHEN datallowconn THEN 'ONLINE' ELSE 'OFFLINE' END AS state_desc,
+        int4send(datdba::int) AS owner_sid, 0 AS is_read_only, 'SIMPLE' AS recovery_model_desc
+    FROM pg_database WHERE NOT datistemplate;
+CREATE OR REPLACE VIEW sys.master_files AS
+    SELECT d.oid::int AS database_id, f.file_id, f.type, f.type_desc,
+        CASE WHEN f.type = 0 THEN d.datname::text ELSE d.datname || '_log' END AS name,
+        CASE WHEN f.type = 0 THEN current_setting('data_directory') || '/base/' || d.datname || '.mdf'
+             ELSE current_setting('data_directory') || '/pg_wal/' || d.datname || '_log.ldf' END AS physical_name,
+        CASE WHEN f.type = 0 THEN (pg_database_size(d.oid) / 8192)::int ELSE 1024 END AS size
+    FROM pg_database d CROSS JOIN (VALUES (1, 0, 'ROWS'), (2, 1, 'LOG')) AS f(file_id, type, type_desc)
+    WHERE NOT d.datistemplate AND d.datallowconn;
+CREATE OR REPLACE VIEW sys.database_files AS
+    SELECT m.file_id, m.type, m.type_desc, m.name, m.physical_name, m.size
+    FROM sys.master_files m WHERE m.database_id = (SELECT oid::int FROM pg_database WHERE datname = current_database());
+
 CREATE OR REPLACE FUNCTION public._sustituto_sql() RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT {version} $f$;
 ";
+}
+
+/// <summary>La base de una conexión, como la ve el traductor.</summary>
+internal sealed class BaseDe(NpgsqlConnection cn) : IBase
+{
+    public string? NombreReal(string nombre) => Catalogo.NombreReal(cn, nombre);
+    public string? Remoto(string baseDatos, string esquema) => Catalogo.Remoto(cn, baseDatos, esquema);
 }

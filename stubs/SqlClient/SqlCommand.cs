@@ -50,24 +50,31 @@ public sealed class SqlCommand : DbCommand, ICloneable
         return c;
     }
 
-    public override int ExecuteNonQuery() => Correr(c => c.ExecuteNonQuery());
+    public override int ExecuteNonQuery() => Correr(c => c.ExecuteNonQuery(), l => l.Afectadas);
 
-    public override object? ExecuteScalar() => Correr(c =>
-    {
-        var v = c.ExecuteScalar();
-        return v;
-    });
+    public override object? ExecuteScalar() => Correr(c => c.ExecuteScalar(),
+        l => l.Resultados.FirstOrDefault(r => r.Columns.Count > 0) is { Rows.Count: > 0 } r ? r.Rows[0][0] : null);
 
     public new SqlDataReader ExecuteReader() => ExecuteReader(CommandBehavior.Default);
-    public new SqlDataReader ExecuteReader(CommandBehavior behavior) => Correr(c => new SqlDataReader(c.ExecuteReader(behavior), c));
+    public new SqlDataReader ExecuteReader(CommandBehavior behavior) => Correr(c => new SqlDataReader(c.ExecuteReader(behavior), c),
+        l => new SqlDataReader(new DataTableReader(l.Resultados.Count > 0 ? [.. l.Resultados] : [new DataTable()]), null));
     protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => ExecuteReader(behavior);
 
-    /// <summary>Arma la orden de PostgreSQL, la corre y convierte su error en <see cref="SqlException"/>.</summary>
-    private T Correr<T>(Func<NpgsqlCommand, T> ejecutar)
+    internal static bool CambiaEstructura(string texto) => Estructura.IsMatch(texto);
+
+    /// <summary>Arma la orden de PostgreSQL, la corre y convierte su error en <see cref="SqlException"/>.
+    /// Un lote con variables, control de flujo u órdenes de administración corre sentencia por sentencia.</summary>
+    private T Correr<T>(Func<NpgsqlCommand, T> ejecutar, Func<Lote, T> deLote)
     {
         var cn = _conexion ?? throw new InvalidOperationException("ExecuteReader: Connection property has not been initialized.");
         if (cn.State != ConnectionState.Open) throw new InvalidOperationException("ExecuteNonQuery requires an open and available Connection. The connection's current state is closed.");
         var tx = Transaction ?? cn.Transaccion;
+        if (CommandType == CommandType.Text && TraductorTSql.Tokens(_texto) is var tokens && Lote.Necesita(tokens))
+        {
+            var lote = new Lote(cn, tx, CommandTimeout, Parameters.Cast<SqlParameter>());
+            lote.Ejecutar(tokens);
+            return deLote(lote);
+        }
         var texto = Texto(cn, out var tsql);
         var orden = new NpgsqlCommand(texto, cn.Interna, tx?.Interna) { CommandTimeout = CommandTimeout };
         SqlParameter? retorno = null;
@@ -125,6 +132,6 @@ public sealed class SqlCommand : DbCommand, ICloneable
         // EF Core ya escribe para PostgreSQL; solo pasa por el traductor lo que trae T-SQL.
         var tokens = TraductorTSql.Tokens(_texto);
         tsql = !tokens.Any(t => t.Tipo == TipoToken.Identificador && t.Texto.StartsWith("\"", StringComparison.Ordinal));
-        return TraductorTSql.Traducir(_texto, n => Catalogo.NombreReal(cn.Interna, n));
+        return TraductorTSql.Traducir(_texto, new BaseDe(cn.Interna));
     }
 }

@@ -137,6 +137,7 @@ internal static class CadenaSqlServer
             Timeout = Math.Max(1, Math.Min(p.Espera, 1024)),
             Pooling = p.Pool,
             Enlist = false,
+            PersistSecurityInfo = true,
             ApplicationName = "SqlServer",
         };
         return n.ConnectionString;
@@ -144,8 +145,9 @@ internal static class CadenaSqlServer
 }
 
 /// <summary>
-/// Instancias con nombre: "equipo\INSTANCIA" se busca en la variable SQL_INSTANCIAS
-/// ("NOMBRE=puerto;OTRA=puerto"); "equipo,puerto" da el puerto; sin puerto, el de PGPORT o 5432.
+/// El servidor de una cadena de SQL Server: "equipo,puerto" da el puerto; "equipo\INSTANCIA" se le
+/// pregunta al servicio SQL Server Browser del equipo (UDP 1434), como lo hace SqlClient; sin
+/// ninguno, el puerto de PGPORT o 5432.
 /// </summary>
 public static class Instancias
 {
@@ -160,28 +162,42 @@ public static class Instancias
             puerto = int.Parse(s.Substring(coma + 1).Trim());
             s = s.Substring(0, coma);
         }
+        string? instancia = null;
         var diagonal = s.IndexOf('\\');
         if (diagonal >= 0)
         {
-            var instancia = s.Substring(diagonal + 1);
+            instancia = s.Substring(diagonal + 1);
             s = s.Substring(0, diagonal);
-            if (coma < 0 && Puertos().TryGetValue(instancia, out var p)) puerto = p;
         }
         if (s is "" or "." or "(local)" or "(localdb)" || s.Equals("localhost", StringComparison.OrdinalIgnoreCase)
             || s.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
             s = "127.0.0.1";
+        if (instancia is not null && coma < 0)
+            puerto = Conocidos.GetOrAdd($"{s}\\{instancia}", _ => PuertoDe(s, instancia)) ?? throw new SqlException(
+                $"A network-related or instance-specific error occurred while establishing a connection to SQL Server. The server was not found or was not accessible. (instancia {instancia})", -1);
         return (s, puerto);
     }
 
-    /// <summary>Las instancias con nombre conocidas en este equipo y su puerto.</summary>
-    public static Dictionary<string, int> Puertos()
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, int?> Conocidos = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>El puerto TCP de una instancia con nombre, según SQL Server Browser.</summary>
+    private static int? PuertoDe(string host, string instancia)
     {
-        var r = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        foreach (var par in (Environment.GetEnvironmentVariable("SQL_INSTANCIAS") ?? "").Split(';'))
+        try
         {
-            var i = par.IndexOf('=');
-            if (i > 0 && int.TryParse(par.Substring(i + 1), out var p)) r[par.Substring(0, i).Trim()] = p;
+            using var udp = new System.Net.Sockets.UdpClient();
+            udp.Client.ReceiveTimeout = 2000;
+            var pedido = new byte[] { 0x04 }.Concat(System.Text.Encoding.ASCII.GetBytes(instancia)).ToArray();
+            udp.Send(pedido, pedido.Length, host, 1434);
+            var remoto = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
+            var r = udp.Receive(ref remoto);
+            var partes = System.Text.Encoding.ASCII.GetString(r, 3, r.Length - 3).Split(';');
+            var tcp = Array.FindIndex(partes, p => p.Equals("tcp", StringComparison.OrdinalIgnoreCase));
+            return tcp >= 0 && int.TryParse(partes[tcp + 1], out var p) ? p : null;
         }
-        return r;
+        catch (System.Net.Sockets.SocketException)
+        {
+            return null;
+        }
     }
 }

@@ -18,6 +18,17 @@ internal sealed class Token(TipoToken tipo, string texto)
     public override string ToString() => Texto;
 }
 
+/// <summary>Lo que el traductor necesita saber de la base a la que va el texto.</summary>
+internal interface IBase
+{
+    /// <summary>El nombre exacto de un esquema, tabla o columna de la base, o null.</summary>
+    string? NombreReal(string nombre);
+
+    /// <summary>El esquema local (ya listo) por el que se llega a <paramref name="esquema"/> de otra base;
+    /// "" si la base es esta misma; null si no hay una base con ese nombre.</summary>
+    string? Remoto(string baseDatos, string esquema);
+}
+
 internal static partial class TraductorTSql
 {
     /// <summary>Palabras reservadas que nunca son nombres de tabla ni de columna.</summary>
@@ -55,16 +66,15 @@ internal static partial class TraductorTSql
         "READCOMMITTED", "READUNCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "NOWAIT", "FORCESEEK",
     };
 
-    /// <summary>Traduce un lote T-SQL. <paramref name="nombreReal"/> da el nombre exacto de un
-    /// esquema, tabla o columna de la base (o null si no lo es).</summary>
-    public static string Traducir(string sql, Func<string, string?> nombreReal)
+    /// <summary>Traduce un lote T-SQL para la base <paramref name="b"/>.</summary>
+    public static string Traducir(string sql, IBase b)
     {
         var t = Tokens(sql);
         Lexico(t);
         Funciones(t);
-        Nombres(t, nombreReal);
+        TresPartes(t, b);
+        Nombres(t, b.NombreReal);
         Top(t);
-        t = Sentencias(t);
         return Texto(t);
     }
 
@@ -312,6 +322,45 @@ internal static partial class TraductorTSql
         for (int j = desde; j <= hasta && j < t.Count; j++) t[j] = new Token(TipoToken.Espacio, "");
     }
 
+    /// <summary>base.esquema.tabla (o base..tabla): a otra base se llega por su esquema local importado.</summary>
+    private static void TresPartes(List<Token> t, IBase b)
+    {
+        static bool EsNombre(Token x) => x.Tipo is TipoToken.Palabra or TipoToken.Identificador && !Reservadas.Contains(x.Texto);
+        static string Limpio(Token x) => x.Tipo == TipoToken.Identificador ? x.Texto.Substring(1, x.Texto.Length - 2) : x.Texto;
+        for (int i = 0; i + 3 < t.Count; i++)
+        {
+            if (!EsNombre(t[i]) || !t[i + 1].EsSimbolo(".") || (i > 0 && t[i - 1].EsSimbolo("."))) continue;
+            int tabla;
+            string esquema;
+            if (t[i + 2].EsSimbolo(".") && i + 3 < t.Count && EsNombre(t[i + 3]))
+            {
+                esquema = "dbo";
+                tabla = i + 3;
+                t.Insert(i + 2, new Token(TipoToken.Palabra, "dbo"));
+                tabla++;
+            }
+            else if (EsNombre(t[i + 2]) && i + 4 < t.Count && t[i + 3].EsSimbolo(".") && EsNombre(t[i + 4]))
+            {
+                esquema = Limpio(t[i + 2]);
+                tabla = i + 4;
+            }
+            else continue;
+            if (EsSimbolo(t, tabla + 1, "(")) continue;
+            var local = b.Remoto(Limpio(t[i]), esquema);
+            if (local is null) continue;
+            if (local == "")
+            {
+                Quitar(t, i, i + 1);
+            }
+            else
+            {
+                Quitar(t, i, i + 2);
+                t[i] = new Token(TipoToken.Identificador, Comillas(local));
+            }
+            i = tabla;
+        }
+    }
+
     /// <summary>Nombres: [x] y las palabras que son nombres de la base van entre comillas con su
     /// forma exacta; los alias tras AS conservan su forma.</summary>
     private static void Nombres(List<Token> t, Func<string, string?> nombreReal)
@@ -395,95 +444,5 @@ internal static partial class TraductorTSql
         return a >= 0 && t[a].Tipo is not TipoToken.Simbolo && !t[a].Es("UNION") && !t[a].Es("ALL")
                && !t[a].Es("EXCEPT") && !t[a].Es("INTERSECT") && !t[a].Es("AS") && !t[a].Es("EXISTS")
                && !t[a].Es("IN") && !t[a].Es("THEN") && !t[a].Es("ELSE");
-    }
-
-    /// <summary>Construcciones de sentencia: IF [NOT] EXISTS (...) sentencia.</summary>
-    private static List<Token> Sentencias(List<Token> t)
-    {
-        for (int i = 0; i < t.Count; i++)
-        {
-            if (!t[i].Es("IF")) continue;
-            var a = Sig(t, i);
-            bool no = Es(t, a, "NOT");
-            var e = no ? Sig(t, a) : a;
-            if (!Es(t, e, "EXISTS")) continue;
-            var p = Sig(t, e);
-            var c = Cierre(t, p);
-            var condicion = (no ? "NOT " : "") + "EXISTS " + Texto(t.GetRange(p, c - p + 1));
-            var s = Sig(t, c);
-            if (s < 0) continue;
-            var fin = FinSentencia(t, s);
-            var cuerpo = t.GetRange(s, fin - s);
-            var nuevo = ConCondicion(cuerpo, condicion);
-            if (nuevo is null) continue;
-            t.RemoveRange(i, fin - i);
-            t.InsertRange(i, nuevo);
-        }
-        return t;
-    }
-
-    /// <summary>Fin de la sentencia que empieza en <paramref name="s"/>.</summary>
-    internal static int FinSentencia(List<Token> t, int s)
-    {
-        int nivel = 0;
-        for (int j = s + 1; j < t.Count; j++)
-        {
-            var x = t[j];
-            if (x.EsSimbolo("(")) nivel++;
-            else if (x.EsSimbolo(")")) nivel--;
-            else if (nivel == 0 && (x.EsSimbolo(";") || x.Es("IF") || x.Es("DECLARE") || x.Es("ELSE")
-                     || (x.Es("INSERT") || x.Es("DELETE") || x.Es("UPDATE")) && !Es(t, Ant(t, j), "FOR")
-                     || x.Es("SELECT") && EsNuevaSentencia(t, j) && !EsInsertSelect(t, s)))
-                return j;
-        }
-        return t.Count;
-    }
-
-    private static bool EsInsertSelect(List<Token> t, int s) => t[s].Es("INSERT") || t[s].Texto.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase);
-
-    /// <summary>Una sentencia que solo corre si se cumple la condición, en una sola orden.</summary>
-    private static List<Token>? ConCondicion(List<Token> cuerpo, string condicion)
-    {
-        var primero = cuerpo.FindIndex(x => x.Tipo is not (TipoToken.Espacio or TipoToken.Comentario));
-        if (primero < 0) return null;
-        var inicio = cuerpo[primero];
-        if (inicio.Texto.StartsWith("INSERT", StringComparison.OrdinalIgnoreCase))
-        {
-            var v = cuerpo.FindIndex(x => x.Es("VALUES"));
-            if (v >= 0)
-            {
-                var a = Sig(cuerpo, v);
-                var c = Cierre(cuerpo, a);
-                var valores = Texto(cuerpo.GetRange(a + 1, c - a - 1));
-                var r = cuerpo.GetRange(0, v);
-                r.Add(new Token(TipoToken.Simbolo, "SELECT " + valores + " WHERE " + condicion));
-                r.AddRange(cuerpo.GetRange(c + 1, cuerpo.Count - c - 1));
-                return r;
-            }
-            var sel = cuerpo.FindIndex(x => x.Es("SELECT"));
-            if (sel >= 0) return Envolver(cuerpo, sel, condicion);
-        }
-        if (inicio.Es("UPDATE") || inicio.Es("DELETE") || inicio.Es("SELECT"))
-        {
-            var w = cuerpo.FindIndex(x => x.Es("WHERE"));
-            if (w >= 0)
-            {
-                var r = new List<Token>(cuerpo);
-                r[w] = new Token(TipoToken.Simbolo, "WHERE (" + condicion + ") AND ");
-                return r;
-            }
-            var r2 = new List<Token>(cuerpo) { new Token(TipoToken.Simbolo, " WHERE " + condicion + " ") };
-            return r2;
-        }
-        return null;
-    }
-
-    private static List<Token> Envolver(List<Token> cuerpo, int sel, string condicion)
-    {
-        var r = cuerpo.GetRange(0, sel);
-        r.Add(new Token(TipoToken.Simbolo, "SELECT * FROM ("));
-        r.AddRange(cuerpo.GetRange(sel, cuerpo.Count - sel));
-        r.Add(new Token(TipoToken.Simbolo, ") AS _si WHERE " + condicion));
-        return r;
     }
 }
