@@ -338,7 +338,7 @@ internal sealed class Lote
     {
         TipoToken.Variable => _variables.TryGetValue(x.Texto, out var v) ? v.Valor : null,
         TipoToken.Cadena => x.Texto.StartsWith("'", StringComparison.Ordinal) ? x.Texto.Substring(1, x.Texto.Length - 2).Replace("''", "'") : Escalar("SELECT " + x.Texto),
-        TipoToken.Numero => decimal.Parse(x.Texto, CultureInfo.InvariantCulture) is var d && d == Math.Truncate(d) && Math.Abs(d) <= int.MaxValue ? (int)d : d,
+        TipoToken.Numero => decimal.Parse(x.Texto, CultureInfo.InvariantCulture) is var d && d == Math.Truncate(d) && Math.Abs(d) <= int.MaxValue ? (object)(int)d : d,
         _ => x.Es("NULL") ? null : x.Texto,
     };
 
