@@ -154,7 +154,7 @@ internal sealed class GeneradorMigraciones(MigrationsSqlGeneratorDependencies de
 
 /// <summary>
 /// Con C# 14, <c>arreglo.Contains(x)</c> dentro de una consulta se compila como
-/// MemoryExtensions.Contains sobre un ReadOnlySpan, que EF Core 3.1 no sabe traducir (el EF de
+/// Contains sobre un ReadOnlySpan (MemoryExtensions, o Polyfill en .NET Framework), que EF Core 3.1 no sabe traducir (el EF de
 /// SQL Server de hoy sí): se vuelve Enumerable.Contains antes de traducir.
 /// </summary>
 internal sealed class CompiladorConsultas(IQueryContextFactory fabrica, ICompiledQueryCache cache, ICompiledQueryCacheKeyGenerator llaves,
@@ -170,7 +170,8 @@ internal sealed class CompiladorConsultas(IQueryContextFactory fabrica, ICompile
     {
         protected override Expression VisitMethodCall(MethodCallExpression m)
         {
-            if (m.Method.DeclaringType == typeof(MemoryExtensions) && m.Method.Name == "Contains" && m.Arguments.Count == 2
+            // MemoryExtensions.Contains, o el de Polyfill en .NET Framework.
+            if (m.Method.Name == "Contains" && m.Arguments.Count == 2 && m.Method.IsGenericMethod
                 && Origen(m.Arguments[0]) is { } coleccion)
             {
                 var tipo = m.Method.GetGenericArguments()[0];
