@@ -4,7 +4,8 @@
 # Instala lo que falte (mono-complete, xvfb, postgresql), levanta un PostgreSQL propio en
 # 127.0.0.1 y un puerto libre (el sustituto de SQL Server, con el inicio de sesión "sa"), el
 # SQL Server Browser sustituto que lo anuncia como la instancia SQLEXPRESS, el servidor de licencias
-# sustituto (rechaza todo), Xvfb si no hay pantalla, y al terminar detiene todo lo que levantó.
+# sustituto (rechaza todo), los servicios del SAT sustitutos (con su carpeta de datos en
+# XMLAUDITOR_SAT_DATOS), Xvfb si no hay pantalla, y al terminar detiene todo lo que levantó.
 set -euo pipefail
 raiz=$(cd "$(dirname "$0")/.." && pwd)
 [ "$(id -u)" = 0 ] && sudo="" || sudo="sudo"
@@ -33,12 +34,14 @@ fi
 puerto=$(libre)
 xvfb_pid=""
 licencias_pid=""
+sat_pid=""
 navegador_pid=""
 terminar() {
   [ -n "$navegador_pid" ] && kill "$navegador_pid" 2>/dev/null || true
   "${como[@]}" "$pgbin/pg_ctl -D '$datos/pg' -m fast stop" >/dev/null 2>&1 || true
   [ -n "$xvfb_pid" ] && kill "$xvfb_pid" 2>/dev/null || true
   [ -n "$licencias_pid" ] && kill "$licencias_pid" 2>/dev/null || true
+  [ -n "$sat_pid" ] && kill "$sat_pid" 2>/dev/null || true
   rm -rf "$datos"
 }
 trap terminar EXIT
@@ -57,6 +60,7 @@ fi
 
 dotnet build "$raiz/stubs/ServidorLicencias/ServidorLicencias.csproj" -nologo -v q >/dev/null
 dotnet build "$raiz/stubs/NavegadorSql/NavegadorSql.csproj" -nologo -v q >/dev/null
+dotnet build "$raiz/stubs/ServidorSat/ServidorSat.csproj" -nologo -v q >/dev/null
 # La instancia SQLEXPRESS de este equipo, como la anuncia SQL Server Browser (UDP 1434).
 mono "$raiz/stubs/NavegadorSql/bin/Debug/net48/NavegadorSql.exe" SQLEXPRESS "$puerto" >"$datos/navegador.log" 2>&1 &
 navegador_pid=$!
@@ -65,6 +69,17 @@ mono "$raiz/stubs/ServidorLicencias/bin/Debug/net48/ServidorLicencias.exe" "$pue
 licencias_pid=$!
 for _ in $(seq 100); do grep -q "127.0.0.1" "$datos/licencias.log" 2>/dev/null && break; sleep 0.2; done
 export XMLAUDITOR_LICENCIAS="http://127.0.0.1:$puerto_licencias/api/v1/"
+
+# Los servicios del SAT: responden con lo que haya en su carpeta de datos (XML, cancelados.txt, el
+# CSV del 69-B, certificados/, ajustes.txt; ver stubs/ServidorSat/Datos.cs), que las pruebas llenan.
+puerto_sat=$(libre)
+export XMLAUDITOR_SAT_DATOS="$datos/sat"
+mkdir -p "$XMLAUDITOR_SAT_DATOS"
+mono "$raiz/stubs/ServidorSat/bin/Debug/net48/ServidorSat.exe" "$puerto_sat" "$XMLAUDITOR_SAT_DATOS" >"$datos/sat.log" 2>&1 &
+sat_pid=$!
+for _ in $(seq 100); do grep -q "127.0.0.1" "$datos/sat.log" 2>/dev/null && break; sleep 0.2; done
+export XMLAUDITOR_SAT_DESCARGA="http://127.0.0.1:$puerto_sat/" XMLAUDITOR_SAT_ESTATUS="http://127.0.0.1:$puerto_sat/" \
+  XMLAUDITOR_SAT_69B="http://127.0.0.1:$puerto_sat/" XMLAUDITOR_SAT_CERTIFICADOS="http://127.0.0.1:$puerto_sat/"
 
 # "127.0.0.1,puerto" es el servidor SQL que las pruebas y el ejemplo usan, con el inicio "sa".
 export SQL_SERVIDOR="127.0.0.1,$puerto" PGPORT="$puerto" MONO_IOMAP=all

@@ -245,7 +245,7 @@ public static class CertificadosSat
             IntentosDeBajar[no] = ahora;
             try
             {
-                byte[] bytes = await Http.GetByteArrayAsync(UrlRdc(no), cancelar);
+                byte[] bytes = await Http.GetByteArrayAsync(Sat.DireccionesSat.De(Sat.DireccionesSat.VariableCertificados, UrlRdc(no)), cancelar);
                 X509Certificate2 c = new(bytes);
 
                 // Solo se guarda si corresponde al número que se pidió, si es de timbrado y si

@@ -122,7 +122,7 @@ public static partial class ServicioEstatusSat
                    "<soapenv:Header/><soapenv:Body><tem:Consulta><tem:expresionImpresa>" + SecurityElement.Escape(expresion) +
                    "</tem:expresionImpresa></tem:Consulta></soapenv:Body></soapenv:Envelope>";
 
-        using var pedido = new HttpRequestMessage(HttpMethod.Post, Url)
+        using var pedido = new HttpRequestMessage(HttpMethod.Post, DireccionesSat.De(DireccionesSat.VariableEstatus, Url))
         {
             Content = new StringContent(soap, System.Text.Encoding.UTF8, "text/xml")
         };

@@ -152,7 +152,7 @@ namespace Core.Sat
         public static async Task<int> ActualizarAsync(System.Threading.CancellationToken cancelar = default)
         {
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromMinutes(3) };
-            var bytes = await http.GetByteArrayAsync(Url, cancelar);
+            var bytes = await http.GetByteArrayAsync(DireccionesSat.De(DireccionesSat.VariableLista69B, Url), cancelar);
 
             // Leer y validar ANTES de tocar la copia que se usa: si el SAT la
             // cambió de formato, la lista no debe quedar en blanco.

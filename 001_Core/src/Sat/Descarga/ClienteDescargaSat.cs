@@ -123,7 +123,7 @@ public sealed class ClienteDescargaSat : IClienteDescargaSat
     private static async Task<string> LlamarAsync(
         string url, string accion, string sobre, string? token, CancellationToken cancelar)
     {
-        using var pedido = new HttpRequestMessage(HttpMethod.Post, url)
+        using var pedido = new HttpRequestMessage(HttpMethod.Post, DireccionesSat.De(DireccionesSat.VariableDescarga, url))
         {
             Content = new StringContent(sobre, Encoding.UTF8, "text/xml"),
         };
