@@ -91,7 +91,7 @@ internal static class Catalogo
         if (!renovar && Importados.ContainsKey(clave)) return local;
         lock (Importados)
         {
-            var servidor = "sustituto_" + real;
+            var servidor = "sql_" + real;
             var b = new NpgsqlConnectionStringBuilder(cn.ConnectionString);
             using var cmd = new NpgsqlCommand($@"
 CREATE EXTENSION IF NOT EXISTS postgres_fdw;
