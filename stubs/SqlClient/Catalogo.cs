@@ -9,7 +9,7 @@ namespace Microsoft.Data.SqlClient;
 internal static class Catalogo
 {
     /// <summary>Sube cuando cambia <see cref="Funciones"/>, para que cada base la instale de nuevo.</summary>
-    private const int Version = 2;
+    private const int Version = 3;
 
     private static readonly ConcurrentDictionary<string, bool> Preparadas = new();
     private static readonly ConcurrentDictionary<string, (HashSet<string> Exactos, Dictionary<string, string> SinMayusculas)> Nombres = new();
@@ -258,6 +258,23 @@ CREATE OR REPLACE FUNCTION public.databasepropertyex(text, text) RETURNS text ST
 $f$ SELECT CASE lower($2) WHEN 'status' THEN CASE WHEN datallowconn THEN 'ONLINE' ELSE 'OFFLINE' END
     WHEN 'updateability' THEN 'READ_WRITE' WHEN 'recovery' THEN 'SIMPLE' END
     FROM pg_database WHERE lower(datname) = lower($1) $f$;
+
+CREATE OR REPLACE FUNCTION public.has_dbaccess(text) RETURNS integer STABLE LANGUAGE sql AS
+$f$ SELECT CASE WHEN datallowconn AND has_database_privilege(datname, 'CONNECT') THEN 1 ELSE 0 END FROM pg_database
+    WHERE lower(datname) = lower(CASE WHEN lower($1) = 'master' THEN 'postgres' ELSE $1 END) $f$;
+-- CONVERT a texto: un GUID sale en mayúsculas y un bit como 1 o 0, como en SQL Server.
+CREATE OR REPLACE FUNCTION public._texto(anyelement) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT $1::text $f$;
+CREATE OR REPLACE FUNCTION public._texto(text) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT $1 $f$;
+CREATE OR REPLACE FUNCTION public._texto(uuid) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT upper($1::text) $f$;
+CREATE OR REPLACE FUNCTION public._texto(boolean) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT CASE WHEN $1 THEN '1' ELSE '0' END $f$;
+-- TRY_CONVERT: el texto en el tipo del segundo argumento, o NULL si no se puede.
+CREATE OR REPLACE FUNCTION public._intentar(texto text, tipo anyelement) RETURNS anyelement IMMUTABLE LANGUAGE plpgsql AS $f$
+BEGIN
+    tipo := texto;
+    RETURN tipo;
+EXCEPTION WHEN others THEN
+    RETURN NULL;
+END $f$;
 
 -- Vistas de catálogo de SQL Server, sobre las de PostgreSQL.
 CREATE SCHEMA IF NOT EXISTS sys;

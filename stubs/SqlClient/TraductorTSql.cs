@@ -239,6 +239,19 @@ internal static partial class TraductorTSql
                 var s = Sig(t, i);
                 if (s >= 0 && !t[s].Es("INTO")) x.Texto = "INSERT INTO";
             }
+            else if (x.Es("APPLY") && Ant(t, i) is var a && (Es(t, a, "CROSS") || Es(t, a, "OUTER")))
+            {
+                // CROSS APPLY (...) alias es un JOIN LATERAL; OUTER APPLY, uno LEFT que une siempre.
+                t[i] = new Token(TipoToken.Simbolo, "JOIN LATERAL");
+                if (!t[a].Es("OUTER")) continue;
+                t[a].Texto = "LEFT";
+                var fin = Sig(t, i);
+                if (EsSimbolo(t, fin, "(")) fin = Cierre(t, fin);
+                if (Es(t, Sig(t, fin), "AS")) fin = Sig(t, fin);
+                if (Sig(t, fin) is var alias && alias >= 0 && t[alias].Tipo is TipoToken.Palabra or TipoToken.Identificador && !Reservadas.Contains(t[alias].Texto))
+                    fin = EsSimbolo(t, Sig(t, alias), "(") ? Cierre(t, Sig(t, alias)) : alias;
+                t.Insert(fin + 1, new Token(TipoToken.Simbolo, " ON TRUE"));
+            }
         }
     }
 
@@ -288,6 +301,20 @@ internal static partial class TraductorTSql
                         }
                         break;
                     }
+                case "CONVERT" or "TRY_CONVERT" when llamada:
+                    Convertir(t, i, a);
+                    break;
+                case "FORMAT" when llamada:
+                    {
+                        // FORMAT(fecha, 'patrón de .NET'[, cultura]) es to_char con el patrón de PostgreSQL.
+                        var comas = Comas(t, a);
+                        var patron = comas.Count > 0 ? Sig(t, comas[0]) : -1;
+                        if (patron < 0 || t[patron].Tipo != TipoToken.Cadena || !PatronFecha.IsMatch(t[patron].Texto)) break;
+                        x.Texto = "to_char";
+                        t[patron].Texto = ParteFecha.Replace(t[patron].Texto, m => PatronesFecha[m.Value]);
+                        if (comas.Count > 1) Quitar(t, comas[1], Cierre(t, a) - 1);
+                        break;
+                    }
                 case "DATEADD" or "DATEDIFF" or "DATEPART" or "DATENAME" when llamada:
                     {
                         // La unidad es una palabra: pasa a texto.
@@ -296,6 +323,78 @@ internal static partial class TraductorTSql
                         break;
                     }
             }
+        }
+    }
+
+    /// <summary>Los estilos de CONVERT de una fecha a texto, como patrón de to_char.</summary>
+    private static readonly Dictionary<string, string> Estilos = new()
+    {
+        ["1"] = "MM/DD/YY", ["101"] = "MM/DD/YYYY", ["3"] = "DD/MM/YY", ["103"] = "DD/MM/YYYY", ["4"] = "DD.MM.YY",
+        ["104"] = "DD.MM.YYYY", ["5"] = "DD-MM-YY", ["105"] = "DD-MM-YYYY", ["12"] = "YYMMDD", ["112"] = "YYYYMMDD",
+        ["23"] = "YYYY-MM-DD", ["108"] = "HH24:MI:SS", ["120"] = "YYYY-MM-DD HH24:MI:SS", ["20"] = "YYYY-MM-DD HH24:MI:SS",
+        ["121"] = "YYYY-MM-DD HH24:MI:SS.MS", ["126"] = "YYYY-MM-DD\"T\"HH24:MI:SS.MS",
+    };
+
+    /// <summary>Las partes de un patrón de fecha de .NET y su equivalente en to_char.</summary>
+    private static readonly Dictionary<string, string> PatronesFecha = new()
+    {
+        ["yyyy"] = "YYYY", ["yy"] = "YY", ["MMMM"] = "TMMonth", ["MMM"] = "TMMon", ["MM"] = "MM", ["M"] = "FMMM",
+        ["dd"] = "DD", ["d"] = "FMDD", ["HH"] = "HH24", ["H"] = "FMHH24", ["hh"] = "HH12", ["h"] = "FMHH12",
+        ["mm"] = "MI", ["ss"] = "SS", ["fff"] = "MS", ["tt"] = "AM", ["T"] = "\"T\"",
+    };
+
+    private const string PartesFecha = "yyyy|yy|MMMM|MMM|MM|M|dd|d|HH|H|hh|h|mm|ss|fff|tt|T";
+    private static readonly System.Text.RegularExpressions.Regex PatronFecha = new($"^'[-/ :.]*(?:(?:{PartesFecha})[-/ :.]*)+'$");
+    private static readonly System.Text.RegularExpressions.Regex ParteFecha = new(PartesFecha);
+
+    /// <summary>Las comas del nivel de la llamada que abre en <paramref name="a"/>.</summary>
+    private static List<int> Comas(List<Token> t, int a)
+    {
+        var r = new List<int>();
+        int nivel = 0;
+        for (int j = a; j < t.Count; j++)
+        {
+            if (t[j].EsSimbolo("(")) nivel++;
+            else if (t[j].EsSimbolo(")") && --nivel == 0) break;
+            else if (nivel == 1 && t[j].EsSimbolo(",")) r.Add(j);
+        }
+        return r;
+    }
+
+    /// <summary>
+    /// CONVERT(tipo, valor[, estilo]) es un CAST: a texto, una fecha con estilo va por to_char y lo demás por
+    /// public._texto (un GUID sale en mayúsculas, como en SQL Server); TRY_CONVERT da NULL si no se puede.
+    /// El valor se queda en su lugar para que sus nombres se traduzcan.
+    /// </summary>
+    private static void Convertir(List<Token> t, int i, int a)
+    {
+        var c = Cierre(t, a);
+        var comas = Comas(t, a);
+        if (comas.Count == 0) return;
+        var ti = Sig(t, a);
+        var texto = ti >= 0 && Tipos.TryGetValue(t[ti].Texto, out var pg) && pg is "varchar" or "char" or "text";
+        Tipo(t, ti);
+        var tipo = Texto(t.GetRange(a + 1, comas[0] - a - 1)).Trim();
+        var estilo = comas.Count > 1 ? Texto(t.GetRange(comas[1] + 1, c - comas[1] - 1)).Trim() : null;
+        Quitar(t, a + 1, comas[0]);
+        if (comas.Count > 1) Quitar(t, comas[1], c - 1);
+        if (t[i].Texto.StartsWith("TRY", StringComparison.OrdinalIgnoreCase))
+        {
+            t[i] = new Token(TipoToken.Simbolo, "CAST");
+            t[a] = new Token(TipoToken.Simbolo, "(public._intentar(CAST((");
+            t[c] = new Token(TipoToken.Simbolo, $") AS text), NULL::{tipo}) AS {tipo})");
+            return;
+        }
+        t[i] = new Token(TipoToken.Simbolo, "CAST");
+        if (texto && estilo is not null && Estilos.TryGetValue(estilo, out var patron))
+        {
+            t[a] = new Token(TipoToken.Simbolo, "(to_char(");
+            t[c] = new Token(TipoToken.Simbolo, $", '{patron}') AS {tipo})");
+        }
+        else
+        {
+            t[a] = new Token(TipoToken.Simbolo, texto ? "(public._texto(" : "((");
+            t[c] = new Token(TipoToken.Simbolo, $") AS {tipo})");
         }
     }
 

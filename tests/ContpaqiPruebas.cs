@@ -1,0 +1,102 @@
+using System.Text.Json;
+using Xunit;
+
+namespace Pruebas;
+
+/// <summary>Q1 a Q7: enlazar una empresa con CONTPAQi y su ADD, leer, mandar y revisar, por la página.</summary>
+public class ContpaqiPruebas
+{
+    private const string Rfc = "CPQ010101AAA";
+
+    private static List<JsonElement> Lista(JsonElement e) => e.EnumerateArray().ToList();
+
+    [Fact]
+    public void Bases_muestra_el_add_con_su_contabilidad_y_configurar_lo_enlaza()
+    {
+        var ct = new EmpresaCt(Rfc);
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+
+        var add = Lista(e.Datos("contpaqi", "Bases")).Single(b => b.GetProperty("base").GetString() == ct.Enlace);
+        Assert.Equal((Rfc, "Contabilidad", ct.Ct), (add.GetProperty("rfc").GetString(), add.GetProperty("sistemas").GetString(),
+            add.GetProperty("basesContabilidad")[0].GetString()));
+
+        e.Datos("contpaqi", "Configurar", id, ct.Ct);
+        Assert.Equal(ct.Ct, e.Datos("contpaqi", "Enlaces", id)[0].GetString());
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace, ct.Ct }));
+        // La base de Contabilidad lleva al mismo ADD por su GuidDSL: cuenta como el mismo enlace.
+        Assert.Equal(new[] { ct.Enlace }, Lista(e.Datos("contpaqi", "Enlaces", id)).Select(x => x.GetString()));
+        Assert.Equal(ct.Enlace, e.Datos("empresas", "Activa").GetProperty("baseContabilidad").GetString());
+    }
+
+    [Fact]
+    public void Un_add_de_otro_rfc_no_se_enlaza()
+    {
+        var ajeno = new EmpresaCt("OTR010101AAA");
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+
+        var r = e.Llamar("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ajeno.Ct }));
+
+        Assert.False(r.GetProperty("ok").GetBoolean());
+        Assert.Contains("OTR010101AAA", r.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public void Lectura_y_envio_guardan_lo_que_se_configura()
+    {
+        var ct = new EmpresaCt(Rfc);
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+
+        e.Datos("contpaqi", "ConfigurarLectura", id, ct.Enlace, false, "2024-02-01");
+        e.Datos("contpaqi", "ConfigurarEnvio", id, ct.Enlace, true, "todo");
+
+        var lectura = e.Datos("contpaqi", "Lectura", id, ct.Enlace);
+        Assert.Equal((true, "2024-02-01"), (lectura.GetProperty("decidido").GetBoolean(), lectura.GetProperty("desde").GetString()![..10]));
+        var envio = e.Datos("contpaqi", "Envio", id, ct.Enlace);
+        Assert.True(envio.GetProperty("activo").GetBoolean() && envio.GetProperty("todo").GetBoolean() && envio.GetProperty("sePuedeEscribir").GetBoolean());
+        Assert.Equal("Contabilidad", envio.GetProperty("sistemas").GetString());
+    }
+
+    [Fact]
+    public void Estado_pide_la_primera_lectura_y_dice_la_regla_del_add()
+    {
+        var ct = new EmpresaCt(Rfc);
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+
+        var estado = e.Datos("contpaqi", "Estado");
+
+        Assert.True(estado.GetProperty("enlazada").GetBoolean() && estado.GetProperty("hayProblema").GetBoolean());
+        var envio = estado.GetProperty("envios")[0];
+        Assert.True(envio.GetProperty("existe").GetBoolean() && envio.GetProperty("lecturaPendiente").GetBoolean());
+        Assert.StartsWith("Contabilidad: se le manda todo", envio.GetProperty("regla").GetString());
+        Assert.Equal("lectura", e.Datos("contpaqi", "SincronizarAhora").GetString());
+    }
+
+    [Fact]
+    public void Adds_lista_el_add_en_uso_y_una_base_que_falta_se_ignora()
+    {
+        var ct = new EmpresaCt(Rfc);
+        var falta = "ctFalta_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        EmpresaCt.Sql("GeneralesSQL", "INSERT INTO dbo.\"ListaEmpresas\" VALUES ('Empresa que ya no está', @p0)", falta);
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+
+        var inventario = e.Datos("contpaqi", "Adds");
+        var add = Lista(inventario.GetProperty("adds")).Single(a => a.GetProperty("guid").GetGuid() == ct.Add);
+        Assert.Equal("Contabilidad: " + ct.Ct, add.GetProperty("usanHoy")[0].GetString());
+        Assert.StartsWith(Rfc, add.GetProperty("enlazadoA")[0].GetString());
+        Assert.Contains(Lista(inventario.GetProperty("fallas")), f => f.GetProperty("base").GetString() == falta && f.GetProperty("noExiste").GetBoolean());
+
+        inventario = e.Datos("contpaqi", "IgnorarBase", "Contabilidad", falta, true);
+
+        Assert.Empty(Lista(inventario.GetProperty("fallas")));
+        Assert.Contains("Contabilidad|" + falta, Lista(inventario.GetProperty("ignoradas")).Select(x => x.GetString()));
+        Assert.Equal("En uso", Lista(e.Datos("contpaqi", "Adds").GetProperty("adds")).Single(a => a.GetProperty("guid").GetGuid() == ct.Add).GetProperty("estado").GetString());
+    }
+}

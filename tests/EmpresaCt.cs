@@ -1,0 +1,83 @@
+using Core.Contpaqi;
+using Npgsql;
+
+namespace Pruebas;
+
+/// <summary>
+/// Una empresa de CONTPAQi en el sustituto (<see cref="ContpaqiSustituto"/>): su base de Contabilidad con sus parámetros,
+/// su ADD en el directorio y, si se pide, su empresa de Comercial, con las filas de los catálogos que las nombran.
+/// </summary>
+public sealed class EmpresaCt
+{
+    public Guid Add { get; } = Guid.NewGuid();
+    public Guid GuidEmpresa { get; } = Guid.NewGuid();
+    public string Ct { get; }
+    public string? Comercial { get; }
+    public string Enlace => "ADD:" + Add;
+    public string Metadata => ContpaqiSustituto.Metadata(Add);
+    public string Contenido => ContpaqiSustituto.Contenido(Add);
+
+    public EmpresaCt(string rfc, bool conComercial = false)
+    {
+        var sufijo = Guid.NewGuid().ToString("N").Substring(0, 8);
+        Ct = "ct" + rfc + "_" + sufijo;
+        Comercial = conComercial ? "adCom" + sufijo : null;
+        ContpaqiSustituto.Crear(Ct, Comercial, add: Add);
+        Sql(Ct, "INSERT INTO dbo.\"Parametros\" VALUES (@p0, @p1, @p2)", rfc, Add, GuidEmpresa);
+        Sql("GeneralesSQL", "INSERT INTO dbo.\"ListaEmpresas\" VALUES (@p0, @p1)", "Empresa " + rfc, Ct);
+        Sql("DB_Directory", "INSERT INTO dbo.\"DatabaseDirectory\" VALUES (@p0, '', @p1, @p2, @p3, @p4, NULL, NULL)",
+            Add, "Empresa " + rfc, rfc, Metadata, Contenido);
+        Sql("DB_Directory", "INSERT INTO dbo.\"Owners\" VALUES (@p0, @p1, 'CONTABILIDAD')", GuidEmpresa, Add);
+        if (Comercial is not null)
+        {
+            var guidComercial = Guid.NewGuid();
+            Sql("CompacWAdmin", "INSERT INTO dbo.\"Empresas\" VALUES ((SELECT count(*) + 2 FROM dbo.\"Empresas\"), @p0, @p1)",
+                "Comercial " + rfc, @"C:\Compac\Empresas\" + Comercial + @"\");
+            Sql(Comercial, "INSERT INTO dbo.\"admParametros\" VALUES (@p0, @p1, @p2)", rfc, Add.ToString(), guidComercial.ToString());
+            Sql("DB_Directory", "INSERT INTO dbo.\"Owners\" VALUES (@p0, @p1, 'COMERCIAL')", guidComercial, Add);
+        }
+        SincronizacionAdd.OlvidarCatalogos();
+    }
+
+    /// <summary>Un documento CFDI en el ADD, con su XML como lo guarda CONTPAQi (gzip en Base-64); da su GuidDocument.</summary>
+    public Guid Documento(Guid uuid, DateTime fecha, byte[] xml)
+    {
+        var guid = Guid.NewGuid();
+        Sql(Metadata, "INSERT INTO dbo.\"Documento\" VALUES (@p0, 'CFDI', NULL)", guid);
+        Sql(Metadata, "INSERT INTO dbo.\"Comprobante\" (\"GuidDocument\", \"UUID\", \"Fecha\") VALUES (@p0, @p1, @p2)", guid, uuid, fecha);
+        using var ms = new MemoryStream();
+        using (var gz = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Compress, true))
+            gz.Write(xml, 0, xml.Length);
+        Sql(Contenido, "INSERT INTO dbo.\"DocumentContent\" VALUES (@p0, @p1)", guid, Convert.ToBase64String(ms.ToArray()));
+        return guid;
+    }
+
+    /// <summary>Corre una orden directa (sin el sustituto de SQL Server) en una base del servidor de las pruebas.</summary>
+    public static void Sql(string baseDatos, string sql, params object?[] valores)
+    {
+        using var cn = Abrir(baseDatos);
+        using var cmd = new NpgsqlCommand(sql, cn);
+        for (var i = 0; i < valores.Length; i++) cmd.Parameters.AddWithValue("p" + i, valores[i] ?? DBNull.Value);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>El primer valor de una consulta directa.</summary>
+    public static object? Valor(string baseDatos, string sql, params object?[] valores)
+    {
+        using var cn = Abrir(baseDatos);
+        using var cmd = new NpgsqlCommand(sql, cn);
+        for (var i = 0; i < valores.Length; i++) cmd.Parameters.AddWithValue("p" + i, valores[i] ?? DBNull.Value);
+        return cmd.ExecuteScalar();
+    }
+
+    private static NpgsqlConnection Abrir(string baseDatos)
+    {
+        var servidor = Base.Servidor.Split(',');
+        var cn = new NpgsqlConnection(new NpgsqlConnectionStringBuilder
+        {
+            Host = servidor[0], Port = int.Parse(servidor[1]), Username = "sa", Password = "sa", Database = baseDatos, Pooling = false,
+        }.ConnectionString);
+        cn.Open();
+        return cn;
+    }
+}
