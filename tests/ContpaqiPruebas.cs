@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Core.Storage;
+using UI.Bridge;
 using Xunit;
 
 namespace Pruebas;
@@ -98,5 +100,70 @@ public class ContpaqiPruebas
         Assert.Empty(Lista(inventario.GetProperty("fallas")));
         Assert.Contains("Contabilidad|" + falta, Lista(inventario.GetProperty("ignoradas")).Select(x => x.GetString()));
         Assert.Equal("En uso", Lista(e.Datos("contpaqi", "Adds").GetProperty("adds")).Single(a => a.GetProperty("guid").GetGuid() == ct.Add).GetProperty("estado").GetString());
+    }
+
+    /// <summary>Espera a que termine la tarea de CONTPAQi; falla con su error.</summary>
+    private static JsonElement Esperar(Escenario e)
+    {
+        for (var t = 0; t < 600; t++, Thread.Sleep(100))
+            if (e.Datos("contpaqi", "Avance") is { ValueKind: JsonValueKind.Object } foto && foto.GetProperty("terminado").GetBoolean())
+            {
+                e.Datos("contpaqi", "Olvidar");
+                return foto.GetProperty("error").ValueKind == JsonValueKind.String
+                    ? throw new InvalidOperationException(foto.GetProperty("error").GetString())
+                    : foto.GetProperty("resultado");
+            }
+        throw new TimeoutException();
+    }
+
+    private static string BaseDatos(Escenario e) => e.Datos("empresas", "Activa").GetProperty("baseDatos").GetString()!;
+
+    [Fact]
+    public void La_lectura_espera_su_turno_y_cancelada_no_trae_nada()
+    {
+        var ct = new EmpresaCt(Rfc);
+        ct.Documento(Guid.NewGuid(), DateTime.Today, System.Text.Encoding.UTF8.GetBytes("<cfdi/>"));
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+
+        // Otra computadora tiene el turno de CONTPAQi de esta empresa: la lectura lo espera.
+        using (TurnoSql.Tomar(ConfiguracionSql.CadenaEmpresa(BaseDatos(e)), "XMLAuditorPro.Contpaqi", TimeSpan.Zero))
+        {
+            e.Datos("contpaqi", "IniciarLectura");
+            Thread.Sleep(500);
+            var foto = e.Datos("contpaqi", "Avance");
+            Assert.False(foto.GetProperty("terminado").GetBoolean());
+            Assert.StartsWith("Esperando", foto.GetProperty("texto").GetString());
+            Assert.Equal("ocupado", e.Datos("contpaqi", "IniciarEnvio").GetString());
+            e.Datos("contpaqi", "Cancelar");
+        }
+
+        Assert.Throws<InvalidOperationException>(() => Esperar(e));
+        Assert.Equal(JsonValueKind.Null, e.Datos("contpaqi", "Avance").ValueKind);
+        Assert.True(e.Datos("contpaqi", "Estado").GetProperty("envios")[0].GetProperty("lecturaPendiente").GetBoolean());
+    }
+
+    [Fact]
+    public void El_programador_sincroniza_y_copia_lo_cancelado_en_comercial()
+    {
+        var ct = new EmpresaCt(Rfc, conComercial: true);
+        var uuid = Guid.NewGuid();
+        EmpresaCt.Sql(ct.Comercial!, "INSERT INTO dbo.\"admDocumentosModelo\" VALUES (4, 'Factura')");
+        EmpresaCt.Sql(ct.Comercial!, "INSERT INTO dbo.\"admDocumentos\" VALUES (7, 'A', 15, '2024-03-01', 1)");
+        EmpresaCt.Sql(ct.Comercial!, "INSERT INTO dbo.\"admFoliosDigitales\" VALUES (4, 7, @p0)", uuid.ToString().ToUpperInvariant());
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(Rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        e.Datos("contpaqi", "IniciarLectura");
+        Assert.Equal(0, Esperar(e).GetProperty("enAdd").GetInt32());
+
+        Assert.True(ContpaqiBridge.IntentarSincronizar());
+        Esperar(e);
+
+        Assert.Equal("Factura A-15|True", EmpresaCt.Valor(BaseDatos(e),
+            "SELECT \"Documento\" || '|' || CASE WHEN \"Cancelado\" THEN 'True' ELSE 'False' END FROM \"Contpaqi\".\"EstatusSistemas\" WHERE \"Uuid\" = @p0 AND \"Sistema\" = 'Comercial'", uuid));
+        var vuelta = e.Datos("contpaqi", "Estado").GetProperty("ultimaVuelta");
+        Assert.Equal("Falta que un administrador autorice mandar a CONTPAQi.", vuelta.GetProperty("detenida").GetString());
     }
 }

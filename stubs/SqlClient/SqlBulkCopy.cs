@@ -53,6 +53,7 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
                 {
                     var v = fila[mapas[i].SourceColumn];
                     if (v is null or DBNull) copia.WriteNull();
+                    else if (TiposNpgsql.TryGetValue(tipos[i], out var tipo)) copia.Write(Convertir(v, tipos[i]), tipo);
                     else copia.Write(Convertir(v, tipos[i]), tipos[i]);
                 }
             }
@@ -82,6 +83,16 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
             while (rd.Read()) tipos[rd.GetString(0)] = rd.GetString(1);
         return columnas.Select(c => tipos.TryGetValue(c, out var t) ? t : "text").ToList();
     }
+
+    /// <summary>Los tipos que Npgsql no reconoce por el nombre que da format_type.</summary>
+    private static readonly Dictionary<string, NpgsqlTypes.NpgsqlDbType> TiposNpgsql = new()
+    {
+        ["timestamp without time zone"] = NpgsqlTypes.NpgsqlDbType.Timestamp,
+        ["timestamp with time zone"] = NpgsqlTypes.NpgsqlDbType.TimestampTz,
+        ["time without time zone"] = NpgsqlTypes.NpgsqlDbType.Time,
+        ["character varying"] = NpgsqlTypes.NpgsqlDbType.Varchar,
+        ["double precision"] = NpgsqlTypes.NpgsqlDbType.Double,
+    };
 
     private static object Convertir(object v, string tipo) => tipo switch
     {
