@@ -194,9 +194,9 @@ public class GeneralDbContext: DbContext
       e.Property(x => x.Sal).HasMaxLength(32).IsRequired();
       e.HasIndex(x => x.Clave).IsUnique();
       // The database fills in true for rows inserted without these columns.
-      e.Property(x => x.VerIngresos).HasDefaultValue(true);
-      e.Property(x => x.VerPagos).HasDefaultValue(true);
-      e.Property(x => x.VerEgresos).HasDefaultValue(true);
+      e.Property(x => x.VerIngresos).HasDefaultValue(true).ValueGeneratedNever();
+      e.Property(x => x.VerPagos).HasDefaultValue(true).ValueGeneratedNever();
+      e.Property(x => x.VerEgresos).HasDefaultValue(true).ValueGeneratedNever();
       // Stored as a date only, so any time of day is lost on save.
       e.Property(x => x.VenceEl).HasColumnType("date");
       });
