@@ -166,4 +166,32 @@ public class ContpaqiPruebas
         var vuelta = e.Datos("contpaqi", "Estado").GetProperty("ultimaVuelta");
         Assert.Equal("Falta que un administrador autorice mandar a CONTPAQi.", vuelta.GetProperty("detenida").GetString());
     }
+
+    [Fact]
+    public void Con_contpaqi_en_otro_servidor_la_poliza_se_copia_al_espejo()
+    {
+        var ct = new EmpresaCt(Rfc);
+        Guid deLaPoliza = Guid.NewGuid(), deUnMovimiento = Guid.NewGuid();
+        ct.Poliza(deLaPoliza, deUnMovimiento);
+        using var e = new Escenario().Entrar();
+        // El mismo PostgreSQL con otro nombre: la instancia SQLEXPRESS que anuncia el SQL Server Browser.
+        e.Datos("app", "ProbarYGuardarConexion", Base.Servidor, "sa", "sa", true, @"localhost\SQLEXPRESS", "sa", "sa");
+        try
+        {
+            var id = e.Empresa(Rfc);
+            e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+            e.Datos("contpaqi", "IniciarLectura");
+            Esperar(e);
+
+            Assert.Equal("iniciada", e.Datos("contpaqi", "SincronizarAhora").GetString());
+            Esperar(e);
+
+            foreach (var uuid in new[] { deLaPoliza, deUnMovimiento })
+                Assert.Equal("Diario 25 · 03/2024", EmpresaCt.Valor(BaseDatos(e), "SELECT \"Texto\" FROM \"Contpaqi\".\"Polizas\" WHERE \"Uuid\" = @p0", uuid));
+        }
+        finally
+        {
+            ConfiguracionConexionSql.OlvidarContpaqi();
+        }
+    }
 }

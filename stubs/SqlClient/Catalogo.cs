@@ -263,10 +263,10 @@ CREATE OR REPLACE FUNCTION public.has_dbaccess(text) RETURNS integer STABLE LANG
 $f$ SELECT CASE WHEN datallowconn AND has_database_privilege(datname, 'CONNECT') THEN 1 ELSE 0 END FROM pg_database
     WHERE lower(datname) = lower(CASE WHEN lower($1) = 'master' THEN 'postgres' ELSE $1 END) $f$;
 -- CONVERT a texto: un GUID sale en mayúsculas y un bit como 1 o 0, como en SQL Server.
-CREATE OR REPLACE FUNCTION public._texto(anyelement) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT $1::text $f$;
+CREATE OR REPLACE FUNCTION public._texto(anyelement) RETURNS text IMMUTABLE LANGUAGE sql AS
+$f$ SELECT CASE WHEN pg_typeof($1) = 'boolean'::regtype THEN CASE WHEN $1::text = 'true' THEN '1' ELSE '0' END ELSE $1::text END $f$;
 CREATE OR REPLACE FUNCTION public._texto(text) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT $1 $f$;
 CREATE OR REPLACE FUNCTION public._texto(uuid) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT upper($1::text) $f$;
-CREATE OR REPLACE FUNCTION public._texto(boolean) RETURNS text IMMUTABLE LANGUAGE sql AS $f$ SELECT CASE WHEN $1 THEN '1' ELSE '0' END $f$;
 -- TRY_CONVERT: el texto en el tipo del segundo argumento, o NULL si no se puede.
 CREATE OR REPLACE FUNCTION public._intentar(texto text, tipo anyelement) RETURNS anyelement IMMUTABLE LANGUAGE plpgsql AS $f$
 BEGIN
