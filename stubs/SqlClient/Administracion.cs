@@ -2,7 +2,8 @@
 // PostgreSQL. BACKUP DATABASE escribe con pg_dump un respaldo en la ruta dada y lo anota en msdb;
 // RESTORE HEADERONLY/VERIFYONLY/FILELISTONLY lo leen con pg_restore y RESTORE DATABASE lo restaura;
 // ALTER DATABASE SET OFFLINE/ONLINE cierra o abre la base a conexiones; DBCC SHRINKFILE y
-// CHECKPOINT hacen VACUUM y CHECKPOINT.
+// CHECKPOINT hacen VACUUM y CHECKPOINT; ALTER TABLE/INDEX ... REBUILD reescribe la tabla (VACUUM FULL)
+// o el índice (REINDEX), con la compresión que más se le parece en PostgreSQL (ver Catalogo, sys.partitions).
 using System.Data;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
@@ -20,6 +21,8 @@ internal static class Administracion
     private static readonly Regex Lectura = new($@"^RESTORE\s+(?<que>HEADERONLY|VERIFYONLY|FILELISTONLY|LABELONLY)\s+FROM\s+DISK\s*=\s*(?<disco>{Valor})",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex Restauracion = new($@"^RESTORE\s+DATABASE\s+(?<base>{Nombre})\s+FROM\s+DISK\s*=\s*(?<disco>{Valor})(?<con>.*)$",
+        RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    private static readonly Regex Reconstruccion = new($@"^ALTER\s+(?<que>TABLE|INDEX)\s+(?<nombre>{Nombre}(?:\s*\.\s*{Nombre})*)(?:\s+ON\s+(?<tabla>{Nombre}(?:\s*\.\s*{Nombre})*))?\s+REBUILD\b(?<con>.*)$",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex Estado = new($@"^ALTER\s+DATABASE\s+(?<base>{Nombre})\s+SET\s+(?<estado>\w+)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
@@ -66,9 +69,20 @@ internal static class Administracion
             }
             return null;
         }
+        if (Reconstruccion.Match(texto) is { Success: true } x)
+        {
+            Reconstruir(cn.Interna, x.Groups["que"].Value.ToUpperInvariant() == "TABLE", Partes(cn.Interna, x.Groups["nombre"].Value),
+                x.Groups["tabla"].Success ? Partes(cn.Interna, x.Groups["tabla"].Value) : null,
+                Regex.Match(x.Groups["con"].Value, @"DATA_COMPRESSION\s*=\s*(\w+)", RegexOptions.IgnoreCase).Groups[1].Value.ToUpperInvariant(), espera);
+            return null;
+        }
         if (texto.StartsWith("DBCC", StringComparison.OrdinalIgnoreCase))
         {
-            if (Regex.IsMatch(texto, @"^DBCC\s+SHRINK(FILE|DATABASE)", RegexOptions.IgnoreCase)) Orden(cn.Interna, "VACUUM");
+            // El archivo de datos se achica con VACUUM (devuelve las páginas libres del final); el
+            // registro de PostgreSQL es del servidor: CHECKPOINT deja reciclar lo ya escrito.
+            if (Regex.Match(texto, @"^DBCC\s+SHRINK(FILE|DATABASE)\s*\(\s*(?<archivo>[^,)\s]+)", RegexOptions.IgnoreCase) is { Success: true } f)
+                Orden(cn.Interna, Convert.ToString(valor(TraductorTSql.Tokens(f.Groups["archivo"].Value)[0])) is { } archivo
+                    && (archivo == "2" || archivo.EndsWith("_log", StringComparison.OrdinalIgnoreCase)) ? "CHECKPOINT" : "VACUUM");
             return null;
         }
         if (texto.StartsWith("CHECKPOINT", StringComparison.OrdinalIgnoreCase))
@@ -77,6 +91,49 @@ internal static class Administracion
             return null;
         }
         throw new SqlException("Orden de administración no reconocida por el sustituto: " + texto, 102);
+    }
+
+    /// <summary>Es una orden ALTER TABLE/INDEX ... REBUILD.</summary>
+    public static bool EsReconstruccion(string texto) => Reconstruccion.IsMatch(texto);
+
+    /// <summary>Las partes de un nombre (esquema.tabla), cada una con su forma exacta en la base.</summary>
+    private static List<string> Partes(NpgsqlConnection cn, string nombre) =>
+        Regex.Matches(nombre, @"\[(?:[^\]]|\]\])+\]|""[^""]+""|[^\s.\[\]""]+").Cast<Match>()
+            .Select(m => NombreBase(m.Value)).Select(p => Catalogo.NombreReal(cn, p) ?? p).ToList();
+
+    /// <summary>
+    /// REBUILD: la tabla se reescribe entera (VACUUM FULL, que también rehace sus índices) y un índice
+    /// con REINDEX. DATA_COMPRESSION = PAGE o ROW deja comprimir las filas anchas de la tabla
+    /// (toast_tuple_target mínimo) o llenar las páginas del índice (fillfactor 100); NONE lo quita.
+    /// </summary>
+    private static void Reconstruir(NpgsqlConnection cn, bool tabla, List<string> nombre, List<string>? de, string compresion, int espera)
+    {
+        string Calificado(List<string> partes) => string.Join(".", partes.Select(Comillas));
+        var comprimir = compresion is "PAGE" or "ROW";
+        var ordenes = new List<string>();
+        if (tabla)
+        {
+            var t = Calificado(nombre);
+            if (comprimir) ordenes.Add($"ALTER TABLE {t} SET (toast_tuple_target = 128)");
+            else if (compresion == "NONE") ordenes.Add($"ALTER TABLE {t} RESET (toast_tuple_target)");
+            ordenes.Add($"VACUUM FULL {t}");
+        }
+        else if (nombre[nombre.Count - 1].Equals("ALL", StringComparison.OrdinalIgnoreCase) && de is not null)
+            ordenes.Add($"REINDEX TABLE {Calificado(de)}");
+        else
+        {
+            // El índice vive en el esquema de su tabla.
+            var indice = Calificado(de is { Count: > 1 } ? [de[de.Count - 2], nombre[nombre.Count - 1]] : nombre);
+            if (comprimir) ordenes.Add($"ALTER INDEX {indice} SET (fillfactor = 100)");
+            else if (compresion == "NONE") ordenes.Add($"ALTER INDEX {indice} RESET (fillfactor)");
+            ordenes.Add($"REINDEX INDEX {indice}");
+        }
+        foreach (var orden in ordenes)
+        {
+            using var cmd = new NpgsqlCommand(orden, cn) { CommandTimeout = espera };
+            try { cmd.ExecuteNonQuery(); }
+            catch (PostgresException ex) { throw SqlException.Desde(ex); }
+        }
     }
 
     /// <summary>Una ruta del servidor tal como la da el programa (con '\' de Windows), para este equipo.</summary>

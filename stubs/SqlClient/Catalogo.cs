@@ -9,7 +9,7 @@ namespace Microsoft.Data.SqlClient;
 internal static class Catalogo
 {
     /// <summary>Sube cuando cambia <see cref="Funciones"/>, para que cada base la instale de nuevo.</summary>
-    private const int Version = 2;
+    private const int Version = 3;
 
     private static readonly ConcurrentDictionary<string, bool> Preparadas = new();
     private static readonly ConcurrentDictionary<string, (HashSet<string> Exactos, Dictionary<string, string> SinMayusculas)> Nombres = new();
@@ -278,6 +278,38 @@ CREATE OR REPLACE VIEW sys.master_files AS
 CREATE OR REPLACE VIEW sys.database_files AS
     SELECT m.file_id, m.type, m.type_desc, m.name, m.physical_name, m.size
     FROM sys.master_files m WHERE m.database_id = (SELECT oid::int FROM pg_database WHERE datname = current_database());
+
+CREATE OR REPLACE FUNCTION public.quotename(text, text DEFAULT '[') RETURNS text IMMUTABLE LANGUAGE sql AS
+$f$ SELECT CASE WHEN $2 = '""' THEN '""' || replace($1, '""', '""""') || '""' ELSE '[' || replace($1, ']', ']]') || ']' END $f$;
+-- Páginas de 8 KB de un archivo de la base: el de datos es la base entera; el registro (WAL) es
+-- del servidor, no de una base, y no se le cuenta nada.
+CREATE OR REPLACE FUNCTION public.fileproperty(text, text) RETURNS integer STABLE LANGUAGE sql AS
+$f$ SELECT CASE WHEN lower($2) = 'spaceused' THEN CASE WHEN $1 = current_database() THEN (pg_database_size(current_database()) / 8192)::int
+    WHEN $1 = current_database() || '_log' THEN 0 END END $f$;
+
+-- Tablas e índices del usuario. La compresión de página de SQL Server es, aquí, comprimir las filas
+-- anchas (toast_tuple_target mínimo) de una tabla y llenar las páginas (fillfactor 100) de un
+-- índice: lo que deja ALTER TABLE/INDEX ... REBUILD WITH (DATA_COMPRESSION = PAGE).
+CREATE OR REPLACE VIEW sys.schemas AS
+    SELECT n.oid::int AS schema_id, n.nspname::text AS name FROM pg_namespace n
+    WHERE n.nspname NOT LIKE 'pg\_%' AND n.nspname NOT IN ('information_schema', 'sys');
+CREATE OR REPLACE VIEW sys.tables AS
+    SELECT c.oid::int AS object_id, c.relname::text AS name, s.schema_id, 0 AS is_ms_shipped
+    FROM pg_class c JOIN sys.schemas s ON s.schema_id = c.relnamespace::int WHERE c.relkind IN ('r', 'p');
+CREATE OR REPLACE VIEW sys.indexes AS
+    SELECT t.object_id, 0 AS index_id, NULL::text AS name, 0 AS type, 0 AS data_compression FROM sys.tables t
+    WHERE NOT EXISTS (SELECT 1 FROM pg_index x WHERE x.indrelid = t.object_id AND x.indisprimary)
+    UNION ALL
+    SELECT x.indrelid::int, CASE WHEN x.indisprimary THEN 1
+            ELSE 1 + row_number() OVER (PARTITION BY x.indrelid, x.indisprimary ORDER BY x.indexrelid)::int END,
+        i.relname::text, CASE WHEN x.indisprimary THEN 1 ELSE 2 END,
+        CASE WHEN 'fillfactor=100' = ANY (coalesce(i.reloptions, '{}')) THEN 2 ELSE 0 END
+    FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid JOIN sys.tables t ON t.object_id = x.indrelid::int;
+CREATE OR REPLACE VIEW sys.partitions AS
+    SELECT i.object_id, i.index_id, 1 AS partition_number, greatest(c.reltuples, 0)::bigint AS rows,
+        CASE WHEN i.index_id > 1 THEN i.data_compression
+             WHEN 'toast_tuple_target=128' = ANY (coalesce(c.reloptions, '{}')) THEN 2 ELSE 0 END AS data_compression
+    FROM sys.indexes i JOIN pg_class c ON c.oid = i.object_id;
 
 CREATE OR REPLACE FUNCTION public._sustituto_sql() RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT {version} $f$;
 ";

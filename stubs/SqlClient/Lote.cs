@@ -44,9 +44,54 @@ internal sealed class Lote
             _variables["@" + SqlParameterCollection.Nombre(p.ParameterName)] = new Variable(p.Value, p.TipoFijado ? p.NpgsqlDbType : null);
     }
 
+    /// <summary>Sugerencias de tabla con las que SQL Server retiene lo leído hasta el fin de la transacción.</summary>
+    private static readonly HashSet<string> Retienen = new(StringComparer.OrdinalIgnoreCase) { "UPDLOCK", "HOLDLOCK", "SERIALIZABLE", "XLOCK", "TABLOCKX" };
+
+    /// <summary>
+    /// Las tablas que se leen con WITH (UPDLOCK, HOLDLOCK...): "esquema.tabla" en minúsculas. PostgreSQL no
+    /// bloquea un rango de llaves que aún no existen; su equivalente es un candado de la transacción por tabla.
+    /// </summary>
+    private static List<string> Retenidas(List<Token> t)
+    {
+        var tablas = new List<string>();
+        for (int i = 0; i < t.Count; i++)
+        {
+            var a = TraductorTSql.Sig(t, i);
+            if (!t[i].Es("WITH") || a < 0 || !t[a].EsSimbolo("(")
+                || !t.GetRange(a, TraductorTSql.Cierre(t, a) - a).Any(x => x.Tipo == TipoToken.Palabra && Retienen.Contains(x.Texto))) continue;
+            // Un alias suelto tras el nombre (FROM t x WITH ...) se salta.
+            var j = TraductorTSql.Ant(t, i);
+            if (j >= 0 && TraductorTSql.Ant(t, j) is var k && k >= 0 && t[k].Tipo is TipoToken.Palabra or TipoToken.Identificador
+                && !t[k].Es("FROM") && !t[k].Es("JOIN") && !t[k].Es("UPDATE") && !t[k].Es("INTO")) j = t[k].Es("AS") ? TraductorTSql.Ant(t, k) : k;
+            var partes = new List<string>();
+            while (j >= 0 && t[j].Tipo is TipoToken.Palabra or TipoToken.Identificador)
+            {
+                partes.Insert(0, t[j].Texto.Trim('[', ']', '"').ToLowerInvariant());
+                var punto = TraductorTSql.Ant(t, j);
+                if (punto < 0 || !t[punto].EsSimbolo(".")) break;
+                j = TraductorTSql.Ant(t, punto);
+            }
+            if (partes.Count > 0) tablas.Add(string.Join(".", partes));
+        }
+        return tablas;
+    }
+
+    /// <summary>Toma, dentro de la transacción, el candado de cada tabla que la sentencia lee reteniéndola.</summary>
+    private void Retener(List<Token> sentencia)
+    {
+        if (_tx is null) return;
+        foreach (var tabla in Retenidas(sentencia))
+        {
+            using var candado = new NpgsqlCommand("SELECT pg_advisory_xact_lock(hashtextextended('tabla:' || @t, 0))", _cn.Interna, _tx.Interna) { CommandTimeout = _espera };
+            candado.Parameters.AddWithValue("t", tabla);
+            Correr(candado.ExecuteNonQuery);
+        }
+    }
+
     /// <summary>Si el texto necesita correr sentencia por sentencia.</summary>
     public static bool Necesita(List<Token> t)
     {
+        if (Retenidas(t).Count > 0) return true;
         int nivel = 0;
         for (int i = 0; i < t.Count; i++)
         {
@@ -61,7 +106,7 @@ internal sealed class Lote
                 if (x.Es("DECLARE") || x.Es("EXEC") || x.Es("EXECUTE") || x.Es("THROW") || x.Es("USE") || x.Es("BACKUP")
                     || x.Es("RESTORE") || x.Es("DBCC") || x.Es("CHECKPOINT") || x.Es("PRINT") || x.Es("WHILE")) return true;
                 if (x.Es("IF") && alInicio) return true;
-                if (x.Es("ALTER") && TraductorTSql.Sig(t, i) is var d && d >= 0 && t[d].Es("DATABASE")) return true;
+                if (x.Es("ALTER") && TraductorTSql.Sig(t, i) is var d && d >= 0 && (t[d].Es("DATABASE") || t.Any(y => y.Es("REBUILD")))) return true;
                 if (x.Es("SET") && alInicio) return true;
             }
         }
@@ -89,6 +134,7 @@ internal sealed class Lote
         {
             var inicio = i + 1;
             var fin = FinCondicion(t, inicio);
+            if (ejecutar) Retener(t.GetRange(inicio, fin - inicio));
             var cumple = ejecutar && Verdad(t.GetRange(inicio, fin - inicio));
             var sigue = Sentencia(t, Saltar(t, fin), ejecutar && cumple);
             var otra = Saltar(t, sigue);
@@ -183,6 +229,7 @@ internal sealed class Lote
     {
         var primero = s.First(x => x.Tipo is not (TipoToken.Espacio or TipoToken.Comentario));
         var texto = TraductorTSql.Texto(s).Trim();
+        Retener(s);
         switch (primero.Texto.ToUpperInvariant())
         {
             case "DECLARE":
@@ -208,7 +255,7 @@ internal sealed class Lote
                 Catalogo.Preparar(_cn);
                 return;
             case "BACKUP" or "RESTORE" or "DBCC" or "CHECKPOINT":
-            case "ALTER" when texto.StartsWith("ALTER DATABASE", StringComparison.OrdinalIgnoreCase):
+            case "ALTER" when texto.StartsWith("ALTER DATABASE", StringComparison.OrdinalIgnoreCase) || Administracion.EsReconstruccion(texto):
                 var tabla = Administracion.Ejecutar(_cn, texto, Valor, _espera);
                 if (tabla is not null) Resultados.Add(tabla);
                 else _filas = 0;

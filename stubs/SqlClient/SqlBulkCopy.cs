@@ -53,6 +53,7 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
                 {
                     var v = fila[mapas[i].SourceColumn];
                     if (v is null or DBNull) copia.WriteNull();
+                    else if (TiposNpgsql.TryGetValue(tipos[i], out var tipo)) copia.Write(Convertir(v, tipos[i]), tipo);
                     else copia.Write(Convertir(v, tipos[i]), tipos[i]);
                 }
             }
@@ -82,6 +83,17 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
             while (rd.Read()) tipos[rd.GetString(0)] = rd.GetString(1);
         return columnas.Select(c => tipos.TryGetValue(c, out var t) ? t : "text").ToList();
     }
+
+    /// <summary>Los tipos como los nombra format_type, para Npgsql (no los reconoce todos por ese nombre).</summary>
+    private static readonly Dictionary<string, NpgsqlTypes.NpgsqlDbType> TiposNpgsql = new()
+    {
+        ["timestamp without time zone"] = NpgsqlTypes.NpgsqlDbType.Timestamp, ["timestamp with time zone"] = NpgsqlTypes.NpgsqlDbType.TimestampTz,
+        ["date"] = NpgsqlTypes.NpgsqlDbType.Date, ["integer"] = NpgsqlTypes.NpgsqlDbType.Integer, ["bigint"] = NpgsqlTypes.NpgsqlDbType.Bigint,
+        ["smallint"] = NpgsqlTypes.NpgsqlDbType.Smallint, ["numeric"] = NpgsqlTypes.NpgsqlDbType.Numeric, ["boolean"] = NpgsqlTypes.NpgsqlDbType.Boolean,
+        ["uuid"] = NpgsqlTypes.NpgsqlDbType.Uuid, ["text"] = NpgsqlTypes.NpgsqlDbType.Text, ["character varying"] = NpgsqlTypes.NpgsqlDbType.Varchar,
+        ["character"] = NpgsqlTypes.NpgsqlDbType.Char, ["bytea"] = NpgsqlTypes.NpgsqlDbType.Bytea, ["double precision"] = NpgsqlTypes.NpgsqlDbType.Double,
+        ["real"] = NpgsqlTypes.NpgsqlDbType.Real,
+    };
 
     private static object Convertir(object v, string tipo) => tipo switch
     {

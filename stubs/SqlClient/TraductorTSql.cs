@@ -270,6 +270,18 @@ internal static partial class TraductorTSql
                         if (!Es(t, Sig(t, c), "OVER")) t[c].Texto = ")::int";
                         break;
                     }
+                case "SUM" when llamada:
+                    {
+                        // SUM de enteros da en T-SQL el mismo tipo (int de los chicos); PostgreSQL sube un
+                        // grado (bigint, numeric). Se nota cuando se suma un CAST a entero.
+                        var c = Cierre(t, a);
+                        var dentro = Sig(t, a);
+                        if (!Es(t, dentro, "CAST") || !EsSimbolo(t, Sig(t, dentro), "(") || Sig(t, Cierre(t, Sig(t, dentro))) != c) break;
+                        var tipo = t.GetRange(dentro, c - dentro).LastOrDefault(y => y.Tipo == TipoToken.Palabra)?.Texto.ToLowerInvariant();
+                        if (tipo is "int" or "smallint" or "tinyint") t[c].Texto = ")::int";
+                        else if (tipo == "bigint") t[c].Texto = ")::bigint";
+                        break;
+                    }
                 case "CAST" when llamada:
                     {
                         // El tipo va después del AS del nivel del paréntesis.
