@@ -84,14 +84,15 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
         return columnas.Select(c => tipos.TryGetValue(c, out var t) ? t : "text").ToList();
     }
 
-    /// <summary>Los tipos que Npgsql no reconoce por el nombre que da format_type.</summary>
+    /// <summary>Los tipos como los nombra format_type, para Npgsql (no los reconoce todos por ese nombre).</summary>
     private static readonly Dictionary<string, NpgsqlTypes.NpgsqlDbType> TiposNpgsql = new()
     {
-        ["timestamp without time zone"] = NpgsqlTypes.NpgsqlDbType.Timestamp,
-        ["timestamp with time zone"] = NpgsqlTypes.NpgsqlDbType.TimestampTz,
-        ["time without time zone"] = NpgsqlTypes.NpgsqlDbType.Time,
-        ["character varying"] = NpgsqlTypes.NpgsqlDbType.Varchar,
-        ["double precision"] = NpgsqlTypes.NpgsqlDbType.Double,
+        ["timestamp without time zone"] = NpgsqlTypes.NpgsqlDbType.Timestamp, ["timestamp with time zone"] = NpgsqlTypes.NpgsqlDbType.TimestampTz,
+        ["date"] = NpgsqlTypes.NpgsqlDbType.Date, ["integer"] = NpgsqlTypes.NpgsqlDbType.Integer, ["bigint"] = NpgsqlTypes.NpgsqlDbType.Bigint,
+        ["smallint"] = NpgsqlTypes.NpgsqlDbType.Smallint, ["numeric"] = NpgsqlTypes.NpgsqlDbType.Numeric, ["boolean"] = NpgsqlTypes.NpgsqlDbType.Boolean,
+        ["uuid"] = NpgsqlTypes.NpgsqlDbType.Uuid, ["text"] = NpgsqlTypes.NpgsqlDbType.Text, ["character varying"] = NpgsqlTypes.NpgsqlDbType.Varchar,
+        ["character"] = NpgsqlTypes.NpgsqlDbType.Char, ["bytea"] = NpgsqlTypes.NpgsqlDbType.Bytea, ["double precision"] = NpgsqlTypes.NpgsqlDbType.Double,
+        ["real"] = NpgsqlTypes.NpgsqlDbType.Real,
     };
 
     private static object Convertir(object v, string tipo) => tipo switch
