@@ -102,20 +102,6 @@ public class ContpaqiPruebas
         Assert.Equal("En uso", Lista(e.Datos("contpaqi", "Adds").GetProperty("adds")).Single(a => a.GetProperty("guid").GetGuid() == ct.Add).GetProperty("estado").GetString());
     }
 
-    /// <summary>Espera a que termine la tarea de CONTPAQi; falla con su error.</summary>
-    private static JsonElement Esperar(Escenario e)
-    {
-        for (var t = 0; t < 600; t++, Thread.Sleep(100))
-            if (e.Datos("contpaqi", "Avance") is { ValueKind: JsonValueKind.Object } foto && foto.GetProperty("terminado").GetBoolean())
-            {
-                e.Datos("contpaqi", "Olvidar");
-                return foto.GetProperty("error").ValueKind == JsonValueKind.String
-                    ? throw new InvalidOperationException(foto.GetProperty("error").GetString())
-                    : foto.GetProperty("resultado");
-            }
-        throw new TimeoutException();
-    }
-
     private static string BaseDatos(Escenario e) => e.Datos("empresas", "Activa").GetProperty("baseDatos").GetString()!;
 
     [Fact]
@@ -139,7 +125,7 @@ public class ContpaqiPruebas
             e.Datos("contpaqi", "Cancelar");
         }
 
-        Assert.Throws<InvalidOperationException>(() => Esperar(e));
+        Assert.Throws<InvalidOperationException>(() => e.Terminar("contpaqi"));
         Assert.Equal(JsonValueKind.Null, e.Datos("contpaqi", "Avance").ValueKind);
         Assert.True(e.Datos("contpaqi", "Estado").GetProperty("envios")[0].GetProperty("lecturaPendiente").GetBoolean());
     }
@@ -156,10 +142,10 @@ public class ContpaqiPruebas
         var id = e.Empresa(Rfc);
         e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
         e.Datos("contpaqi", "IniciarLectura");
-        Assert.Equal(0, Esperar(e).GetProperty("enAdd").GetInt32());
+        Assert.Equal(0, e.Terminar("contpaqi").GetProperty("enAdd").GetInt32());
 
         Assert.True(ContpaqiBridge.IntentarSincronizar());
-        Esperar(e);
+        e.Terminar("contpaqi");
 
         Assert.Equal("Factura A-15|True", EmpresaCt.Valor(BaseDatos(e),
             "SELECT \"Documento\" || '|' || CASE WHEN \"Cancelado\" THEN 'True' ELSE 'False' END FROM \"Contpaqi\".\"EstatusSistemas\" WHERE \"Uuid\" = @p0 AND \"Sistema\" = 'Comercial'", uuid));
@@ -181,10 +167,10 @@ public class ContpaqiPruebas
             var id = e.Empresa(Rfc);
             e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
             e.Datos("contpaqi", "IniciarLectura");
-            Esperar(e);
+            e.Terminar("contpaqi");
 
             Assert.Equal("iniciada", e.Datos("contpaqi", "SincronizarAhora").GetString());
-            Esperar(e);
+            e.Terminar("contpaqi");
 
             foreach (var uuid in new[] { deLaPoliza, deUnMovimiento })
                 Assert.Equal("Diario 25 · 03/2024", EmpresaCt.Valor(BaseDatos(e), "SELECT \"Texto\" FROM \"Contpaqi\".\"Polizas\" WHERE \"Uuid\" = @p0", uuid));
@@ -193,5 +179,33 @@ public class ContpaqiPruebas
         {
             ConfiguracionConexionSql.OlvidarContpaqi();
         }
+    }
+
+    /// <summary>Las columnas pedidas de la consulta de documentos (facturas emitidas), renglón por UUID.</summary>
+    private static Dictionary<Guid, List<string?>> Documentos(Escenario e, params string[] columnas) =>
+        Lista(e.Datos("documentos", "Consultar", JsonSerializer.Serialize(new { vista = "Facturas", emitido = true, columnas, pagina = 0, tamanoPagina = 50 }))
+                .GetProperty("filas"))
+            .ToDictionary(f => f[0].GetGuid(), f => f.EnumerateArray().Skip(1).Select(c => c.ValueKind == JsonValueKind.Null ? null : c.ToString()).ToList());
+
+    [Fact]
+    public void Leer_trae_los_xml_del_add_y_la_consulta_muestra_su_poliza()
+    {
+        const string rfc = "CPL010101AAA";
+        var ct = new EmpresaCt(rfc);
+        var factura = Cfdis.Sellar(Cfdis.Factura(rfc, "CLI010101AAA", 1000m, new DateTime(2024, 3, 1)));
+        ct.Documento(factura.Uuid, new DateTime(2024, 3, 1), factura.Xml);
+        ct.Poliza(factura.Uuid, Guid.NewGuid());
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        e.Datos("contpaqi", "ConfigurarLectura", id, ct.Enlace, true, "");
+
+        e.Datos("contpaqi", "IniciarLectura");
+        var r = e.Terminar("contpaqi");
+
+        Assert.Equal((1, 1), (r.GetProperty("enAdd").GetInt32(), r.GetProperty("nuevos").GetInt32()));
+        Assert.False(e.Datos("contpaqi", "Estado").GetProperty("hayProblema").GetBoolean());
+        // CONTPAQi en el mismo servidor: la póliza se lee de su base de Contabilidad (nombres de tres partes).
+        Assert.Equal(new[] { "Sí" }, Documentos(e, "Contabilizado")[factura.Uuid]);
     }
 }
