@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Core.Contpaqi;
 using Core.Storage;
 using UI.Bridge;
 using Xunit;
@@ -135,9 +136,7 @@ public class ContpaqiPruebas
     {
         var ct = new EmpresaCt(Rfc, conComercial: true);
         var uuid = Guid.NewGuid();
-        EmpresaCt.Sql(ct.Comercial!, "INSERT INTO dbo.\"admDocumentosModelo\" VALUES (4, 'Factura')");
-        EmpresaCt.Sql(ct.Comercial!, "INSERT INTO dbo.\"admDocumentos\" VALUES (7, 'A', 15, '2024-03-01', 1)");
-        EmpresaCt.Sql(ct.Comercial!, "INSERT INTO dbo.\"admFoliosDigitales\" VALUES (4, 7, @p0)", uuid.ToString().ToUpperInvariant());
+        ct.TimbradaEnComercial(uuid, cancelada: true);
         using var e = new Escenario().Entrar();
         var id = e.Empresa(Rfc);
         e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
@@ -207,5 +206,132 @@ public class ContpaqiPruebas
         Assert.False(e.Datos("contpaqi", "Estado").GetProperty("hayProblema").GetBoolean());
         // CONTPAQi en el mismo servidor: la póliza se lee de su base de Contabilidad (nombres de tres partes).
         Assert.Equal(new[] { "Sí" }, Documentos(e, "Contabilizado")[factura.Uuid]);
+    }
+
+    /// <summary>
+    /// Una empresa con dos ADD: del primero se lee una factura (así entra a la empresa sin esperar al SAT) y al segundo
+    /// se manda lo que le falte. Da el UUID de la factura.
+    /// </summary>
+    private static Guid DosAdd(Escenario e, string rfc, EmpresaCt origen, EmpresaCt destino)
+    {
+        var factura = Cfdis.Sellar(Cfdis.Factura(rfc, "CLI010101AAA", 1000m, new DateTime(2024, 3, 1)));
+        origen.Documento(factura.Uuid, new DateTime(2024, 3, 1), factura.Xml);
+        var id = e.Empresa(rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { origen.Enlace, destino.Enlace }));
+        e.Datos("contpaqi", "ConfigurarLectura", id, origen.Enlace, true, "");
+        e.Datos("contpaqi", "IniciarLectura");
+        e.Terminar("contpaqi");
+        e.Datos("contpaqi", "ConfigurarEnvio", id, destino.Enlace, true, "todo");
+        return factura.Uuid;
+    }
+
+    /// <summary>Manda a CONTPAQi por la página; da el resumen del envío al segundo enlace.</summary>
+    private static JsonElement Mandar(Escenario e, string metodo = "IniciarEnvio", params object[] argumentos)
+    {
+        e.Datos("contpaqi", metodo, argumentos);
+        return e.Terminar("contpaqi")[1];
+    }
+
+    private static object? EnAdd(EmpresaCt ct, Guid uuid) =>
+        EmpresaCt.Valor(ct.Metadata, "SELECT count(*) FROM dbo.\"Comprobante\" WHERE \"UUID\" = @p0", uuid);
+
+    [Fact]
+    public void Una_factura_se_manda_al_add_una_vez_y_no_otra()
+    {
+        const string rfc = "CPE010101AAA";
+        EmpresaCt origen = new(rfc), destino = new(rfc);
+        using var e = new Escenario().Entrar();
+        var uuid = DosAdd(e, rfc, origen, destino);
+
+        var primero = Mandar(e);
+
+        Assert.Equal(1, primero.GetProperty("enviados").GetInt32());
+        Assert.Contains(destino.Metadata, primero.GetProperty("respaldo").GetString());
+        Assert.Equal(1L, EnAdd(destino, uuid));
+        // El ADD guarda el XML en gzip y Base-64: al leerlo de vuelta es el mismo.
+        var contenido = Convert.FromBase64String((string)EmpresaCt.Valor(destino.Contenido, "SELECT \"Content\" FROM dbo.\"DocumentContent\"")!);
+        using (var gz = new System.IO.Compression.GZipStream(new MemoryStream(contenido), System.IO.Compression.CompressionMode.Decompress))
+        using (var xml = new MemoryStream())
+        {
+            gz.CopyTo(xml);
+            Assert.Equal(uuid, Core.Cfdi.LectorCfdi.Leer(xml.ToArray()).Uuid);
+        }
+
+        var segundo = Mandar(e);
+
+        Assert.Equal((0, 0), (segundo.GetProperty("pendientes").GetInt32(), segundo.GetProperty("enviados").GetInt32()));
+        Assert.Equal(1L, EnAdd(destino, uuid));
+    }
+
+    [Fact]
+    public void Lo_que_el_add_rechaza_se_reintenta()
+    {
+        const string rfc = "CPR010101AAA";
+        EmpresaCt origen = new(rfc), destino = new(rfc);
+        using var e = new Escenario().Entrar();
+        var uuid = DosAdd(e, rfc, origen, destino);
+        EmpresaCt.Sql(destino.Contenido, "ALTER TABLE dbo.\"DocumentContent\" RENAME TO \"Apartado\"");
+
+        Assert.Equal(1, Mandar(e).GetProperty("noEntraron").GetInt32());
+        var papelera = e.Datos("contpaqi", "Estado").GetProperty("papelera")[0];
+        Assert.Equal((uuid, "Rechazado"), (papelera.GetProperty("uuid").GetGuid(), papelera.GetProperty("resultado").GetString()));
+        Assert.Equal(0L, EnAdd(destino, uuid));
+
+        EmpresaCt.Sql(destino.Contenido, "ALTER TABLE dbo.\"Apartado\" RENAME TO \"DocumentContent\"");
+        e.Datos("contpaqi", "ReintentarRechazados");
+
+        Assert.Equal(1, e.Terminar("contpaqi")[1].GetProperty("enviados").GetInt32());
+        Assert.Equal(1L, EnAdd(destino, uuid));
+    }
+
+    [Fact]
+    public void Lo_que_timbro_comercial_se_retiene_hasta_mandarlo_de_todos_modos()
+    {
+        const string rfc = "CPM010101AAA";
+        EmpresaCt origen = new(rfc), destino = new(rfc, conComercial: true);
+        using var e = new Escenario().Entrar();
+        var uuid = DosAdd(e, rfc, origen, destino);
+        destino.TimbradaEnComercial(uuid, cancelada: false);
+
+        Assert.Equal(1, Mandar(e).GetProperty("retenidos").GetInt32());
+        var retenido = e.Datos("contpaqi", "Estado").GetProperty("papelera")[0];
+        Assert.StartsWith("Comercial lo timbró (Factura A-15", retenido.GetProperty("detalle").GetString());
+
+        var envio = Mandar(e, "MandarDeTodosModos", destino.Add.ToString(), JsonSerializer.Serialize(new[] { uuid }));
+
+        Assert.Equal((1, 0), (envio.GetProperty("enviados").GetInt32(), envio.GetProperty("retenidos").GetInt32()));
+        Assert.Equal(1L, EnAdd(destino, uuid));
+    }
+
+    [Fact]
+    public void La_nomina_en_un_add_solo_de_comercial_va_a_la_papelera_y_la_baja_masiva_se_resuelve()
+    {
+        const string rfc = "CPN010101AAA";
+        var ct = new EmpresaCt(rfc, conComercial: true, conContabilidad: false);
+        var carpeta = Cfdis.Carpeta();
+        var recibos = Enumerable.Range(0, SincronizacionAdd.UmbralPapeleraMasiva)
+            .Select(i => Cfdis.Sellar(Cfdis.Nomina(rfc, $"EMPL0101{i + 10:00}AB1", 5000m, 500m, new DateTime(2024, 3, 15)))).ToList();
+        for (var i = 0; i < recibos.Count; i++) recibos[i].En(carpeta, $"n{i}.xml");
+        EmpresaCt.Nominas(rfc, recibos.Select(r => r.Uuid));
+        using var e = new Escenario().Entrar();
+        var id = e.Empresa(rfc);
+        e.Cargar(carpeta);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        e.Datos("contpaqi", "IniciarLectura");
+        e.Terminar("contpaqi");
+        e.Datos("contpaqi", "ConfigurarEnvio", id, ct.Enlace, true, "todo");
+        e.Datos("contpaqi", "IniciarEnvio");
+        e.Terminar("contpaqi");
+
+        var estado = e.Datos("contpaqi", "Estado");
+        Assert.Equal(recibos.Count, estado.GetProperty("envios")[0].GetProperty("papeleraMasiva").GetInt32());
+        Assert.Equal(recibos.Count, estado.GetProperty("papelera").GetArrayLength());
+
+        Assert.Equal(0, e.Datos("contpaqi", "ResolverPapeleraMasiva", ct.Enlace, false).GetInt32());
+
+        estado = e.Datos("contpaqi", "Estado");
+        Assert.Equal(JsonValueKind.Null, estado.GetProperty("envios")[0].GetProperty("papeleraMasiva").ValueKind);
+        Assert.Equal(recibos.Count, estado.GetProperty("papelera").GetArrayLength());
+        Assert.Equal(0L, EnAdd(ct, recibos[0].Uuid));
     }
 }

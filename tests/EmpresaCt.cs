@@ -17,17 +17,20 @@ public sealed class EmpresaCt
     public string Metadata => ContpaqiSustituto.Metadata(Add);
     public string Contenido => ContpaqiSustituto.Contenido(Add);
 
-    public EmpresaCt(string rfc, bool conComercial = false)
+    public EmpresaCt(string rfc, bool conComercial = false, bool conContabilidad = true)
     {
         var sufijo = Guid.NewGuid().ToString("N").Substring(0, 8);
         Ct = "ct" + rfc + "_" + sufijo;
         Comercial = conComercial ? "adCom" + sufijo : null;
-        ContpaqiSustituto.Crear(Ct, Comercial, add: Add);
-        Sql(Ct, "INSERT INTO dbo.\"Parametros\" VALUES (@p0, @p1, @p2)", rfc, Add, GuidEmpresa);
-        Sql("GeneralesSQL", "INSERT INTO dbo.\"ListaEmpresas\" VALUES (@p0, @p1)", "Empresa " + rfc, Ct);
+        ContpaqiSustituto.Crear(conContabilidad ? Ct : null, Comercial, add: Add);
         Sql("DB_Directory", "INSERT INTO dbo.\"DatabaseDirectory\" VALUES (@p0, '', @p1, @p2, @p3, @p4, NULL, NULL)",
             Add, "Empresa " + rfc, rfc, Metadata, Contenido);
-        Sql("DB_Directory", "INSERT INTO dbo.\"Owners\" VALUES (@p0, @p1, 'CONTABILIDAD')", GuidEmpresa, Add);
+        if (conContabilidad)
+        {
+            Sql(Ct, "INSERT INTO dbo.\"Parametros\" VALUES (@p0, @p1, @p2)", rfc, Add, GuidEmpresa);
+            Sql("GeneralesSQL", "INSERT INTO dbo.\"ListaEmpresas\" VALUES (@p0, @p1)", "Empresa " + rfc, Ct);
+            Sql("DB_Directory", "INSERT INTO dbo.\"Owners\" VALUES (@p0, @p1, 'CONTABILIDAD')", GuidEmpresa, Add);
+        }
         if (Comercial is not null)
         {
             var guidComercial = Guid.NewGuid();
@@ -35,7 +38,28 @@ public sealed class EmpresaCt
                 "Comercial " + rfc, @"C:\Compac\Empresas\" + Comercial + @"\");
             Sql(Comercial, "INSERT INTO dbo.\"admParametros\" VALUES (@p0, @p1, @p2)", rfc, Add.ToString(), guidComercial.ToString());
             Sql("DB_Directory", "INSERT INTO dbo.\"Owners\" VALUES (@p0, @p1, 'COMERCIAL')", guidComercial, Add);
+            Sql(Comercial, "INSERT INTO dbo.\"admDocumentosModelo\" VALUES (4, 'Factura')");
         }
+        SincronizacionAdd.OlvidarCatalogos();
+    }
+
+    /// <summary>Una factura que timbró Comercial (serie A, folio 15), cancelada o no.</summary>
+    public void TimbradaEnComercial(Guid uuid, bool cancelada)
+    {
+        Sql(Comercial!, "INSERT INTO dbo.\"admDocumentos\" VALUES (7, 'A', 15, '2024-03-01', @p0)", cancelada ? 1 : 0);
+        Sql(Comercial!, "INSERT INTO dbo.\"admFoliosDigitales\" VALUES (4, 7, @p0)", uuid.ToString().ToUpperInvariant());
+    }
+
+    /// <summary>Una empresa de Nóminas del RFC (su RFC en tres partes, como lo guarda Nóminas) con esos recibos timbrados.</summary>
+    public static void Nominas(string rfc, IEnumerable<Guid> recibos)
+    {
+        var nombre = "nom" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        ContpaqiSustituto.Crear(nominas: nombre);
+        Sql("nomGenerales", "INSERT INTO dbo.\"NOM10000\" VALUES ((SELECT count(*) + 2 FROM dbo.\"NOM10000\"), @p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+            "Nóminas " + rfc, nombre, Guid.NewGuid().ToString(), rfc[..^9], DateTime.ParseExact(rfc[^9..^3], "yyMMdd", null), rfc[^3..], Guid.NewGuid().ToString());
+        var id = 1;
+        foreach (var uuid in recibos)
+            Sql(nombre, "INSERT INTO dbo.\"nom10043\" VALUES (@p0, @p1, 1, '2024-03-15')", id++, uuid.ToString().ToUpperInvariant());
         SincronizacionAdd.OlvidarCatalogos();
     }
 

@@ -79,16 +79,18 @@ internal static class Catalogo
 
     /// <summary>
     /// Deja listo, en la base de <paramref name="cn"/>, el esquema local "base.esquema" con las tablas
-    /// de otra base del mismo servidor (postgres_fdw). Null si no existe esa base.
+    /// de otra base del mismo servidor (postgres_fdw). Null si no existe esa base. Se vuelve a importar si
+    /// falta ahí <paramref name="tabla"/>: la importación se deshizo con la transacción en que se hizo, o la
+    /// tabla es posterior a ella.
     /// </summary>
-    public static string? Remoto(NpgsqlConnection cn, string baseDatos, string esquema, bool renovar = false)
+    public static string? Remoto(NpgsqlConnection cn, string baseDatos, string esquema, string? tabla = null, bool renovar = false)
     {
         var real = BaseReal(cn, baseDatos);
         if (real is null) return null;
         if (real == cn.Database) return "";
         var local = $"{real}.{esquema}";
         var clave = $"{Clave(cn)}|{local}|{real}";
-        if (!renovar && Importados.ContainsKey(clave)) return local;
+        if (!renovar && Importados.ContainsKey(clave) && Importada(cn, local, tabla)) return local;
         lock (Importados)
         {
             var servidor = "sql_" + real;
@@ -112,6 +114,16 @@ IMPORT FOREIGN SCHEMA {TraductorTSql.Comillas(esquema)} FROM SERVER {TraductorTS
             Invalidar(cn);
         }
         return local;
+    }
+
+    /// <summary>Si el esquema local tiene la tabla (o, sin tabla, si existe).</summary>
+    private static bool Importada(NpgsqlConnection cn, string local, string? tabla)
+    {
+        using var cmd = new NpgsqlCommand("SELECT EXISTS (SELECT 1 FROM pg_namespace n LEFT JOIN pg_class c ON c.relnamespace = n.oid " +
+            "AND lower(c.relname) = lower(@t) WHERE n.nspname = @e AND (@t = '' OR c.oid IS NOT NULL))", cn);
+        cmd.Parameters.AddWithValue("e", local);
+        cmd.Parameters.AddWithValue("t", tabla ?? "");
+        return (bool)cmd.ExecuteScalar()!;
     }
 
     /// <summary>El nombre exacto de una base del servidor (master es la de sistema), o null.</summary>
@@ -336,5 +348,5 @@ CREATE OR REPLACE FUNCTION public._sustituto_sql() RETURNS integer IMMUTABLE LAN
 internal sealed class BaseDe(NpgsqlConnection cn) : IBase
 {
     public string? NombreReal(string nombre) => Catalogo.NombreReal(cn, nombre);
-    public string? Remoto(string baseDatos, string esquema) => Catalogo.Remoto(cn, baseDatos, esquema);
+    public string? Remoto(string baseDatos, string esquema, string tabla) => Catalogo.Remoto(cn, baseDatos, esquema, tabla);
 }

@@ -24,9 +24,9 @@ internal interface IBase
     /// <summary>El nombre exacto de un esquema, tabla o columna de la base, o null.</summary>
     string? NombreReal(string nombre);
 
-    /// <summary>El esquema local (ya listo) por el que se llega a <paramref name="esquema"/> de otra base;
-    /// "" si la base es esta misma; null si no hay una base con ese nombre.</summary>
-    string? Remoto(string baseDatos, string esquema);
+    /// <summary>El esquema local (ya listo, con <paramref name="tabla"/> si la hay allá) por el que se llega a
+    /// <paramref name="esquema"/> de otra base; "" si la base es esta misma; null si no hay una base con ese nombre.</summary>
+    string? Remoto(string baseDatos, string esquema, string tabla);
 }
 
 internal static partial class TraductorTSql
@@ -457,7 +457,7 @@ internal static partial class TraductorTSql
             }
             else continue;
             if (EsSimbolo(t, tabla + 1, "(")) continue;
-            var local = b.Remoto(Limpio(t[i]), esquema);
+            var local = b.Remoto(Limpio(t[i]), esquema, Limpio(t[tabla]));
             if (local is null) continue;
             if (local == "")
             {
