@@ -153,18 +153,22 @@ public class ContpaqiPruebas
     }
 
     [Fact]
-    public void Con_contpaqi_en_otro_servidor_la_poliza_se_copia_al_espejo()
+    public void Con_contpaqi_en_otro_servidor_la_poliza_se_copia_al_espejo_y_la_consulta_la_muestra()
     {
-        var ct = new EmpresaCt(Rfc);
-        Guid deLaPoliza = Guid.NewGuid(), deUnMovimiento = Guid.NewGuid();
+        const string rfc = "CPS010101AAA";
+        var ct = new EmpresaCt(rfc);
+        var factura = Cfdis.Sellar(Cfdis.Factura(rfc, "CLI010101AAA", 1000m, new DateTime(2024, 3, 1)));
+        ct.Documento(factura.Uuid, new DateTime(2024, 3, 1), factura.Xml);
+        Guid deLaPoliza = factura.Uuid, deUnMovimiento = Guid.NewGuid();
         ct.Poliza(deLaPoliza, deUnMovimiento);
         using var e = new Escenario().Entrar();
         // El mismo PostgreSQL con otro nombre: la instancia SQLEXPRESS que anuncia el SQL Server Browser.
         e.Datos("app", "ProbarYGuardarConexion", Base.Servidor, "sa", "sa", true, @"localhost\SQLEXPRESS", "sa", "sa");
         try
         {
-            var id = e.Empresa(Rfc);
+            var id = e.Empresa(rfc);
             e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+            e.Datos("contpaqi", "ConfigurarLectura", id, ct.Enlace, true, "");
             e.Datos("contpaqi", "IniciarLectura");
             e.Terminar("contpaqi");
 
@@ -173,6 +177,8 @@ public class ContpaqiPruebas
 
             foreach (var uuid in new[] { deLaPoliza, deUnMovimiento })
                 Assert.Equal("Diario 25 · 03/2024", EmpresaCt.Valor(BaseDatos(e), "SELECT \"Texto\" FROM \"Contpaqi\".\"Polizas\" WHERE \"Uuid\" = @p0", uuid));
+            // La consulta de documentos lee la póliza del espejo.
+            Assert.Equal(new[] { "Sí" }, Documentos(e, "Contabilizado")[factura.Uuid]);
         }
         finally
         {
@@ -274,7 +280,8 @@ public class ContpaqiPruebas
 
         Assert.Equal(1, Mandar(e).GetProperty("noEntraron").GetInt32());
         var papelera = e.Datos("contpaqi", "Estado").GetProperty("papelera")[0];
-        Assert.Equal((uuid, "Rechazado"), (papelera.GetProperty("uuid").GetGuid(), papelera.GetProperty("resultado").GetString()));
+        Assert.Equal((uuid, "Rechazado", true), (papelera.GetProperty("uuid").GetGuid(), papelera.GetProperty("resultado").GetString(),
+            papelera.GetProperty("emitido").GetBoolean()));
         Assert.Equal(0L, EnAdd(destino, uuid));
 
         EmpresaCt.Sql(destino.Contenido, "ALTER TABLE dbo.\"Apartado\" RENAME TO \"DocumentContent\"");
@@ -282,6 +289,24 @@ public class ContpaqiPruebas
 
         Assert.Equal(1, e.Terminar("contpaqi")[1].GetProperty("enviados").GetInt32());
         Assert.Equal(1L, EnAdd(destino, uuid));
+    }
+
+    [Fact]
+    public void Un_documento_del_add_sin_su_xml_se_repara()
+    {
+        const string rfc = "CPX010101AAA";
+        EmpresaCt origen = new(rfc), destino = new(rfc);
+        using var e = new Escenario().Entrar();
+        var uuid = DosAdd(e, rfc, origen, destino);
+        // CONTPAQi ya tiene el comprobante pero perdió su XML.
+        var documento = Guid.NewGuid();
+        EmpresaCt.Sql(destino.Metadata, "INSERT INTO dbo.\"Documento\" VALUES (@p0, 'CFDI', NULL)", documento);
+        EmpresaCt.Sql(destino.Metadata, "INSERT INTO dbo.\"Comprobante\" (\"GuidDocument\", \"UUID\") VALUES (@p0, @p1)", documento, uuid);
+
+        var envio = Mandar(e);
+
+        Assert.Equal((0, 1), (envio.GetProperty("enviados").GetInt32(), envio.GetProperty("relacionadosCorregidos").GetInt32()));
+        Assert.Equal(1L, EmpresaCt.Valor(destino.Contenido, "SELECT count(*) FROM dbo.\"DocumentContent\" WHERE \"GuidDocument\" = @p0", documento));
     }
 
     [Fact]
