@@ -5,8 +5,8 @@ namespace ServidorSat;
 
 /// <summary>
 /// ConsultaCFDIService: el estatus de un CFDI por su expresión impresa (re, rr, tt, id, fe). Lo encuentra si el UUID
-/// está en la carpeta y el emisor, el receptor, el total y el final del sello cuadran; vigente o cancelado según
-/// cancelados.txt y el reloj del SAT; ValidacionEFOS 100 si el emisor está como definitivo en el listado 69-B.
+/// está en la carpeta y el emisor, el receptor, el total y el final del sello cuadran; vigente (con su cancelación en
+/// proceso, si la hay) o cancelado según cancelados.txt y el reloj del SAT; ValidacionEFOS 100 si el emisor está como definitivo en el listado 69-B.
 /// </summary>
 internal static class Consulta
 {
@@ -30,13 +30,14 @@ internal static class Consulta
             || (fe.Length > 0 && !c.Sello.EndsWith(fe, StringComparison.Ordinal)))
             return Respuesta.Xml(Sobres.Consulta("N - 602: Comprobante no encontrado.", "No Encontrado", "", "", ""), $"Consulta {uuid} no encontrado");
 
-        var cancelado = datos.CanceladoAl(datos.Cancelaciones(), uuid, l.AhoraUtc);
+        var solicitada = datos.SolicitadaAl(datos.Cancelaciones(), uuid, l.AhoraUtc);
+        var cancelado = solicitada is { EnProceso: false } ? solicitada : null;
         var esCancelable = c.Tipo is "N" or "E" or "T" or "P" || c.Total <= 1000m || c.RfcReceptor is "XAXX010101000" or "XEXX010101000"
             ? "Cancelable sin aceptación" : "Cancelable con aceptación";
         var efos = datos.Lista69B().TryGetValue(c.RfcEmisor, out var situacion) && situacion.StartsWith("Definitivo", StringComparison.OrdinalIgnoreCase)
             ? "100" : "200";
         var estado = cancelado is null ? "Vigente" : "Cancelado";
-        return Respuesta.Xml(Sobres.Consulta("S - Comprobante obtenido satisfactoriamente.", estado, esCancelable, cancelado?.Estatus ?? "", efos),
+        return Respuesta.Xml(Sobres.Consulta("S - Comprobante obtenido satisfactoriamente.", estado, esCancelable, solicitada?.Estatus ?? "", efos),
             $"Consulta {uuid} {estado}");
     }
 }

@@ -9,7 +9,11 @@ internal sealed record Comprobante(string Ruta, Guid Uuid, bool Retencion, strin
     string Tipo, string Sello);
 
 /// <summary>Una cancelación de cancelados.txt: desde cuándo y cómo quedó.</summary>
-internal sealed record Cancelacion(DateTime Fecha, string Estatus);
+internal sealed record Cancelacion(DateTime Fecha, string Estatus)
+{
+    /// <summary>Solicitada y sin respuesta del receptor: el CFDI sigue vigente.</summary>
+    public bool EnProceso => Estatus.IndexOf("proceso", StringComparison.OrdinalIgnoreCase) >= 0;
+}
 
 /// <summary>
 /// La carpeta de datos. Lo que el SAT «tiene» es lo que hay en ella:
@@ -17,7 +21,8 @@ internal sealed record Cancelacion(DateTime Fecha, string Estatus);
 /// <item>cualquier <c>*.xml</c> (en ella o en sus carpetas): los CFDI timbrados (raíz <c>Comprobante</c>) y las
 /// retenciones (raíz <c>Retenciones</c>) que se pueden solicitar, descargar y consultar;</item>
 /// <item><c>cancelados.txt</c>: un renglón por CFDI cancelado, <c>UUID|fecha de cancelación[|estatus]</c> (el estatus
-/// por omisión es «Cancelado sin aceptación»); antes de esa fecha, según el reloj del SAT, sigue vigente;</item>
+/// por omisión es «Cancelado sin aceptación»); antes de esa fecha, según el reloj del SAT, sigue vigente; con un estatus
+/// «En proceso» la cancelación está solicitada desde esa fecha y el CFDI sigue vigente;</item>
 /// <item><c>Listado_Completo_69-B.csv</c> (o cualquier <c>.csv</c> que se pida por su nombre): el listado del 69-B tal
 /// cual se sirve;</item>
 /// <item><c>certificados/*.cer</c>: el repositorio de certificados, que los entrega por su número;</item>
@@ -127,6 +132,10 @@ internal sealed class Datos(string carpeta)
     /// horas de México, como las de los CFDI; el reloj del SAT se ve en la hora local de este equipo.
     /// </summary>
     public Cancelacion? CanceladoAl(Dictionary<Guid, Cancelacion> cancelaciones, Guid uuid, DateTime ahoraUtc) =>
+        SolicitadaAl(cancelaciones, uuid, ahoraUtc) is { EnProceso: false } c ? c : null;
+
+    /// <summary>La cancelación (hecha o en proceso) de un comprobante si ya se solicitó según el reloj del SAT.</summary>
+    public Cancelacion? SolicitadaAl(Dictionary<Guid, Cancelacion> cancelaciones, Guid uuid, DateTime ahoraUtc) =>
         cancelaciones.TryGetValue(uuid, out var c) && c.Fecha <= ahoraUtc.ToLocalTime() ? c : null;
 
     /// <summary>Las situaciones del listado 69-B de la carpeta, por RFC (columna 2 el RFC, columna 4 la situación).</summary>

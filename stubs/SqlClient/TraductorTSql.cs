@@ -71,6 +71,7 @@ internal static partial class TraductorTSql
     {
         var t = Tokens(sql);
         Lexico(t);
+        Cadenas(t);
         Funciones(t);
         TresPartes(t, b);
         Nombres(t, b.NombreReal);
@@ -234,10 +235,11 @@ internal static partial class TraductorTSql
                     for (int j = i; j <= fin; j++) t[j] = new Token(TipoToken.Espacio, j == i ? " " : "");
                 }
             }
-            else if (x.Es("INSERT"))
+            else if (x.Es("INSERT") || x.Es("MERGE"))
             {
+                // El INSERT de un WHEN NOT MATCHED THEN de MERGE no lleva INTO.
                 var s = Sig(t, i);
-                if (s >= 0 && !t[s].Es("INTO")) x.Texto = "INSERT INTO";
+                if (s >= 0 && !t[s].Es("INTO") && !Es(t, Ant(t, i), "THEN")) x.Texto = x.Texto.ToUpperInvariant() + " INTO";
             }
         }
     }

@@ -890,6 +890,8 @@ public static partial class ServicioDescargaSat
         var enEsperaSeguidas = 0;
         while (true)
         {
+            // Antes de revisar: las mitades de una solicitud que se partió al revisarla también son nuevas.
+            var aceptadasAntes = corrida.Aceptadas;
             await corrida.RevisarAsync();
             // At least one revision always runs. The deadline is measured against the real clock,
             // even when ahora is given.
@@ -898,7 +900,6 @@ public static partial class ServicioDescargaSat
                 break;
             }
 
-            var aceptadasAntes = corrida.Aceptadas;
             await corrida.PedirAsync(espera);
 
             // Si se aceptaron solicitudes nuevas, se revisan de inmediato.
