@@ -96,7 +96,7 @@ public class DescargasPruebas
         Assert.Equal(1, e.Datos("descargas", "DescargarFacturas", JsonSerializer.Serialize(new[] { vieja.Uuid })).GetInt32());
         Assert.Equal(1, e.Terminar("descargas").GetProperty("xmlNuevos").GetInt32());
         Assert.Equal("Folio", Texto(Solicitudes(e)[0], "proposito"));
-        Assert.True(e.Datos("descargas", "Salud").GetProperty("salud").GetProperty("ultimaExitosa").ValueKind == JsonValueKind.String);
+        Assert.Equal(JsonValueKind.String, e.Datos("descargas", "Salud").GetProperty("salud").GetProperty("ultimaExitosa").ValueKind);
     }
 
     [Fact]

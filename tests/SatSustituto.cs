@@ -4,7 +4,6 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Xsl;
 using Core.Revision;
-using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -97,15 +96,14 @@ public static class Sat
     /// <summary>
     /// Un certificado firmado por <paramref name="emisor"/> (o por sí mismo), con la llave de las pruebas.
     /// </summary>
-    public static X509Certificate Certificado(string sujeto, BigInteger serie, X509Certificate? emisor = null,
-        bool ac = false, DateTime? desde = null, DateTime? hasta = null)
+    private static X509Certificate Certificado(string sujeto, BigInteger serie, X509Certificate? emisor = null, bool ac = false)
     {
         var g = new X509V3CertificateGenerator();
         g.SetSerialNumber(serie);
         g.SetSubjectDN(new X509Name(sujeto));
         g.SetIssuerDN(emisor?.SubjectDN ?? new X509Name(sujeto));
-        g.SetNotBefore(desde ?? DateTime.UtcNow.AddDays(-30));
-        g.SetNotAfter(hasta ?? DateTime.UtcNow.AddYears(4));
+        g.SetNotBefore(DateTime.UtcNow.AddDays(-30));
+        g.SetNotAfter(DateTime.UtcNow.AddYears(4));
         g.SetPublicKey(Llaves.Value.Public);
         if (ac) g.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
         return g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Llaves.Value.Private));
@@ -121,7 +119,7 @@ public static class Sat
             $"2.5.4.45={rfc} / XEXX010101HNEXXXA4{(sello ? ",OU=SUCURSAL 1" : "")}", new BigInteger(64, Azar));
         var key = EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc,
             Contrasena.ToCharArray(), Guid.NewGuid().ToByteArray(), 2048, Llaves.Value.Private);
-        var carpeta = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "efirma-" + Guid.NewGuid().ToString("N"))).FullName;
+        var carpeta = Cfdis.Carpeta();
         var rutas = (Path.Combine(carpeta, rfc + ".cer"), Path.Combine(carpeta, rfc + ".key"));
         File.WriteAllBytes(rutas.Item1, cer.GetEncoded());
         File.WriteAllBytes(rutas.Item2, key.GetEncoded());
@@ -140,15 +138,6 @@ public static class Sat
     {
         var archivo = Path.Combine(Carpeta, "ajustes.txt");
         File.WriteAllLines(archivo, renglones);
-        return new Quitar(archivo);
-    }
-
-    /// <summary>Un archivo de la carpeta del SAT que se quita al terminar.</summary>
-    public static IDisposable Archivo(string nombre, string contenido)
-    {
-        var archivo = Path.Combine(Carpeta, nombre);
-        Directory.CreateDirectory(Path.GetDirectoryName(archivo)!);
-        File.WriteAllText(archivo, contenido, new UTF8Encoding(false));
         return new Quitar(archivo);
     }
 
