@@ -1,5 +1,7 @@
 // Lo que .NET Framework 4.8 no trae y los archivos usan (en .NET moderno viene de fábrica).
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
+using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 
@@ -50,5 +52,23 @@ namespace System.Runtime.CompilerServices
             Array.Copy(array, inicio, r, 0, largo);
             return r;
         }
+    }
+
+    /// <summary>
+    /// Mono no tiene Kernel32: el proveedor de páginas de código que registran LectorCfdi y la Lista 69-B
+    /// busca ahí la página del sistema (la 0) y revienta, y NPOI la pide al guardar un .xlsx. Bajo Mono se
+    /// registra antes éste, que la contesta con la de Mono; en Windows no se registra.
+    /// </summary>
+    internal sealed class PaginaDelSistema : EncodingProvider
+    {
+        [ModuleInitializer]
+        internal static void Registrar()
+        {
+            if (Type.GetType("Mono.Runtime") is not null) Encoding.RegisterProvider(new PaginaDelSistema());
+        }
+
+        public override Encoding? GetEncoding(int codepage) => codepage == 0 ? Encoding.Default : null;
+
+        public override Encoding? GetEncoding(string name) => null;
     }
 }

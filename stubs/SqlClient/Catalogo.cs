@@ -9,7 +9,7 @@ namespace Microsoft.Data.SqlClient;
 internal static class Catalogo
 {
     /// <summary>Sube cuando cambia <see cref="Funciones"/>, para que cada base la instale de nuevo.</summary>
-    private const int Version = 4;
+    private const int Version = 5;
 
     private static readonly ConcurrentDictionary<string, bool> Preparadas = new();
     private static readonly ConcurrentDictionary<string, (HashSet<string> Exactos, Dictionary<string, string> SinMayusculas)> Nombres = new();
@@ -274,6 +274,35 @@ BEGIN
     RETURN tipo;
 EXCEPTION WHEN others THEN
     RETURN NULL;
+END $f$;
+-- El patrón de LIKE de T-SQL como expresión regular: % y _ comodines, [x] un carácter tal cual, [a-z] y [^a-z] clases.
+CREATE OR REPLACE FUNCTION public._like(patron text) RETURNS text IMMUTABLE STRICT LANGUAGE plpgsql AS $f$
+DECLARE
+    r text := '^';
+    i integer := 1;
+    c text;
+    fin integer;
+BEGIN
+    WHILE i <= length(patron) LOOP
+        c := substr(patron, i, 1);
+        fin := CASE WHEN c = '[' THEN strpos(substr(patron, i + 2), ']') ELSE 0 END;
+        IF c = '%' THEN
+            r := r || '.*';
+        ELSIF c = '_' THEN
+            r := r || '.';
+        ELSIF fin > 0 THEN
+            c := substr(patron, i + 1, fin);
+            r := r || CASE WHEN fin = 1 THEN CASE WHEN c ~ '^[[:alnum:] ]$' THEN c ELSE '\' || c END
+                           ELSE '[' || replace(c, '\', '\\') || ']' END;
+            i := i + fin + 1;
+        ELSIF c ~ '^[[:alnum:] ]$' THEN
+            r := r || c;
+        ELSE
+            r := r || '\' || c;
+        END IF;
+        i := i + 1;
+    END LOOP;
+    RETURN r || '$';
 END $f$;
 
 -- Vistas de catálogo de SQL Server, sobre las de PostgreSQL.

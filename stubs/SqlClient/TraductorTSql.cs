@@ -73,6 +73,7 @@ internal static partial class TraductorTSql
         Lexico(t);
         Cadenas(t);
         Funciones(t);
+        Like(t);
         TresPartes(t, b);
         Nombres(t, b.NombreReal);
         Top(t);
@@ -479,6 +480,12 @@ internal static partial class TraductorTSql
     private static void Nombres(List<Token> t, Func<string, string?> nombreReal)
     {
         var ddl = t.Any(x => x.Es("CREATE") || x.Es("ALTER"));
+        // Un alias puesto con AS queda entre comillas con su forma: donde se le nombra, se escribe igual.
+        var alias = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < t.Count; i++)
+            if (Es(t, Ant(t, i), "AS") && (t[i].Tipo == TipoToken.Palabra && !t[i].Fijo && !Reservadas.Contains(t[i].Texto)
+                || t[i].Tipo == TipoToken.Identificador && t[i].Texto.StartsWith("[", StringComparison.Ordinal)))
+                alias[t[i].Texto.Trim('[', ']')] = t[i].Texto.Trim('[', ']');
         for (int i = 0; i < t.Count; i++)
         {
             var x = t[i];
@@ -501,7 +508,7 @@ internal static partial class TraductorTSql
                 x.Texto = Comillas(x.Texto);
                 continue;
             }
-            var real = nombreReal(x.Texto);
+            var real = nombreReal(x.Texto) ?? (alias.TryGetValue(x.Texto, out var forma) ? forma : null);
             if (real is not null) x.Texto = Comillas(real);
         }
     }
