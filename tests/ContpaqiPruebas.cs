@@ -153,14 +153,12 @@ public class ContpaqiPruebas
     }
 
     [Fact]
-    public void Con_contpaqi_en_otro_servidor_la_poliza_se_copia_al_espejo_y_la_consulta_la_muestra()
+    public void Con_contpaqi_en_otro_servidor_la_poliza_se_copia_al_espejo_y_de_ahi_se_ve()
     {
         const string rfc = "CPS010101AAA";
         var ct = new EmpresaCt(rfc);
-        var factura = Cfdis.Sellar(Cfdis.Factura(rfc, "CLI010101AAA", 1000m, new DateTime(2024, 3, 1)));
-        ct.Documento(factura.Uuid, new DateTime(2024, 3, 1), factura.Xml);
-        Guid deLaPoliza = factura.Uuid, deUnMovimiento = Guid.NewGuid();
-        ct.Poliza(deLaPoliza, deUnMovimiento);
+        var deUnMovimiento = Guid.NewGuid();
+        var deLaPoliza = CanceladaConPoliza(rfc, ct, deUnMovimiento);
         using var e = new Escenario().Entrar();
         // El mismo PostgreSQL con otro nombre: la instancia SQLEXPRESS que anuncia el SQL Server Browser.
         e.Datos("app", "ProbarYGuardarConexion", Base.Servidor, "sa", "sa", true, @"localhost\SQLEXPRESS", "sa", "sa");
@@ -176,9 +174,9 @@ public class ContpaqiPruebas
             e.Terminar("contpaqi");
 
             foreach (var uuid in new[] { deLaPoliza, deUnMovimiento })
-                Assert.Equal("Diario 25 · 03/2024", EmpresaCt.Valor(BaseDatos(e), "SELECT \"Texto\" FROM \"Contpaqi\".\"Polizas\" WHERE \"Uuid\" = @p0", uuid));
-            // La consulta de documentos lee la póliza del espejo.
-            Assert.Equal(new[] { "Sí" }, Documentos(e, "Contabilizado")[factura.Uuid]);
+                Assert.Equal(TextoPoliza, EmpresaCt.Valor(BaseDatos(e), "SELECT \"Texto\" FROM \"Contpaqi\".\"Polizas\" WHERE \"Uuid\" = @p0", uuid));
+            // La consulta de documentos y las canceladas de meses anteriores leen la póliza del espejo.
+            PolizaALaVista(e, rfc, deLaPoliza);
         }
         finally
         {
@@ -192,14 +190,45 @@ public class ContpaqiPruebas
                 .GetProperty("filas"))
             .ToDictionary(f => f[0].GetGuid(), f => f.EnumerateArray().Skip(1).Select(c => c.ValueKind == JsonValueKind.Null ? null : c.ToString()).ToList());
 
+    /// <summary>Hace tres meses: la fecha de la factura cancelada (en el año que el SAT aún deja cancelar) y de su póliza.</summary>
+    private static readonly DateTime Emitida = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-3);
+
+    /// <summary>La póliza de la factura cancelada, como la nombra CONTPAQi.</summary>
+    private static readonly string TextoPoliza = $"Diario 25 · {Emitida:MM}/{Emitida:yyyy}";
+
+    /// <summary>
+    /// Una factura de hace tres meses que el SAT tiene cancelada desde el mes pasado, en el ADD de <paramref name="ct"/> y
+    /// en una póliza de su Contabilidad (con otro CFDI en un movimiento); da su UUID.
+    /// </summary>
+    private static Guid CanceladaConPoliza(string rfc, EmpresaCt ct, Guid deUnMovimiento)
+    {
+        var factura = Sat.Timbrar(rfc, "CLI010101AB1", Emitida);
+        Sat.Cancelar(factura.Uuid, Emitida.AddMonths(2));
+        ct.Documento(factura.Uuid, Emitida, factura.Xml);
+        ct.Poliza(Emitida, factura.Uuid, deUnMovimiento);
+        return factura.Uuid;
+    }
+
+    /// <summary>Con el estatus del SAT al día, la póliza sale en la consulta de documentos y en las canceladas de meses anteriores.</summary>
+    private static void PolizaALaVista(Escenario e, string rfc, Guid uuid)
+    {
+        Sat.GuardarEFirma(e, rfc);
+        // La descarga de lo emitido trae del SAT la fecha de cancelación.
+        e.Datos("descargas", "GuardarQueDescargar", false, true, false);
+        e.Datos("descargas", "GuardarDesde", Emitida.AddDays(-1).ToString("yyyy-MM-dd"));
+        e.Datos("descargas", "Iniciar");
+        e.Terminar("descargas");
+        Assert.Equal(new[] { TextoPoliza, "Sí" }, Documentos(e, "PolizaContpaqi", "Contabilizado")[uuid]);
+        var cancelada = Assert.Single(e.Datos("descargas", "CanceladasMesesAnteriores").GetProperty("canceladas").EnumerateArray());
+        Assert.Equal((uuid, TextoPoliza), (cancelada.GetProperty("uuid").GetGuid(), cancelada.GetProperty("poliza").GetString()));
+    }
+
     [Fact]
-    public void Leer_trae_los_xml_del_add_y_la_consulta_muestra_su_poliza()
+    public void Leer_trae_los_xml_del_add_su_poliza_se_ve_y_su_cancelacion_se_marca_en_el_add()
     {
         const string rfc = "CPL010101AAA";
         var ct = new EmpresaCt(rfc);
-        var factura = Cfdis.Sellar(Cfdis.Factura(rfc, "CLI010101AAA", 1000m, new DateTime(2024, 3, 1)));
-        ct.Documento(factura.Uuid, new DateTime(2024, 3, 1), factura.Xml);
-        ct.Poliza(factura.Uuid, Guid.NewGuid());
+        var uuid = CanceladaConPoliza(rfc, ct, Guid.NewGuid());
         using var e = new Escenario().Entrar();
         var id = e.Empresa(rfc);
         e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
@@ -211,7 +240,14 @@ public class ContpaqiPruebas
         Assert.Equal((1, 1), (r.GetProperty("enAdd").GetInt32(), r.GetProperty("nuevos").GetInt32()));
         Assert.False(e.Datos("contpaqi", "Estado").GetProperty("hayProblema").GetBoolean());
         // CONTPAQi en el mismo servidor: la póliza se lee de su base de Contabilidad (nombres de tres partes).
-        Assert.Equal(new[] { "Sí" }, Documentos(e, "Contabilizado")[factura.Uuid]);
+        PolizaALaVista(e, rfc, uuid);
+
+        e.Datos("contpaqi", "ConfigurarEnvio", id, ct.Enlace, true, "todo");
+        e.Datos("contpaqi", "IniciarEnvio");
+
+        Assert.Equal(1, e.Terminar("contpaqi")[0].GetProperty("cancelaciones").GetInt32());
+        Assert.Equal($"Cancelado|{Emitida.AddMonths(2):yyyy-MM-dd}", EmpresaCt.Valor(ct.Metadata, "SELECT d.\"MetadataEstatusApp\" || '|' || to_char(c.\"FechaCancelacion\", 'YYYY-MM-DD') " +
+            "FROM dbo.\"Documento\" d JOIN dbo.\"Comprobante\" c USING (\"GuidDocument\") WHERE c.\"UUID\" = @p0", uuid));
     }
 
     /// <summary>

@@ -77,15 +77,15 @@ public sealed class EmpresaCt
     }
 
     /// <summary>
-    /// Una póliza de Contabilidad (Diario 25 de marzo de 2024) con un CFDI asociado a ella y otro a uno de sus movimientos,
-    /// como los asocia CONTPAQi (el UUID en mayúsculas).
+    /// Una póliza de Contabilidad (Diario 25 del mes de <paramref name="fecha"/>) con un CFDI asociado a ella y otro a uno
+    /// de sus movimientos, como los asocia CONTPAQi (el UUID en mayúsculas).
     /// </summary>
-    public void Poliza(Guid deLaPoliza, Guid deUnMovimiento)
+    public void Poliza(DateTime fecha, Guid deLaPoliza, Guid deUnMovimiento)
     {
         var poliza = Guid.NewGuid();
         var movimiento = Guid.NewGuid();
         Sql(Ct, "INSERT INTO dbo.\"TiposPolizas\" VALUES (3, 'Diario')");
-        Sql(Ct, "INSERT INTO dbo.\"Polizas\" VALUES (10, @p0, 2024, 3, 3, 25)", poliza);
+        Sql(Ct, "INSERT INTO dbo.\"Polizas\" VALUES (10, @p0, @p1, @p2, 3, 25)", poliza, fecha.Year, fecha.Month);
         Sql(Ct, "INSERT INTO dbo.\"MovimientosPoliza\" VALUES (10, @p0)", movimiento);
         Sql(Ct, "INSERT INTO dbo.\"AsocCFDIs\" VALUES (@p0, @p1), (@p2, @p3)",
             poliza, deLaPoliza.ToString().ToUpperInvariant(), movimiento, deUnMovimiento.ToString().ToUpperInvariant());
