@@ -143,7 +143,8 @@ public class ContpaqiPruebas
         e.Datos("contpaqi", "IniciarLectura");
         Assert.Equal(0, e.Terminar("contpaqi").GetProperty("enAdd").GetInt32());
 
-        Assert.True(ContpaqiBridge.IntentarSincronizar());
+        // Lo que hace el reloj del programador en cada tic.
+        typeof(ProgramadorSat).GetMethod("Revisar", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, null);
         e.Terminar("contpaqi");
 
         Assert.Equal("Factura A-15|True", EmpresaCt.Valor(BaseDatos(e),
@@ -251,27 +252,27 @@ public class ContpaqiPruebas
     }
 
     /// <summary>
-    /// Una empresa con dos ADD: del primero se lee una factura (así entra a la empresa sin esperar al SAT) y al segundo
-    /// se manda lo que le falte. Da el UUID de la factura.
+    /// Una factura emitida que el SAT tiene vigente, cargada a la empresa (con su e.firma, para preguntarle al SAT), y la
+    /// empresa enlazada a <paramref name="ct"/>, ya leído y con el envío autorizado. Da el UUID de la factura.
     /// </summary>
-    private static Guid DosAdd(Escenario e, string rfc, EmpresaCt origen, EmpresaCt destino)
+    private static Guid Enlazada(Escenario e, string rfc, EmpresaCt ct)
     {
-        var factura = Cfdis.Sellar(Cfdis.Factura(rfc, "CLI010101AAA", 1000m, new DateTime(2024, 3, 1)));
-        origen.Documento(factura.Uuid, new DateTime(2024, 3, 1), factura.Xml);
+        var factura = Sat.Timbrar(rfc, "CLI010101AB1", new DateTime(2024, 3, 1));
         var id = e.Empresa(rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { origen.Enlace, destino.Enlace }));
-        e.Datos("contpaqi", "ConfigurarLectura", id, origen.Enlace, true, "");
+        Sat.GuardarEFirma(e, rfc);
+        e.Cargar(factura.En(Cfdis.Carpeta(), "factura.xml"));
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
         e.Datos("contpaqi", "IniciarLectura");
         e.Terminar("contpaqi");
-        e.Datos("contpaqi", "ConfigurarEnvio", id, destino.Enlace, true, "todo");
+        e.Datos("contpaqi", "ConfigurarEnvio", id, ct.Enlace, true, "todo");
         return factura.Uuid;
     }
 
-    /// <summary>Manda a CONTPAQi por la página; da el resumen del envío al segundo enlace.</summary>
+    /// <summary>Manda a CONTPAQi por la página; da el resumen del envío.</summary>
     private static JsonElement Mandar(Escenario e, string metodo = "IniciarEnvio", params object[] argumentos)
     {
         e.Datos("contpaqi", metodo, argumentos);
-        return e.Terminar("contpaqi")[1];
+        return e.Terminar("contpaqi")[0];
     }
 
     private static object? EnAdd(EmpresaCt ct, Guid uuid) =>
@@ -281,9 +282,9 @@ public class ContpaqiPruebas
     public void Una_factura_se_manda_al_add_una_vez_y_no_otra()
     {
         const string rfc = "CPE010101AAA";
-        EmpresaCt origen = new(rfc), destino = new(rfc);
+        var destino = new EmpresaCt(rfc);
         using var e = new Escenario().Entrar();
-        var uuid = DosAdd(e, rfc, origen, destino);
+        var uuid = Enlazada(e, rfc, destino);
 
         var primero = Mandar(e);
 
@@ -309,9 +310,9 @@ public class ContpaqiPruebas
     public void Lo_que_el_add_rechaza_se_reintenta()
     {
         const string rfc = "CPR010101AAA";
-        EmpresaCt origen = new(rfc), destino = new(rfc);
+        var destino = new EmpresaCt(rfc);
         using var e = new Escenario().Entrar();
-        var uuid = DosAdd(e, rfc, origen, destino);
+        var uuid = Enlazada(e, rfc, destino);
         EmpresaCt.Sql(destino.Contenido, "ALTER TABLE dbo.\"DocumentContent\" RENAME TO \"Apartado\"");
 
         Assert.Equal(1, Mandar(e).GetProperty("noEntraron").GetInt32());
@@ -323,7 +324,7 @@ public class ContpaqiPruebas
         EmpresaCt.Sql(destino.Contenido, "ALTER TABLE dbo.\"Apartado\" RENAME TO \"DocumentContent\"");
         e.Datos("contpaqi", "ReintentarRechazados");
 
-        Assert.Equal(1, e.Terminar("contpaqi")[1].GetProperty("enviados").GetInt32());
+        Assert.Equal(1, e.Terminar("contpaqi")[0].GetProperty("enviados").GetInt32());
         Assert.Equal(1L, EnAdd(destino, uuid));
     }
 
@@ -331,9 +332,9 @@ public class ContpaqiPruebas
     public void Un_documento_del_add_sin_su_xml_se_repara()
     {
         const string rfc = "CPX010101AAA";
-        EmpresaCt origen = new(rfc), destino = new(rfc);
+        var destino = new EmpresaCt(rfc);
         using var e = new Escenario().Entrar();
-        var uuid = DosAdd(e, rfc, origen, destino);
+        var uuid = Enlazada(e, rfc, destino);
         // CONTPAQi ya tiene el comprobante pero perdió su XML.
         var documento = Guid.NewGuid();
         EmpresaCt.Sql(destino.Metadata, "INSERT INTO dbo.\"Documento\" VALUES (@p0, 'CFDI', NULL)", documento);
@@ -349,9 +350,9 @@ public class ContpaqiPruebas
     public void Lo_que_timbro_comercial_se_retiene_hasta_mandarlo_de_todos_modos()
     {
         const string rfc = "CPM010101AAA";
-        EmpresaCt origen = new(rfc), destino = new(rfc, conComercial: true);
+        var destino = new EmpresaCt(rfc, conComercial: true);
         using var e = new Escenario().Entrar();
-        var uuid = DosAdd(e, rfc, origen, destino);
+        var uuid = Enlazada(e, rfc, destino);
         destino.TimbradaEnComercial(uuid, cancelada: false);
 
         Assert.Equal(1, Mandar(e).GetProperty("retenidos").GetInt32());
