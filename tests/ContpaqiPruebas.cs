@@ -118,10 +118,9 @@ public class ContpaqiPruebas
         using (TurnoSql.Tomar(ConfiguracionSql.CadenaEmpresa(BaseDatos(e)), "XMLAuditorPro.Contpaqi", TimeSpan.Zero))
         {
             e.Datos("contpaqi", "IniciarLectura");
-            Thread.Sleep(500);
-            var foto = e.Datos("contpaqi", "Avance");
-            Assert.False(foto.GetProperty("terminado").GetBoolean());
-            Assert.StartsWith("Esperando", foto.GetProperty("texto").GetString());
+            Assert.True(SpinWait.SpinUntil(() => e.Datos("contpaqi", "Avance").GetProperty("texto").GetString()!.StartsWith("Esperando"), 10000));
+            Thread.Sleep(300);
+            Assert.False(e.Datos("contpaqi", "Avance").GetProperty("terminado").GetBoolean());
             Assert.Equal("ocupado", e.Datos("contpaqi", "IniciarEnvio").GetString());
             e.Datos("contpaqi", "Cancelar");
         }
