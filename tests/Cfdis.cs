@@ -47,7 +47,9 @@ public static class Cfdis
 
     public const string NoCertificadoSat = "30001000000500000001", NoCertificadoSatNuevo = "30001000000500000002";
     private static readonly SecureRandom Azar = new();
-    private static readonly (X509Certificate Cert, AsymmetricKeyParameter Llave) Raiz, Ac, Sat, SatNuevo;
+    private static readonly (X509Certificate Cert, AsymmetricKeyParameter Llave) Raiz, Sat, SatNuevo;
+    /// <summary>La autoridad de pruebas que el programa ya confía: firma también los certificados del SAT sustituto.</summary>
+    internal static readonly (X509Certificate Cert, AsymmetricKeyParameter Llave) Ac;
     private static readonly Dictionary<string, XslCompiledTransform> Xslt = [];
     private static readonly Dictionary<string, (X509Certificate Cert, AsymmetricKeyParameter Llave)> Csd = [];
 
@@ -72,7 +74,7 @@ public static class Cfdis
     [ModuleInitializer]
     internal static void Preparar() => RuntimeHelpers.RunClassConstructor(typeof(Cfdis).TypeHandle);
 
-    private static (X509Certificate, AsymmetricKeyParameter) Certificado(string sujeto, string numero,
+    internal static (X509Certificate Cert, AsymmetricKeyParameter Llave) Certificado(string sujeto, string numero,
         (X509Certificate Cert, AsymmetricKeyParameter Llave)? emisor, bool autoridad)
     {
         var generador = new RsaKeyPairGenerator();
@@ -100,7 +102,7 @@ public static class Cfdis
                 : Csd[rfc] = Certificado($"CN={rfc},2.5.4.45={rfc}", "3000100000030000" + (1000 + Csd.Count), Ac, false);
     }
 
-    private static string Firmar(AsymmetricKeyParameter llave, string cadena)
+    internal static string Firmar(AsymmetricKeyParameter llave, string cadena)
     {
         var firmador = SignerUtilities.GetSigner("SHA256WITHRSA");
         firmador.Init(true, llave);
@@ -110,7 +112,7 @@ public static class Cfdis
     }
 
     /// <summary>La cadena original con el XSLT del programa.</summary>
-    private static string Cadena(XDocument documento, string xslt)
+    internal static string Cadena(XDocument documento, string xslt)
     {
         XslCompiledTransform? t;
         lock (Xslt)

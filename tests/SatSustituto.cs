@@ -1,18 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using System.Xml;
 using System.Xml.Linq;
-using System.Xml.Xsl;
-using Core.Revision;
 using Org.BouncyCastle.Asn1.Pkcs;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
-using BigInteger = Org.BouncyCastle.Math.BigInteger;
 
 namespace Pruebas;
 
@@ -38,15 +28,7 @@ public static class Sat
     internal static void PonerLista69B()
     {
         if (Environment.GetEnvironmentVariable("XMLAUDITOR_SAT_DATOS") is not null) Lista69B(1200);
-        // Una raíz del SAT más, que el programa lee una sola vez: firma los certificados de timbrado que
-        // solo el SAT tiene (TimbradoDelSat).
-        Directory.CreateDirectory(CertificadosSat.Carpeta);
-        File.WriteAllText(Path.Combine(CertificadosSat.Carpeta, "pruebas-rdc.crt"), "-----BEGIN CERTIFICATE-----\n"
-            + Convert.ToBase64String(Raiz.Value.GetEncoded(), Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
     }
-
-    private static readonly Lazy<X509Certificate> Raiz = new(() =>
-        Certificado("CN=AC DEL RDC DE PRUEBAS,O=SERVICIO DE ADMINISTRACION TRIBUTARIA", BigInteger.One, ac: true));
 
     /// <summary>
     /// El CFDI timbrado de nuevo con un certificado de timbrado que el programa no tiene y que el repositorio
@@ -54,23 +36,15 @@ public static class Sat
     /// </summary>
     public static Cfdi TimbradoDelSat(Cfdi cfdi, string noCertificado)
     {
-        var cer = Certificado("CN=SAT TIMBRADO RDC,2.5.4.45=SAT970701NN3", new BigInteger(1, Encoding.ASCII.GetBytes(noCertificado)), Raiz.Value);
+        var sat = Cfdis.Certificado("CN=SAT TIMBRADO RDC,2.5.4.45=SAT970701NN3", noCertificado, Cfdis.Ac, false);
         Directory.CreateDirectory(Path.Combine(Carpeta, "certificados"));
-        File.WriteAllBytes(Path.Combine(Carpeta, "certificados", noCertificado + ".cer"), cer.GetEncoded());
+        File.WriteAllBytes(Path.Combine(Carpeta, "certificados", noCertificado + ".cer"), sat.Cert.GetEncoded());
 
         var documento = XDocument.Parse(Encoding.UTF8.GetString(cfdi.Xml));
         var timbre = documento.Descendants(Cfdis.Tfd + "TimbreFiscalDigital").Single();
         timbre.SetAttributeValue("NoCertificadoSAT", noCertificado);
         timbre.SetAttributeValue("SelloSAT", null);
-        var xslt = new XslCompiledTransform();
-        xslt.Load(Path.Combine(ValidadorSello.CarpetaXslt, "cadenaoriginal_TFD_1_1.xslt"), new XsltSettings(false, false), new XmlUrlResolver());
-        using var cadena = new StringWriter();
-        using (var lector = new XDocument(timbre).CreateReader()) xslt.Transform(lector, null, cadena);
-        var firmador = SignerUtilities.GetSigner("SHA256WITHRSA");
-        firmador.Init(true, Llaves.Value.Private);
-        var bytes = Encoding.UTF8.GetBytes(cadena.ToString());
-        firmador.BlockUpdate(bytes, 0, bytes.Length);
-        timbre.SetAttributeValue("SelloSAT", Convert.ToBase64String(firmador.GenerateSignature()));
+        timbre.SetAttributeValue("SelloSAT", Cfdis.Firmar(sat.Llave, Cfdis.Cadena(new XDocument(timbre), "cadenaoriginal_TFD_1_1.xslt")));
         return cfdi with { Xml = Encoding.UTF8.GetBytes(documento.Declaration + documento.ToString(SaveOptions.DisableFormatting)) };
     }
 
@@ -85,29 +59,7 @@ public static class Sat
         File.WriteAllText(Path.Combine(Carpeta, "Listado_Completo_69-B.csv"), csv.ToString(), new UTF8Encoding(true));
     }
 
-    private static readonly SecureRandom Azar = new();
-    private static readonly Lazy<AsymmetricCipherKeyPair> Llaves = new(() =>
-    {
-        var generador = new RsaKeyPairGenerator();
-        generador.Init(new KeyGenerationParameters(Azar, 2048));
-        return generador.GenerateKeyPair();
-    });
-
-    /// <summary>
-    /// Un certificado firmado por <paramref name="emisor"/> (o por sí mismo), con la llave de las pruebas.
-    /// </summary>
-    private static X509Certificate Certificado(string sujeto, BigInteger serie, X509Certificate? emisor = null, bool ac = false)
-    {
-        var g = new X509V3CertificateGenerator();
-        g.SetSerialNumber(serie);
-        g.SetSubjectDN(new X509Name(sujeto));
-        g.SetIssuerDN(emisor?.SubjectDN ?? new X509Name(sujeto));
-        g.SetNotBefore(DateTime.UtcNow.AddDays(-30));
-        g.SetNotAfter(DateTime.UtcNow.AddYears(4));
-        g.SetPublicKey(Llaves.Value.Public);
-        if (ac) g.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
-        return g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", Llaves.Value.Private));
-    }
+    private static int _efirmas;
 
     /// <summary>
     /// Los archivos .cer y .key (PKCS#8 cifrado con <see cref="Contrasena"/>) de una e.firma del RFC, o de un
@@ -115,10 +67,11 @@ public static class Sat
     /// </summary>
     public static (string Cer, string Key) EFirma(string rfc, bool sello = false)
     {
-        var cer = Certificado($"CN=CONTRIBUYENTE {rfc},O=CONTRIBUYENTE {rfc}," +
-            $"2.5.4.45={rfc} / XEXX010101HNEXXXA4{(sello ? ",OU=SUCURSAL 1" : "")}", new BigInteger(64, Azar));
+        var (cer, llave) = Cfdis.Certificado($"CN=CONTRIBUYENTE {rfc},O=CONTRIBUYENTE {rfc}," +
+            $"2.5.4.45={rfc} / XEXX010101HNEXXXA4{(sello ? ",OU=SUCURSAL 1" : "")}",
+            "3000100000040" + Interlocked.Increment(ref _efirmas).ToString("0000000"), null, false);
         var key = EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo(PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc,
-            Contrasena.ToCharArray(), Guid.NewGuid().ToByteArray(), 2048, Llaves.Value.Private);
+            Contrasena.ToCharArray(), Guid.NewGuid().ToByteArray(), 2048, llave);
         var carpeta = Cfdis.Carpeta();
         var rutas = (Path.Combine(carpeta, rfc + ".cer"), Path.Combine(carpeta, rfc + ".key"));
         File.WriteAllBytes(rutas.Item1, cer.GetEncoded());
