@@ -69,13 +69,14 @@ public sealed class SqlCommand : DbCommand, ICloneable
         var cn = _conexion ?? throw new InvalidOperationException("ExecuteReader: Connection property has not been initialized.");
         if (cn.State != ConnectionState.Open) throw new InvalidOperationException("ExecuteNonQuery requires an open and available Connection. The connection's current state is closed.");
         var tx = Transaction ?? cn.Transaccion;
-        if (CommandType == CommandType.Text && TraductorTSql.Tokens(_texto) is var tokens && Lote.Necesita(tokens))
+        var tokens = CommandType == CommandType.Text ? TraductorTSql.Tokens(_texto) : null;
+        if (tokens is not null && Lote.Necesita(tokens))
         {
             var lote = new Lote(cn, tx, CommandTimeout, Parameters.Cast<SqlParameter>());
             lote.Ejecutar(tokens);
             return deLote(lote);
         }
-        var texto = Texto(cn, out var tsql);
+        var texto = Texto(cn, tokens, out var tsql);
         var orden = new NpgsqlCommand(texto, cn.Interna, tx?.Interna) { CommandTimeout = CommandTimeout };
         SqlParameter? retorno = null;
         foreach (SqlParameter p in Parameters)
@@ -119,19 +120,19 @@ public sealed class SqlCommand : DbCommand, ICloneable
 
     /// <summary>El texto para PostgreSQL: un procedimiento se llama con sus parámetros por nombre;
     /// el T-SQL se traduce.</summary>
-    private string Texto(SqlConnection cn, out bool tsql)
+    private string Texto(SqlConnection cn, List<Token>? tokens, out bool tsql)
     {
         tsql = true;
-        if (CommandType == CommandType.StoredProcedure)
+        if (tokens is null)
         {
             var argumentos = Parameters.Cast<SqlParameter>()
                 .Where(p => p.Direction != ParameterDirection.ReturnValue)
                 .Select(p => $"{TraductorTSql.Comillas(SqlParameterCollection.Nombre(p.ParameterName))} => @{SqlParameterCollection.Nombre(p.ParameterName)}");
             return $"SELECT {_texto.Trim('[', ']')}({string.Join(", ", argumentos)})";
         }
-        // EF Core ya escribe para PostgreSQL; solo pasa por el traductor lo que trae T-SQL.
-        var tokens = TraductorTSql.Tokens(_texto);
+        // El texto que EF Core escribe para PostgreSQL trae nombres entre comillas dobles: sus
+        // parámetros de texto conservan su tipo. Todo pasa por el traductor, que deja lo de EF igual.
         tsql = !tokens.Any(t => t.Tipo == TipoToken.Identificador && t.Texto.StartsWith("\"", StringComparison.Ordinal));
-        return TraductorTSql.Traducir(_texto, new BaseDe(cn.Interna));
+        return TraductorTSql.Traducir(tokens, new BaseDe(cn.Interna));
     }
 }

@@ -67,9 +67,11 @@ internal static partial class TraductorTSql
     };
 
     /// <summary>Traduce un lote T-SQL para la base <paramref name="b"/>.</summary>
-    public static string Traducir(string sql, IBase b)
+    public static string Traducir(string sql, IBase b) => Traducir(Tokens(sql), b);
+
+    /// <summary>Traduce los tokens de un lote ya leído (los cambia en su lugar).</summary>
+    public static string Traducir(List<Token> t, IBase b)
     {
-        var t = Tokens(sql);
         Lexico(t);
         Cadenas(t);
         Funciones(t);
