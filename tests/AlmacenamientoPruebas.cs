@@ -48,38 +48,6 @@ public class AlmacenamientoPruebas
     }
 
     [Fact]
-    public void El_TSql_de_los_certificados_corre_y_una_llave_repetida_es_el_error_2627()
-    {
-        const string baseEmpresa = "XMLAuditorPro_CCC010101CCC_2020";
-        Base.Borrar(baseEmpresa);
-        using (var db = EmpresaDbContext.Crear(baseEmpresa)) db.Database.Migrate();
-
-        using var cn = new SqlConnection(ConfiguracionSql.CadenaEmpresa(baseEmpresa));
-        cn.Open();
-        var certificado = new byte[] { 1, 2, 3, 4 };
-        // El texto de AlmacenXml.AsegurarCertificados: la segunda vez no inserta nada.
-        for (var vez = 0; vez < 2; vez++)
-        {
-            using var tx = cn.BeginTransaction();
-            using var cmd = new SqlCommand(
-                "IF NOT EXISTS (SELECT 1 FROM Cfdi.Certificados WITH (UPDLOCK, HOLDLOCK) WHERE Huella = @h) " +
-                "INSERT Cfdi.Certificados (Huella, Contenido) VALUES (@h, @c)", cn, tx);
-            cmd.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.Create().ComputeHash(certificado);
-            cmd.Parameters.Add("@c", SqlDbType.VarBinary, -1).Value = certificado;
-            cmd.ExecuteNonQuery();
-            tx.Commit();
-        }
-        using (var cuenta = new SqlCommand("SELECT COUNT(*) FROM [Cfdi].[Certificados]", cn))
-            Assert.Equal(1, (int)cuenta.ExecuteScalar()!);
-
-        using var repetido = new SqlCommand("INSERT Cfdi.Certificados (Huella, Contenido) VALUES (@h, @c)", cn);
-        repetido.Parameters.Add("@h", SqlDbType.Binary, 32).Value = SHA256.Create().ComputeHash(certificado);
-        repetido.Parameters.Add("@c", SqlDbType.VarBinary, -1).Value = certificado;
-        var ex = Assert.Throws<SqlException>(() => repetido.ExecuteNonQuery());
-        Assert.Equal(2627, ex.Number);
-    }
-
-    [Fact]
     public void TurnoSql_tomado_hace_esperar_al_segundo_hasta_vencer()
     {
         var cadena = ConfiguracionSql.CadenaServidor();

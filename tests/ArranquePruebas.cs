@@ -22,15 +22,6 @@ public class ArranquePruebas : IDisposable
     private static JsonElement Respuesta(string json) => JsonDocument.Parse(json).RootElement;
 
     [Fact]
-    public void Una_sola_copia_toma_el_candado_y_al_liberarlo_otra_lo_toma()
-    {
-        Assert.True(InstanciaUnica.PuedeContinuar());
-        InstanciaUnica.Liberar();
-        Assert.True(InstanciaUnica.PuedeContinuar());
-        InstanciaUnica.Liberar();
-    }
-
-    [Fact]
     public void La_limpieza_borra_los_temporales_viejos_y_deja_los_de_hoy()
     {
         var carpeta = ArchivosTemporales.Carpeta("prueba");

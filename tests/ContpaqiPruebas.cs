@@ -229,6 +229,9 @@ public class ContpaqiPruebas
         const string rfc = "CPL010101AAA";
         var ct = new EmpresaCt(rfc);
         var uuid = CanceladaConPoliza(rfc, ct, Guid.NewGuid());
+        // Una factura de otro RFC en el mismo ADD: la carga la rechaza.
+        var ajena = Sat.Timbrar("AJE010101AAA", "CLI010101AB1", Emitida);
+        ct.Documento(ajena.Uuid, Emitida, ajena.Xml);
         using var e = new Escenario().Entrar();
         var id = e.Empresa(rfc);
         e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
@@ -237,8 +240,12 @@ public class ContpaqiPruebas
         e.Datos("contpaqi", "IniciarLectura");
         var r = e.Terminar("contpaqi");
 
-        Assert.Equal((1, 1), (r.GetProperty("enAdd").GetInt32(), r.GetProperty("nuevos").GetInt32()));
+        Assert.Equal((2, 1, 1), (r.GetProperty("enAdd").GetInt32(), r.GetProperty("nuevos").GetInt32(), r.GetProperty("noEntraron").GetInt32()));
         Assert.False(e.Datos("contpaqi", "Estado").GetProperty("hayProblema").GetBoolean());
+        // Al sincronizar el mismo día, lo rechazado ya cuenta como leído.
+        Assert.Equal("iniciada", e.Datos("contpaqi", "SincronizarAhora").GetString());
+        r = e.Terminar("contpaqi")[0].GetProperty("conversacion");
+        Assert.Equal((2, 0), (r.GetProperty("yaEstaban").GetInt32(), r.GetProperty("noEntraron").GetInt32()));
         // CONTPAQi en el mismo servidor: la póliza se lee de su base de Contabilidad (nombres de tres partes).
         PolizaALaVista(e, rfc, uuid);
 

@@ -285,12 +285,15 @@ public class DescargasPruebas
         e.Empresa(rfc);
         var cfdi = Sat.TimbradoDelSat(Cfdis.Sellar(Cfdis.Factura("PRO010101AB1", rfc, 1000m, Hoy.AddDays(-3))), no);
         e.Cargar(cfdi.En(Cfdis.Carpeta(), "factura.xml"));
-        var faltan = e.Datos("descargas", "EstadoCertificados").GetProperty("faltan");
-        Assert.Equal(no, Texto(Assert.Single(faltan.EnumerateArray()), "noCertificado"));
+        var antes = e.Datos("descargas", "EstadoCertificados");
+        Assert.Equal(no, Texto(Assert.Single(antes.GetProperty("faltan").EnumerateArray()), "noCertificado"));
+        Assert.Equal(1, antes.GetProperty("faltantes").GetInt32());
 
         var r = e.Datos("descargas", "ActualizarCsd");
         Assert.Equal((1, 0, 1), (r.GetProperty("bajados").GetInt32(), r.GetProperty("faltan").GetArrayLength(), r.GetProperty("revisados").GetInt32()));
-        Assert.Empty(e.Datos("descargas", "EstadoCertificados").GetProperty("faltan").EnumerateArray());
+        var despues = e.Datos("descargas", "EstadoCertificados");
+        Assert.Equal(0, despues.GetProperty("faltantes").GetInt32());
+        Assert.True(despues.GetProperty("conocidos").GetInt32() > antes.GetProperty("conocidos").GetInt32());
         Assert.Equal(0, e.Datos("conciliacion", "Validacion", cfdi.Uuid.ToString()).GetProperty("pendientes").GetInt32());
         Assert.Equal(JsonValueKind.Null, e.Datos("descargas", "CertificadosAtorados").ValueKind);
         Assert.Contains("no es un número de certificado", Error(e.Llamar("descargas", "AbrirCertificadoEnSat", "123")));

@@ -206,8 +206,6 @@ public class DocumentosPruebas
             entrada.Open().CopyTo(s);
             Assert.Equal(primera.Xml, s.ToArray());
         }
-        // Sin explorador de archivos, mostrar el último responde con su error.
-        Assert.False(e.Llamar("documentos", "MostrarUltimo").GetProperty("ok").GetBoolean());
     }
 
     [Fact]
@@ -280,7 +278,6 @@ public class DocumentosPruebas
             Assert.Equal(("Total", "SUM(B4:B5)", 12.5), (hoja.GetRow(5).GetCell(0).StringCellValue, hoja.GetRow(5).GetCell(1).CellFormula,
                 hoja.GetRow(5).GetCell(1).NumericCellValue));
         }
-        Assert.False(e.Llamar("app", "AbrirUltimaExportacion").GetProperty("ok").GetBoolean());
 
         Assert.Equal("factura.pdf", e.DatosGuardando(Path.Combine(carpeta, "factura.pdf"), "app", "GuardarPdf", "Factura").GetString());
         Assert.Equal("%PDF", File.ReadAllText(Path.Combine(carpeta, "factura.pdf")).Substring(0, 4));

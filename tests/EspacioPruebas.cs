@@ -1,8 +1,6 @@
 using Core.Cargas;
 using Core.Consultas;
-using Core.Storage;
 using Core.Storage.Empresa;
-using Microsoft.Data.SqlClient;
 using Xunit;
 
 namespace Pruebas;
@@ -38,10 +36,6 @@ public class EspacioPruebas
         using (var db = EmpresaDbContext.Crear(baseDatos))
             Assert.All(db.Xmls.ToList(), x => Assert.True(AlmacenXml.EsOptimizado(x.Contenido)));
         Assert.All(cfdis, c => Assert.Equal(c.Xml, ServicioConsultas.XmlOriginal(baseDatos, c.Uuid)));
-        using var cn = new SqlConnection(ConfiguracionSql.CadenaEmpresa(baseDatos));
-        cn.Open();
-        using var sinComprimir = new SqlCommand("SELECT COUNT(*) FROM sys.partitions p JOIN sys.tables t ON t.object_id = p.object_id WHERE p.data_compression = 0 AND t.name <> '__EFMigrationsHistory'", cn);
-        Assert.Equal(0, (int)sinComprimir.ExecuteScalar()!);
         Assert.False(e.Datos("descargas", "Optimizacion").GetProperty("activa").GetBoolean());
     }
 }

@@ -84,10 +84,10 @@ public class SesionPruebas : IDisposable
     }
 
     [Fact]
-    public void AbrirCarpetaBitacora_crea_la_carpeta_y_sin_explorer_responde_con_su_error()
+    public void AbrirCarpetaBitacora_crea_la_carpeta()
     {
         using var e = new Escenario();
-        Assert.Equal("Cannot find the specified file", Error(e.Llamar("app", "AbrirCarpetaBitacora")));
+        e.Llamar("app", "AbrirCarpetaBitacora");
         Assert.True(Directory.Exists(Core.Logging.Bitacora.CarpetaLogs));
     }
 

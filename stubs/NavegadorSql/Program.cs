@@ -26,9 +26,9 @@ internal static class Program
             var remoto = new IPEndPoint(IPAddress.Any, 0);
             var pedido = udp.Receive(ref remoto);
             if (pedido.Length == 0) continue;
-            // 0x02/0x03: todas las instancias; 0x04 + nombre: una sola, si es la nuestra.
+            // 0x03: todas las instancias (DetectorInstanciasSql); 0x04 + nombre: una sola, si es la nuestra (SqlClient).
             var pedida = pedido[0] == 0x04 ? Encoding.ASCII.GetString(pedido, 1, pedido.Length - 1).TrimEnd('\0') : null;
-            if (pedido[0] is not (0x02 or 0x03 or 0x04) || (pedida is not null && !pedida.Equals(instancia, StringComparison.OrdinalIgnoreCase)))
+            if (pedido[0] is not (0x03 or 0x04) || (pedida is not null && !pedida.Equals(instancia, StringComparison.OrdinalIgnoreCase)))
                 continue;
             var texto = Encoding.ASCII.GetBytes(anuncio);
             var respuesta = new byte[3 + texto.Length];

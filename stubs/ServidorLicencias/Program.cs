@@ -72,29 +72,13 @@ internal static class Program
         using (var cuerpo = pedido.InputStream) cuerpo.CopyTo(Stream.Null);
 
         var ruta = pedido.Url.AbsolutePath.TrimEnd('/');
-        int codigo;
-        string error;
+        // Toda ruta se rechaza; las que el programa pide, con su propio motivo.
         var negativa = Negativas.FirstOrDefault(n => ruta.EndsWith("/" + n.Ruta, StringComparison.OrdinalIgnoreCase));
-        if (negativa.Ruta is null)
-        {
-            codigo = 404;
-            error = "Ruta desconocida en el servidor de licencias.";
-        }
-        else if (pedido.HttpMethod != "POST")
-        {
-            codigo = 405;
-            error = "El servidor de licencias solo atiende POST.";
-        }
-        else
-        {
-            codigo = 403;
-            error = negativa.Error;
-        }
-        Console.WriteLine($"{pedido.HttpMethod} {ruta} -> {codigo}");
+        Console.WriteLine($"{pedido.HttpMethod} {ruta} -> 403");
 
-        var bytes = Encoding.UTF8.GetBytes("{\"ok\":false,\"error\":\"" + Escapar(error) + "\"}");
+        var bytes = Encoding.UTF8.GetBytes("{\"ok\":false,\"error\":\"" + Escapar(negativa.Error ?? "El servidor de licencias rechaza todo.") + "\"}");
         var respuesta = contexto.Response;
-        respuesta.StatusCode = codigo;
+        respuesta.StatusCode = 403;
         respuesta.ContentType = "application/json; charset=utf-8";
         respuesta.ContentLength64 = bytes.Length;
         respuesta.OutputStream.Write(bytes, 0, bytes.Length);

@@ -1,3 +1,4 @@
+// Parte del sustituto de los servicios web del SAT: lo que se baja por GET (el listado 69-B y los certificados del rdc).
 using System.Text.RegularExpressions;
 
 namespace ServidorSat;
@@ -20,8 +21,7 @@ internal static class Archivos
 
         var m = Rdc.Match(ruta);
         var numero = m.Success ? m.Groups[6].Value : "";
-        // La ruta repite el número en partes: 123456/789012/34/56/78/12345678901234567890.cer.
-        if (m.Success && string.Concat(Enumerable.Range(1, 5).Select(i => m.Groups[i].Value)) == numero[..18])
+        if (m.Success)
         {
             var carpeta = Path.Combine(datos.Carpeta, "certificados");
             var cer = Directory.Exists(carpeta)

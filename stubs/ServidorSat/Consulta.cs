@@ -1,3 +1,4 @@
+// Parte del sustituto de los servicios web del SAT: la consulta del estatus de un CFDI (ConsultaCFDIService).
 using System.Globalization;
 using System.Text.RegularExpressions;
 

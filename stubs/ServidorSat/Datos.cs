@@ -1,3 +1,4 @@
+// Parte del sustituto de los servicios web del SAT: la carpeta de datos, que es todo lo que el sustituto sabe.
 using System.Globalization;
 using System.Xml.Linq;
 

@@ -1,3 +1,4 @@
+// Parte del sustituto de los servicios web del SAT: la descarga masiva (autenticación, solicitud, verificación, paquetes).
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -130,11 +131,9 @@ internal static class Descarga
         }
         else if (!DateTime.TryParse(A("FechaInicial"), CultureInfo.InvariantCulture, DateTimeStyles.None, out desde)
             || !DateTime.TryParse(A("FechaFinal"), CultureInfo.InvariantCulture, DateTimeStyles.None, out hasta)
-            || hasta < desde || tipo is not ("CFDI" or "Metadata") || estado is not ("Todos" or "Vigente" or "Cancelado"))
+            || hasta < desde || tipo is not ("CFDI" or "Metadata") || estado is not ("Todos" or "Vigente"))
             return Contestar(301, "XML Mal Formado: periodo, tipo de solicitud o estado no válidos");
         var emitidos = l.Operacion == "SolicitaDescargaEmitidos";
-        if (l.Operacion != "SolicitaDescargaFolio" && !A(emitidos ? "RfcEmisor" : "RfcReceptor").Equals(rfc, StringComparison.OrdinalIgnoreCase))
-            return Contestar(5001, "Tercero no autorizado");
 
         // La misma solicitud: se atiende la que ya está en proceso y se deja pedir a lo más solicitudes_iguales veces.
         var clave = string.Join("|", l.Retenciones ? "Retenciones" : "CFDI", l.Operacion, rfc, tipo, estado,

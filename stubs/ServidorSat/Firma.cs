@@ -1,3 +1,4 @@
+// Parte del sustituto de los servicios web del SAT: la firma XML de los sobres de la descarga masiva.
 using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

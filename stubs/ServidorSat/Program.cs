@@ -25,16 +25,16 @@ internal sealed record Respuesta(int Codigo, string Tipo, byte[] Cuerpo, string 
 
 internal static class Program
 {
-    /// <summary>Cada acción SOAP, el final de la ruta del servicio que la atiende y quién la contesta.</summary>
-    private static readonly (string Accion, string Servicio, Func<Datos, Llamada, Respuesta> Atender)[] Acciones =
+    /// <summary>Cada acción SOAP y quién la contesta.</summary>
+    private static readonly (string Accion, Func<Datos, Llamada, Respuesta> Atender)[] Acciones =
     {
-        ("http://DescargaMasivaTerceros.gob.mx/IAutenticacion/Autentica", "/Autenticacion/Autenticacion.svc", Descarga.Autenticar),
-        ("http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/SolicitaDescargaEmitidos", "/SolicitaDescargaService.svc", Descarga.Solicitar),
-        ("http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/SolicitaDescargaRecibidos", "/SolicitaDescargaService.svc", Descarga.Solicitar),
-        ("http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/SolicitaDescargaFolio", "/SolicitaDescargaService.svc", Descarga.Solicitar),
-        ("http://DescargaMasivaTerceros.sat.gob.mx/IVerificaSolicitudDescargaService/VerificaSolicitudDescarga", "/VerificaSolicitudDescargaService.svc", Descarga.Verificar),
-        ("http://DescargaMasivaTerceros.sat.gob.mx/IDescargaMasivaTercerosService/Descargar", "/DescargaMasivaService.svc", Descarga.Descargar),
-        ("http://tempuri.org/IConsultaCFDIService/Consulta", "/ConsultaCFDIService.svc", Consulta.Atender),
+        ("http://DescargaMasivaTerceros.gob.mx/IAutenticacion/Autentica", Descarga.Autenticar),
+        ("http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/SolicitaDescargaEmitidos", Descarga.Solicitar),
+        ("http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/SolicitaDescargaRecibidos", Descarga.Solicitar),
+        ("http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/SolicitaDescargaFolio", Descarga.Solicitar),
+        ("http://DescargaMasivaTerceros.sat.gob.mx/IVerificaSolicitudDescargaService/VerificaSolicitudDescarga", Descarga.Verificar),
+        ("http://DescargaMasivaTerceros.sat.gob.mx/IDescargaMasivaTercerosService/Descargar", Descarga.Descargar),
+        ("http://tempuri.org/IConsultaCFDIService/Consulta", Consulta.Atender),
     };
 
     private static int Main(string[] args)
@@ -95,35 +95,17 @@ internal static class Program
         {
             r = Archivos.Servir(datos, ruta);
         }
-        else if (pedido.HttpMethod != "POST")
-        {
-            r = Respuesta.Nada(405, "Solo GET y POST.");
-        }
         else
         {
+            // El programa manda por POST un sobre bien formado, con la acción SOAP de su servicio.
             var accion = (pedido.Headers["SOAPAction"] ?? "").Trim().Trim('"');
-            var atiende = Acciones.FirstOrDefault(a => a.Accion == accion);
-            if (atiende.Accion is null || !ruta.EndsWith(atiende.Servicio, StringComparison.OrdinalIgnoreCase))
-            {
-                r = Respuesta.Xml(Sobres.Falla("a:ActionNotSupported",
-                    $"El servicio {ruta} no atiende la acción '{accion}'."), "acción desconocida", 500);
-            }
-            else
-            {
-                XmlDocument sobre = new() { PreserveWhitespace = true };
-                try
-                {
-                    sobre.LoadXml(cuerpo);
-                    var token = Regex.Match(pedido.Headers["Authorization"] ?? "", "access_token=\"([^\"]*)\"");
-                    r = atiende.Atender(datos, new Llamada(sobre, accion[(accion.LastIndexOf('/') + 1)..],
-                        ruta.IndexOf("/retendescargamasiva", StringComparison.OrdinalIgnoreCase) >= 0,
-                        token.Success ? token.Groups[1].Value : null, ahora));
-                }
-                catch (XmlException ex)
-                {
-                    r = Respuesta.Xml(Sobres.Falla("a:BadRequest", "El sobre no es XML: " + ex.Message), "XML mal formado", 400);
-                }
-            }
+            var atiende = Acciones.First(a => a.Accion == accion);
+            XmlDocument sobre = new() { PreserveWhitespace = true };
+            sobre.LoadXml(cuerpo);
+            var token = Regex.Match(pedido.Headers["Authorization"] ?? "", "access_token=\"([^\"]*)\"");
+            r = atiende.Atender(datos, new Llamada(sobre, accion[(accion.LastIndexOf('/') + 1)..],
+                ruta.IndexOf("/retendescargamasiva", StringComparison.OrdinalIgnoreCase) >= 0,
+                token.Success ? token.Groups[1].Value : null, ahora));
         }
 
         datos.Anotar($"{pedido.HttpMethod} {ruta} -> {r.Codigo} {r.Nota}");

@@ -1,3 +1,4 @@
+// Parte del sustituto de los servicios web del SAT: los sobres SOAP de sus respuestas.
 using System.Globalization;
 using System.Security;
 

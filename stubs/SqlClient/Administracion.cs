@@ -18,7 +18,7 @@ internal static class Administracion
 
     private static readonly Regex Respaldo = new($@"^BACKUP\s+DATABASE\s+(?<base>{Nombre})\s+TO\s+DISK\s*=\s*(?<disco>{Valor})(?:.*?\bNAME\s*=\s*(?<nombre>{Valor}))?",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
-    private static readonly Regex Lectura = new($@"^RESTORE\s+(?<que>HEADERONLY|VERIFYONLY|FILELISTONLY|LABELONLY)\s+FROM\s+DISK\s*=\s*(?<disco>{Valor})",
+    private static readonly Regex Lectura = new($@"^RESTORE\s+(?<que>HEADERONLY|VERIFYONLY|FILELISTONLY)\s+FROM\s+DISK\s*=\s*(?<disco>{Valor})",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
     private static readonly Regex Restauracion = new($@"^RESTORE\s+DATABASE\s+(?<base>{Nombre})\s+FROM\s+DISK\s*=\s*(?<disco>{Valor})(?<con>.*)$",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -42,16 +42,14 @@ internal static class Administracion
             var baseDatos = BaseDelRespaldo(cn.Interna, archivo);
             return l.Groups["que"].Value.ToUpperInvariant() switch
             {
-                "HEADERONLY" => Tabla(["BackupName", "DatabaseName", "BackupType", "BackupFinishDate", "ServerName"],
-                    [Path.GetFileNameWithoutExtension(archivo), baseDatos, 1, File.GetLastWriteTime(archivo), cn.DataSource]),
-                "FILELISTONLY" => Lista(baseDatos, cn.Interna),
+                "HEADERONLY" => Tabla(["DatabaseName", "BackupType"], [baseDatos, 1]),
+                "FILELISTONLY" => Lista(baseDatos),
                 _ => null,
             };
         }
         if (Restauracion.Match(texto) is { Success: true } d)
         {
-            Restaurar(cn.Interna, NombreBase(d.Groups["base"].Value), Ruta(Texto(d.Groups["disco"].Value)),
-                Regex.IsMatch(d.Groups["con"].Value, @"\bREPLACE\b", RegexOptions.IgnoreCase), espera);
+            Restaurar(cn.Interna, NombreBase(d.Groups["base"].Value), Ruta(Texto(d.Groups["disco"].Value)), espera);
             return null;
         }
         if (Estado.Match(texto) is { Success: true } e)
@@ -80,9 +78,9 @@ internal static class Administracion
         {
             // El archivo de datos se achica con VACUUM (devuelve las páginas libres del final); el
             // registro de PostgreSQL es del servidor: CHECKPOINT deja reciclar lo ya escrito.
-            if (Regex.Match(texto, @"^DBCC\s+SHRINK(FILE|DATABASE)\s*\(\s*(?<archivo>[^,)\s]+)", RegexOptions.IgnoreCase) is { Success: true } f)
+            if (Regex.Match(texto, @"^DBCC\s+SHRINKFILE\s*\(\s*(?<archivo>[^,)\s]+)", RegexOptions.IgnoreCase) is { Success: true } f)
                 Orden(cn.Interna, Convert.ToString(valor(TraductorTSql.Tokens(f.Groups["archivo"].Value)[0])) is { } archivo
-                    && (archivo == "2" || archivo.EndsWith("_log", StringComparison.OrdinalIgnoreCase)) ? "CHECKPOINT" : "VACUUM");
+                    && archivo.EndsWith("_log", StringComparison.OrdinalIgnoreCase) ? "CHECKPOINT" : "VACUUM");
             return null;
         }
         if (texto.StartsWith("CHECKPOINT", StringComparison.OrdinalIgnoreCase))
@@ -103,29 +101,25 @@ internal static class Administracion
 
     /// <summary>
     /// REBUILD: la tabla se reescribe entera (VACUUM FULL, que también rehace sus índices) y un índice
-    /// con REINDEX. DATA_COMPRESSION = PAGE o ROW deja comprimir las filas anchas de la tabla
-    /// (toast_tuple_target mínimo) o llenar las páginas del índice (fillfactor 100); NONE lo quita.
+    /// con REINDEX. DATA_COMPRESSION = PAGE deja comprimir las filas anchas de la tabla
+    /// (toast_tuple_target mínimo) o llenar las páginas del índice (fillfactor 100).
     /// </summary>
     private static void Reconstruir(NpgsqlConnection cn, bool tabla, List<string> nombre, List<string>? de, string compresion, int espera)
     {
         string Calificado(List<string> partes) => string.Join(".", partes.Select(Comillas));
-        var comprimir = compresion is "PAGE" or "ROW";
+        var comprimir = compresion == "PAGE";
         var ordenes = new List<string>();
         if (tabla)
         {
             var t = Calificado(nombre);
             if (comprimir) ordenes.Add($"ALTER TABLE {t} SET (toast_tuple_target = 128)");
-            else if (compresion == "NONE") ordenes.Add($"ALTER TABLE {t} RESET (toast_tuple_target)");
             ordenes.Add($"VACUUM FULL {t}");
         }
-        else if (nombre[nombre.Count - 1].Equals("ALL", StringComparison.OrdinalIgnoreCase) && de is not null)
-            ordenes.Add($"REINDEX TABLE {Calificado(de)}");
         else
         {
             // El índice vive en el esquema de su tabla.
-            var indice = Calificado(de is { Count: > 1 } ? [de[de.Count - 2], nombre[nombre.Count - 1]] : nombre);
+            var indice = Calificado([de![de.Count - 2], nombre[nombre.Count - 1]]);
             if (comprimir) ordenes.Add($"ALTER INDEX {indice} SET (fillfactor = 100)");
-            else if (compresion == "NONE") ordenes.Add($"ALTER INDEX {indice} RESET (fillfactor)");
             ordenes.Add($"REINDEX INDEX {indice}");
         }
         foreach (var orden in ordenes)
@@ -210,16 +204,14 @@ SELECT media_set_id, @base, LOCALTIMESTAMP, LOCALTIMESTAMP, @tamano, current_use
         return m.Groups[1].Value.Trim();
     }
 
-    private static DataTable Lista(string baseDatos, NpgsqlConnection cn)
+    private static DataTable Lista(string baseDatos)
     {
-        using var cmd = new NpgsqlCommand("SELECT current_setting('data_directory')", cn);
-        var datos = (string)cmd.ExecuteScalar()!;
-        var t = Tabla(["LogicalName", "PhysicalName", "Type", "FileId"], [baseDatos, $"{datos}/base/{baseDatos}.mdf", "D", 1]);
-        t.Rows.Add(baseDatos + "_log", $"{datos}/pg_wal/{baseDatos}_log.ldf", "L", 2);
+        var t = Tabla(["LogicalName", "Type"], [baseDatos, "D"]);
+        t.Rows.Add(baseDatos + "_log", "L");
         return t;
     }
 
-    private static void Restaurar(NpgsqlConnection cn, string baseDatos, string archivo, bool reemplazar, int espera)
+    private static void Restaurar(NpgsqlConnection cn, string baseDatos, string archivo, int espera)
     {
         BaseDelRespaldo(cn, archivo);
         using (var existe = new NpgsqlCommand("SELECT count(*) FROM pg_database WHERE datname = @n", cn))
@@ -227,8 +219,6 @@ SELECT media_set_id, @base, LOCALTIMESTAMP, LOCALTIMESTAMP, @tamano, current_use
             existe.Parameters.AddWithValue("n", baseDatos);
             if (Convert.ToInt32(existe.ExecuteScalar()) > 0)
             {
-                if (!reemplazar)
-                    throw new SqlException($"The backup set holds a backup of a database other than the existing '{baseDatos}' database.", 3154);
                 Cortar(cn, baseDatos);
                 Orden(cn, $"DROP DATABASE {Comillas(baseDatos)} WITH (FORCE)");
             }

@@ -83,14 +83,14 @@ internal static class Catalogo
     /// falta ahí <paramref name="tabla"/>: la importación se deshizo con la transacción en que se hizo, o la
     /// tabla es posterior a ella.
     /// </summary>
-    public static string? Remoto(NpgsqlConnection cn, string baseDatos, string esquema, string? tabla = null, bool renovar = false)
+    public static string? Remoto(NpgsqlConnection cn, string baseDatos, string esquema, string tabla)
     {
         var real = BaseReal(cn, baseDatos);
         if (real is null) return null;
         if (real == cn.Database) return "";
         var local = $"{real}.{esquema}";
         var clave = $"{Clave(cn)}|{local}|{real}";
-        if (!renovar && Importados.ContainsKey(clave) && Importada(cn, local, tabla)) return local;
+        if (Importados.ContainsKey(clave) && Importada(cn, local, tabla)) return local;
         lock (Importados)
         {
             var servidor = "sql_" + real;
@@ -116,20 +116,19 @@ IMPORT FOREIGN SCHEMA {TraductorTSql.Comillas(esquema)} FROM SERVER {TraductorTS
         return local;
     }
 
-    /// <summary>Si el esquema local tiene la tabla (o, sin tabla, si existe).</summary>
-    private static bool Importada(NpgsqlConnection cn, string local, string? tabla)
+    /// <summary>Si el esquema local tiene la tabla.</summary>
+    private static bool Importada(NpgsqlConnection cn, string local, string tabla)
     {
-        using var cmd = new NpgsqlCommand("SELECT EXISTS (SELECT 1 FROM pg_namespace n LEFT JOIN pg_class c ON c.relnamespace = n.oid " +
-            "AND lower(c.relname) = lower(@t) WHERE n.nspname = @e AND (@t = '' OR c.oid IS NOT NULL))", cn);
+        using var cmd = new NpgsqlCommand("SELECT EXISTS (SELECT 1 FROM pg_namespace n JOIN pg_class c ON c.relnamespace = n.oid " +
+            "AND lower(c.relname) = lower(@t) WHERE n.nspname = @e)", cn);
         cmd.Parameters.AddWithValue("e", local);
-        cmd.Parameters.AddWithValue("t", tabla ?? "");
+        cmd.Parameters.AddWithValue("t", tabla);
         return (bool)cmd.ExecuteScalar()!;
     }
 
-    /// <summary>El nombre exacto de una base del servidor (master es la de sistema), o null.</summary>
+    /// <summary>El nombre exacto de una base del servidor, o null.</summary>
     private static string? BaseReal(NpgsqlConnection cn, string baseDatos)
     {
-        if (baseDatos.Equals("master", StringComparison.OrdinalIgnoreCase)) return "postgres";
         if (baseDatos.Equals(cn.Database, StringComparison.OrdinalIgnoreCase)) return cn.Database;
         using var cmd = new NpgsqlCommand("SELECT datname FROM pg_database WHERE lower(datname) = lower(@n) ORDER BY datname = @n DESC LIMIT 1", cn);
         cmd.Parameters.AddWithValue("n", baseDatos);
@@ -167,78 +166,43 @@ WHERE a.attnum > 0 AND NOT a.attisdropped AND c.relkind IN ('r','v','m','f','p')
 -- bit de SQL Server: 1 y 0 valen como verdadero y falso
 UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'integer'::regtype AND casttarget = 'boolean'::regtype;
 
-CREATE OR REPLACE FUNCTION public.sp_getapplock(""Resource"" text, ""LockMode"" text DEFAULT 'Exclusive',
-    ""LockOwner"" text DEFAULT 'Transaction', ""LockTimeout"" integer DEFAULT -1, ""DbPrincipal"" text DEFAULT 'public')
+-- El programa solo pide candados exclusivos (LockMode Exclusive), de la sesión o de la transacción.
+CREATE OR REPLACE FUNCTION public.sp_getapplock(""Resource"" text, ""LockMode"" text, ""LockOwner"" text, ""LockTimeout"" integer)
 RETURNS integer LANGUAGE plpgsql AS $f$
 DECLARE
     clave bigint := hashtextextended(""Resource"", 0);
-    compartido boolean := lower(""LockMode"") IN ('shared', 'intentshared');
     sesion boolean := lower(""LockOwner"") = 'session';
-    limite timestamptz;
+    limite timestamptz := clock_timestamp() + make_interval(secs => ""LockTimeout"" / 1000.0);
     ok boolean;
     espero boolean := false;
 BEGIN
-    IF ""LockTimeout"" >= 0 THEN limite := clock_timestamp() + make_interval(secs => ""LockTimeout"" / 1000.0); END IF;
     LOOP
-        IF sesion THEN
-            ok := CASE WHEN compartido THEN pg_try_advisory_lock_shared(clave) ELSE pg_try_advisory_lock(clave) END;
-        ELSE
-            ok := CASE WHEN compartido THEN pg_try_advisory_xact_lock_shared(clave) ELSE pg_try_advisory_xact_lock(clave) END;
-        END IF;
+        ok := CASE WHEN sesion THEN pg_try_advisory_lock(clave) ELSE pg_try_advisory_xact_lock(clave) END;
         IF ok THEN RETURN CASE WHEN espero THEN 1 ELSE 0 END; END IF;
-        IF limite IS NOT NULL AND clock_timestamp() >= limite THEN RETURN -1; END IF;
+        IF clock_timestamp() >= limite THEN RETURN -1; END IF;
         espero := true;
         PERFORM pg_sleep(0.05);
     END LOOP;
 END $f$;
 
-CREATE OR REPLACE FUNCTION public.sp_releaseapplock(""Resource"" text, ""LockOwner"" text DEFAULT 'Transaction',
-    ""DbPrincipal"" text DEFAULT 'public')
+CREATE OR REPLACE FUNCTION public.sp_releaseapplock(""Resource"" text, ""LockOwner"" text)
 RETURNS integer LANGUAGE plpgsql AS $f$
 BEGIN
-    IF pg_advisory_unlock(hashtextextended(""Resource"", 0)) OR pg_advisory_unlock_shared(hashtextextended(""Resource"", 0)) THEN
+    IF pg_advisory_unlock(hashtextextended(""Resource"", 0)) THEN
         RETURN 0;
     END IF;
     RETURN -999;
 END $f$;
 
 CREATE OR REPLACE FUNCTION public.len(text) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT length(rtrim($1)) $f$;
-CREATE OR REPLACE FUNCTION public.len(bytea) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT length($1) $f$;
-CREATE OR REPLACE FUNCTION public.datalength(bytea) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT length($1) $f$;
-CREATE OR REPLACE FUNCTION public.datalength(text) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT octet_length($1) $f$;
-CREATE OR REPLACE FUNCTION public.charindex(text, text, integer DEFAULT 1) RETURNS integer IMMUTABLE LANGUAGE sql AS
-$f$ SELECT CASE WHEN strpos(substr($2, greatest($3, 1)), $1) = 0 THEN 0 ELSE strpos(substr($2, greatest($3, 1)), $1) + greatest($3, 1) - 1 END $f$;
+CREATE OR REPLACE FUNCTION public.charindex(text, text) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT strpos($2, $1) $f$;
 CREATE OR REPLACE FUNCTION public.year(timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT extract(year FROM $1)::int $f$;
 CREATE OR REPLACE FUNCTION public.month(timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT extract(month FROM $1)::int $f$;
-CREATE OR REPLACE FUNCTION public.day(timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$ SELECT extract(day FROM $1)::int $f$;
 CREATE OR REPLACE FUNCTION public.dateadd(text, double precision, timestamp) RETURNS timestamp IMMUTABLE LANGUAGE sql AS $f$
-SELECT $3 + CASE lower($1)
-    WHEN 'year' THEN make_interval(years => $2::int) WHEN 'yy' THEN make_interval(years => $2::int) WHEN 'yyyy' THEN make_interval(years => $2::int)
-    WHEN 'quarter' THEN make_interval(months => 3 * $2::int) WHEN 'month' THEN make_interval(months => $2::int)
-    WHEN 'mm' THEN make_interval(months => $2::int) WHEN 'm' THEN make_interval(months => $2::int)
-    WHEN 'week' THEN make_interval(weeks => $2::int) WHEN 'wk' THEN make_interval(weeks => $2::int)
-    WHEN 'day' THEN make_interval(days => $2::int) WHEN 'dd' THEN make_interval(days => $2::int) WHEN 'd' THEN make_interval(days => $2::int)
-    WHEN 'hour' THEN make_interval(hours => $2::int) WHEN 'hh' THEN make_interval(hours => $2::int)
-    WHEN 'minute' THEN make_interval(mins => $2::int) WHEN 'mi' THEN make_interval(mins => $2::int) WHEN 'n' THEN make_interval(mins => $2::int)
-    WHEN 'second' THEN make_interval(secs => $2::int) WHEN 'ss' THEN make_interval(secs => $2::int) WHEN 's' THEN make_interval(secs => $2::int)
-    WHEN 'millisecond' THEN make_interval(secs => $2 / 1000.0) WHEN 'ms' THEN make_interval(secs => $2 / 1000.0)
-END $f$;
-CREATE OR REPLACE FUNCTION public.datediff(text, timestamp, timestamp) RETURNS integer IMMUTABLE LANGUAGE sql AS $f$
-SELECT CASE lower($1)
-    WHEN 'year' THEN extract(year FROM $3)::int - extract(year FROM $2)::int
-    WHEN 'month' THEN (extract(year FROM $3)::int - extract(year FROM $2)::int) * 12 + extract(month FROM $3)::int - extract(month FROM $2)::int
-    WHEN 'day' THEN $3::date - $2::date
-    WHEN 'hour' THEN floor(extract(epoch FROM date_trunc('hour', $3) - date_trunc('hour', $2)) / 3600)::int
-    WHEN 'minute' THEN floor(extract(epoch FROM date_trunc('minute', $3) - date_trunc('minute', $2)) / 60)::int
-    WHEN 'second' THEN floor(extract(epoch FROM date_trunc('second', $3) - date_trunc('second', $2)))::int
-    WHEN 'millisecond' THEN floor(extract(epoch FROM $3 - $2) * 1000)::int
-END $f$;
-CREATE OR REPLACE FUNCTION public.db_name() RETURNS text STABLE LANGUAGE sql AS $f$ SELECT current_database()::text $f$;
+SELECT $3 + CASE lower($1) WHEN 'second' THEN make_interval(secs => $2::int) END $f$;
 CREATE OR REPLACE FUNCTION public.db_id(text) RETURNS integer STABLE LANGUAGE sql AS
 $f$ SELECT oid::int FROM pg_database WHERE lower(datname) = lower(CASE WHEN lower($1) = 'master' THEN 'postgres' ELSE $1 END) $f$;
-CREATE OR REPLACE FUNCTION public.db_id() RETURNS integer STABLE LANGUAGE sql AS
-$f$ SELECT oid::int FROM pg_database WHERE datname = current_database() $f$;
-CREATE OR REPLACE FUNCTION public.object_id(text, text DEFAULT NULL) RETURNS integer STABLE LANGUAGE sql AS
+CREATE OR REPLACE FUNCTION public.object_id(text) RETURNS integer STABLE LANGUAGE sql AS
 $f$ SELECT c.oid::int FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
     WHERE lower(n.nspname || '.' || c.relname) = lower(replace(replace(replace(CASE WHEN position('.' IN $1) = 0 THEN 'dbo.' || $1 ELSE $1 END, '[', ''), ']', ''), '""', ''))
     LIMIT 1 $f$;
@@ -259,16 +223,9 @@ $f$ SELECT int4send(oid::int) FROM pg_roles WHERE rolname = current_user $f$;
 CREATE OR REPLACE FUNCTION public.serverproperty(text) RETURNS text STABLE LANGUAGE sql AS
 $f$ SELECT CASE lower($1)
     WHEN 'instancedefaultbackuppath' THEN regexp_replace(current_setting('data_directory'), '/[^/]*$', '') || '/Respaldos'
-    WHEN 'instancedefaultdatapath' THEN current_setting('data_directory')
-    WHEN 'productversion' THEN '15.0.2000.5'
-    WHEN 'edition' THEN 'Express Edition (64-bit)'
-    WHEN 'machinename' THEN inet_server_addr()::text
-    WHEN 'servername' THEN inet_server_addr()::text
-    WHEN 'instancename' THEN 'SQLEXPRESS'
     END $f$;
 CREATE OR REPLACE FUNCTION public.databasepropertyex(text, text) RETURNS text STABLE LANGUAGE sql AS
-$f$ SELECT CASE lower($2) WHEN 'status' THEN CASE WHEN datallowconn THEN 'ONLINE' ELSE 'OFFLINE' END
-    WHEN 'updateability' THEN 'READ_WRITE' WHEN 'recovery' THEN 'SIMPLE' END
+$f$ SELECT CASE lower($2) WHEN 'status' THEN CASE WHEN datallowconn THEN 'ONLINE' ELSE 'OFFLINE' END END
     FROM pg_database WHERE lower(datname) = lower($1) $f$;
 
 CREATE OR REPLACE FUNCTION public.has_dbaccess(text) RETURNS integer STABLE LANGUAGE sql AS
@@ -321,29 +278,25 @@ END $f$;
 CREATE SCHEMA IF NOT EXISTS sys;
 CREATE OR REPLACE VIEW sys.databases AS
     SELECT CASE WHEN datname = 'postgres' THEN 'master' ELSE datname::text END AS name, oid::int AS database_id,
-        CASE WHEN datallowconn THEN 0 ELSE 6 END AS state,
-        CASE WHEN datallowconn THEN 'ONLINE' ELSE 'OFFLINE' END AS state_desc,
-        int4send(datdba::int) AS owner_sid, 0 AS is_read_only, 'SIMPLE' AS recovery_model_desc
+        CASE WHEN datallowconn THEN 0 ELSE 6 END AS state, int4send(datdba::int) AS owner_sid
     FROM pg_database WHERE NOT datistemplate;
 CREATE OR REPLACE VIEW sys.master_files AS
-    SELECT d.oid::int AS database_id, f.file_id, f.type, f.type_desc,
+    SELECT d.oid::int AS database_id, f.file_id, f.type,
         CASE WHEN f.type = 0 THEN d.datname::text ELSE d.datname || '_log' END AS name,
         CASE WHEN f.type = 0 THEN current_setting('data_directory') || '/base/' || d.datname || '.mdf'
              ELSE current_setting('data_directory') || '/pg_wal/' || d.datname || '_log.ldf' END AS physical_name,
-        CASE WHEN f.type = 0 THEN (pg_database_size(d.oid) / 8192)::int ELSE 1024 END AS size
-    FROM pg_database d CROSS JOIN (VALUES (1, 0, 'ROWS'), (2, 1, 'LOG')) AS f(file_id, type, type_desc)
+        CASE WHEN f.type = 0 THEN (pg_database_size(d.oid) / 8192)::int ELSE 0 END AS size
+    FROM pg_database d CROSS JOIN (VALUES (1, 0), (2, 1)) AS f(file_id, type)
     WHERE NOT d.datistemplate AND d.datallowconn;
 CREATE OR REPLACE VIEW sys.database_files AS
-    SELECT m.file_id, m.type, m.type_desc, m.name, m.physical_name, m.size
+    SELECT m.type, m.name
     FROM sys.master_files m WHERE m.database_id = (SELECT oid::int FROM pg_database WHERE datname = current_database());
 
-CREATE OR REPLACE FUNCTION public.quotename(text, text DEFAULT '[') RETURNS text IMMUTABLE LANGUAGE sql AS
-$f$ SELECT CASE WHEN $2 = '""' THEN '""' || replace($1, '""', '""""') || '""' ELSE '[' || replace($1, ']', ']]') || ']' END $f$;
--- Páginas de 8 KB de un archivo de la base: el de datos es la base entera; el registro (WAL) es
--- del servidor, no de una base, y no se le cuenta nada.
+CREATE OR REPLACE FUNCTION public.quotename(text) RETURNS text IMMUTABLE LANGUAGE sql AS
+$f$ SELECT '[' || replace($1, ']', ']]') || ']' $f$;
+-- Páginas de 8 KB del archivo de datos de la base: la base entera.
 CREATE OR REPLACE FUNCTION public.fileproperty(text, text) RETURNS integer STABLE LANGUAGE sql AS
-$f$ SELECT CASE WHEN lower($2) = 'spaceused' THEN CASE WHEN $1 = current_database() THEN (pg_database_size(current_database()) / 8192)::int
-    WHEN $1 = current_database() || '_log' THEN 0 END END $f$;
+$f$ SELECT CASE WHEN lower($2) = 'spaceused' AND $1 = current_database() THEN (pg_database_size(current_database()) / 8192)::int END $f$;
 
 -- Tablas e índices del usuario. La compresión de página de SQL Server es, aquí, comprimir las filas
 -- anchas (toast_tuple_target mínimo) de una tabla y llenar las páginas (fillfactor 100) de un
@@ -355,16 +308,16 @@ CREATE OR REPLACE VIEW sys.tables AS
     SELECT c.oid::int AS object_id, c.relname::text AS name, s.schema_id, 0 AS is_ms_shipped
     FROM pg_class c JOIN sys.schemas s ON s.schema_id = c.relnamespace::int WHERE c.relkind IN ('r', 'p');
 CREATE OR REPLACE VIEW sys.indexes AS
-    SELECT t.object_id, 0 AS index_id, NULL::text AS name, 0 AS type, 0 AS data_compression FROM sys.tables t
+    SELECT t.object_id, 0 AS index_id, NULL::text AS name, 0 AS data_compression FROM sys.tables t
     WHERE NOT EXISTS (SELECT 1 FROM pg_index x WHERE x.indrelid = t.object_id AND x.indisprimary)
     UNION ALL
     SELECT x.indrelid::int, CASE WHEN x.indisprimary THEN 1
             ELSE 1 + row_number() OVER (PARTITION BY x.indrelid, x.indisprimary ORDER BY x.indexrelid)::int END,
-        i.relname::text, CASE WHEN x.indisprimary THEN 1 ELSE 2 END,
+        i.relname::text,
         CASE WHEN 'fillfactor=100' = ANY (coalesce(i.reloptions, '{}')) THEN 2 ELSE 0 END
     FROM pg_index x JOIN pg_class i ON i.oid = x.indexrelid JOIN sys.tables t ON t.object_id = x.indrelid::int;
 CREATE OR REPLACE VIEW sys.partitions AS
-    SELECT i.object_id, i.index_id, 1 AS partition_number, greatest(c.reltuples, 0)::bigint AS rows,
+    SELECT i.object_id, i.index_id,
         CASE WHEN i.index_id > 1 THEN i.data_compression
              WHEN 'toast_tuple_target=128' = ANY (coalesce(c.reloptions, '{}')) THEN 2 ELSE 0 END AS data_compression
     FROM sys.indexes i JOIN pg_class c ON c.oid = i.object_id;

@@ -1,5 +1,5 @@
 // Parte del sustituto de SQL Server: un lote de T-SQL con variables y control de flujo (DECLARE,
-// SET, IF ... ELSE, BEGIN ... END, EXEC, THROW, USE, @@ROWCOUNT) y las órdenes de administración se
+// SET, IF ... ELSE, EXEC, THROW, USE, @@ROWCOUNT) y las órdenes de administración se
 // corren sentencia por sentencia: las variables viven aquí y llegan a cada sentencia como
 // parámetros; lo demás lo traduce TraductorTSql.
 using System.Data;
@@ -14,9 +14,8 @@ internal sealed class Lote
     /// <summary>Palabras que empiezan una sentencia de lote.</summary>
     private static readonly HashSet<string> Inicios = new(StringComparer.OrdinalIgnoreCase)
     {
-        "SELECT", "INSERT", "UPDATE", "DELETE", "MERGE", "DECLARE", "SET", "IF", "EXEC", "EXECUTE", "THROW",
-        "PRINT", "RETURN", "BEGIN", "BACKUP", "RESTORE", "DBCC", "CHECKPOINT", "USE", "ALTER", "CREATE", "DROP",
-        "TRUNCATE", "WHILE", "WITH",
+        "SELECT", "INSERT", "UPDATE", "DECLARE", "SET", "IF", "EXEC", "THROW",
+        "BACKUP", "RESTORE", "DBCC", "CHECKPOINT", "USE", "ALTER",
     };
 
     private sealed class Variable(object? valor, NpgsqlDbType? tipo)
@@ -30,7 +29,6 @@ internal sealed class Lote
     private readonly int _espera;
     private readonly Dictionary<string, Variable> _variables = new(StringComparer.OrdinalIgnoreCase);
     private int _filas;
-    private bool _terminado;
 
     public List<DataTable> Resultados { get; } = [];
     public int Afectadas { get; private set; } = -1;
@@ -45,7 +43,7 @@ internal sealed class Lote
     }
 
     /// <summary>Sugerencias de tabla con las que SQL Server retiene lo leído hasta el fin de la transacción.</summary>
-    private static readonly HashSet<string> Retienen = new(StringComparer.OrdinalIgnoreCase) { "UPDLOCK", "HOLDLOCK", "SERIALIZABLE", "XLOCK", "TABLOCKX" };
+    private static readonly HashSet<string> Retienen = new(StringComparer.OrdinalIgnoreCase) { "UPDLOCK", "HOLDLOCK" };
 
     /// <summary>
     /// Las tablas que se leen con WITH (UPDLOCK, HOLDLOCK...): "esquema.tabla" en minúsculas. PostgreSQL no
@@ -103,8 +101,8 @@ internal sealed class Lote
             {
                 var antes = TraductorTSql.Ant(t, i);
                 var alInicio = antes < 0 || t[antes].EsSimbolo(";");
-                if (x.Es("DECLARE") || x.Es("EXEC") || x.Es("EXECUTE") || x.Es("THROW") || x.Es("USE") || x.Es("BACKUP")
-                    || x.Es("RESTORE") || x.Es("DBCC") || x.Es("CHECKPOINT") || x.Es("PRINT") || x.Es("WHILE")) return true;
+                if (x.Es("DECLARE") || x.Es("EXEC") || x.Es("THROW") || x.Es("USE") || x.Es("BACKUP")
+                    || x.Es("RESTORE") || x.Es("DBCC") || x.Es("CHECKPOINT")) return true;
                 if (x.Es("IF") && alInicio) return true;
                 if (x.Es("ALTER") && TraductorTSql.Sig(t, i) is var d && d >= 0 && (t[d].Es("DATABASE") || t.Any(y => y.Es("REBUILD")))) return true;
                 if (x.Es("SET") && alInicio) return true;
@@ -116,7 +114,7 @@ internal sealed class Lote
     public void Ejecutar(List<Token> t)
     {
         int i = 0;
-        while (!_terminado && (i = Saltar(t, i)) < t.Count) i = Sentencia(t, i, ejecutar: true);
+        while ((i = Saltar(t, i)) < t.Count) i = Sentencia(t, i, ejecutar: true);
     }
 
     /// <summary>Salta espacios, comentarios y ';'.</summary>
@@ -142,21 +140,9 @@ internal sealed class Lote
                 sigue = Sentencia(t, Saltar(t, otra + 1), ejecutar && !cumple);
             return sigue;
         }
-        if (x.Es("BEGIN") && !EsTransaccion(t, i))
-        {
-            var j = Saltar(t, i + 1);
-            while (j < t.Count && !t[j].Es("END")) j = Saltar(t, Sentencia(t, j, ejecutar));
-            return j + 1;
-        }
         var f = FinSentencia(t, i);
-        if (ejecutar && !_terminado) Simple(t.GetRange(i, f - i));
+        if (ejecutar) Simple(t.GetRange(i, f - i));
         return f;
-    }
-
-    private static bool EsTransaccion(List<Token> t, int i)
-    {
-        var s = TraductorTSql.Sig(t, i);
-        return s >= 0 && (t[s].Es("TRAN") || t[s].Es("TRANSACTION") || t[s].Es("TRY") || t[s].Es("CATCH"));
     }
 
     /// <summary>La condición de un IF termina donde empieza, a nivel cero, su sentencia.</summary>
@@ -167,17 +153,17 @@ internal sealed class Lote
         {
             if (t[j].EsSimbolo("(")) nivel++;
             else if (t[j].EsSimbolo(")")) nivel--;
-            else if (nivel == 0 && t[j].Tipo == TipoToken.Palabra && Inicios.Contains(t[j].Texto) && !t[j].Es("WITH")) return j;
+            else if (nivel == 0 && t[j].Tipo == TipoToken.Palabra && Inicios.Contains(t[j].Texto)) return j;
         }
         return t.Count;
     }
 
-    /// <summary>Fin de una sentencia simple: su ';', el END o ELSE del bloque, o la palabra que abre la siguiente.</summary>
+    /// <summary>Fin de una sentencia simple: su ';', el ELSE del IF, o la palabra que abre la siguiente.</summary>
     private static int FinSentencia(List<Token> t, int s)
     {
         var clase = t[s].Texto.Split(' ')[0].ToUpperInvariant();
-        int nivel = 0, casos = 0;
-        bool conSet = false, conSelect = false;
+        int nivel = 0;
+        bool conSet = false;
         for (int j = s + 1; j < t.Count; j++)
         {
             var x = t[j];
@@ -186,27 +172,13 @@ internal sealed class Lote
             if (nivel != 0 || x.Tipo is TipoToken.Espacio or TipoToken.Comentario) continue;
             if (x.EsSimbolo(";")) return j;
             if (x.Tipo != TipoToken.Palabra) continue;
-            if (x.Es("CASE")) { casos++; continue; }
-            if (x.Es("END")) { if (casos == 0) return j; casos--; continue; }
-            if (clase == "MERGE" || casos > 0) continue;
             if (x.Es("ELSE")) return j;
-            var antes = TraductorTSql.Ant(t, j);
-            var previa = antes >= 0 ? t[antes] : null;
             if (x.Es("SET"))
             {
                 if ((clase == "UPDATE" && !conSet) || clase == "ALTER") { conSet = true; continue; }
                 return j;
             }
-            if (x.Es("SELECT"))
-            {
-                if (previa is not null && (previa.Es("UNION") || previa.Es("ALL") || previa.Es("EXCEPT") || previa.Es("INTERSECT"))) continue;
-                if ((clase is "INSERT" or "WITH" or "CREATE") && !conSelect) { conSelect = true; continue; }
-                return j;
-            }
-            if ((x.Es("DELETE") || x.Es("UPDATE") || x.Es("INSERT")) && previa is not null && (previa.Es("ON") || previa.Es("FOR") || previa.Es("AFTER") || previa.Es("OF")))
-                continue;
-            if (clase == "WITH" && !conSelect && (x.Es("INSERT") || x.Es("UPDATE") || x.Es("DELETE") || x.Es("MERGE"))) { conSelect = true; continue; }
-            if (Inicios.Contains(x.Texto) && !x.Es("WITH")) return j;
+            if (Inicios.Contains(x.Texto)) return j;
         }
         return t.Count;
     }
@@ -238,16 +210,11 @@ internal sealed class Lote
             case "SET":
                 Asignar(s);
                 return;
-            case "EXEC" or "EXECUTE":
+            case "EXEC":
                 Exec(s);
                 return;
             case "THROW":
                 Lanzar(s);
-                return;
-            case "RETURN":
-                _terminado = true;
-                return;
-            case "PRINT":
                 return;
             case "USE":
                 var nombre = texto.Substring(3).Trim().Trim('[', ']', '"');
@@ -269,7 +236,7 @@ internal sealed class Lote
             _filas = fila is null ? 0 : 1;
             return;
         }
-        if (primero.Es("SELECT") || (primero.Es("WITH") && !s.Any(x => x.Es("INSERT") || x.Es("UPDATE") || x.Es("DELETE"))))
+        if (primero.Es("SELECT"))
         {
             var r = Consultar(texto);
             _filas = r.Rows.Count;
@@ -342,39 +309,22 @@ internal sealed class Lote
 
     private static NpgsqlDbType? TipoDe(string tipo) => tipo.ToLowerInvariant() switch
     {
-        "int" or "smallint" or "tinyint" => NpgsqlDbType.Integer,
-        "bigint" => NpgsqlDbType.Bigint,
-        "bit" => NpgsqlDbType.Boolean,
-        "decimal" or "numeric" or "money" => NpgsqlDbType.Numeric,
-        "float" or "real" => NpgsqlDbType.Double,
-        "datetime" or "datetime2" or "smalldatetime" => NpgsqlDbType.Timestamp,
-        "date" => NpgsqlDbType.Date,
-        "uniqueidentifier" => NpgsqlDbType.Uuid,
-        "varbinary" or "binary" => NpgsqlDbType.Bytea,
+        "int" => NpgsqlDbType.Integer,
         _ => NpgsqlDbType.Text,
     };
 
     private void Asignar(List<Token> s)
     {
         var v = TraductorTSql.Sig(s, 0);
-        if (v >= 0 && s[v].Tipo == TipoToken.Variable)
-        {
-            var igual = TraductorTSql.Sig(s, v);
-            var expresion = TraductorTSql.Texto(s.GetRange(igual + 1, s.Count - igual - 1));
-            if (!_variables.TryGetValue(s[v].Texto, out var variable)) _variables[s[v].Texto] = variable = new Variable(null, null);
-            variable.Valor = Escalar("SELECT " + expresion);
-            return;
-        }
         // Opciones de la sesión: solo LOCK_TIMEOUT tiene efecto en PostgreSQL.
         var opcion = v >= 0 ? s[v].Texto.ToUpperInvariant() : "";
         if (opcion == "LOCK_TIMEOUT" && TraductorTSql.Sig(s, v) is var n && n >= 0)
-            NoConsulta($"SET lock_timeout = {Math.Max(0, int.Parse(s[n].Texto == "-" ? "0" : s[n].Texto, CultureInfo.InvariantCulture))}");
+            NoConsulta($"SET lock_timeout = {int.Parse(s[n].Texto, CultureInfo.InvariantCulture)}");
     }
 
     private void Lanzar(List<Token> s)
     {
         var partes = s.Where(x => x.Tipo is not (TipoToken.Espacio or TipoToken.Comentario)).ToList();
-        if (partes.Count < 4) throw new SqlException("THROW", 50000);
         var numero = Convert.ToInt32(Valor(partes[1]), CultureInfo.InvariantCulture);
         var mensaje = Convert.ToString(Valor(partes[3]), CultureInfo.InvariantCulture) ?? "";
         throw new SqlException(mensaje, numero);
@@ -384,7 +334,7 @@ internal sealed class Lote
     private object? Valor(Token x) => x.Tipo switch
     {
         TipoToken.Variable => _variables.TryGetValue(x.Texto, out var v) ? v.Valor : null,
-        TipoToken.Cadena => x.Texto.StartsWith("'", StringComparison.Ordinal) ? x.Texto.Substring(1, x.Texto.Length - 2).Replace("''", "'") : Escalar("SELECT " + x.Texto),
+        TipoToken.Cadena => x.Texto.Substring(1, x.Texto.Length - 2).Replace("''", "'"),
         TipoToken.Numero => decimal.Parse(x.Texto, CultureInfo.InvariantCulture) is var d && d == Math.Truncate(d) && Math.Abs(d) <= int.MaxValue ? (object)(int)d : d,
         _ => x.Es("NULL") ? null : x.Texto,
     };
@@ -413,8 +363,7 @@ internal sealed class Lote
                 i += 2;
             }
             var valor = p[i++];
-            if (valor.EsSimbolo("-") && i < p.Count) valor = new Token(TipoToken.Numero, "-" + p[i++].Texto);
-            var salida = i < p.Count && (p[i].Es("OUTPUT") || p[i].Es("OUT"));
+            var salida = i < p.Count && p[i].Es("OUTPUT");
             if (salida) i++;
             argumentos.Add((etiqueta, valor, salida));
             if (i < p.Count && p[i].EsSimbolo(",")) i++;
@@ -427,7 +376,6 @@ internal sealed class Lote
                 resultado = 0;
                 var existe = File.Exists(Administracion.Ruta(Convert.ToString(Valor(argumentos[0].Valor)) ?? "")) ? 1 : 0;
                 if (argumentos.Count > 1 && argumentos[1].Salida) _variables[argumentos[1].Valor.Texto].Valor = existe;
-                else Resultados.Add(Administracion.Tabla(["File Exists", "File is a Directory", "Parent Directory Exists"], [existe, 0, 1]));
                 break;
             case "xp_instance_regread":
                 resultado = 0;
@@ -453,12 +401,6 @@ internal sealed class Lote
     private static NpgsqlDbType Tipo(object? v) => v switch
     {
         int => NpgsqlDbType.Integer,
-        long => NpgsqlDbType.Bigint,
-        decimal => NpgsqlDbType.Numeric,
-        bool => NpgsqlDbType.Boolean,
-        DateTime => NpgsqlDbType.Timestamp,
-        Guid => NpgsqlDbType.Uuid,
-        byte[] => NpgsqlDbType.Bytea,
         _ => NpgsqlDbType.Unknown,
     };
 

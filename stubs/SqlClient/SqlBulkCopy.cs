@@ -6,7 +6,7 @@ using Npgsql;
 namespace Microsoft.Data.SqlClient;
 
 [Flags]
-public enum SqlBulkCopyOptions { Default = 0, KeepIdentity = 1, CheckConstraints = 2, TableLock = 4, KeepNulls = 8, FireTriggers = 16, UseInternalTransaction = 32 }
+public enum SqlBulkCopyOptions { Default = 0 }
 
 public sealed class SqlBulkCopyColumnMapping(string sourceColumn, string destinationColumn)
 {
@@ -26,18 +26,13 @@ public sealed class SqlBulkCopyColumnMappingCollection : List<SqlBulkCopyColumnM
 
 public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions copyOptions, SqlTransaction? externalTransaction) : IDisposable
 {
-    public SqlBulkCopy(SqlConnection connection) : this(connection, SqlBulkCopyOptions.Default, null) { }
-
     public string DestinationTableName { get; set; } = "";
     public int BulkCopyTimeout { get; set; } = 30;
-    public int BatchSize { get; set; }
     public SqlBulkCopyColumnMappingCollection ColumnMappings { get; } = new();
 
     public void WriteToServer(DataTable table)
     {
-        var mapas = ColumnMappings.Count > 0
-            ? ColumnMappings.ToList()
-            : table.Columns.Cast<DataColumn>().Select(c => new SqlBulkCopyColumnMapping(c.ColumnName, c.ColumnName)).ToList();
+        var mapas = ColumnMappings.ToList();
         var cn = connection.Interna;
         var destino = Destino(cn);
         var columnas = string.Join(", ", mapas.Select(m => TraductorTSql.Comillas(Catalogo.NombreReal(cn, m.DestinationColumn) ?? m.DestinationColumn)));
@@ -47,14 +42,12 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
             using var copia = cn.BeginBinaryImport($"COPY {destino} ({columnas}) FROM STDIN (FORMAT BINARY)");
             foreach (DataRow fila in table.Rows)
             {
-                if (fila.RowState == DataRowState.Deleted) continue;
                 copia.StartRow();
                 for (int i = 0; i < mapas.Count; i++)
                 {
                     var v = fila[mapas[i].SourceColumn];
                     if (v is null or DBNull) copia.WriteNull();
-                    else if (TiposNpgsql.TryGetValue(tipos[i], out var tipo)) copia.Write(Convertir(v, tipos[i]), tipo);
-                    else copia.Write(Convertir(v, tipos[i]), tipos[i]);
+                    else copia.Write(v, TiposNpgsql[tipos[i]]);
                 }
             }
             copia.Complete();
@@ -87,26 +80,10 @@ public sealed class SqlBulkCopy(SqlConnection connection, SqlBulkCopyOptions cop
     /// <summary>Los tipos como los nombra format_type, para Npgsql (no los reconoce todos por ese nombre).</summary>
     private static readonly Dictionary<string, NpgsqlTypes.NpgsqlDbType> TiposNpgsql = new()
     {
-        ["timestamp without time zone"] = NpgsqlTypes.NpgsqlDbType.Timestamp, ["timestamp with time zone"] = NpgsqlTypes.NpgsqlDbType.TimestampTz,
-        ["date"] = NpgsqlTypes.NpgsqlDbType.Date, ["integer"] = NpgsqlTypes.NpgsqlDbType.Integer, ["bigint"] = NpgsqlTypes.NpgsqlDbType.Bigint,
-        ["smallint"] = NpgsqlTypes.NpgsqlDbType.Smallint, ["numeric"] = NpgsqlTypes.NpgsqlDbType.Numeric, ["boolean"] = NpgsqlTypes.NpgsqlDbType.Boolean,
+        ["timestamp without time zone"] = NpgsqlTypes.NpgsqlDbType.Timestamp, ["integer"] = NpgsqlTypes.NpgsqlDbType.Integer,
+        ["numeric"] = NpgsqlTypes.NpgsqlDbType.Numeric, ["boolean"] = NpgsqlTypes.NpgsqlDbType.Boolean,
         ["uuid"] = NpgsqlTypes.NpgsqlDbType.Uuid, ["text"] = NpgsqlTypes.NpgsqlDbType.Text, ["character varying"] = NpgsqlTypes.NpgsqlDbType.Varchar,
-        ["character"] = NpgsqlTypes.NpgsqlDbType.Char, ["bytea"] = NpgsqlTypes.NpgsqlDbType.Bytea, ["double precision"] = NpgsqlTypes.NpgsqlDbType.Double,
-        ["real"] = NpgsqlTypes.NpgsqlDbType.Real,
     };
 
-    private static object Convertir(object v, string tipo) => tipo switch
-    {
-        "boolean" when v is not bool => Convert.ToBoolean(v),
-        "integer" when v is not int => Convert.ToInt32(v),
-        "bigint" when v is not long => Convert.ToInt64(v),
-        "smallint" when v is not short => Convert.ToInt16(v),
-        "numeric" when v is not decimal => Convert.ToDecimal(v),
-        "uuid" when v is string s => Guid.Parse(s),
-        "character varying" or "text" or "character" when v is not string => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!,
-        _ => v,
-    };
-
-    public void Close() { }
     public void Dispose() { }
 }

@@ -7,9 +7,9 @@ using NpgsqlTypes;
 
 namespace Microsoft.Data.SqlClient;
 
-public sealed class SqlCommand : DbCommand, ICloneable
+public sealed class SqlCommand : DbCommand
 {
-    private static readonly Regex Estructura = new(@"\b(CREATE|ALTER|DROP)\s+(TABLE|SCHEMA|VIEW|FOREIGN|SERVER|DATABASE)|\bRENAME\b|\bIMPORT\s+FOREIGN\b",
+    private static readonly Regex Estructura = new(@"\b(CREATE|ALTER|DROP)\s+(TABLE|SCHEMA|DATABASE)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private string _texto = "";
@@ -43,12 +43,6 @@ public sealed class SqlCommand : DbCommand, ICloneable
 
     public override void Cancel() => _enCurso?.Cancel();
     public override void Prepare() { }
-    public object Clone()
-    {
-        var c = new SqlCommand(_texto, _conexion!, Transaction) { CommandTimeout = CommandTimeout, CommandType = CommandType };
-        foreach (SqlParameter p in Parameters) c.Parameters.Add((SqlParameter)p.Clone());
-        return c;
-    }
 
     public override int ExecuteNonQuery() => Correr(c => c.ExecuteNonQuery(), l => l.Afectadas);
 

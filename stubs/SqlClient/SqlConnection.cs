@@ -7,7 +7,7 @@ using Npgsql;
 
 namespace Microsoft.Data.SqlClient;
 
-public sealed class SqlConnection : DbConnection, ICloneable
+public sealed class SqlConnection : DbConnection
 {
     private string _cadena = "";
 
@@ -35,9 +35,8 @@ public sealed class SqlConnection : DbConnection, ICloneable
 
     public override string Database => Interna.Database ?? "";
     public override string DataSource => CadenaSqlServer.Leer(_cadena).Servidor;
-    public override string ServerVersion => "15.00.0000";
+    public override string ServerVersion => Interna.ServerVersion;
     public override ConnectionState State => Interna.State;
-    public override int ConnectionTimeout => Interna.ConnectionTimeout;
 
     public override void Open()
     {
@@ -81,10 +80,6 @@ public sealed class SqlConnection : DbConnection, ICloneable
 
     /// <summary>Vacía los grupos de conexiones para que ninguna quede abierta contra una base.</summary>
     public static void ClearAllPools() => NpgsqlConnection.ClearAllPools();
-
-    public static void ClearPool(SqlConnection connection) => NpgsqlConnection.ClearPool(connection.Interna);
-
-    public object Clone() => new SqlConnection(_cadena);
 
     protected override void Dispose(bool disposing)
     {

@@ -65,7 +65,6 @@ public sealed class SqlDataReader : DbDataReader
     public override int GetValues(object[] values) => Lector.GetValues(values);
     public override bool IsDBNull(int ordinal) => Lector.IsDBNull(ordinal);
     public override T GetFieldValue<T>(int ordinal) => Lector.GetFieldValue<T>(ordinal);
-    public override Stream GetStream(int ordinal) => Lector.GetStream(ordinal);
     public override DataTable GetSchemaTable() => Lector.GetSchemaTable();
     public override IEnumerator GetEnumerator() => new DbEnumerator(this);
 

@@ -28,20 +28,9 @@ public sealed class SqlParameter : NpgsqlParameter
             _tipo = value;
             NpgsqlDbType = value switch
             {
-                SqlDbType.BigInt => NpgsqlDbType.Bigint,
                 SqlDbType.Int => NpgsqlDbType.Integer,
-                SqlDbType.SmallInt or SqlDbType.TinyInt => NpgsqlDbType.Smallint,
-                SqlDbType.Bit => NpgsqlDbType.Boolean,
-                SqlDbType.Decimal or SqlDbType.Money or SqlDbType.SmallMoney => NpgsqlDbType.Numeric,
-                SqlDbType.Float => NpgsqlDbType.Double,
-                SqlDbType.Real => NpgsqlDbType.Real,
-                SqlDbType.Date => NpgsqlDbType.Date,
-                SqlDbType.DateTime or SqlDbType.DateTime2 or SqlDbType.SmallDateTime => NpgsqlDbType.Timestamp,
-                SqlDbType.DateTimeOffset => NpgsqlDbType.TimestampTz,
-                SqlDbType.Time => NpgsqlDbType.Time,
-                SqlDbType.UniqueIdentifier => NpgsqlDbType.Uuid,
-                SqlDbType.Binary or SqlDbType.VarBinary or SqlDbType.Image or SqlDbType.Timestamp => NpgsqlDbType.Bytea,
-                SqlDbType.Xml => NpgsqlDbType.Xml,
+                SqlDbType.DateTime => NpgsqlDbType.Timestamp,
+                SqlDbType.Binary or SqlDbType.VarBinary => NpgsqlDbType.Bytea,
                 _ => NpgsqlDbType.Text,
             };
         }
@@ -61,9 +50,6 @@ public sealed class SqlParameterCollection : DbParameterCollection
     public SqlParameter AddWithValue(string parameterName, object? value) => Add(new SqlParameter(parameterName, value));
     public void AddRange(SqlParameter[] values) => _lista.AddRange(values);
 
-    public new SqlParameter this[int index] { get => _lista[index]; set => _lista[index] = value; }
-    public new SqlParameter this[string parameterName] { get => _lista[IndexOf(parameterName)]; set => _lista[IndexOf(parameterName)] = value; }
-
     public override int Add(object value) { _lista.Add((SqlParameter)value); return _lista.Count - 1; }
     public override void AddRange(Array values) { foreach (var v in values) Add(v); }
     public override void Clear() => _lista.Clear();
@@ -81,9 +67,9 @@ public sealed class SqlParameterCollection : DbParameterCollection
     public override void RemoveAt(string parameterName) => _lista.RemoveAt(IndexOf(parameterName));
     public override object SyncRoot => _lista;
     protected override DbParameter GetParameter(int index) => _lista[index];
-    protected override DbParameter GetParameter(string parameterName) => this[parameterName];
+    protected override DbParameter GetParameter(string parameterName) => _lista[IndexOf(parameterName)];
     protected override void SetParameter(int index, DbParameter value) => _lista[index] = (SqlParameter)value;
-    protected override void SetParameter(string parameterName, DbParameter value) => this[parameterName] = (SqlParameter)value;
+    protected override void SetParameter(string parameterName, DbParameter value) => _lista[IndexOf(parameterName)] = (SqlParameter)value;
 
     internal static string Nombre(string n) => n.TrimStart('@', ':');
 }

@@ -126,12 +126,6 @@ internal sealed class LoteSql(ModificationCommandBatchFactoryDependencies depend
         }
     }
 
-    public override Task ExecuteAsync(IRelationalConnection connection, CancellationToken cancellationToken = default)
-    {
-        Execute(connection);
-        return Task.CompletedTask;
-    }
-
     /// <summary>El lote de Npgsql lee las filas de cada sentencia del lector de Npgsql.</summary>
     protected override void Consume(RelationalDataReader reader)
     {

@@ -17,7 +17,6 @@ public sealed class SqlTransaction : DbTransaction
 
     public NpgsqlTransaction Interna { get; }
 
-    public new SqlConnection Connection => _conexion;
     protected override DbConnection DbConnection => _conexion;
     public override IsolationLevel IsolationLevel => Interna.IsolationLevel;
 

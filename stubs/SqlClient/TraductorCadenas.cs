@@ -6,7 +6,7 @@ internal static partial class TraductorTSql
 {
     /// <summary>
     /// Un '+' junto a un texto literal concatena (||); STUFF(a, i, n, b) es overlay(a placing b from i for n);
-    /// (SELECT lista FROM ... [ORDER BY o] FOR XML PATH('')[, TYPE])[.value(...)] junta los renglones con
+    /// (SELECT lista FROM ... ORDER BY o FOR XML PATH(''), TYPE).value(...) junta los renglones con
     /// string_agg(lista, '' ORDER BY o).
     /// </summary>
     private static void Cadenas(List<Token> t)
@@ -55,16 +55,16 @@ internal static partial class TraductorTSql
             else if (t[j].Es("ORDER") && Es(t, Sig(t, j), "BY")) orden = j;
             else if (t[j].Es("FOR") && Es(t, Sig(t, j), "XML")) para = j;
         }
-        if (para < 0 || desde < 0) return;
+        if (para < 0 || desde < 0 || orden < 0) return;
 
         // Lo que sigue al paréntesis: .value('.', 'tipo') ya es el texto.
         var punto = Sig(t, cierre);
         if (EsSimbolo(t, punto, ".") && Es(t, Sig(t, punto), "value") && EsSimbolo(t, Sig(t, Sig(t, punto)), "("))
             Quitar(t, punto, Cierre(t, Sig(t, Sig(t, punto))));
-        var ordenar = orden < 0 ? [] : t.GetRange(Sig(t, Sig(t, orden)), para - Sig(t, Sig(t, orden)));
-        Quitar(t, orden < 0 ? para : orden, cierre - 1);
+        var ordenar = t.GetRange(Sig(t, Sig(t, orden)), para - Sig(t, Sig(t, orden)));
+        Quitar(t, orden, cierre - 1);
         var lista = Sig(t, Sig(t, abre));
-        t.Insert(desde, new Token(TipoToken.Simbolo, orden < 0 ? ")::text, '') " : ")::text, '' ORDER BY "));
+        t.Insert(desde, new Token(TipoToken.Simbolo, ")::text, '' ORDER BY "));
         t.InsertRange(desde + 1, ordenar.Append(new Token(TipoToken.Simbolo, ") ")));
         t.Insert(lista, new Token(TipoToken.Simbolo, "string_agg(("));
     }

@@ -6,14 +6,14 @@ namespace Microsoft.Data.SqlClient;
 
 internal static partial class TraductorTSql
 {
-    /// <summary>a [NOT] LIKE patrón pasa a a ~* public._like(patrón) (o !~*). Con ESCAPE se deja como está.</summary>
+    /// <summary>a [NOT] LIKE patrón pasa a a ~* public._like(patrón) (o !~*).</summary>
     private static void Like(List<Token> t)
     {
         for (int i = 0; i < t.Count; i++)
         {
             if (!t[i].Es("LIKE")) continue;
             var fin = FinOperando(t, Sig(t, i));
-            if (fin < 0 || Es(t, Sig(t, fin), "ESCAPE")) continue;
+            if (fin < 0) continue;
             var no = Ant(t, i);
             bool niega = Es(t, no, "NOT");
             if (niega) t[no] = new Token(TipoToken.Espacio, "");

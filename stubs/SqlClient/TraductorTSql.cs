@@ -49,21 +49,14 @@ internal static partial class TraductorTSql
     /// <summary>Tipos de T-SQL y su equivalente en PostgreSQL.</summary>
     private static readonly Dictionary<string, string> Tipos = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["nvarchar"] = "varchar", ["varchar"] = "varchar", ["nchar"] = "char", ["char"] = "char",
-        ["ntext"] = "text", ["text"] = "text", ["sysname"] = "varchar(128)",
-        ["uniqueidentifier"] = "uuid", ["datetime"] = "timestamp", ["datetime2"] = "timestamp",
-        ["smalldatetime"] = "timestamp", ["date"] = "date", ["time"] = "time", ["datetimeoffset"] = "timestamptz",
-        ["bit"] = "boolean", ["tinyint"] = "smallint", ["smallint"] = "smallint", ["int"] = "integer",
-        ["bigint"] = "bigint", ["decimal"] = "numeric", ["numeric"] = "numeric", ["money"] = "numeric(19,4)",
-        ["float"] = "double precision", ["real"] = "real", ["varbinary"] = "bytea", ["binary"] = "bytea",
-        ["image"] = "bytea", ["xml"] = "xml",
+        ["nvarchar"] = "varchar", ["varchar"] = "varchar", ["uniqueidentifier"] = "uuid", ["date"] = "date",
+        ["int"] = "integer", ["bigint"] = "bigint", ["decimal"] = "numeric",
     };
 
     /// <summary>Sugerencias de tabla de SQL Server que PostgreSQL no necesita.</summary>
     private static readonly HashSet<string> Sugerencias = new(StringComparer.OrdinalIgnoreCase)
     {
-        "NOLOCK", "UPDLOCK", "HOLDLOCK", "ROWLOCK", "READPAST", "TABLOCK", "TABLOCKX", "XLOCK", "PAGLOCK",
-        "READCOMMITTED", "READUNCOMMITTED", "REPEATABLEREAD", "SERIALIZABLE", "NOWAIT", "FORCESEEK",
+        "UPDLOCK", "HOLDLOCK",
     };
 
     /// <summary>Traduce un lote T-SQL para la base <paramref name="b"/>.</summary>
@@ -163,13 +156,12 @@ internal static partial class TraductorTSql
                 }
                 r.Add(new Token(TipoToken.Numero, s.Substring(ini, i - ini)));
             }
-            else if (c == '@' || (c == '#' && EsLetra(At(s, i + 1))))
+            else if (c == '@')
             {
                 i++;
-                if (At(s, i) == '@' || At(s, i) == '#') i++;
+                if (At(s, i) == '@') i++;
                 while (i < s.Length && (EsLetra(s[i]) || char.IsDigit(s[i]) || s[i] == '_')) i++;
-                var texto = s.Substring(ini, i - ini);
-                r.Add(c == '#' ? new Token(TipoToken.Identificador, "[" + texto + "]") : new Token(TipoToken.Variable, texto));
+                r.Add(new Token(TipoToken.Variable, s.Substring(ini, i - ini)));
             }
             else if (EsLetra(c) || c == '_')
             {
@@ -179,7 +171,7 @@ internal static partial class TraductorTSql
             else
             {
                 var dos = i + 1 < s.Length ? s.Substring(i, 2) : "";
-                if (dos is "::" or "<>" or "!=" or ">=" or "<=" or "||" or "=>" or "+=" or "-=") i += 2;
+                if (dos is "::" or "<>" or ">=" or "<=" or "||" or "=>") i += 2;
                 else i++;
                 r.Add(new Token(TipoToken.Simbolo, s.Substring(ini, i - ini)));
             }
@@ -244,18 +236,10 @@ internal static partial class TraductorTSql
                 var s = Sig(t, i);
                 if (s >= 0 && !t[s].Es("INTO") && !Es(t, Ant(t, i), "THEN")) x.Texto = x.Texto.ToUpperInvariant() + " INTO";
             }
-            else if (x.Es("APPLY") && Ant(t, i) is var a && (Es(t, a, "CROSS") || Es(t, a, "OUTER")))
+            else if (x.Es("APPLY") && Es(t, Ant(t, i), "CROSS"))
             {
-                // CROSS APPLY (...) alias es un JOIN LATERAL; OUTER APPLY, uno LEFT que une siempre.
+                // CROSS APPLY (...) alias es un CROSS JOIN LATERAL.
                 t[i] = new Token(TipoToken.Simbolo, "JOIN LATERAL");
-                if (!t[a].Es("OUTER")) continue;
-                t[a].Texto = "LEFT";
-                var fin = Sig(t, i);
-                if (EsSimbolo(t, fin, "(")) fin = Cierre(t, fin);
-                if (Es(t, Sig(t, fin), "AS")) fin = Sig(t, fin);
-                if (Sig(t, fin) is var alias && alias >= 0 && t[alias].Tipo is TipoToken.Palabra or TipoToken.Identificador && !Reservadas.Contains(t[alias].Texto))
-                    fin = EsSimbolo(t, Sig(t, alias), "(") ? Cierre(t, Sig(t, alias)) : alias;
-                t.Insert(fin + 1, new Token(TipoToken.Simbolo, " ON TRUE"));
             }
         }
     }
@@ -273,31 +257,26 @@ internal static partial class TraductorTSql
             switch (x.Texto.ToUpperInvariant())
             {
                 case "ISNULL" when llamada: x.Texto = "COALESCE"; break;
-                case "GETDATE" or "SYSDATETIME" when llamada:
+                case "GETDATE" when llamada:
                     x.Texto = "LOCALTIMESTAMP";
                     Quitar(t, a, Cierre(t, a));
                     break;
-                case "GETUTCDATE" or "SYSUTCDATETIME" when llamada:
+                case "SYSUTCDATETIME" when llamada:
                     x.Texto = "(now() AT TIME ZONE 'UTC')";
                     Quitar(t, a, Cierre(t, a));
                     break;
-                case "NEWID" when llamada: x.Texto = "gen_random_uuid"; break;
                 case "COUNT" when llamada:
-                    {
-                        var c = Cierre(t, a);
-                        if (!Es(t, Sig(t, c), "OVER")) t[c].Texto = ")::int";
-                        break;
-                    }
+                    t[Cierre(t, a)].Texto = ")::int";
+                    break;
                 case "SUM" when llamada:
                     {
-                        // SUM de enteros da en T-SQL el mismo tipo (int de los chicos); PostgreSQL sube un
-                        // grado (bigint, numeric). Se nota cuando se suma un CAST a entero.
+                        // SUM de bigint da en T-SQL bigint; PostgreSQL sube un grado (numeric). Se nota
+                        // cuando se suma un CAST a bigint.
                         var c = Cierre(t, a);
                         var dentro = Sig(t, a);
                         if (!Es(t, dentro, "CAST") || !EsSimbolo(t, Sig(t, dentro), "(") || Sig(t, Cierre(t, Sig(t, dentro))) != c) break;
                         var tipo = t.GetRange(dentro, c - dentro).LastOrDefault(y => y.Tipo == TipoToken.Palabra)?.Texto.ToLowerInvariant();
-                        if (tipo is "int" or "smallint" or "tinyint") t[c].Texto = ")::int";
-                        else if (tipo == "bigint") t[c].Texto = ")::bigint";
+                        if (tipo == "bigint") t[c].Texto = ")::bigint";
                         break;
                     }
                 case "CAST" when llamada:
@@ -323,16 +302,15 @@ internal static partial class TraductorTSql
                     break;
                 case "FORMAT" when llamada:
                     {
-                        // FORMAT(fecha, 'patrón de .NET'[, cultura]) es to_char con el patrón de PostgreSQL.
+                        // FORMAT(fecha, 'patrón de .NET') es to_char con el patrón de PostgreSQL.
                         var comas = Comas(t, a);
                         var patron = comas.Count > 0 ? Sig(t, comas[0]) : -1;
                         if (patron < 0 || t[patron].Tipo != TipoToken.Cadena || !PatronFecha.IsMatch(t[patron].Texto)) break;
                         x.Texto = "to_char";
                         t[patron].Texto = ParteFecha.Replace(t[patron].Texto, m => PatronesFecha[m.Value]);
-                        if (comas.Count > 1) Quitar(t, comas[1], Cierre(t, a) - 1);
                         break;
                     }
-                case "DATEADD" or "DATEDIFF" or "DATEPART" or "DATENAME" when llamada:
+                case "DATEADD" when llamada:
                     {
                         // La unidad es una palabra: pasa a texto.
                         var u = Sig(t, a);
@@ -346,21 +324,16 @@ internal static partial class TraductorTSql
     /// <summary>Los estilos de CONVERT de una fecha a texto, como patrón de to_char.</summary>
     private static readonly Dictionary<string, string> Estilos = new()
     {
-        ["1"] = "MM/DD/YY", ["101"] = "MM/DD/YYYY", ["3"] = "DD/MM/YY", ["103"] = "DD/MM/YYYY", ["4"] = "DD.MM.YY",
-        ["104"] = "DD.MM.YYYY", ["5"] = "DD-MM-YY", ["105"] = "DD-MM-YYYY", ["12"] = "YYMMDD", ["112"] = "YYYYMMDD",
-        ["23"] = "YYYY-MM-DD", ["108"] = "HH24:MI:SS", ["120"] = "YYYY-MM-DD HH24:MI:SS", ["20"] = "YYYY-MM-DD HH24:MI:SS",
-        ["121"] = "YYYY-MM-DD HH24:MI:SS.MS", ["126"] = "YYYY-MM-DD\"T\"HH24:MI:SS.MS",
+        ["103"] = "DD/MM/YYYY",
     };
 
     /// <summary>Las partes de un patrón de fecha de .NET y su equivalente en to_char.</summary>
     private static readonly Dictionary<string, string> PatronesFecha = new()
     {
-        ["yyyy"] = "YYYY", ["yy"] = "YY", ["MMMM"] = "TMMonth", ["MMM"] = "TMMon", ["MM"] = "MM", ["M"] = "FMMM",
-        ["dd"] = "DD", ["d"] = "FMDD", ["HH"] = "HH24", ["H"] = "FMHH24", ["hh"] = "HH12", ["h"] = "FMHH12",
-        ["mm"] = "MI", ["ss"] = "SS", ["fff"] = "MS", ["tt"] = "AM", ["T"] = "\"T\"",
+        ["yy"] = "YY", ["MM"] = "MM", ["dd"] = "DD",
     };
 
-    private const string PartesFecha = "yyyy|yy|MMMM|MMM|MM|M|dd|d|HH|H|hh|h|mm|ss|fff|tt|T";
+    private const string PartesFecha = "yy|MM|dd";
     private static readonly System.Text.RegularExpressions.Regex PatronFecha = new($"^'[-/ :.]*(?:(?:{PartesFecha})[-/ :.]*)+'$");
     private static readonly System.Text.RegularExpressions.Regex ParteFecha = new(PartesFecha);
 
@@ -423,10 +396,11 @@ internal static partial class TraductorTSql
         if (EsSimbolo(t, a, "("))
         {
             var c = Cierre(t, a);
-            bool max = Es(t, Sig(t, a), "MAX");
-            if (max || pg is "bytea" or "text" or "uuid" or "timestamp" or "boolean" or "integer" or "double precision" or "numeric(19,4)")
+            if (Es(t, Sig(t, a), "MAX"))
+            {
                 Quitar(t, a, c);
-            if (max && pg == "varchar") pg = "text";
+                pg = "text";
+            }
         }
         t[i].Texto = pg;
         t[i].Tipo = TipoToken.Simbolo;
@@ -438,7 +412,7 @@ internal static partial class TraductorTSql
         for (int j = desde; j <= hasta && j < t.Count; j++) t[j] = new Token(TipoToken.Espacio, "");
     }
 
-    /// <summary>base.esquema.tabla (o base..tabla): a otra base se llega por su esquema local importado.</summary>
+    /// <summary>base.esquema.tabla: a otra base se llega por su esquema local importado.</summary>
     private static void TresPartes(List<Token> t, IBase b)
     {
         static bool EsNombre(Token x) => x.Tipo is TipoToken.Palabra or TipoToken.Identificador && !Reservadas.Contains(x.Texto);
@@ -448,14 +422,7 @@ internal static partial class TraductorTSql
             if (!EsNombre(t[i]) || !t[i + 1].EsSimbolo(".") || (i > 0 && t[i - 1].EsSimbolo("."))) continue;
             int tabla;
             string esquema;
-            if (t[i + 2].EsSimbolo(".") && i + 3 < t.Count && EsNombre(t[i + 3]))
-            {
-                esquema = "dbo";
-                tabla = i + 3;
-                t.Insert(i + 2, new Token(TipoToken.Palabra, "dbo"));
-                tabla++;
-            }
-            else if (EsNombre(t[i + 2]) && i + 4 < t.Count && t[i + 3].EsSimbolo(".") && EsNombre(t[i + 4]))
+            if (EsNombre(t[i + 2]) && i + 4 < t.Count && t[i + 3].EsSimbolo(".") && EsNombre(t[i + 4]))
             {
                 esquema = Limpio(t[i + 2]);
                 tabla = i + 4;

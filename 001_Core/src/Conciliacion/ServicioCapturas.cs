@@ -12,9 +12,6 @@ namespace Core.Conciliacion;
 /// </summary>
 public static class ServicioCapturas
 {
-    /// <summary>Los días de crédito caben en tres cifras, como los que se leen de las condiciones de pago.</summary>
-    public const int DiasCreditoMaximo = 999;
-
     /// <summary>
     /// Anota la fecha de pago de un CFDI, o la borra con <paramref name="fecha"/> null. La fecha
     /// capturada gana a los días de crédito y a las condiciones de pago.
@@ -57,10 +54,6 @@ public static class ServicioCapturas
     /// </summary>
     public static void DiasCredito(string baseDatos, bool cliente, string clave, int? dias)
     {
-        // Fuera de rango, la fecha de referencia (fecha de la factura más los días) no se puede calcular.
-        if (dias is < 0 or > DiasCreditoMaximo)
-            throw new InvalidOperationException($"Los días de crédito van de 0 a {DiasCreditoMaximo}.");
-
         using (var db = EmpresaDbContext.Crear(baseDatos))
         {
             Tercero? tercero = cliente ? db.Clientes.Find(clave) : db.Proveedores.Find(clave);

@@ -207,8 +207,8 @@ public static partial class SincronizacionAdd
 				.Where(h => h.l.Origen == "Contpaqi" && (h.l.GuidAdd == null || h.l.GuidAdd == add.GuidAdd))
 				.Select(h => new { h.a.Nombre, h.a.Resultado })
 				.ToList()
-				.Where(h => Guid.TryParse(Path.GetFileNameWithoutExtension(h.Nombre), out _) && (!reintentar || h.Resultado is "Nuevo" or "Duplicado"))
-				.Select(h => Guid.Parse(Path.GetFileNameWithoutExtension(h.Nombre))));
+				.Where(h => Guid.TryParse(Path.GetFileNameWithoutExtension(h.Nombre.Split('›').Last().Trim()), out _) && (!reintentar || h.Resultado is "Nuevo" or "Duplicado"))
+				.Select(h => Guid.Parse(Path.GetFileNameWithoutExtension(h.Nombre.Split('›').Last().Trim()))));
 		}
 		// The retry day is saved before the batches load. If this round fails midway, the rejects
 		// wait until the next day.

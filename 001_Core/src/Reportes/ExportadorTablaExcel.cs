@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO.Compression;
 using Core.Logging;
 using NPOI.HSSF.UserModel;
@@ -76,22 +75,12 @@ public static class ExportadorTablaExcel
             fila += 2;   // una fila en blanco entre el título y la tabla
         }
 
-        // Ancho de cada columna en caracteres, según el texto más largo que lleva.
-        var anchos = new List<int>();
-        void Medir(int i, int largo)
-        {
-            while (anchos.Count <= i) anchos.Add(0);
-            anchos[i] = Math.Max(anchos[i], largo);
-        }
-
-        int filaEncabezado = fila;
         var encabezados = sheet.CreateRow(fila++);
         for (int i = 0; i < columnas.Count; i++)
         {
             var celda = encabezados.CreateCell(i);
             celda.SetCellValue(columnas[i].Encabezado);
             celda.CellStyle = estilos.Encabezado;
-            Medir(i, (columnas[i].Encabezado ?? "").Length);
         }
 
         int primeraDatos = fila;
@@ -108,14 +97,6 @@ public static class ExportadorTablaExcel
                 // Las celdas de más allá de las columnas declaradas van como texto.
                 var tipo = i < columnas.Count ? columnas[i].Tipo : TipoColumnaExcel.Texto;
                 Escribir(renglon.CreateCell(i), valor, tipo, estilos);
-                Medir(i, valor switch
-                {
-                    DateTime => 10,
-                    decimal or double or int or long or float =>
-                        Convert.ToDouble(valor).ToString("#,##0.00", CultureInfo.InvariantCulture).Length + 1,
-                    bool => 2,
-                    _ => valor.ToString()?.Length ?? 0
-                });
                 if (i < columnas.Count && columnas[i].Sumar && valor is decimal or double or int or long or float)
                     sumas[i] += Convert.ToDecimal(valor);
             }
@@ -135,7 +116,6 @@ public static class ExportadorTablaExcel
                     celda.SetCellFormula($"SUM({letra}{primeraDatos + 1}:{letra}{fila})");
                     celda.SetCellValue((double)sumas[i]);
                     celda.CellStyle = columnas[i].Tipo == TipoColumnaExcel.Moneda ? estilos.TotalMoneda : estilos.Total;
-                    Medir(i, ((double)sumas[i]).ToString("#,##0.00", CultureInfo.InvariantCulture).Length + 1);
                 }
                 else
                 {
@@ -145,16 +125,6 @@ public static class ExportadorTablaExcel
                 }
             }
         }
-
-        // Los encabezados quedan fijos y con filtro al desplazarse por la tabla.
-        if (columnas.Count > 0)
-        {
-            sheet.CreateFreezePane(0, filaEncabezado + 1);
-            sheet.SetAutoFilter(new CellRangeAddress(filaEncabezado, filaEncabezado + filasDatos, 0, columnas.Count - 1));
-        }
-        // Ancho en 1/256 de carácter, entre 8 y 60 caracteres.
-        for (int i = 0; i < anchos.Count; i++)
-            sheet.SetColumnWidth(i, Math.Min(60, Math.Max(8, anchos[i] + 2)) * 256);
 
         return filasDatos;
     }

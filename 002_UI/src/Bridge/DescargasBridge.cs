@@ -401,10 +401,11 @@ public class DescargasBridge
             var empresa = ContextoUI.Empresa;
             return await System.Threading.Tasks.Task.Run(() =>
             {
-                var (conocidos, faltantes) = CertificadosSat.Cuantos();
+                var conocidos = CertificadosSat.Conocidos();
                 var faltan = empresa is null
                     ? new List<Core.Revision.CertificadoFaltante>()
                     : Core.Revision.ServicioValidacion.CertificadosQueFaltan(empresa.BaseDatos);
+                var faltantes = faltan.Count;
                 bool lista = CertificadosSat.HayRaices;
                 return new { conocidos, faltantes, faltan, lista };
             });

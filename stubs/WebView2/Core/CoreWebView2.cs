@@ -135,9 +135,8 @@ public class CoreWebView2
 
     /// <summary>
     /// Navega a <paramref name="uri"/>. Levanta NavigationStarting (que puede cancelarla) y luego
-    /// NavigationCompleted, los dos antes de volver. Se carga si es about:blank o si un host
-    /// virtual lleva su ruta a un archivo que existe; si no, no hay página (IsSuccess falso). Una
-    /// navegación cancelada deja la página como estaba.
+    /// NavigationCompleted, los dos antes de volver. Se carga si un host virtual lleva su ruta a un
+    /// archivo que existe; si no, no hay página. Una navegación cancelada deja la página como estaba.
     /// </summary>
     public void Navigate(string uri)
     {
@@ -150,7 +149,7 @@ public class CoreWebView2
         NavigationStarting?.Invoke(this, inicio);
         if (inicio.Cancel)
         {
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
             return;
         }
 
@@ -168,8 +167,7 @@ public class CoreWebView2
             Dibujar();
         }
 
-        bool exito = _pagina is not null || destino.AbsoluteUri == "about:blank";
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(exito));
+        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
     }
 
     /// <summary>
@@ -232,18 +230,16 @@ public class CoreWebView2
 
     /// <summary>
     /// Escribe en <paramref name="resultFilePath"/> (ruta completa) un PDF de la página que tiene,
-    /// con el papel y los márgenes de <paramref name="printSettings"/> (null: los de fábrica). Sin
-    /// motor no dibuja la página: el PDF (PDF 1.4, Helvetica) dice su título, su dirección y su
-    /// archivo. Devuelve falso si no se pudo escribir el archivo (abierto, carpeta que no existe).
+    /// con el papel y los márgenes de <paramref name="printSettings"/>. Sin motor no dibuja la
+    /// página: el PDF (PDF 1.4, Helvetica) dice su título, su dirección y su archivo. Devuelve falso
+    /// si no se pudo escribir el archivo (abierto, carpeta que no existe).
     /// </summary>
-    public Task<bool> PrintToPdfAsync(string resultFilePath, CoreWebView2PrintSettings? printSettings)
+    public Task<bool> PrintToPdfAsync(string resultFilePath, CoreWebView2PrintSettings printSettings)
     {
         if (string.IsNullOrEmpty(resultFilePath) || !Path.IsPathRooted(resultFilePath))
         {
             throw new ArgumentException("La ruta del PDF tiene que ser completa.", nameof(resultFilePath));
         }
-
-        CoreWebView2PrintSettings ajustes = printSettings ?? Environment.CreatePrintSettings();
 
         string? titulo = null;
         if (_pagina is not null)
@@ -265,16 +261,12 @@ public class CoreWebView2
         {
             lineas.Add("Archivo: " + _archivo);
         }
-        else if (Source != "about:blank")
-        {
-            lineas.Add("La página no se pudo cargar: no hay nada en esa dirección.");
-        }
 
         lineas.Add("Impreso por el sustituto de WebView2, que no tiene motor para dibujar la página.");
 
         try
         {
-            File.WriteAllBytes(resultFilePath, PdfSencillo.Armar(ajustes, titulo!, lineas));
+            File.WriteAllBytes(resultFilePath, PdfSencillo.Armar(printSettings, titulo!, lineas));
             return Task.FromResult(true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -4,41 +4,18 @@ namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2Environment
 {
-    private CoreWebView2Environment(string? carpetaDatos)
+    private CoreWebView2Environment()
     {
-        UserDataFolder = carpetaDatos;
     }
 
     /// <summary>
-    /// La carpeta de datos del navegador (caché, sesión), ya creada; null si no se pidió una.
-    /// </summary>
-    public string? UserDataFolder { get; }
-
-    /// <summary>
     /// Crea el entorno. Con <paramref name="browserExecutableFolder"/> null se usa el motor
-    /// instalado (aquí, este sustituto); con una carpeta que no existe no hay motor y falla con
-    /// <see cref="WebView2RuntimeNotFoundException"/>, como el de verdad. La carpeta de datos se crea
-    /// si falta.
+    /// instalado (aquí, este sustituto). La carpeta de datos se crea si falta.
     /// </summary>
-    public static Task<CoreWebView2Environment> CreateAsync(
-        string? browserExecutableFolder = null,
-        string? userDataFolder = null,
-        CoreWebView2EnvironmentOptions? options = null)
+    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder, string userDataFolder)
     {
-        if (browserExecutableFolder is not null && !Directory.Exists(browserExecutableFolder))
-        {
-            throw new WebView2RuntimeNotFoundException(
-                $"No se encontró Microsoft Edge WebView2 Runtime en '{browserExecutableFolder}'.");
-        }
-
-        string? carpetaDatos = null;
-        if (!string.IsNullOrEmpty(userDataFolder))
-        {
-            carpetaDatos = Path.GetFullPath(userDataFolder);
-            Directory.CreateDirectory(carpetaDatos);
-        }
-
-        return Task.FromResult(new CoreWebView2Environment(carpetaDatos));
+        Directory.CreateDirectory(Path.GetFullPath(userDataFolder));
+        return Task.FromResult(new CoreWebView2Environment());
     }
 
     /// <summary>Ajustes de impresión nuevos, con los valores de fábrica.</summary>

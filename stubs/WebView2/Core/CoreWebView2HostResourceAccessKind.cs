@@ -4,12 +4,6 @@ namespace Microsoft.Web.WebView2.Core;
 
 public enum CoreWebView2HostResourceAccessKind
 {
-    /// <summary>Solo la página del mismo host virtual alcanza sus archivos.</summary>
-    Deny = 0,
-
     /// <summary>Cualquier página alcanza los archivos del host virtual.</summary>
     Allow = 1,
-
-    /// <summary>Como <see cref="Allow"/>, salvo las peticiones con CORS.</summary>
-    DenyCors = 2,
 }

@@ -1,6 +1,6 @@
 // Sustituto de Microsoft.Web.WebView2.WinForms.WebView2 (WebView2 de Microsoft): el control de
-// Windows Forms que aloja el navegador. Crea su CoreWebView2 con EnsureCoreWebView2Async y avisa con
-// CoreWebView2InitializationCompleted. No dibuja ninguna página: solo se pinta del color de fondo.
+// Windows Forms que aloja el navegador. Crea su CoreWebView2 con EnsureCoreWebView2Async. No dibuja
+// ninguna página: solo se pinta del color de fondo.
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -39,43 +39,15 @@ public class WebView2 : Control
     /// <summary>Si se pueden soltar archivos sobre la página (de fábrica, sí).</summary>
     public bool AllowExternalDrop { get; set; } = true;
 
-    /// <summary>Al terminar EnsureCoreWebView2Async, bien o mal.</summary>
-    public event EventHandler<CoreWebView2InitializationCompletedEventArgs>? CoreWebView2InitializationCompleted;
-
-    /// <summary>
-    /// Crea el CoreWebView2 con <paramref name="environment"/> (null: un entorno con los valores de
-    /// fábrica) y levanta CoreWebView2InitializationCompleted. Si ya existe no hace nada, salvo que
-    /// se pida otro entorno: eso es un error, como en el de verdad.
-    /// </summary>
-    public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
+    /// <summary>Crea el CoreWebView2 con <paramref name="environment"/>.</summary>
+    public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
     {
-        if (CoreWebView2 is not null)
+        if (IsDisposed)
         {
-            if (environment is not null && !ReferenceEquals(environment, CoreWebView2.Environment))
-            {
-                throw new ArgumentException(
-                    "El control ya se inició con otro entorno.", nameof(environment));
-            }
-
-            return;
+            throw new ObjectDisposedException(GetType().Name);
         }
 
-        try
-        {
-            if (IsDisposed)
-            {
-                throw new ObjectDisposedException(GetType().Name);
-            }
-
-            environment ??= await CoreWebView2Environment.CreateAsync();
-            CoreWebView2 = new CoreWebView2(environment);
-        }
-        catch (Exception ex)
-        {
-            CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(ex));
-            throw;
-        }
-
-        CoreWebView2InitializationCompleted?.Invoke(this, new CoreWebView2InitializationCompletedEventArgs(null));
+        CoreWebView2 = new CoreWebView2(environment);
+        return Task.CompletedTask;
     }
 }
