@@ -50,8 +50,7 @@ public class ContpaqiPruebas
     {
         var ct = new EmpresaCt(Rfc);
         using var e = new Escenario().Entrar();
-        var id = e.Empresa(Rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        var id = Enlazar(e, Rfc, ct);
 
         e.Datos("contpaqi", "ConfigurarLectura", id, ct.Enlace, false, "2024-02-01");
         e.Datos("contpaqi", "ConfigurarEnvio", id, ct.Enlace, true, "todo");
@@ -68,8 +67,7 @@ public class ContpaqiPruebas
     {
         var ct = new EmpresaCt(Rfc);
         using var e = new Escenario().Entrar();
-        var id = e.Empresa(Rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        Enlazar(e, Rfc, ct);
 
         var estado = e.Datos("contpaqi", "Estado");
 
@@ -87,8 +85,7 @@ public class ContpaqiPruebas
         var falta = "ctFalta_" + Guid.NewGuid().ToString("N").Substring(0, 8);
         EmpresaCt.Sql("GeneralesSQL", "INSERT INTO dbo.\"ListaEmpresas\" VALUES ('Empresa que ya no está', @p0)", falta);
         using var e = new Escenario().Entrar();
-        var id = e.Empresa(Rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        Enlazar(e, Rfc, ct);
 
         var inventario = e.Datos("contpaqi", "Adds");
         var add = Lista(inventario.GetProperty("adds")).Single(a => a.GetProperty("guid").GetGuid() == ct.Add);
@@ -103,6 +100,14 @@ public class ContpaqiPruebas
         Assert.Equal("En uso", Lista(e.Datos("contpaqi", "Adds").GetProperty("adds")).Single(a => a.GetProperty("guid").GetGuid() == ct.Add).GetProperty("estado").GetString());
     }
 
+    /// <summary>Da de alta la empresa <paramref name="rfc"/> y la enlaza al ADD de <paramref name="ct"/>; da su id.</summary>
+    private static int Enlazar(Escenario e, string rfc, EmpresaCt ct)
+    {
+        var id = e.Empresa(rfc);
+        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        return id;
+    }
+
     private static string BaseDatos(Escenario e) => e.Datos("empresas", "Activa").GetProperty("baseDatos").GetString()!;
 
     [Fact]
@@ -111,8 +116,7 @@ public class ContpaqiPruebas
         var ct = new EmpresaCt(Rfc);
         ct.Documento(Guid.NewGuid(), DateTime.Today, System.Text.Encoding.UTF8.GetBytes("<cfdi/>"));
         using var e = new Escenario().Entrar();
-        var id = e.Empresa(Rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        Enlazar(e, Rfc, ct);
 
         // Otra computadora tiene el turno de CONTPAQi de esta empresa: la lectura lo espera.
         using (TurnoSql.Tomar(ConfiguracionSql.CadenaEmpresa(BaseDatos(e)), "XMLAuditorPro.Contpaqi", TimeSpan.Zero))
@@ -137,8 +141,7 @@ public class ContpaqiPruebas
         var uuid = Guid.NewGuid();
         ct.TimbradaEnComercial(uuid, cancelada: true);
         using var e = new Escenario().Entrar();
-        var id = e.Empresa(Rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        Enlazar(e, Rfc, ct);
         e.Datos("contpaqi", "IniciarLectura");
         Assert.Equal(0, e.Terminar("contpaqi").GetProperty("enAdd").GetInt32());
 
@@ -164,8 +167,7 @@ public class ContpaqiPruebas
         e.Datos("app", "ProbarYGuardarConexion", Base.Servidor, "sa", "sa", true, @"localhost\SQLEXPRESS", "sa", "sa");
         try
         {
-            var id = e.Empresa(rfc);
-            e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+            var id = Enlazar(e, rfc, ct);
             e.Datos("contpaqi", "ConfigurarLectura", id, ct.Enlace, true, "");
             e.Datos("contpaqi", "IniciarLectura");
             e.Terminar("contpaqi");
@@ -233,8 +235,7 @@ public class ContpaqiPruebas
         var ajena = Sat.Timbrar("AJE010101AAA", "CLI010101AB1", Emitida);
         ct.Documento(ajena.Uuid, Emitida, ajena.Xml);
         using var e = new Escenario().Entrar();
-        var id = e.Empresa(rfc);
-        e.Datos("contpaqi", "ConfigurarEnlaces", id, JsonSerializer.Serialize(new[] { ct.Enlace }));
+        var id = Enlazar(e, rfc, ct);
         e.Datos("contpaqi", "ConfigurarLectura", id, ct.Enlace, true, "");
 
         e.Datos("contpaqi", "IniciarLectura");

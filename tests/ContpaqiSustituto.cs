@@ -69,7 +69,7 @@ public static class ContpaqiSustituto
     }
 
     /// <summary>Una conexión directa (sin el sustituto de SQL Server) a una base del servidor de las pruebas.</summary>
-    private static NpgsqlConnection Abrir(string baseDatos)
+    internal static NpgsqlConnection Abrir(string baseDatos)
     {
         var servidor = Base.Servidor.Split(',');
         var cn = new NpgsqlConnection(new NpgsqlConnectionStringBuilder

@@ -92,31 +92,14 @@ public sealed class EmpresaCt
     }
 
     /// <summary>Corre una orden directa (sin el sustituto de SQL Server) en una base del servidor de las pruebas.</summary>
-    public static void Sql(string baseDatos, string sql, params object?[] valores)
-    {
-        using var cn = Abrir(baseDatos);
-        using var cmd = new NpgsqlCommand(sql, cn);
-        for (var i = 0; i < valores.Length; i++) cmd.Parameters.AddWithValue("p" + i, valores[i] ?? DBNull.Value);
-        cmd.ExecuteNonQuery();
-    }
+    public static void Sql(string baseDatos, string sql, params object?[] valores) => Valor(baseDatos, sql, valores);
 
     /// <summary>El primer valor de una consulta directa.</summary>
     public static object? Valor(string baseDatos, string sql, params object?[] valores)
     {
-        using var cn = Abrir(baseDatos);
+        using var cn = ContpaqiSustituto.Abrir(baseDatos);
         using var cmd = new NpgsqlCommand(sql, cn);
         for (var i = 0; i < valores.Length; i++) cmd.Parameters.AddWithValue("p" + i, valores[i] ?? DBNull.Value);
         return cmd.ExecuteScalar();
-    }
-
-    private static NpgsqlConnection Abrir(string baseDatos)
-    {
-        var servidor = Base.Servidor.Split(',');
-        var cn = new NpgsqlConnection(new NpgsqlConnectionStringBuilder
-        {
-            Host = servidor[0], Port = int.Parse(servidor[1]), Username = "sa", Password = "sa", Database = baseDatos, Pooling = false,
-        }.ConnectionString);
-        cn.Open();
-        return cn;
     }
 }
