@@ -307,7 +307,7 @@ internal static partial class TraductorTSql
                         var patron = comas.Count > 0 ? Sig(t, comas[0]) : -1;
                         if (patron < 0 || t[patron].Tipo != TipoToken.Cadena || !PatronFecha.IsMatch(t[patron].Texto)) break;
                         x.Texto = "to_char";
-                        t[patron].Texto = ParteFecha.Replace(t[patron].Texto, m => PatronesFecha[m.Value]);
+                        t[patron].Texto = t[patron].Texto.ToUpperInvariant();
                         break;
                     }
                 case "DATEADD" when llamada:
@@ -327,15 +327,8 @@ internal static partial class TraductorTSql
         ["103"] = "DD/MM/YYYY",
     };
 
-    /// <summary>Las partes de un patrón de fecha de .NET y su equivalente en to_char.</summary>
-    private static readonly Dictionary<string, string> PatronesFecha = new()
-    {
-        ["yy"] = "YY", ["MM"] = "MM", ["dd"] = "DD",
-    };
-
-    private const string PartesFecha = "yy|MM|dd";
-    private static readonly System.Text.RegularExpressions.Regex PatronFecha = new($"^'[-/ :.]*(?:(?:{PartesFecha})[-/ :.]*)+'$");
-    private static readonly System.Text.RegularExpressions.Regex ParteFecha = new(PartesFecha);
+    /// <summary>Un patrón de fecha de .NET con yy, MM y dd: en mayúsculas es el mismo de to_char.</summary>
+    private static readonly System.Text.RegularExpressions.Regex PatronFecha = new("^'[-/ :.]*(?:(?:yy|MM|dd)[-/ :.]*)+'$");
 
     /// <summary>Las comas del nivel de la llamada que abre en <paramref name="a"/>.</summary>
     private static List<int> Comas(List<Token> t, int a)
@@ -362,7 +355,7 @@ internal static partial class TraductorTSql
         var comas = Comas(t, a);
         if (comas.Count == 0) return;
         var ti = Sig(t, a);
-        var texto = ti >= 0 && Tipos.TryGetValue(t[ti].Texto, out var pg) && pg is "varchar" or "char" or "text";
+        var texto = ti >= 0 && Tipos.TryGetValue(t[ti].Texto, out var pg) && pg == "varchar";
         Tipo(t, ti);
         var tipo = Texto(t.GetRange(a + 1, comas[0] - a - 1)).Trim();
         var estilo = comas.Count > 1 ? Texto(t.GetRange(comas[1] + 1, c - comas[1] - 1)).Trim() : null;
