@@ -60,6 +60,9 @@ public class ContpaqiPruebas
         var envio = e.Datos("contpaqi", "Envio", id, ct.Enlace);
         Assert.True(envio.GetProperty("activo").GetBoolean() && envio.GetProperty("todo").GetBoolean() && envio.GetProperty("sePuedeEscribir").GetBoolean());
         Assert.Equal("Contabilidad", envio.GetProperty("sistemas").GetString());
+        // Renombrar a un enlace con el mismo sufijo no pierde lo guardado.
+        SincronizacionAdd.RenombrarClavesDeEnlace(BaseDatos(e), ct.Enlace, ct.Enlace + " ");
+        Assert.True(e.Datos("contpaqi", "Lectura", id, ct.Enlace).GetProperty("decidido").GetBoolean());
     }
 
     [Fact]

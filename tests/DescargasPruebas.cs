@@ -168,13 +168,19 @@ public class DescargasPruebas
         Assert.Equal(1, Autenticas());
 
         // Vencido el token guardado se pide otro; las retenciones llevan el suyo.
-        var tokens = (Dictionary<bool, (string Token, DateTime Hasta)>)typeof(ClienteDescargaSat)
+        var tokens = (Dictionary<(string, bool), (string Token, DateTime Hasta)>)typeof(ClienteDescargaSat)
             .GetField("_tokens", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(cliente)!;
-        tokens[false] = (tokens[false].Token, DateTime.UtcNow.AddSeconds(-1));
+        tokens[("TOK010101AB1", false)] = (tokens[("TOK010101AB1", false)].Token, DateTime.UtcNow.AddSeconds(-1));
         await Verificar();
         Assert.Equal(2, Autenticas());
         await Verificar(retenciones: true);
         Assert.Equal(3, Autenticas());
+
+        // La e.firma de otra empresa pide su propio token.
+        (cer, key) = Sat.EFirma("TOK020202AB1");
+        using var otra = EFirma.Abrir(File.ReadAllBytes(cer), File.ReadAllBytes(key), Sat.Contrasena);
+        await cliente.VerificarAsync(otra, Guid.NewGuid().ToString(), default);
+        Assert.Single(Sat.Llamadas("Autentica TOK020202AB1"));
     }
 
     [Fact]
@@ -267,9 +273,13 @@ public class DescargasPruebas
         var recibida = Sat.Timbrar("PRO010101AB1", rfc, Hoy.AddDays(-5));
         e.Cargar(recibida.En(Cfdis.Carpeta(), "recibida.xml"));
         Sat.Cancelar(recibida.Uuid, Hoy.AddHours(-2), "En proceso");
+        // Otra que el SAT ya canceló cuenta como cancelada.
+        var cancelada = Sat.Timbrar("PRO010101AB1", rfc, Hoy.AddDays(-4));
+        e.Cargar(cancelada.En(Cfdis.Carpeta(), "cancelada.xml"));
+        Sat.Cancelar(cancelada.Uuid, Hoy.AddHours(-1));
 
         Assert.True(e.Datos("descargas", "RevisarEnProcesoAutomatico").GetBoolean());
-        e.Terminar("descargas");
+        Assert.Equal(1, e.Terminar("descargas").GetProperty("canceladas").GetInt32());
 
         var pendiente = Assert.Single(e.Datos("descargas", "SolicitudesCancelacion").EnumerateArray());
         Assert.Equal(recibida.Uuid, pendiente.GetProperty("uuid").GetGuid());

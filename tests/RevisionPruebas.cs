@@ -64,7 +64,14 @@ public class RevisionPruebas
         {
             Assert.Equal(Cfdis.NoCertificadoSatNuevo, db.Encabezados.AsNoTracking().Single(x => x.Uuid == cfdi.Uuid).NoCertificadoSat);
             Assert.Equal(700m, db.Conceptos.AsNoTracking().Single(x => x.Uuid == cfdi.Uuid).Importe);
+            // Lo sacado con una versión anterior de la regla también se rehace.
+            db.Conceptos.Single(x => x.Uuid == cfdi.Uuid).Importe = 1m;
+            db.Parametros.Single(p => p.Clave == "Detalle.Version").Valor = "0";
+            db.SaveChanges();
         }
+        e.Empresa(Rfc);
+        using (var db = EmpresaDbContext.Crear(baseDatos))
+            Assert.Equal(700m, db.Conceptos.AsNoTracking().Single(x => x.Uuid == cfdi.Uuid).Importe);
     }
 
     private static List<(Guid Uuid, string? Regla)> Hallazgos(Escenario e) => e.Datos("conciliacion", "Hallazgos").EnumerateArray()

@@ -895,7 +895,8 @@ public static class ServicioCargas
         comando.CommandTimeout = 200;
         var resultado = comando.Parameters.Add("@Resultado", System.Data.SqlDbType.Int);
         resultado.Direction = System.Data.ParameterDirection.ReturnValue;
-        comando.ExecuteNonQuery();
+        try { comando.ExecuteNonQuery(); }
+        catch { conexion.Dispose(); throw; }
 
         // sp_getapplock returns 0 or 1 when the lock is granted and a negative value when it is
         // not: timeout, cancellation, deadlock or error. Only the negative case is treated as

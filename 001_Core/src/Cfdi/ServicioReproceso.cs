@@ -41,6 +41,10 @@ public static class ServicioReproceso
             // A stored version at or above the current one means this pass already ran for the
             // company. A missing or non-numeric value counts as not run.
             if (int.TryParse(actual, out var v) && v >= VersionDetalle) return;
+            // Una versión anterior guardada quiere decir que cambió la regla: se borra lo que se
+            // sacó con ella, para que todos los XML se vuelvan a leer.
+            if (actual != null)
+                db.Database.ExecuteSqlRaw("DELETE FROM Cfdi.Impuestos; DELETE FROM Cfdi.Conceptos; DELETE FROM Cfdi.Encabezados");
         }
 
         var desde = DateTime.Now;
@@ -93,7 +97,7 @@ public static class ServicioReproceso
         }
 
         // The version is written only after every block is saved. An interrupted run repeats on
-        // the next start and picks up from where it stopped.
+        // the next start; with no version stored it picks up from where it stopped.
         using (var db = EmpresaDbContext.Crear(baseDatos))
         {
             var p = db.Parametros.Find(Clave);

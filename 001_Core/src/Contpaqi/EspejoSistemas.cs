@@ -16,6 +16,7 @@ public static class EspejoSistemas
         // Las bases de Comercial/Nóminas se descubren por cada enlace. `rfc` amplía el alcance a las
         // empresas registradas con ese RFC, solo para los sistemas ya encontrados.
         var sistemas = new List<(string Nombre, string Base)>();
+        var enlaceCaido = false;
         foreach (var cadena in enlaces)
         {
             // Only SQL, invalid-operation and format errors are skipped here. Any other exception
@@ -28,7 +29,9 @@ public static class EspejoSistemas
             }
             catch (Exception ex) when (ex is SqlException or InvalidOperationException or FormatException)
             {
-                // Un enlace caído no impide leer los demás.
+                // Un enlace caído no impide leer los demás, pero no se sabe qué sistemas tenía:
+                // se conserva la copia anterior de todos.
+                enlaceCaido = true;
             }
         }
 
@@ -78,6 +81,7 @@ public static class EspejoSistemas
 
         // Primero las filas de las bases encontradas por los enlaces.
         leidos.ExceptWith(quedaronAtras);
+        if (enlaceCaido) leidos.Clear();
         var enlazadas = encontradas.Select(e => e.Base).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Rows of unread systems are dropped. Guardar keeps the first row per key, so a linked
@@ -92,12 +96,13 @@ public static class EspejoSistemas
         // Si falló algún catálogo de Comercial o Nóminas, no se borra todo el espejo.
         var estatusIncompleto = SincronizacionAdd.FallasDeCatalogos()
             .Any(f => f.Sistema is "Comercial" or "Nóminas");
-        // The full wipe happens only when no system was found and no catalog failed. With no
-        // systems, leidos is empty, so nothing else would be deleted.
-        Guardar(baseDatos, filas, leidos, borrarTodo: sistemas.Count == 0 && !estatusIncompleto);
+        // The full wipe happens only when no system was found, no link failed and no catalog
+        // failed. With no systems, leidos is empty, so nothing else would be deleted.
+        Guardar(baseDatos, filas, leidos, borrarTodo: sistemas.Count == 0 && !estatusIncompleto && !enlaceCaido);
 
-        // Null tells "no system found" apart from zero copied rows.
-        return sistemas.Count == 0 ? null : filas.Count;
+        // Null tells "no system found" apart from zero copied rows. Rows are counted once per key,
+        // as Guardar writes them.
+        return sistemas.Count == 0 ? null : filas.Select(f => (f.Uuid, f.Sistema, f.Rol)).Distinct().Count();
     }
 
     /// <summary>Lee los folios digitales de Comercial con su estatus de cancelación.</summary>

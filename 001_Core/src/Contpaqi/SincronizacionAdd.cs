@@ -68,7 +68,8 @@ public static partial class SincronizacionAdd
         return enlace[..40] + "#" + hash;
     }
 
-    /// <summary>Pasa las claves guardadas con el sufijo del enlace viejo al del nuevo; si la nueva ya existe, solo se borra la vieja.</summary>
+    /// <summary>Pasa las claves guardadas con el sufijo del enlace viejo al del nuevo; si la nueva ya existe, solo se borra la vieja.
+    /// Con el mismo sufijo las claves ya son las del nuevo y no se tocan.</summary>
     public static void RenombrarClavesDeEnlace(string baseDatos, string viejo, string nuevo)
     {
         using var db = EmpresaDbContext.Crear(baseDatos);
@@ -77,7 +78,7 @@ public static partial class SincronizacionAdd
         // The database filter may compare without regard to case, so the result is filtered again
         // with ordinal comparison to keep only keys that end with this exact suffix.
         var claves = db.Parametros.Where(p => p.Clave.EndsWith(sufijo)).ToList().Where(p => p.Clave.EndsWith(sufijo, StringComparison.Ordinal)).ToList();
-        if (claves.Count == 0) return;
+        if (claves.Count == 0 || sufijo == "@" + Sufijo(nuevo)) return;
 
         var nuevas = claves.ToDictionary(p => p, p => p.Clave[..^sufijo.Length] + "@" + Sufijo(nuevo));
         var yaEstan = db.Parametros.Where(p => nuevas.Values.Contains(p.Clave)).Select(p => p.Clave).ToHashSet();

@@ -262,6 +262,7 @@ public static partial class ServicioEmpresas
         foreach (var hermana in hermanos)
             hermana.BaseContabilidad = queda;
         db.SaveChanges();
+        Contpaqi.SincronizacionAdd.OlvidarCatalogos();
 
         // Dejarlo en la bitácora y en el log
         foreach (var (que, rinde) in quitar)

@@ -174,6 +174,8 @@ public static class ServicioPeriodos
             // Los pagos de los complementos que se arrastran, con los documentos relacionados
             // de las facturas pendientes.
             var pagosIds = docs.Select(d => d.PagoId).Distinct().ToList();
+            // Agrupados por el pago viejo antes de cambiar llaves: un Id nuevo puede ser el viejo de otro pago.
+            var docsPorPago = docs.ToLookup(d => d.PagoId);
             foreach (var pago in fuente.Pagos.AsNoTracking().Where(p => pagosIds.Contains(p.Id)).ToList())
             {
                 var idViejo = pago.Id;
@@ -182,7 +184,7 @@ public static class ServicioPeriodos
                 // Saving each payment on its own gives it its new generated Id, which its related
                 // documents need before they are added.
                 nuevo.SaveChanges();
-                foreach (var d in docs.Where(d => d.PagoId == idViejo))
+                foreach (var d in docsPorPago[idViejo])
                 {
                     d.Id = 0;
                     // Each related document is re-pointed from the payment's old key to the key

@@ -332,10 +332,9 @@ public static class CertificadosSat
     public static (int Raices, int Timbrados) Cuantos()
     {
         CargarTimbrado();
-        string carpeta = System.IO.Path.Combine(Carpeta, "Timbrado");
-        // This counts .cer files in the Timbrado folder, including unreadable ones. If the
-        // database fails, the second value is 0.
-        int raices = System.IO.Directory.Exists(carpeta) ? System.IO.Directory.GetFiles(carpeta, "*.cer").Length : 0;
+        // The roots are the ones the chain check trusts: the self-signed .crt files in Carpeta.
+        // If the database fails, the second value is 0.
+        int raices = Ac().Conocidos.Length;
         try
         {
             using GeneralDbContext bd = GeneralDbContext.Crear();

@@ -110,6 +110,7 @@ public static class ValidadorSello
             // stays in the list.
             return lista;
         }
+        using var liberarCertificado = certificado;
 
         // Que el número de serie sea el declarado en el XML y que el certificado sea del RFC emisor.
         var noCert = raiz.Attribute("NoCertificado")?.Value ?? string.Empty;

@@ -121,6 +121,7 @@ public static partial class ServicioCancelacionesEnProceso
     {
         using var db = EmpresaDbContext.Crear(baseDatos);
         var estatus = db.EstatusSat.Find(uuid);
+        var yaCancelado = estatus?.Estado == "Cancelado";
         if (estatus is null)
         {
             estatus = new EstatusSat { Uuid = uuid, Estado = r.Estado, FechaConsulta = ahora };
@@ -135,8 +136,8 @@ public static partial class ServicioCancelacionesEnProceso
 
         var seCanceló = false;
         // Only a change into Cancelado counts and resets FechaConsulta, so rows that were already
-        // cancelled are not counted again.
-        if (r.Estado == "Cancelado" && estatus.Estado != "Cancelado")
+        // cancelled are not counted again; a row created just now counts when the SAT says cancelled.
+        if (r.Estado == "Cancelado" && !yaCancelado)
         {
             estatus.Estado = "Cancelado";
             estatus.FechaConsulta = ahora;

@@ -162,7 +162,7 @@ public class ConciliacionBridge
         // Notepad needs a file on disk, so the stored bytes are written to a temporary file first.
         string ruta = await ArchivosTemporales.XmlParaVer(id, contenido);
         // The quotes keep a path with spaces as a single argument.
-        Process.Start(new ProcessStartInfo("notepad.exe", "\"" + ruta + "\"") { UseShellExecute = true });
+        Process.Start(new ProcessStartInfo("notepad.exe", "\"" + ruta + "\"") { UseShellExecute = true })?.Dispose();
         return null;
     }, nameof(VerXml));
 }

@@ -868,8 +868,8 @@ namespace UI.Forms
             // Barra del proceso: completados/actual/pendientes.
             _barraPasos.SuspendLayout();
             // Chips are rebuilt on every step change because each chip's state is fixed when it is
-            // constructed.
-            _barraPasos.Controls.Clear();
+            // constructed. The old ones are disposed, which also takes them out of the bar.
+            while (_barraPasos.Controls.Count > 0) _barraPasos.Controls[0].Dispose();
             for (int i = 0; i < _pasos.Count; i++)
             {
                 string nombre = _pasos[i] switch
@@ -1115,6 +1115,8 @@ namespace UI.Forms
             _lblEstadoCodigoPostal.Text = "Buscando colonias...";
             _lblEstadoCodigoPostal.ForeColor = MarcaActivacion.TextoSuave;
             ColoniasPorCodigoPostal? datos = await ValidadorEnLinea.ConsultarCodigoPostalAsync(codigoPostal);
+            // Si el código cambió mientras se buscaba, esta respuesta ya no es la suya: manda la búsqueda del nuevo.
+            if (_txtCodigoPostal.Text.Trim() != codigoPostal) return;
             // Null means no result for this code, and advancing stays blocked.
             if (datos == null)
             {

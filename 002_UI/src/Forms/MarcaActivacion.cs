@@ -62,7 +62,9 @@ internal static class MarcaActivacion
         {
             Dock = DockStyle.Fill,
             BackColor = Superficie,
-            Margin = Padding.Empty
+            Margin = Padding.Empty,
+            // Deja libre el borde inferior: ahí se pinta la franja.
+            Padding = new Padding(0, 0, 0, 5)
         };
         contenedor.Paint += (_, e) =>
         {
@@ -73,7 +75,7 @@ internal static class MarcaActivacion
         contenedor.Controls.Add(interior);
         // The panel does not autosize, so its height is taken once from the header's preferred
         // height for a 600 px width.
-        contenedor.Height = interior.GetPreferredSize(new Size(600, 0)).Height;
+        contenedor.Height = interior.GetPreferredSize(new Size(600, 0)).Height + 5;
         return contenedor;
     }
 

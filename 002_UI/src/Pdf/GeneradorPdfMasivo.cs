@@ -139,12 +139,19 @@ public sealed class GeneradorPdfMasivo
                         // true and the next invoice navigates again.
                         if (primero)
                         {
-                            var cargada = new TaskCompletionSource();
-                            void Llego(object? _, CoreWebView2NavigationCompletedEventArgs __) => cargada.TrySetResult();
+                            var cargada = new TaskCompletionSource<bool>();
+                            void Llego(object? _, CoreWebView2NavigationCompletedEventArgs e) => cargada.TrySetResult(e.IsSuccess);
                             core.NavigationCompleted += Llego;
-                            core.Navigate(destino);
-                            await cargada.Task.WaitAsync(EsperaMaxima, cancelar);
-                            core.NavigationCompleted -= Llego;
+                            try
+                            {
+                                core.Navigate(destino);
+                                if (!await cargada.Task.WaitAsync(EsperaMaxima, cancelar))
+                                    throw new InvalidOperationException("No se pudo cargar la página de la representación impresa.");
+                            }
+                            finally
+                            {
+                                core.NavigationCompleted -= Llego;
+                            }
                             primero = false;
                         }
                         else

@@ -27,8 +27,10 @@ public class CoreWebView2NavigationStartingEventArgs : EventArgs
 }
 
 /// <summary>Terminó una navegación: con la página cargada, o sin ella.</summary>
-public class CoreWebView2NavigationCompletedEventArgs : EventArgs
+public class CoreWebView2NavigationCompletedEventArgs(bool isSuccess) : EventArgs
 {
+    /// <summary>Verdadero si la página quedó cargada.</summary>
+    public bool IsSuccess { get; } = isSuccess;
 }
 
 /// <summary>La página pidió abrir otra ventana (window.open, un enlace con target).</summary>

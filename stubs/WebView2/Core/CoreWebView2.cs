@@ -149,7 +149,7 @@ public class CoreWebView2
         NavigationStarting?.Invoke(this, inicio);
         if (inicio.Cancel)
         {
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false));
             return;
         }
 
@@ -167,7 +167,7 @@ public class CoreWebView2
             Dibujar();
         }
 
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
+        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(_pagina is not null));
     }
 
     /// <summary>

@@ -38,8 +38,8 @@ public sealed class ClienteDescargaSat : IClienteDescargaSat
     // El SAT tira el token a los cinco minutos. Lo reusamos un rato menos que eso.
     //
     // UNO SOLO POR SERVICIO DEL SAT: el token de Recibidos no le sirve a los servicios
-    // de Retenciones e Información de Pagos.
-    private readonly Dictionary<bool, (string Token, DateTime Hasta)> _tokens = [];
+    // de Retenciones e Información de Pagos. Y uno por RFC: el token es de la e.firma que lo pidió.
+    private readonly Dictionary<(string Rfc, bool Retenciones), (string Token, DateTime Hasta)> _tokens = [];
 
     public async Task<RespuestaSolicitud> SolicitarAsync(
         EFirma efirma, PeticionDescarga p, CancellationToken cancelar)
@@ -91,8 +91,8 @@ public sealed class ClienteDescargaSat : IClienteDescargaSat
 
     private async Task<string> TokenAsync(EFirma efirma, bool retenciones, CancellationToken cancelar)
     {
-        // There is one cache entry per service: false for CFDI, true for retenciones.
-        if (_tokens.TryGetValue(retenciones, out var guardado) && DateTime.UtcNow < guardado.Hasta)
+        // There is one cache entry per RFC and service: false for CFDI, true for retenciones.
+        if (_tokens.TryGetValue((efirma.Rfc, retenciones), out var guardado) && DateTime.UtcNow < guardado.Hasta)
         {
             return guardado.Token;
         }
@@ -108,7 +108,7 @@ public sealed class ClienteDescargaSat : IClienteDescargaSat
 
         var token = MensajesDescarga.LeerToken(respuesta);
         // Un minuto de margen contra el vencimiento que regala el SAT (5 minutos).
-        _tokens[retenciones] = (token, ahora.AddMinutes(4));
+        _tokens[(efirma.Rfc, retenciones)] = (token, ahora.AddMinutes(4));
         return token;
     }
 

@@ -174,10 +174,10 @@ public static class ExplicacionesSat
                     DelSat: true,
                     QueSigue:
                         "No te alarmes: esta falla es del SAT, no tuya ni de tus datos. Es una regla del SAT. " +
-                        $"No tienes que hacer nada: se pide sola {CuandoCorre(mañana)}. El botón no sirve " +
-                        "hasta mañana.",
+                        $"No tienes que hacer nada: se pide sola {CuandoCorre(mañana)}." +
+                        (ahora >= mañana ? "" : " El botón no sirve hasta mañana."),
                     Reintento: mañana,
-                    SirveElBoton: false);
+                    SirveElBoton: ahora >= mañana);
             }
 
             // Unlike 5011, this waits a full 24 hours from the request time. A 15:30 request is
