@@ -868,8 +868,15 @@ namespace UI.Forms
             // Barra del proceso: completados/actual/pendientes.
             _barraPasos.SuspendLayout();
             // Chips are rebuilt on every step change because each chip's state is fixed when it is
-            // constructed. The old ones are disposed, which also takes them out of the bar.
-            while (_barraPasos.Controls.Count > 0) _barraPasos.Controls[0].Dispose();
+            // constructed. The old ones are disposed, which also takes them out of the bar, and so
+            // are their fonts: each chip and chevron made its own.
+            while (_barraPasos.Controls.Count > 0)
+            {
+                var viejo = _barraPasos.Controls[0];
+                var fuente = viejo.Font;
+                viejo.Dispose();
+                fuente.Dispose();
+            }
             for (int i = 0; i < _pasos.Count; i++)
             {
                 string nombre = _pasos[i] switch
