@@ -137,7 +137,8 @@ public static partial class SincronizacionAdd
         cmd.Parameters.AddWithValue("@LockTimeout", (int)espera.TotalMilliseconds);
         var r = cmd.Parameters.Add("@r", SqlDbType.Int);
         r.Direction = ParameterDirection.ReturnValue;
-        cmd.ExecuteNonQuery();
+        try { cmd.ExecuteNonQuery(); }
+        catch { cn.Dispose(); throw; }
 
         // sp_getapplock returns 0 or 1 when the lock is granted and a negative value when it times
         // out or fails.

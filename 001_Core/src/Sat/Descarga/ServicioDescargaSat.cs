@@ -1366,7 +1366,8 @@ public static partial class ServicioDescargaSat
         comando.Parameters.AddWithValue("@LockTimeout", 0);   // 0 = no esperar; aviso de inmediato
         var resultado = comando.Parameters.Add("@Resultado", SqlDbType.Int);
         resultado.Direction = ParameterDirection.ReturnValue;
-        comando.ExecuteNonQuery();
+        try { comando.ExecuteNonQuery(); }
+        catch { conexion.Dispose(); throw; }
 
         // sp_getapplock returns 0 or 1 when granted and a negative value otherwise. With a zero
         // timeout, a lock held elsewhere gives a negative result at once.
