@@ -98,11 +98,11 @@ public static class EspejoSistemas
             .Any(f => f.Sistema is "Comercial" or "Nóminas");
         // The full wipe happens only when no system was found, no link failed and no catalog
         // failed. With no systems, leidos is empty, so nothing else would be deleted.
-        Guardar(baseDatos, filas, leidos, borrarTodo: sistemas.Count == 0 && !estatusIncompleto && !enlaceCaido);
+        var escritas = Guardar(baseDatos, filas, leidos, borrarTodo: sistemas.Count == 0 && !estatusIncompleto && !enlaceCaido);
 
-        // Null tells "no system found" apart from zero copied rows. Rows are counted once per key,
-        // as Guardar writes them.
-        return sistemas.Count == 0 ? null : filas.Select(f => (f.Uuid, f.Sistema, f.Rol)).Distinct().Count();
+        // Null tells "no system found" apart from zero copied rows. The count is of the rows
+        // Guardar wrote, one per key.
+        return sistemas.Count == 0 ? null : escritas;
     }
 
     /// <summary>Lee los folios digitales de Comercial con su estatus de cancelación.</summary>
@@ -183,7 +183,7 @@ public static class EspejoSistemas
     /// Reemplaza en la base de la empresa las filas de los sistemas leídos. Con
     /// <paramref name="borrarTodo"/> se vacía antes toda la tabla.
     /// </summary>
-    private static void Guardar(string baseDatos, List<Fila> filas, HashSet<string> leidos, bool borrarTodo)
+    private static int Guardar(string baseDatos, List<Fila> filas, HashSet<string> leidos, bool borrarTodo)
     {
         using var cn = new SqlConnection(ConfiguracionSql.CadenaEmpresa(baseDatos));
         cn.Open();
@@ -236,6 +236,7 @@ public static class EspejoSistemas
         bulk.WriteToServer(dt);
 
         tx.Commit();
+        return dt.Rows.Count;
     }
 
     /// <summary>Los tipos de documento 17 a 27 son de proveedor (Compra); el resto, Emitido.</summary>

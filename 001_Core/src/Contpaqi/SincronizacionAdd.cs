@@ -78,9 +78,10 @@ public static partial class SincronizacionAdd
         // The database filter may compare without regard to case, so the result is filtered again
         // with ordinal comparison to keep only keys that end with this exact suffix.
         var claves = db.Parametros.Where(p => p.Clave.EndsWith(sufijo)).ToList().Where(p => p.Clave.EndsWith(sufijo, StringComparison.Ordinal)).ToList();
-        if (claves.Count == 0 || sufijo == "@" + Sufijo(nuevo)) return;
+        var sufijoNuevo = "@" + Sufijo(nuevo);
+        if (claves.Count == 0 || sufijo == sufijoNuevo) return;
 
-        var nuevas = claves.ToDictionary(p => p, p => p.Clave[..^sufijo.Length] + "@" + Sufijo(nuevo));
+        var nuevas = claves.ToDictionary(p => p, p => p.Clave[..^sufijo.Length] + sufijoNuevo);
         var yaEstan = db.Parametros.Where(p => nuevas.Values.Contains(p.Clave)).Select(p => p.Clave).ToHashSet();
         // si la clave nueva ya está no se pisa, se borra la vieja
         foreach (var (p, clave) in nuevas.Where(x => !yaEstan.Contains(x.Value)))
