@@ -1,5 +1,0 @@
-namespace Core.Contpaqi;
-
-public static partial class SincronizacionAdd
-{
-}
