@@ -122,17 +122,17 @@ ORDER BY c.Fecha DESC, x.Uuid DESC", cn) { CommandTimeout = 600 })
                 {
                     continue; // la huella no coincide; se deja tal cual
                 }
-                var voy = AlmacenXml.Preparar(xml);
-                if (voy.Certificado is null)
+                var preparado = AlmacenXml.Preparar(xml);
+                if (preparado.Certificado is null)
                 {
                     continue;
                 }
                 // Only rows that actually shrink are rewritten, so every counted saving is
                 // positive.
-                if (voy.Contenido.Length < contenido.Length)
+                if (preparado.Contenido.Length < contenido.Length)
                 {
-                    migrar.Add((uuid, voy.Contenido, contenido.Length));
-                    conCertificado.Add(voy.Certificado);
+                    migrar.Add((uuid, preparado.Contenido, contenido.Length));
+                    conCertificado.Add(preparado.Certificado);
                 }
             }
 
@@ -150,7 +150,7 @@ ORDER BY c.Fecha DESC, x.Uuid DESC", cn) { CommandTimeout = 600 })
                     using var update = new SqlCommand(
                         "UPDATE Cfdi.Xml SET Contenido = @c WHERE Uuid = @u AND SUBSTRING(Contenido, 1, 1) = 0x1F",
                         cn, tx);
-                    update.Parameters.Add("@c", System.Data.SqlDbType.VarBinary, -1).Value = (object)contenido;
+                    update.Parameters.Add("@c", System.Data.SqlDbType.VarBinary, -1).Value = contenido;
                     update.Parameters.AddWithValue("@u", uuid);
                     // The update matches only content that still begins with byte 0x1F, so a row
                     // changed since it was read is skipped and not counted.

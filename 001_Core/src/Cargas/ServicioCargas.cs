@@ -126,11 +126,11 @@ public static class ServicioCargas
                 if (enLote is null)
                 {
                     using var db = EmpresaDbContext.Crear(baseDatos);
-                    var ya = db.Xmls.AsNoTracking().Where(x => x.Uuid == cfdi.Uuid).Select(x => x.Contenido).FirstOrDefault();
+                    var contenidoGuardado = db.Xmls.AsNoTracking().Where(x => x.Uuid == cfdi.Uuid).Select(x => x.Contenido).FirstOrDefault();
                     // No row in Xmls means the UUID came from a retention. The answer is then "not
                     // the same".
-                    if (ya is null) return false;
-                    enLote = LectorCfdi.Leer(AlmacenXml.Abrir(baseDatos, ya));
+                    if (contenidoGuardado is null) return false;
+                    enLote = LectorCfdi.Leer(AlmacenXml.Abrir(baseDatos, contenidoGuardado));
                 }
 
                 var (selloA, satA) = Sellos(cfdi.Documento);
@@ -316,12 +316,12 @@ public static class ServicioCargas
 
                 // The range check runs before the UUID is registered. A rejected oversized file
                 // therefore does not make a later copy of the same UUID look like a duplicate.
-                var campoFuera = ImporteFueraDeRango(cfdi);
-                if (campoFuera != null)
+                var fueraDeRango = ImporteFueraDeRango(cfdi);
+                if (fueraDeRango != null)
                 {
                     // Un importe que no cabe en la columna haría fallar el guardado del bloque
                     // entero: se rechaza el comprobante, con el campo en el motivo.
-                    Marcar(registro, lote, "Rechazado", campoFuera);
+                    Marcar(registro, lote, "Rechazado", fueraDeRango);
                     continue;
                 }
 
@@ -608,14 +608,14 @@ public static class ServicioCargas
                 FormaPago = pago.FormaPago is null ? null : Recortar(pago.FormaPago, 2),
                 Moneda = Recortar(pago.Moneda, 3), TipoCambio = pago.TipoCambio, Monto = pago.Monto
             };
-            var docto = pago.Documentos.Select(d => new DocumentoRelacionado
+            var documentos = pago.Documentos.Select(d => new DocumentoRelacionado
             {
                 UuidComplemento = c.Uuid, UuidFactura = d.UuidFactura,
                 Serie = d.Serie is null ? null : Recortar(d.Serie, 25), Folio = d.Folio is null ? null : Recortar(d.Folio, 40),
                 MonedaDR = Recortar(d.MonedaDR, 3), Equivalencia = d.Equivalencia, NumParcialidad = d.NumParcialidad,
                 ImpSaldoAnt = d.ImpSaldoAnt, ImpPagado = d.ImpPagado, ImpSaldoInsoluto = d.ImpSaldoInsoluto
             }).ToList();
-            bloque.Pagos.Add((nuevoPago, docto));
+            bloque.Pagos.Add((nuevoPago, documentos));
         }
 
         if (c.Nomina is { } n)

@@ -98,9 +98,9 @@ public static class LectorCfdi
         var antes = contenido.AsSpan(0, m.Index);
         var despues = contenido.AsSpan(m.Index + m.Length);
         var salida = new byte[antes.Length + despues.Length];
-        var o = 0;
-        antes.CopyTo(salida.AsSpan(o, antes.Length)); o += antes.Length;
-        despues.CopyTo(salida.AsSpan(o, despues.Length)); o += despues.Length;
+        var posicion = 0;
+        antes.CopyTo(salida.AsSpan(posicion, antes.Length)); posicion += antes.Length;
+        despues.CopyTo(salida.AsSpan(posicion, despues.Length)); posicion += despues.Length;
         return salida;
     }
 
@@ -185,7 +185,7 @@ public static class LectorCfdi
                 ? trasl.Elements(ns + "Traslado")
                        .Where(t => (string?)t.Attribute("Impuesto") == "002")
                        .Sum(t => Num((string?)t.Attribute("Importe")))
-                : (decimal?)null ?? 0m,
+                : 0m,
             Moneda = (string?)raiz.Attribute("Moneda") ?? "MXN",
             TipoCambio = NumOpc((string?)raiz.Attribute("TipoCambio")),
             MetodoPago = Vacio((string?)raiz.Attribute("MetodoPago")),
@@ -197,10 +197,10 @@ public static class LectorCfdi
 
         // 4.0 allows several CfdiRelacionados groups. Each UUID keeps the TipoRelacion of its own
         // group, and unreadable UUIDs are skipped without error.
-        foreach (XElement cer in raiz.Elements(ns + "CfdiRelacionados"))
+        foreach (XElement grupo in raiz.Elements(ns + "CfdiRelacionados"))
         {
-            var tipoRel = (string?)cer.Attribute("TipoRelacion") ?? "";
-            foreach (XElement r in cer.Elements(ns + "CfdiRelacionado"))
+            var tipoRel = (string?)grupo.Attribute("TipoRelacion") ?? "";
+            foreach (XElement r in grupo.Elements(ns + "CfdiRelacionado"))
                 if (Guid.TryParse((string?)r.Attribute("UUID"), out Guid uref))
                     c.Relaciones.Add((tipoRel, uref));
         }
@@ -258,8 +258,8 @@ public static class LectorCfdi
                      .Where(o => (string?)o.Attribute("TipoOtroPago") == "002")
                      .Sum(o => Num((string?)o.Attribute("Importe")))
                 : 0m),
-            SubsidioCausado = Suma(x => x.Element(Nomina12 + "OtrosPagos") is { } op2
-                ? op2.Elements(Nomina12 + "OtroPago").Sum(o =>
+            SubsidioCausado = Suma(x => x.Element(Nomina12 + "OtrosPagos") is { } ops
+                ? ops.Elements(Nomina12 + "OtroPago").Sum(o =>
                       Num((string?)o.Element(Nomina12 + "SubsidioAlEmpleo")?.Attribute("SubsidioCausado")))
                 : 0m),
             Nodos = nodos.Count,
@@ -277,12 +277,12 @@ public static class LectorCfdi
         else throw new CfdiInvalidoException("Es un CFDI de pago sin complemento de Pagos.");
 
         // Indice is 1-based in document order.
-        int n1 = 0;
+        int indice = 0;
         foreach (XElement pago in bloque.Elements(n + "Pago"))
         {
             var p = new PagoLeido
             {
-                Indice = ++n1,
+                Indice = ++indice,
                 FechaPago = Fecha((string?)pago.Attribute("FechaPago"), "FechaPago"),
                 FormaPago = Vacio((string?)pago.Attribute("FormaDePagoP")),
                 Moneda = (string?)pago.Attribute("MonedaP") ?? "MXN",

@@ -87,7 +87,7 @@ public static class LectorRetenciones
 
         return new RetencionLeida(
             Uuid: uuid,
-            Version: (string?)raiz.Attribute(v2 ? "Version" : "Version") ?? (v2 ? "2.0" : "1.0"),
+            Version: (string?)raiz.Attribute("Version") ?? (v2 ? "2.0" : "1.0"),
 
             RfcEmisor: rfcEmisor.Trim().ToUpperInvariant(),
             NombreEmisor: Atr(emisor, "NomDenRazSocE", "NomDenRazSocE") ?? "",
@@ -130,8 +130,8 @@ public static class LectorRetenciones
         );
 
         // El nombre del atributo depende de la versión.
-        string? Atr(XElement? e, string v1, string v2n)
-            => (string?)e?.Attribute(v2 ? v2n : v1);
+        string? Atr(XElement? e, string nombreV1, string nombreV2)
+            => (string?)e?.Attribute(v2 ? nombreV2 : nombreV1);
 
         // A missing or unparseable Monto becomes 0, while Base stays null.
         ImpuestoRetenidoLeido LeerImpuesto(XElement i)

@@ -123,9 +123,9 @@ public static partial class ServicioConciliacion
                                .ToDictionary(f => f.Uuid, f => f.FechaPago);
 
         // Días de crédito capturados por tercero, por su clave.
-        var diasProveedorPorRfc = db.Proveedores.AsNoTracking().Where(p => p.DiasCredito != null)
+        var diasProveedorPorClave = db.Proveedores.AsNoTracking().Where(p => p.DiasCredito != null)
                                     .ToDictionary(p => p.Clave, p => p.DiasCredito!.Value);
-        var diasClientePorRfc = db.Clientes.AsNoTracking().Where(c => c.DiasCredito != null)
+        var diasClientePorClave = db.Clientes.AsNoTracking().Where(c => c.DiasCredito != null)
                                   .ToDictionary(c => c.Clave, c => c.DiasCredito!.Value);
 
         var estados = new List<EstadoFactura>(facturas.Count);
@@ -238,7 +238,7 @@ public static partial class ServicioConciliacion
                 // dictionaries must match what ClaveTercero returns.
                 var contraparte = Cargas.ServicioCargas.ClaveTercero(factura.Emitido ? factura.RfcReceptor : factura.RfcEmisor,
                                                                      factura.Emitido ? factura.NombreReceptor : factura.NombreEmisor);
-                var diasPropios = factura.Emitido ? diasClientePorRfc : diasProveedorPorRfc;
+                var diasPropios = factura.Emitido ? diasClientePorClave : diasProveedorPorClave;
 
                 if (fechasManuales.TryGetValue(factura.Uuid, out var manual))
                 {

@@ -77,7 +77,7 @@ public static class RevisionNotasCredito
             var facts = facturasDeNota[n.Uuid].Distinct().Where(facturas.ContainsKey).Select(u => facturas[u]).ToList();
 
             var motivos = new List<string>();
-            var seArño = false;
+            var grave = false;
 
             if (facts.Count > 0)
             {
@@ -93,9 +93,9 @@ public static class RevisionNotasCredito
                     if (cF.Count > 0 && cN.Count == 0 && !exentaN)
                     {
                         motivos.Add($"No trae {nombre} y la factura sí ({Tasas(cF)}).");
-                        // seArño is set only when the note lacks a tax the invoice carries, or
+                        // grave is set only when the note lacks a tax the invoice carries, or
                         // when the notes over-credit; extra taxes on the note do not set it.
-                        seArño = true;
+                        grave = true;
                     }
                     else if (cF.Count == 0 && cN.Count > 0)
                         motivos.Add($"Trae {nombre} ({Tasas(cN)}) y la factura no.");
@@ -136,7 +136,7 @@ public static class RevisionNotasCredito
                         // Suggested amount is the note base times the invoice rate: 500 × 0.10
                         // gives ≈ 50.00.
                         motivos.Add($"No trae {impNombre} y la factura retiene {tasaF:P2} (en esta nota serían ≈ {baseNota * tasaF:N2}).");
-                        seArño = true;
+                        grave = true;
                     }
                     else if (importeF == 0 && importeN > 0)
                         motivos.Add($"Trae {impNombre} ({tasaN:P2}) y la factura no retiene.");
@@ -160,7 +160,7 @@ public static class RevisionNotasCredito
                     var totalNotas = facts.SelectMany(f => notasDeFactura[f.Uuid]).Where(x => x.Moneda == n.Moneda).DistinctBy(x => x.Uuid).Sum(x => x.Total);
                     // The 0.05 margin absorbs rounding: invoices totalling 1,000.00 are flagged
                     // only when their notes exceed 1,000.05.
-                    if (totalNotas > totalFact + 0.05m) { motivos.Add($"Las notas de crédito suman {totalNotas:N2} y la(s) factura(s) {totalFact:N2}: se acreditó de más."); seArño = true; }
+                    if (totalNotas > totalFact + 0.05m) { motivos.Add($"Las notas de crédito suman {totalNotas:N2} y la(s) factura(s) {totalFact:N2}: se acreditó de más."); grave = true; }
                 }
             }
 
@@ -170,7 +170,7 @@ public static class RevisionNotasCredito
                     n.Emitido ? n.RfcReceptor : n.RfcEmisor, n.Emitido ? n.NombreReceptor : n.NombreEmisor,
                     n.Total, n.Moneda,
                     string.Join(", ", facts.Select(f => string.IsNullOrEmpty(f.Folio) ? f.Uuid.ToString()[..8] : f.Serie + f.Folio)),
-                    motivos, seArño));
+                    motivos, grave));
         }
         return resultado;
     }

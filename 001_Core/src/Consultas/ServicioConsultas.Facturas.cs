@@ -54,7 +54,7 @@ public static partial class ServicioConsultas
         var estatus = db.EstatusSat.AsNoTracking();
 
         // Sorting before Take means that when maximo is reached, the oldest comprobantes are kept.
-        var filas = q.OrderBy(x => x.c.Fecha).Take(maximo).Select(x => new FacturaFila(
+        return q.OrderBy(x => x.c.Fecha).Take(maximo).Select(x => new FacturaFila(
             x.c.Uuid, x.c.Serie, x.c.Folio, x.c.Fecha, f.Emitido ? x.c.RfcReceptor : x.c.RfcEmisor,
             f.Emitido ? x.c.NombreReceptor : x.c.NombreEmisor, x.e.Moneda, x.e.Total, x.e.Pagado,
             x.e.Saldo, x.e.IvaPendiente, x.e.Estado, x.e.Parcialidades, x.e.UltimoPago,
@@ -63,7 +63,5 @@ public static partial class ServicioConsultas
             hallazgos.Count(h => h.Uuid == x.c.Uuid),
             // El estatus ligado al comprobante con ese UUID (si está cargado)
             estatus.Where(s => s.Uuid == x.c.Uuid).Select(s => (string?)s.Estado).FirstOrDefault())).ToList();
-
-        return filas;
     }
 }

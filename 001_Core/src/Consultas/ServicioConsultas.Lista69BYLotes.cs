@@ -20,9 +20,9 @@ public static partial class ServicioConsultas
             .Select(c => new { Rfc = clientes ? c.RfcReceptor : c.RfcEmisor, Nombre = clientes ? c.NombreReceptor : c.NombreEmisor, c.Moneda, c.Total, c.IvaTrasladado, c.Fecha })
             .AsEnumerable()
             .GroupBy(c => c.Rfc)
-            .Select(g => (Grupo: g, Seg: lista69B(g.Key)))
-            .Where(x => x.Seg.Situacion != null)
-            .Select(x => new Relacionado69B(x.Grupo.Key, x.Grupo.First().Nombre, x.Seg.Situacion!, x.Seg.Riesgo, x.Grupo.Count(),
+            .Select(g => (Grupo: g, En69B: lista69B(g.Key)))
+            .Where(x => x.En69B.Situacion != null)
+            .Select(x => new Relacionado69B(x.Grupo.Key, x.Grupo.First().Nombre, x.En69B.Situacion!, x.En69B.Riesgo, x.Grupo.Count(),
                 x.Grupo.GroupBy(c => c.Moneda).Select(m => new TotalMoneda(m.Key, m.Sum(c => c.Total), m.Sum(c => c.IvaTrasladado))).ToList(),
                 x.Grupo.Min(c => c.Fecha), x.Grupo.Max(c => c.Fecha)))
             .OrderByDescending(r => r.Riesgo).ThenBy(r => r.Nombre)

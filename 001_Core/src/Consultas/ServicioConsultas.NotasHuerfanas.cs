@@ -16,15 +16,15 @@ public static partial class ServicioConsultas
             .Where(e => e.Estado == "Cancelado")
             .Select(e => e.Uuid).ToHashSet();
         // Notes cancelled at the SAT are dropped in memory after loading.
-        var ftu = ctx.Comprobantes.AsNoTracking()
+        var notas = ctx.Comprobantes.AsNoTracking()
             .Where(c => c.Tipo == "E" && (emitido == null || c.Emitido == emitido) && (desde == null || c.Fecha >= desde))
             .ToList()
             .Where(c => !cancelados.Contains(c.Uuid))
             .ToList();
         // With no notes there is nothing to relate or suggest.
-        if (ftu.Count == 0) return new();
+        if (notas.Count == 0) return new();
 
-        var ids = ftu.Select(c => c.Uuid).ToList();
+        var ids = notas.Select(c => c.Uuid).ToList();
         var relaciones = ctx.Relaciones.AsNoTracking()
             .Where(r => ids.Contains(r.Uuid))
             .ToList()
@@ -36,7 +36,7 @@ public static partial class ServicioConsultas
         var sobre = SobreFaltantes(ctx, baseDatos, relacionadas.Where(u => !cargadas.Contains(u)).ToList());
 
         // A note with no row in Relaciones counts as relating nothing.
-        var sinRelacion = ftu.Where(c => !relaciones.Contains(c.Uuid)).ToList();
+        var sinRelacion = notas.Where(c => !relaciones.Contains(c.Uuid)).ToList();
         var rfcs = sinRelacion.Select(c => c.Emitido ? c.RfcReceptor : c.RfcEmisor).Distinct().ToList();
         // Only invoices from these counterparties are loaded; with none, the query is skipped.
         var facturas = rfcs.Count != 0
@@ -49,7 +49,7 @@ public static partial class ServicioConsultas
             : new List<FacturaPosible>();
 
         var lista = new List<NotaHuerfanaDto>();
-        foreach (var n in ftu.OrderBy(c => c.Fecha))
+        foreach (var n in notas.OrderBy(c => c.Fecha))
         {
             // Distinct so a UUID related twice counts once when compared against faltantes.
             var rel = relaciones[n.Uuid].Distinct().ToList();

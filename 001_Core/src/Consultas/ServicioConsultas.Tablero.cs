@@ -38,7 +38,7 @@ public static partial class ServicioConsultas
             .ToList();
 
         var pendientes = estados.Where(f => Pendientes.Contains(f.Estado)).ToList();
-        var porVencer = pendientes.Where(f => f.ComplementoVencido).ToList();
+        var vencidas = pendientes.Where(f => f.ComplementoVencido).ToList();
         // Both bucket limits are inclusive, so day 30 falls in the first bucket and day 31 in the
         // second. Pending invoices with OrigenFecha "SinFecha" are left out of every bucket and
         // are counted on their own in the result.
@@ -78,7 +78,7 @@ public static partial class ServicioConsultas
             .Select(h => h.h.Gravedad).ToList();
 
         // Los ingresos se miden sobre CFDI de ingreso no cancelados.
-        var base1 = db.Comprobantes.AsNoTracking()
+        var ingresosNoCancelados = db.Comprobantes.AsNoTracking()
             .Join(db.EstadoFacturas.AsNoTracking(), c => c.Uuid, e => e.Uuid, (c, e) => new { c, e })
             .Where(h => h.c.Emitido == emitido && h.c.Tipo == "I"
                         && h.c.Fecha >= inicio && h.e.Estado != "Cancelada");
@@ -86,7 +86,7 @@ public static partial class ServicioConsultas
         // MXN and XXX amounts are taken as they are. Other currencies are multiplied by
         // TipoCambio, and a missing rate counts as 1. For example, 100 USD at 17.5 gives 1750, but
         // 100 USD with no rate gives 100.
-        var ingresos = base1.Select(h => new
+        var ingresos = ingresosNoCancelados.Select(h => new
         {
             Rfc = emitido ? h.c.RfcReceptor : h.c.RfcEmisor,
             Nombre = emitido ? h.c.NombreReceptor : h.c.NombreEmisor,
@@ -126,7 +126,7 @@ public static partial class ServicioConsultas
         return new TableroDto(emitido,
             estados.Count,
             porEstado,
-            porVencer.Count, SaldosPorMoneda(porVencer, x => x.Moneda, x => x.Saldo, x => x.IvaPendiente),
+            vencidas.Count, SaldosPorMoneda(vencidas, x => x.Moneda, x => x.Saldo, x => x.IvaPendiente),
             pendientes.Count(f => f.OrigenFecha == "SinFecha"), antiguedad, topPendientes,
             relacionesInvalidas, hallazgos.Count(g => g == "Grave"), hallazgos.Count,
             ultimoLote, totalComprobantes,

@@ -12,9 +12,9 @@ public static partial class ServicioConsultas
     public static byte[] XmlOriginal(string baseDatos, Guid uuid)
     {
         using var ctx = EmpresaDbContext.Crear(baseDatos);
-        var x = ctx.Xmls.AsNoTracking().FirstOrDefault(x => x.Uuid == uuid)
+        var xml = ctx.Xmls.AsNoTracking().FirstOrDefault(x => x.Uuid == uuid)
             ?? throw new InvalidOperationException("No está el XML.");
-        return AlmacenXml.Abrir(baseDatos, x.Contenido);
+        return AlmacenXml.Abrir(baseDatos, xml.Contenido);
     }
 
     /// <summary>Hallazgos de la validación más recientes con metadatos del comprobante; <paramref name="uuid"/> filtra a uno.</summary>

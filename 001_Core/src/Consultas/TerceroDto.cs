@@ -9,12 +9,12 @@ public sealed record TerceroDto(string Rfc, string Nombre, int? DiasCredito,
     int? DiasSugeridos = null, int PagosBase = 0, string Clave = "")
 {
     /// <summary>
-    /// El tercero del catálogo con sus facturas: <paramref name="stats"/> las agrupa por la clave que da
+    /// El tercero del catálogo con sus facturas: <paramref name="saldos"/> las agrupa por la clave que da
     /// <paramref name="clave"/>; pendientes, vencidas y saldo cuentan solo las que esperan complemento.
     /// </summary>
-    public TerceroDto(Tercero t, Func<string, (bool, string)> lista69B, ILookup<string, SaldoTercero> stats,
+    public TerceroDto(Tercero t, Func<string, (bool, string)> lista69B, ILookup<string, SaldoTercero> saldos,
         Func<string, string, string> clave, (int? Dias, int Pagos) sugerido)
-        : this(t, lista69B(t.Rfc), stats[clave(t.Rfc, t.Nombre)].ToList(), sugerido) { }
+        : this(t, lista69B(t.Rfc), saldos[clave(t.Rfc, t.Nombre)].ToList(), sugerido) { }
 
     private TerceroDto(Tercero t, (bool Riesgo, string Situacion) en69B, List<SaldoTercero> facturas, (int? Dias, int Pagos) sugerido)
         : this(t.Rfc, t.Nombre, t.DiasCredito, facturas.Count,
