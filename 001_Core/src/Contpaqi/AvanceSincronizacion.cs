@@ -2,7 +2,7 @@ namespace Core.Contpaqi;
 
 /// <summary>
 /// Progreso del recorrido para mostrarlo en vivo. Entregado periódicamente a través de
-/// <see cref="ISincronizadorAdd.AlProgresar"/>.
+/// <see cref="IProgress{T}"/>.
 /// </summary>
 /// <param name="Fase">«Recibos», «Complementos de pago» … (o «Catálogos» durante la sincronización previa)</param>
 /// <param name="Hechos">Cuántos se llevan leídos</param>

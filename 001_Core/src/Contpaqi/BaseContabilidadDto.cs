@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Core.Contpaqi
 {
     /// <summary>
-    /// Datos de una base de contabilidad obtenidos desde Contpaqi System Sdk
+    /// Datos de una base de contabilidad leídos del servidor SQL de CONTPAQi
     /// </summary>
     /// <param name="Base">Nombre de la base</param>
     /// <param name="Nombre">Nombre de la empresa encargada de la base de contabilidad</param>

@@ -121,7 +121,7 @@ public static class EspejoSistemas
         cmd.CommandTimeout = 600;
 
         using var rd = cmd.ExecuteReader();
-        var leidas = new List<(Fila Fila, int Stamp)>();
+        var leidas = new List<(Fila Fila, int IdDocumento)>();
         while (rd.Read())
         {
             var tipo = Convert.ToInt32(rd[1]);
@@ -144,7 +144,7 @@ public static class EspejoSistemas
         // La llave lleva el rol; entre dos con el mismo UUID y rol manda el mayor id de documento.
         return leidas
             .GroupBy(x => (x.Fila.Uuid, x.Fila.Rol))
-            .Select(g => g.OrderByDescending(x => x.Stamp).First().Fila)
+            .Select(g => g.OrderByDescending(x => x.IdDocumento).First().Fila)
             .ToList();
     }
 
@@ -159,7 +159,7 @@ public static class EspejoSistemas
         cmd.CommandTimeout = 600;
 
         using var rd = cmd.ExecuteReader();
-        var leidas = new List<(Fila Fila, int Stamp)>();
+        var leidas = new List<(Fila Fila, int IdDocumento)>();
         while (rd.Read())
         {
             var pago = rd.IsDBNull(2) ? (DateTime?)null : rd.GetDateTime(2);
@@ -175,7 +175,7 @@ public static class EspejoSistemas
         // Rol is always Emitido here, so the UUID alone is the key.
         return leidas
             .GroupBy(x => x.Fila.Uuid)
-            .Select(g => g.OrderByDescending(x => x.Stamp).First().Fila)
+            .Select(g => g.OrderByDescending(x => x.IdDocumento).First().Fila)
             .ToList();
     }
 

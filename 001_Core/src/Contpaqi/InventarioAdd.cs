@@ -25,7 +25,7 @@ public static class InventarioAdd
         SincronizacionAdd.OlvidarCatalogos();
         var catalogos = SincronizacionAdd.EmpresasDeCatalogos();
         var fallas = SincronizacionAdd.FallasDeCatalogos();
-        var cat = SincronizacionAdd.DuenosDeCatalogos();
+        var duenos = SincronizacionAdd.DuenosDeCatalogos();
         var conocidas = catalogos.Where(e => e.Sistema == "Contabilidad").Select(e => e.GuidEmpresa!.Value).ToHashSet();
 
         var enlazados = new Dictionary<Guid, List<string>>();
@@ -44,8 +44,8 @@ public static class InventarioAdd
                     e.Enlace.StartsWith("ADD:", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(e.Enlace["ADD:".Length..], out var p)
                         ? (Guid?)p
                         : catalogos.FirstOrDefault(c => c.Sistema == "Contabilidad" && c.Base.Equals(e.Enlace, StringComparison.OrdinalIgnoreCase))?.Add;
-                if (add is not { } dat) continue;
-                if (!enlazados.TryGetValue(dat, out var lista)) enlazados[dat] = lista = new();
+                if (add is not { } guidAdd) continue;
+                if (!enlazados.TryGetValue(guidAdd, out var lista)) enlazados[guidAdd] = lista = new();
                 // With no razón social for the RFC, the trailing " · " is trimmed, leaving just
                 // the RFC.
                 lista.Add($"{e.Rfc} · {empresas.GetValueOrDefault(e.Rfc, "")}".TrimEnd(' ', '·'));
@@ -86,9 +86,9 @@ public static class InventarioAdd
                     .Select(e => $"{e.Sistema}: {e.Base}")
                     .ToList();
                 // Former owners are catalog owners of this ADD whose company is no longer a known
-                // Contabilidad company; a null cat counts as none.
-                var viejos = (cat ?? new()).Where(o => o.Add == guid && !conocidas.Contains(o.Empresa)).ToList();
-                var duda = SincronizacionAdd.Duda(guid, catalogos, fallas, cat) ?? SincronizacionAdd.DudaContabilidad(guid, catalogos, fallas, cat);
+                // Contabilidad company; a null duenos counts as none.
+                var viejos = (duenos ?? new()).Where(o => o.Add == guid && !conocidas.Contains(o.Empresa)).ToList();
+                var duda = SincronizacionAdd.Duda(guid, catalogos, fallas, duenos) ?? SincronizacionAdd.DudaContabilidad(guid, catalogos, fallas, duenos);
                 // A doubt always wins over current use, so a database listed in UsanHoy can still
                 // come out "En duda".
                 var estado = usanHoy.Count > 0 && duda == null ? "En uso" : duda != null ? "En duda" : "Sin uso";

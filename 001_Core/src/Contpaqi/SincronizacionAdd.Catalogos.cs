@@ -73,8 +73,8 @@ public static partial class SincronizacionAdd
             // concurrent callers wait for a single read instead of each hitting the server.
             if (_catalogos is not { } c || DateTime.Now - c.Hecho > TimeSpan.FromMinutes(10))
             {
-                using var cn0 = Conectar();
-                c = (DateTime.Now, LeerCatalogos(cn0));
+                using var cn = Conectar();
+                c = (DateTime.Now, LeerCatalogos(cn));
                 _catalogos = c;
             }
             return c.Datos;
@@ -190,34 +190,34 @@ public static partial class SincronizacionAdd
         }
         catch (SqlException ex) { fallas.Add(new FallaCatalogo("Nóminas", null, ex.Message, false)); }
         // Los dueños de cada empresa, leídos una sola vez y compartidos por los tres programas.
-        List<Dueno> ownersL = null;
+        List<Dueno> duenos = null;
         try
         {
             using var cmd = new SqlCommand("IF OBJECT_ID('DB_Directory.dbo.Owners') IS NOT NULL\r\n                SELECT GuidOwner, GuidCompany, ApplicationType FROM DB_Directory.dbo.Owners", cn);
             using var rd = cmd.ExecuteReader();
-            // The list is created only once the query has run. If that query throws, ownersL stays
+            // The list is created only once the query has run. If that query throws, duenos stays
             // null, which tells "could not read" apart from "no owners".
-            ownersL = new List<Dueno>();
+            duenos = new List<Dueno>();
             while (rd.Read())
                 if (!rd.IsDBNull(0) && !rd.IsDBNull(1))
                 {
                     var prog = (rd.IsDBNull(2) ? "" : rd.GetString(2)).Trim().ToUpperInvariant();
                     // The three known types are mapped to the names the catalogs use. Any other
                     // value passes through trimmed and uppercased.
-                    ownersL.Add(ConAddActivo(new Dueno(rd.GetGuid(0), rd.GetGuid(1), prog is "COMERCIAL" ? "Comercial" : prog is "NOMINAS" ? "Nóminas" : prog is "CONTABILIDAD" ? "Contabilidad" : prog), empresas));
+                    duenos.Add(ConAddActivo(new Dueno(rd.GetGuid(0), rd.GetGuid(1), prog is "COMERCIAL" ? "Comercial" : prog is "NOMINAS" ? "Nóminas" : prog is "CONTABILIDAD" ? "Contabilidad" : prog), empresas));
                 }
         }
         catch (SqlException ex) { Bitacora.Log.Warning(ex, "No se pudo leer DB_Directory.Owners"); }
-        var directorioL = new Dictionary<Guid, string>();
+        var rfcPorAdd = new Dictionary<Guid, string>();
         try
         {
             using var cmd = new SqlCommand("IF DB_ID('DB_Directory') IS NOT NULL SELECT GuidCompany, RFC FROM DB_Directory.dbo.DatabaseDirectory", cn);
             using var rd = cmd.ExecuteReader();
             while (rd.Read())
-                if (!rd.IsDBNull(0)) directorioL[rd.GetGuid(0)] = (rd.IsDBNull(1) ? "" : rd.GetString(1)).Trim().ToUpperInvariant();
+                if (!rd.IsDBNull(0)) rfcPorAdd[rd.GetGuid(0)] = (rd.IsDBNull(1) ? "" : rd.GetString(1)).Trim().ToUpperInvariant();
         }
         catch (SqlException ex) { Bitacora.Log.Warning(ex, "No se pudo leer DB_Directory.DatabaseDirectory"); }
-        return new DatosCatalogos(empresas, fallas, ownersL, directorioL);
+        return new DatosCatalogos(empresas, fallas, duenos, rfcPorAdd);
     }
 
     /// <summary>
@@ -227,7 +227,7 @@ public static partial class SincronizacionAdd
     private static Dictionary<Guid, List<string>> BasesCtPorAdd(SqlConnection cn)
     {
         // UNO a UNO: una base sin Parametros no tumba la lectura de las demás.
-        var m = new Dictionary<Guid, List<string>>();
+        var porAdd = new Dictionary<Guid, List<string>>();
         var nombres = new List<string>();
         // State 0 is ONLINE, so restoring or offline databases are never read.
         using (var cmd = new SqlCommand("SELECT name FROM sys.databases WHERE name LIKE 'ct%' AND state = 0 ORDER BY name", cn))
@@ -241,11 +241,11 @@ public static partial class SincronizacionAdd
                 // A null scalar becomes an empty string, fails TryParse, and the database is
                 // skipped.
                 if (Guid.TryParse(Convert.ToString(cmd.ExecuteScalar()), out var g))
-                    (m.TryGetValue(g, out var l) ? l : m[g] = l = new()).Add(nombre);
+                    (porAdd.TryGetValue(g, out var l) ? l : porAdd[g] = l = new()).Add(nombre);
             }
             catch (SqlException) { /* una sin Parametros o adjunta vieja no cuenta */ }
         }
-        return m;
+        return porAdd;
     }
 
     public static string BaseContabilidadDe(string enlace)
@@ -263,9 +263,9 @@ public static partial class SincronizacionAdd
             var g = Guid.Parse(enlace["ADD:".Length..]);
             // Names are read in name order, so when one GuidDSL has several databases the
             // alphabetically first one is taken.
-            var hallda = BasesCtPorAdd(cn).GetValueOrDefault(g)?.FirstOrDefault();
-            if (hallda != null) CtDeEnlace[enlace] = hallda;
-            return hallda;
+            var encontrada = BasesCtPorAdd(cn).GetValueOrDefault(g)?.FirstOrDefault();
+            if (encontrada != null) CtDeEnlace[enlace] = encontrada;
+            return encontrada;
         }
         catch (Exception ex) when (ex is SqlException or FormatException) { return null; }
     }
@@ -358,7 +358,7 @@ public static partial class SincronizacionAdd
         using (var q2 = new SqlCommand("SELECT name FROM sys.databases WHERE name LIKE 'ct%' AND state = 0 ORDER BY name", cn))
         using (var r2 = q2.ExecuteReader())
             while (r2.Read()) bases.Add(r2.GetString(0));
-        var basesOut = new List<BaseContabilidadDto>();
+        var resultado = new List<BaseContabilidadDto>();
         foreach (var bd in bases)
         {
             try
@@ -378,12 +378,12 @@ public static partial class SincronizacionAdd
                     enDirectorio = Convert.ToInt32(q4.ExecuteScalar()) > 0;
                 }
                 // A database missing from the list is shown under its own database name.
-                basesOut.Add(new BaseContabilidadDto(bd, nombres.GetValueOrDefault(bd, bd), rfc, enDirectorio, "", null));
+                resultado.Add(new BaseContabilidadDto(bd, nombres.GetValueOrDefault(bd, bd), rfc, enDirectorio, "", null));
             }
             catch (SqlException) { /* una sin Parametros no cuenta */ }
         }
         // Results are sorted by display name, not by database name.
-        return basesOut.OrderBy(x => x.Nombre).ToList();
+        return resultado.OrderBy(x => x.Nombre).ToList();
     }
 
     /// <summary>
@@ -414,8 +414,7 @@ public static partial class SincronizacionAdd
             // Access is checked on the metadata database of the resolved company, not on the link.
             using var c = new SqlCommand("SELECT HAS_DBACCESS(@m)", cn);
             c.Parameters.AddWithValue("@m", e.DocumentosMetadata);
-            var r = c.ExecuteScalar();
-            return r is int n && n == 1;
+            return c.ExecuteScalar() is int n && n == 1;
         }
         catch (Exception ex) when (ex is SqlException or InvalidOperationException) { return false; }
     }

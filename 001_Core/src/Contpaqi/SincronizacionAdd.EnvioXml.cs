@@ -20,7 +20,7 @@ public static partial class SincronizacionAdd
         var arranco = DateTime.Now;
         var add = Validar(baseContabilidad, rfcEmpresa);
         AsegurarEstado(baseDatos, baseContabilidad, add);
-        if (Leer(baseDatos, K(ClaveLecturaInicial, baseContabilidad)) == null)
+        if (Leer(baseDatos, ClaveDelEnlace(ClaveLecturaInicial, baseContabilidad)) == null)
             throw new InvalidOperationException("Primero hay que leer lo que ya tiene CONTPAQi.");
         var config = ConfiguracionEnvio(baseDatos, baseContabilidad);
         var uso = UsoDe(add.GuidAdd);
@@ -46,20 +46,20 @@ public static partial class SincronizacionAdd
         CargadorAdd.PrepararSesion(cargador);
 
         // El backup es a nivel de instancia (MSDB), fuera de la transacción de escritura que abre la carga.
-        var respaldo = Leer(baseDatos, K(ClaveRespaldo, baseContabilidad));
+        var respaldo = Leer(baseDatos, ClaveDelEnlace(ClaveRespaldo, baseContabilidad));
         // The backup is done once per accounting base. After a backup name is stored, later runs
         // skip this block.
         if (respaldo == null)
         {
-            var ultimoFallo = Leer(baseDatos, K(ClaveRespaldoFallo, baseContabilidad))?.Split('|', 2);
+            var ultimoFallo = Leer(baseDatos, ClaveDelEnlace(ClaveRespaldoFallo, baseContabilidad))?.Split('|', 2);
             // A failure is stored as "time|message". Within 6 hours nothing is tried, so each pass
             // does not retry the backup. Example: a failure at 09:15 is retried from 15:15. A
             // missing or unparseable record means the backup is tried now.
             if (ultimoFallo is [_, _] && DateTime.TryParse(ultimoFallo[0], System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.None, out var fuePor) && DateTime.Now - fuePor < TimeSpan.FromHours(6))
+                    System.Globalization.DateTimeStyles.None, out var fechaFallo) && DateTime.Now - fechaFallo < TimeSpan.FromHours(6))
             {
                 return new ResumenEnvioAdd(0, 0, 0, 0, 0, null, DateTime.Now - arranco, 0, 0,
-                    $"No se pudo respaldar el ADD de CONTPAQi ({ultimoFallo[1]}). Sin respaldo no se le escribe nada; se vuelve a intentar a las {fuePor.AddHours(6):HH:mm}.");
+                    $"No se pudo respaldar el ADD de CONTPAQi ({ultimoFallo[1]}). Sin respaldo no se le escribe nada; se vuelve a intentar a las {fechaFallo.AddHours(6):HH:mm}.");
             }
             avance?.Report(new AvanceSincronizacion("Respaldo", 0, 0, "Respaldando el ADD de CONTPAQi antes de escribir…"));
             try { respaldo = Respaldar(cargador, add, baseDatos); }
@@ -67,14 +67,14 @@ public static partial class SincronizacionAdd
             {
                 // SQL Express no guarda backups y un disco lleno tampoco es algo que este Core pueda arreglar: se avisa y
                 // se reintenta sin tirarle a nada con cada pasada del servicio.
-                Guardar(baseDatos, K(ClaveRespaldoFallo, baseContabilidad), $"{DateTime.Now:s}|{(alEscribir.Message.Length > 300 ? alEscribir.Message[..300] : alEscribir.Message)}");
+                Guardar(baseDatos, ClaveDelEnlace(ClaveRespaldoFallo, baseContabilidad), $"{DateTime.Now:s}|{(alEscribir.Message.Length > 300 ? alEscribir.Message[..300] : alEscribir.Message)}");
                 Bitacora.Log.Warning(alEscribir, "No se pudo respaldar el ADD {Add} antes de mandarle XML", add.GuidAdd);
                 return new ResumenEnvioAdd(0, 0, 0, 0, 0, null, DateTime.Now - arranco, 0, 0,
                     $"No se pudo respaldar el ADD de CONTPAQi: {alEscribir.Message} Sin respaldo no se le escribe nada; se vuelve a intentar en 6 horas.");
             }
             // Stored only after Respaldar returns, so a failed backup is tried again on a later
             // pass.
-            Guardar(baseDatos, K(ClaveRespaldo, baseContabilidad), respaldo);
+            Guardar(baseDatos, ClaveDelEnlace(ClaveRespaldo, baseContabilidad), respaldo);
         }
 
         // Qué hay ya en el ADD.
@@ -88,11 +88,11 @@ public static partial class SincronizacionAdd
 
         AnotarVistos(baseDatos, add.GuidAdd, enAdd.Keys);
         var timbrados = duda != null ? new TimbradosAdd(null, null) : LeerTimbrados(cargador, rfcEmpresa, add.GuidAdd, uso);
-        var comercial = new List<Guid>();
-        var comercialSubio = new List<Guid>();
+        var paraPapelera = new List<Guid>();
+        var retenerPorContabilidad = new List<Guid>();
         var dudaContabilidad = usoInicial.SoloComercial ? DudaDeContabilidad(add.GuidAdd) : null;
 
-        List<Guid> pendiente, retenerComercial, vanoDesaparecidos;
+        List<Guid> pendiente, retenerComercial, desaparecidos;
         using (var db = EmpresaDbContext.Crear(baseDatos))
         {
             // Los rechazados por un XML que llegó incompleto (fnBase64, COMPRESS) se reintentan: ese rechazo no es definitivo.
@@ -138,17 +138,17 @@ public static partial class SincronizacionAdd
                 // reason when that doubt exists.
                 var soloReempl = sueltos.Where(timbrados.Reemplazado).ToList();
                 sueltos = sueltos.Except(soloReempl).ToList();
-                if (dudaContabilidad == null) comercial = soloReempl; else comercialSubio = soloReempl;
+                if (dudaContabilidad == null) paraPapelera = soloReempl; else retenerPorContabilidad = soloReempl;
             }
             var canceladosConFecha = db.EstatusSat.AsNoTracking().Where(e => e.Estado == "Cancelado" && e.FechaCancelacion != null).Select(e => e.Uuid).ToHashSet();
             // Lo que estuvo en el ADD y ya no está solo se regresa con el estatus del SAT confirmado.
             pendiente = sueltos.Where(u => !estuvo.Contains(u) || vigentes.Contains(u) || canceladosConFecha.Contains(u)).ToList();
             // These were in the ADD, are gone now, and have no confirmed SAT status. They stay out
             // of sending until a later run finds them Vigente or Cancelado with a date.
-            vanoDesaparecidos = sueltos.Except(pendiente).ToList();
+            desaparecidos = sueltos.Except(pendiente).ToList();
         }
 
-        AlaPapelera(baseDatos, baseContabilidad, add.GuidAdd, comercial);
+        AlaPapelera(baseDatos, baseContabilidad, add.GuidAdd, paraPapelera);
 
         avance?.Report(new AvanceSincronizacion("Enviar", 0, 0, "Revisando lo que se subió a mano…"));
         // Retenidos is keyed by UUID, so the reasons assigned below overwrite any earlier reason
@@ -162,18 +162,18 @@ public static partial class SincronizacionAdd
                 ? duda ?? "No se pudo leer Comercial para saber si lo timbró él; se vuelve a revisar en la siguiente vuelta."
                 : $"Comercial lo timbró ({timbro}) pero no está en este ADD. No se manda para no dejarlo suelto, sin su documento: revísalo en Comercial. Si ahí lo recuperan, sale solo de esta lista; si no, un administrador puede mandarlo de todos modos.";
         }
-        // Here dudaContabilidad is never null, because comercialSubio is only filled when it is
+        // Here dudaContabilidad is never null, because retenerPorContabilidad is only filled when it is
         // set.
-        foreach (var u in comercialSubio) retenidos[u] = dudaContabilidad;
+        foreach (var u in retenerPorContabilidad) retenidos[u] = dudaContabilidad;
 
         // Lo que estuvo en el ADD y se fue (un respaldo restaurado) se le pregunta al SAT si sigue vigente, capado por vuelta.
-        if (consultarSat && vanoDesaparecidos.Count > 0)
-            try { Sat.ServicioEstatusSat.ConsultarEstosAsync(baseDatos, vanoDesaparecidos.Take(100).ToList(), cancelar).GetAwaiter().GetResult(); }
+        if (consultarSat && desaparecidos.Count > 0)
+            try { Sat.ServicioEstatusSat.ConsultarEstosAsync(baseDatos, desaparecidos.Take(100).ToList(), cancelar).GetAwaiter().GetResult(); }
             catch (Exception alConsultar) when (alConsultar is not OperationCanceledException)
             { Bitacora.Log.Warning(alConsultar, "No se pudo consultar al SAT el estatus de lo que faltó en el ADD de {Base}", baseDatos); }
-        // Every item in vanoDesaparecidos is held on this run, even those beyond the 100 sent to
+        // Every item in desaparecidos is held on this run, even those beyond the 100 sent to
         // the SAT.
-        foreach (var u in vanoDesaparecidos)
+        foreach (var u in desaparecidos)
             retenidos[u] = consultarSat
                 ? "Estuvo en el ADD y ya no está (¿restauraron un respaldo?). Se regresa en cuanto el SAT confirme su estatus."
                 : "Estuvo en el ADD y ya no está (¿restauraron un respaldo?). Se regresa en cuanto se sepa su estatus en el SAT; para preguntarle hace falta la e.firma vigente de la empresa.";
@@ -181,7 +181,7 @@ public static partial class SincronizacionAdd
         // Held items and their reasons are saved before any loading starts.
         ActualizarRetenidos(baseDatos, add.GuidAdd, retenidos);
 
-        int subidos = 0, duplicados = 0, fueron = 0, fallos = 0;
+        int subidos = 0, duplicados = 0, porReintentar = 0, fallos = 0;
         for (var i = 0; i < pendiente.Count; i++)
         {
             var uuid = pendiente[i];
@@ -194,8 +194,8 @@ public static partial class SincronizacionAdd
             {
                 byte[]? contenido;
                 // A short-lived context per item keeps only one XML blob in hand at a time.
-                using (var localxml = EmpresaDbContext.Crear(baseDatos))
-                    contenido = localxml.Xmls.AsNoTracking().Where(x => x.Uuid == uuid).Select(x => x.Contenido).FirstOrDefault();
+                using (var db = EmpresaDbContext.Crear(baseDatos))
+                    contenido = db.Xmls.AsNoTracking().Where(x => x.Uuid == uuid).Select(x => x.Contenido).FirstOrDefault();
                 resultado = contenido == null
                     ? new CargaAdd(ResultadoCargaAdd.Rechazado, null, "No está el XML guardado.")
                     : CargadorAdd.Cargar(cargador, add, AlmacenXml.Abrir(baseDatos, contenido));
@@ -212,7 +212,7 @@ public static partial class SincronizacionAdd
                 // Adding to enAdd lets the authorization cleanup and MarcarCanceladas see what was
                 // just loaded.
                 case ResultadoCargaAdd.Cargado: subidos++; enAdd[uuid] = null; break;
-                case ResultadoCargaAdd.Reintentar: fueron++; break;        // CONTPAQi se puso quisquilloso: no quedó nada
+                case ResultadoCargaAdd.Reintentar: porReintentar++; break; // CONTPAQi se puso quisquilloso: no quedó nada
                 case ResultadoCargaAdd.Duplicado: duplicados++; break;     // ya venía: queda guardado
                 default: fallos++; break;
             }
@@ -237,6 +237,6 @@ public static partial class SincronizacionAdd
         avance?.Report(new AvanceSincronizacion("Enviar", pendiente.Count, pendiente.Count, "Listo."));
         // The total counts pendiente after held items were removed.
         return new ResumenEnvioAdd(pendiente.Count, subidos, duplicados, fallos, marcadas, respaldo, DateTime.Now - arranco,
-            vanoDesaparecidos.Count, reparados, null, Reintentar: fueron, Retenidos: retenidos.Count);
+            desaparecidos.Count, reparados, null, Reintentar: porReintentar, Retenidos: retenidos.Count);
     }
 }

@@ -171,7 +171,7 @@ public static partial class SincronizacionAdd
         if (nuevos < UmbralPapeleraMasiva) return;
         // Una baja masiva sin resolver conserva su fecha y suma lo que llegue después.
         var previa = PapeleraMasiva(baseDatos, enlace);
-        Guardar(baseDatos, K(ClavePapeleraMasiva, enlace),
+        Guardar(baseDatos, ClaveDelEnlace(ClavePapeleraMasiva, enlace),
             $"{(previa?.Fecha ?? ahora).ToString("s", System.Globalization.CultureInfo.InvariantCulture)}|{(previa?.Cuantos ?? 0) + nuevos}");
         Bitacora.Log.Warning("{Cuantos} CFDI de {Base} se fueron de golpe a la papelera del ADD {Add}: un administrador decide si regresan", nuevos, baseDatos, guidAdd);
     }
@@ -277,7 +277,7 @@ public static partial class SincronizacionAdd
         Guid guidAdd;
         if (!(enlace.StartsWith("ADD:", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(enlace["ADD:".Length..], out guidAdd)))
         {
-            var clave = K(ClaveGuid, enlace);
+            var clave = ClaveDelEnlace(ClaveGuid, enlace);
             if (!Guid.TryParse(db.Parametros.AsNoTracking().FirstOrDefault(p => p.Clave == clave)?.Valor, out guidAdd)) return;
         }
 
@@ -290,5 +290,5 @@ public static partial class SincronizacionAdd
 
     /// <summary>El ADD de un enlace: el guardado en la última vuelta o, si no hay, el que da el servidor.</summary>
     private static Guid GuidDelEnlace(string baseDatos, string enlace) =>
-        Guid.TryParse(Leer(baseDatos, K(ClaveGuid, enlace)), out var g) ? g : Resolver(enlace).GuidAdd;
+        Guid.TryParse(Leer(baseDatos, ClaveDelEnlace(ClaveGuid, enlace)), out var g) ? g : Resolver(enlace).GuidAdd;
 }

@@ -21,8 +21,8 @@ public static partial class SincronizacionAdd
 		// An empty link never has a pending read.
 		if (string.IsNullOrWhiteSpace(enlace)) return false;
 		using var db = EmpresaDbContext.Crear(baseDatos);
-		var kLectura = K(ClaveLecturaInicial, enlace);
-		var kGuid = K(ClaveGuid, enlace);
+		var kLectura = ClaveDelEnlace(ClaveLecturaInicial, enlace);
+		var kGuid = ClaveDelEnlace(ClaveGuid, enlace);
 		var parametros = db.Parametros.AsNoTracking()
 			.Where(x => x.Clave == kLectura || x.Clave == kGuid)
 			.ToDictionary(x => x.Clave, x => x.Valor);
@@ -38,7 +38,7 @@ public static partial class SincronizacionAdd
 	private static void AsegurarEstado(string baseDatos, string enlace, EmpresaAdd add)
 	{
 		using var db = EmpresaDbContext.Crear(baseDatos);
-		var kGuid = K(ClaveGuid, enlace);
+		var kGuid = ClaveDelEnlace(ClaveGuid, enlace);
 		var guardado = db.Parametros.Find(kGuid);
 		if (guardado != null && Guid.TryParse(guardado.Valor, out var g) && g == add.GuidAdd) return;
 
@@ -73,16 +73,16 @@ public static partial class SincronizacionAdd
 		if (string.IsNullOrWhiteSpace(enlace))
 			return new ConfiguracionEnvioAdd(false, false, comienzoDelAnio, false, "", false, false, false);
 
-		var activo = Leer(baseDatos, K(ClaveEnvioActivo, enlace));
-		var desde = Leer(baseDatos, K(ClaveEnvioDesde, enlace));
+		var activo = Leer(baseDatos, ClaveDelEnlace(ClaveEnvioActivo, enlace));
+		var desde = Leer(baseDatos, ClaveDelEnlace(ClaveEnvioDesde, enlace));
 		var soloDesde = DateTime.TryParse(desde, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.Date : comienzoDelAnio;
-		var (uso, base_) = UsoDelEnlace(enlace);
+		var (uso, sistemas) = UsoDelEnlace(enlace);
 		return new ConfiguracionEnvioAdd(
 			activo != null,
 			activo == "1",
 			soloDesde,
 			uso.Contabilidad,
-			base_,
+			sistemas,
 			desde == "todo",
 			uso.SePuedeEscribir,
 			uso.SoloComercial);
@@ -93,15 +93,15 @@ public static partial class SincronizacionAdd
 	{
 		if (!todo && (desde.Year < 2000 || desde.Year > 2100))
 			throw new InvalidOperationException("Revisa la fecha desde la que se manda a CONTPAQi.");
-		Guardar(baseDatos, K(ClaveEnvioActivo, enlace), activo ? "1" : "0");
-		Guardar(baseDatos, K(ClaveEnvioDesde, enlace), todo ? "todo" : desde.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+		Guardar(baseDatos, ClaveDelEnlace(ClaveEnvioActivo, enlace), activo ? "1" : "0");
+		Guardar(baseDatos, ClaveDelEnlace(ClaveEnvioDesde, enlace), todo ? "todo" : desde.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 	}
 
 	public static void OlvidarEnvio(string baseDatos, string enlace)
 	{
 		using var db = EmpresaDbContext.Crear(baseDatos);
 		// The guid and the read marks stay, so forgetting sending doesn't force a new read.
-		string[] claves = [K(ClaveEnvioActivo, enlace), K(ClaveEnvioDesde, enlace), K(ClaveLeerDesde, enlace)];
+		string[] claves = [ClaveDelEnlace(ClaveEnvioActivo, enlace), ClaveDelEnlace(ClaveEnvioDesde, enlace), ClaveDelEnlace(ClaveLeerDesde, enlace)];
 		db.Parametros.Where(x => claves.Contains(x.Clave)).ExecuteDelete(db);
 	}
 
@@ -109,7 +109,7 @@ public static partial class SincronizacionAdd
 	/// anterior; a partir de ahí el sistema recuerda la fecha que se eligió.</summary>
 	public static ConfiguracionLecturaAdd ConfiguracionLectura(string baseDatos, string enlace, DateTime? hoy = null)
 	{
-		var v = Leer(baseDatos, K(ClaveLeerDesde, enlace));
+		var v = Leer(baseDatos, ClaveDelEnlace(ClaveLeerDesde, enlace));
 		if (v == "todo") return new ConfiguracionLecturaAdd(true, true, DateTime.MinValue);
 		if (DateTime.TryParse(v, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
 			return new ConfiguracionLecturaAdd(true, false, d.Date);
@@ -126,16 +126,16 @@ public static partial class SincronizacionAdd
 
 		// The previous setting must be read before Guardar overwrites it.
 		var anterior = ConfiguracionLectura(baseDatos, enlace);
-		Guardar(baseDatos, K(ClaveLeerDesde, enlace), todo ? "todo" : desde.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+		Guardar(baseDatos, ClaveDelEnlace(ClaveLeerDesde, enlace), todo ? "todo" : desde.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 		if (anterior.Decidido && !anterior.Todo && (todo || desde.Date < anterior.Desde))
 			using (var db = EmpresaDbContext.Crear(baseDatos))
 			{
-				var k = K(ClaveLeidoHasta, enlace);
+				var k = ClaveDelEnlace(ClaveLeidoHasta, enlace);
 				db.Parametros.Where(x => x.Clave == k).ExecuteDelete(db);
 			}
 	}
 
-	public static (UsoAdd Uso, string Base) UsoDelEnlace(string enlace)
+	public static (UsoAdd Uso, string Sistemas) UsoDelEnlace(string enlace)
 	{
 		try
 		{
@@ -188,7 +188,7 @@ public static partial class SincronizacionAdd
 
 		// The date is compared as yyyy-MM-dd text, so rejects are retried at most once per
 		// calendar day.
-		var reintentar = Leer(baseDatos, K(ClaveReintentoLectura, baseContabilidad)) != DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+		var reintentar = Leer(baseDatos, ClaveDelEnlace(ClaveReintentoLectura, baseContabilidad)) != DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
 		// El UUID es la llave pública y la única que, por reglamento, no cambia.
 		HashSet<Guid> aqui;
@@ -212,7 +212,7 @@ public static partial class SincronizacionAdd
 		}
 		// The retry day is saved before the batches load. If this round fails midway, the rejects
 		// wait until the next day.
-		if (reintentar) Guardar(baseDatos, K(ClaveReintentoLectura, baseContabilidad), DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+		if (reintentar) Guardar(baseDatos, ClaveDelEnlace(ClaveReintentoLectura, baseContabilidad), DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 
 		// Grouping by UUID keeps one document per UUID. Each zip entry is named after the UUID, so
 		// two equal names can't land in the same zip.
@@ -300,8 +300,8 @@ public static partial class SincronizacionAdd
 
 		// The initial-read mark is written once, with the time of the first full pass. It is
 		// skipped when another load was running, and skipped when cancellation throws.
-		if (!cancelado && Leer(baseDatos, K(ClaveLecturaInicial, baseContabilidad)) is null)
-			Guardar(baseDatos, K(ClaveLecturaInicial, baseContabilidad), DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
+		if (!cancelado && Leer(baseDatos, ClaveDelEnlace(ClaveLecturaInicial, baseContabilidad)) is null)
+			Guardar(baseDatos, ClaveDelEnlace(ClaveLecturaInicial, baseContabilidad), DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
 		avance?.Report(new AvanceSincronizacion("Leer", porLeer.Count, porLeer.Count, "Listo."));
 		// The second figure counts documents already here plus UUIDs repeated in the ADD.
 		return new ResumenLecturaAdd(enAdd.Count, enAdd.Count - porLeer.Count, nuevos, omitidos, DateTime.Now - inicio);

@@ -25,7 +25,7 @@ public static partial class SincronizacionAdd
     private static readonly object CandadoEmpresas = new();
 
     /// <summary>
-    /// UUID de comprobante → base de su empresa de ADD.
+    /// Enlace "ADD:" → la base de Contabilidad que le toca.
     /// </summary>
     private static readonly ConcurrentDictionary<string, string> CtDeEnlace =
         new(StringComparer.OrdinalIgnoreCase);
@@ -50,14 +50,14 @@ public static partial class SincronizacionAdd
     /// <summary>
     /// Arma una empresa de ADD a partir de una fila: Add, RFC y GuidEmpresa.
     /// </summary>
-    internal static EmpresaContpaqi? LeerEmpresa(string sistema, string b, SqlDataReader r)
+    internal static EmpresaContpaqi? LeerEmpresa(string sistema, string baseEmpresa, SqlDataReader r)
     {
         if (!Guid.TryParse(Convert.ToString(r[0]), out var add))
         {
             return null;
         }
 
-        return new(sistema, b, add, (r.IsDBNull(1) ? "" : Convert.ToString(r[1]) ?? "").Trim().ToUpperInvariant(),
+        return new(sistema, baseEmpresa, add, (r.IsDBNull(1) ? "" : Convert.ToString(r[1]) ?? "").Trim().ToUpperInvariant(),
             Guid.TryParse(Convert.ToString(r[2]), out var g) ? g : null);
     }
 

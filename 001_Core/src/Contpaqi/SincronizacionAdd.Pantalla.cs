@@ -11,12 +11,12 @@ public static partial class SincronizacionAdd
 {
     /// <summary>Guarda cómo terminó la última vuelta de un enlace (la anterior se reemplaza).</summary>
     public static void RegistrarVuelta(string baseDatos, string enlace, VueltaAdd vuelta) =>
-        Guardar(baseDatos, K(ClaveUltimaVuelta, enlace), JsonSerializer.Serialize(vuelta));
+        Guardar(baseDatos, ClaveDelEnlace(ClaveUltimaVuelta, enlace), JsonSerializer.Serialize(vuelta));
 
     /// <summary>Cómo terminó la última vuelta de un enlace, o <c>null</c> si no hay ninguna anotada.</summary>
     public static VueltaAdd? UltimaVuelta(string baseDatos, string enlace)
     {
-        var valor = Leer(baseDatos, K(ClaveUltimaVuelta, enlace));
+        var valor = Leer(baseDatos, ClaveDelEnlace(ClaveUltimaVuelta, enlace));
         if (string.IsNullOrWhiteSpace(valor)) return null;
         try { return JsonSerializer.Deserialize<VueltaAdd>(valor); }
         catch (Exception ex) when (ex is JsonException or NotSupportedException) { return null; }
@@ -29,7 +29,7 @@ public static partial class SincronizacionAdd
     public static (DateTime Fecha, int Cuantos)? PapeleraMasiva(string baseDatos, string enlace)
     {
         // Se guarda como "fecha|cuántos".
-        var partes = Leer(baseDatos, K(ClavePapeleraMasiva, enlace))?.Split('|');
+        var partes = Leer(baseDatos, ClaveDelEnlace(ClavePapeleraMasiva, enlace))?.Split('|');
         return partes is [var fecha, var cuantos]
                && DateTime.TryParse(fecha, CultureInfo.InvariantCulture, DateTimeStyles.None, out var f)
                && int.TryParse(cuantos, NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)
@@ -128,7 +128,7 @@ public static partial class SincronizacionAdd
             db.EnviosAdd.RemoveRange(filas);
             movidos = filas.Count;
         }
-        var clave = K(ClavePapeleraMasiva, enlace);
+        var clave = ClaveDelEnlace(ClavePapeleraMasiva, enlace);
         if (db.Parametros.Find(clave) is { } fila) db.Parametros.Remove(fila);
         db.SaveChanges();
         Bitacora.Log.Information("Baja masiva de la papelera del enlace {Enlace} en {Base}: {Que}", enlace, baseDatos,

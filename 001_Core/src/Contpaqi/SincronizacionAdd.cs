@@ -50,7 +50,7 @@ public static partial class SincronizacionAdd
 
     private const string ClaveUltimaVuelta = "EnvioAdd.UltimaVuelta";
 
-    private static string K(string clave, string enlace) => clave + "@" + Sufijo(enlace);
+    private static string ClaveDelEnlace(string clave, string enlace) => clave + "@" + Sufijo(enlace);
 
     /// <summary>
     /// Links of up to 60 characters, after trimming, are kept as they are. Longer ones become the
@@ -105,10 +105,10 @@ public static partial class SincronizacionAdd
             // With a blank principal link the legacy values are deleted without being copied.
             if (!string.IsNullOrWhiteSpace(enlacePrincipal))
             {
-                var nuevas = porNombre.Select(p => K(p.Clave, enlacePrincipal)).ToList();
+                var nuevas = porNombre.Select(p => ClaveDelEnlace(p.Clave, enlacePrincipal)).ToList();
                 var yaEstan = db.Parametros.Where(p => nuevas.Contains(p.Clave)).Select(p => p.Clave).ToHashSet();
-                foreach (var p in porNombre.Where(p => !yaEstan.Contains(K(p.Clave, enlacePrincipal))))
-                    db.Parametros.Add(new ParametroEmpresa { Clave = K(p.Clave, enlacePrincipal), Valor = p.Valor });
+                foreach (var p in porNombre.Where(p => !yaEstan.Contains(ClaveDelEnlace(p.Clave, enlacePrincipal))))
+                    db.Parametros.Add(new ParametroEmpresa { Clave = ClaveDelEnlace(p.Clave, enlacePrincipal), Valor = p.Valor });
             }
             db.Parametros.RemoveRange(porNombre);
             db.SaveChanges();
@@ -164,7 +164,7 @@ public static partial class SincronizacionAdd
     public static List<BaseContabilidadDto> BasesDisponibles()
     {
         using var cn = Conectar();
-        var metadatos = BasesCtPorAdd(cn);
+        var basesCt = BasesCtPorAdd(cn);
         var sistemas = SistemasPorAdd(cn);
         var bases = new List<BaseContabilidadDto>();
 
@@ -185,7 +185,7 @@ public static partial class SincronizacionAdd
                     r.IsDBNull(2) ? null : r.GetString(2).Trim().ToUpperInvariant(),
                     !r.IsDBNull(3),
                     NombresDeSistemas(sistemas.GetValueOrDefault(add, [])),
-                    metadatos.GetValueOrDefault(add, new List<string>())));
+                    basesCt.GetValueOrDefault(add, new List<string>())));
             }
 
         return bases.OrderBy(x => x.Nombre).ToList();
@@ -267,25 +267,25 @@ public static partial class SincronizacionAdd
         if (!uso.Comercial && !uso.Nominas) return TimbradosAdd.Ninguno;
 
         var c = Catalogos();
-        var murio = HayDudaDeTimbrados("Comercial", rfc, c.Empresas, c.Fallas, c.Duenos, c.RfcPorAdd);
+        var dudaComercial = HayDudaDeTimbrados("Comercial", rfc, c.Empresas, c.Fallas, c.Duenos, c.RfcPorAdd);
         // Null means in doubt and empty means nothing stamped. The loop below fills only the
         // systems that are not already null.
-        Dictionary<Guid, string>? comercial = murio ? null : [];
-        var murioN = HayDudaDeTimbrados("Nóminas", rfc, c.Empresas, c.Fallas, c.Duenos, c.RfcPorAdd);
-        HashSet<Guid>? nomina = murioN ? null : [];
+        Dictionary<Guid, string>? comercial = dudaComercial ? null : [];
+        var dudaNominas = HayDudaDeTimbrados("Nóminas", rfc, c.Empresas, c.Fallas, c.Duenos, c.RfcPorAdd);
+        HashSet<Guid>? nomina = dudaNominas ? null : [];
         // las empresas del RFC y las atadas a este ADD
-        foreach (var (sistema, dbN) in EmpresasDelRfc(rfc).Select(e => (e.Sistema, e.Base)).Concat(EmpresasDe(guidAdd)).Where(e => e.Sistema is "Comercial" or "Nóminas").Distinct())
+        foreach (var (sistema, baseSistema) in EmpresasDelRfc(rfc).Select(e => (e.Sistema, e.Base)).Concat(EmpresasDe(guidAdd)).Where(e => e.Sistema is "Comercial" or "Nóminas").Distinct())
             try
             {
                 if (sistema == "Comercial" && comercial != null)
-                    foreach (var f in EspejoSistemas.LeerComercial(cn, dbN).Where(f => f.Rol == "Emitido"))
-                        comercial.TryAdd(f.Uuid, f.Documento + " en " + dbN);
+                    foreach (var f in EspejoSistemas.LeerComercial(cn, baseSistema).Where(f => f.Rol == "Emitido"))
+                        comercial.TryAdd(f.Uuid, f.Documento + " en " + baseSistema);
                 else if (sistema == "Nóminas" && nomina != null)
-                    nomina.UnionWith(EspejoSistemas.LeerNominas(cn, dbN).Select(f => f.Uuid));
+                    nomina.UnionWith(EspejoSistemas.LeerNominas(cn, baseSistema).Select(f => f.Uuid));
             }
             catch (SqlException e)
             {
-                Bitacora.Log.Warning(e, "No se pudo leer lo timbrado por {Sistema} en {Base}; lo emitido no se toca en esta vuelta", sistema, dbN);
+                Bitacora.Log.Warning(e, "No se pudo leer lo timbrado por {Sistema} en {Base}; lo emitido no se toca en esta vuelta", sistema, baseSistema);
                 // One failed database voids the whole system's result, because a partial list
                 // would read as "stamped none" for the databases that were not read. Once null,
                 // the remaining databases of that system are skipped.

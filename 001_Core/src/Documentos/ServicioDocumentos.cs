@@ -86,7 +86,7 @@ public static class ServicioDocumentos
         var sumas = columnas.Where(c => c.Tipo == "moneda").ToList();
         var selectSumas = string.Concat(sumas.Select((c, i) => $", {c.Sql} AS s{i}"));
         var sumasTotales = string.Concat(sumas.Select((_, i) => $", SUM(x.s{i})"));
-        Dictionary<string, decimal>? porMoneda = null;
+        Dictionary<string, decimal>? totalesPorColumna = null;
         var monedas = new List<string>();
         using (var cmd = Comando(cn,
             $"SELECT COUNT(*), COUNT(DISTINCT x.Uuid){sumasTotales} FROM (SELECT c.Uuid{selectSumas} {fromWhere} {where}) x",
@@ -98,9 +98,9 @@ public static class ServicioDocumentos
             uuidsDistintos = r.GetInt32(1);
             if (sumas.Count > 0)
             {
-                porMoneda = new Dictionary<string, decimal>();
+                totalesPorColumna = new Dictionary<string, decimal>();
                 for (int i = 0; i < sumas.Count; i++)
-                    porMoneda[sumas[i].Clave] = r.IsDBNull(2 + i) ? 0m : r.GetDecimal(2 + i);
+                    totalesPorColumna[sumas[i].Clave] = r.IsDBNull(2 + i) ? 0m : r.GetDecimal(2 + i);
             }
         }
 
@@ -110,10 +110,10 @@ public static class ServicioDocumentos
                 monedas.Add(r.IsDBNull(0) ? "" : r.GetString(0));
         // Con más de una moneda las sumas no suman manzanas con peras: no se calculan.
         if (monedas.Count > 1)
-            porMoneda = null;
+            totalesPorColumna = null;
 
         return new ResultadoDocumentos(
-            columnas.Select(c => new ColumnaResultado(c.Clave, c.Nombre, c.Tipo)).ToList(), filas, total, uuidsDistintos, porMoneda, monedas);
+            columnas.Select(c => new ColumnaResultado(c.Clave, c.Nombre, c.Tipo)).ToList(), filas, total, uuidsDistintos, totalesPorColumna, monedas);
     }
 
     /// <summary>
@@ -126,12 +126,12 @@ public static class ServicioDocumentos
         using var cn = new SqlConnection(ConfiguracionSql.CadenaEmpresa(baseDatos));
         cn.Open();
         var (fromWhere, where, parametros) = Armar(pedido);
-        var vista = new List<Guid>();
+        var uuids = new List<Guid>();
         using var cmd = Comando(cn, $"SELECT DISTINCT c.Uuid {fromWhere} {where}", parametros);
         using var r = cmd.ExecuteReader();
         while (r.Read())
-            vista.Add(r.GetGuid(0));
-        return vista;
+            uuids.Add(r.GetGuid(0));
+        return uuids;
     }
 
     /// <summary>
@@ -211,7 +211,7 @@ public static class ServicioDocumentos
                 encontrados++;
                 var uuid = r.GetGuid(0);
                 bool emitido = r.GetBoolean(2);
-                string ruta2 = RutaEnZip(
+                string rutaEntrada = RutaEnZip(
                     r.GetString(1),
                     emitido,
                     r.IsDBNull(3) ? null : r.GetString(3),
@@ -219,10 +219,10 @@ public static class ServicioDocumentos
                     r.GetString(5), r.GetString(6), uuid) + ".xml";
                 // Names are compared without case. A path already written, such as a repeated
                 // UUID, is skipped and not counted as written.
-                if (!nombres.Add(ruta2)) continue;
+                if (!nombres.Add(rutaEntrada)) continue;
                 // The entry stream is closed before the next entry, because in Create mode only
                 // one entry can be open at a time.
-                using var s = zip.CreateEntry(ruta2, CompressionLevel.Optimal).Open();
+                using var s = zip.CreateEntry(rutaEntrada, CompressionLevel.Optimal).Open();
                 s.Write(AlmacenXml.Abrir(baseDatos, (byte[])r.GetValue(7)));
                 escritos++;
                 avance?.Report(escritos);
@@ -411,13 +411,13 @@ public static class ServicioDocumentos
             var columna = CatalogoColumnas.Buscar(clave, p.BaseContabilidad, p.Sistemas);
             if (columna is null || !columna.Vistas.Contains(p.Vista)) continue;
             // Las fechas se escriben dd/mm/aaaa, como se leen; el resto, parte del texto.
-            string p2 = $"@f{i++}";
+            string nombreParametro = $"@f{i++}";
             // Style 103 renders dates as dd/mm/yyyy, so typing "03/2024" matches every day of that
             // month.
             condiciones.Add(columna.Tipo == "fecha"
-                ? "CONVERT(varchar(10), " + columna.Sql + ", 103) LIKE " + p2
-                : "CONVERT(nvarchar(1000), " + columna.Sql + ") LIKE " + p2);
-            parametros.Add(new SqlParameter(p2, "%" + Escapar(valor.Trim()) + "%"));
+                ? "CONVERT(varchar(10), " + columna.Sql + ", 103) LIKE " + nombreParametro
+                : "CONVERT(nvarchar(1000), " + columna.Sql + ") LIKE " + nombreParametro);
+            parametros.Add(new SqlParameter(nombreParametro, "%" + Escapar(valor.Trim()) + "%"));
         }
 
         return (from, "WHERE " + string.Join(" AND ", condiciones), parametros);
