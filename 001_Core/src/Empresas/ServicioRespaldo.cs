@@ -127,7 +127,7 @@ public static class ServicioRespaldo
         if (string.Equals(nombre, ConfiguracionSql.NombreBaseGeneral, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("La base general no se restaura desde aquí.");
         // A ] inside the name is doubled so the bracketed identifier cannot be closed early.
-        string brackets = "[" + nombre.Replace("]", "]]") + "]";
+        string nombreEntreCorchetes = "[" + nombre.Replace("]", "]]") + "]";
 
         using var cn = new SqlConnection(ConfiguracionSql.CadenaServidor());
         cn.Open();
@@ -152,9 +152,9 @@ public static class ServicioRespaldo
             // HEADERONLY returns one row per backup set in the file. Only the first set is
             // checked.
             if (!r.Read()) throw new InvalidOperationException("El archivo no trae ningún respaldo.");
-            string de = r.GetString(r.GetOrdinal("DatabaseName"));
-            if (!string.Equals(de, nombre, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException($"Ese respaldo es de la base {de}, no de {nombre}. No se restaura.");
+            string baseDelRespaldo = r.GetString(r.GetOrdinal("DatabaseName"));
+            if (!string.Equals(baseDelRespaldo, nombre, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidOperationException($"Ese respaldo es de la base {baseDelRespaldo}, no de {nombre}. No se restaura.");
             // El tipo llega como número; 1 es un respaldo completo.
             if (Convert.ToInt32(r[r.GetOrdinal("BackupType")]) != 1)
                 throw new InvalidOperationException("Ese archivo no es un respaldo completo.");
@@ -177,7 +177,7 @@ public static class ServicioRespaldo
         for (int intento = 2; string.Equals(antes, archivo, StringComparison.OrdinalIgnoreCase); intento++)
             antes = $"{carpeta.TrimEnd('\\')}\\{nombre}_antes_de_restaurar_{cuando}_{intento}.bak";
         using (var respaldar = new SqlCommand(
-            "BACKUP DATABASE " + brackets + " TO DISK = @a WITH COPY_ONLY, INIT, NAME = @n", cn) { CommandTimeout = 3600 })
+            "BACKUP DATABASE " + nombreEntreCorchetes + " TO DISK = @a WITH COPY_ONLY, INIT, NAME = @n", cn) { CommandTimeout = 3600 })
         {
             respaldar.Parameters.AddWithValue("@a", antes);
             respaldar.Parameters.AddWithValue("@n", $"XML Auditor Pro {nombre} antes de restaurar {cuando}");
@@ -196,53 +196,53 @@ public static class ServicioRespaldo
             using SqlDataReader r = viven.ExecuteReader();
             while (r.Read()) donde.TryAdd(Convert.ToInt32(r[0]), r.GetString(1));
         }
-        var donde2 = new List<string>();
+        var clausulasMove = new List<string>();
         // Los nombres y las rutas van como parámetros, no pegados en el SQL.
         var mover = new List<SqlParameter> { new SqlParameter("@a", archivo) };
         using (var archivos = new SqlCommand("RESTORE FILELISTONLY FROM DISK = @a", cn) { CommandTimeout = 600 })
         {
             archivos.Parameters.AddWithValue("@a", archivo);
             using SqlDataReader r = archivos.ExecuteReader();
-            int grano = 0;
+            int indice = 0;
             while (r.Read())
             {
                 string logico = r.GetString(r.GetOrdinal("LogicalName"));
                 // Any type other than L is placed beside the current data file.
                 bool log = r.GetString(r.GetOrdinal("Type")) == "L";
-                // A file gets a MOVE only if its type has a current location. Example: with grano
+                // A file gets a MOVE only if its type has a current location. Example: with indice
                 // 2 and current file Emp.mdf, the target becomes <nombre>_2.mdf in the same
                 // folder.
-                if (donde.TryGetValue(log ? 1 : 0, out string? donde3))
+                if (donde.TryGetValue(log ? 1 : 0, out string? destino))
                 {
                     // Del tercer archivo en adelante se usa otro nombre, para que no choque con los primeros.
-                    if (grano > 1) donde3 = Path.Combine(Path.GetDirectoryName(donde3)!, $"{nombre}_{grano}{Path.GetExtension(donde3)}");
-                    donde2.Add($"MOVE @l{grano} TO @f{grano}");
-                    mover.Add(new SqlParameter($"@l{grano}", logico));
-                    mover.Add(new SqlParameter($"@f{grano}", donde3));
-                    grano++;
+                    if (indice > 1) destino = Path.Combine(Path.GetDirectoryName(destino)!, $"{nombre}_{indice}{Path.GetExtension(destino)}");
+                    clausulasMove.Add($"MOVE @l{indice} TO @f{indice}");
+                    mover.Add(new SqlParameter($"@l{indice}", logico));
+                    mover.Add(new SqlParameter($"@f{indice}", destino));
+                    indice++;
                 }
             }
         }
 
         // Se saca de línea con ROLLBACK IMMEDIATE: las conexiones abiertas a la base se cortan sin esperar.
-        using var cliente1 = new SqlCommand("USE master; ALTER DATABASE " + brackets + " SET OFFLINE WITH ROLLBACK IMMEDIATE", cn)
+        using var fueraDeLinea = new SqlCommand("USE master; ALTER DATABASE " + nombreEntreCorchetes + " SET OFFLINE WITH ROLLBACK IMMEDIATE", cn)
         { CommandTimeout = 600 };
         // USE master takes this connection out of the base so it can be set offline.
-        cliente1.ExecuteNonQuery();
+        fueraDeLinea.ExecuteNonQuery();
         // TIMEOUT de dos horas: una restauración grande no cabe en los 30 segundos por omisión.
         try
         {
             // REPLACE lets the restore overwrite the existing base of the same name.
-            using var cliente2 = new SqlCommand(
-                "RESTORE DATABASE " + brackets + " FROM DISK = @a WITH REPLACE" + (donde2.Count > 0 ? ", " + string.Join(", ", donde2) : ""), cn)
+            using var restaurar = new SqlCommand(
+                "RESTORE DATABASE " + nombreEntreCorchetes + " FROM DISK = @a WITH REPLACE" + (clausulasMove.Count > 0 ? ", " + string.Join(", ", clausulasMove) : ""), cn)
             { CommandTimeout = 7200 };
-            cliente2.Parameters.AddRange([.. mover]);
-            cliente2.ExecuteNonQuery();
+            restaurar.Parameters.AddRange([.. mover]);
+            restaurar.ExecuteNonQuery();
         }
         catch
         {
             // Si la restauración falla con la base ya fuera de línea, se vuelve a poner en línea o se queda inservible.
-            try { using var volver = new SqlCommand("ALTER DATABASE " + brackets + " SET ONLINE", cn) { CommandTimeout = 600 }; volver.ExecuteNonQuery(); }
+            try { using var volver = new SqlCommand("ALTER DATABASE " + nombreEntreCorchetes + " SET ONLINE", cn) { CommandTimeout = 600 }; volver.ExecuteNonQuery(); }
             catch (SqlException) { } // si tampoco se puede volver a poner en línea, se dice el error de la restauración, que es lo que importa
             // A bare throw rethrows the original restore error with its stack.
             throw;

@@ -36,8 +36,8 @@ public static class VersionMinima
         // general base's name.
         using var turno = TurnoSql.Tomar(ConfiguracionSql.CadenaServidor(), "XMLAuditorPro.VersionMinima." + ConfiguracionSql.NombreBaseGeneral,
             TimeSpan.FromSeconds(30));
-        using GeneralDbContext cn = GeneralDbContext.Crear();
-        Parametro? marca = cn.Parametros.FirstOrDefault(p => p.Clave == Clave);
+        using GeneralDbContext db = GeneralDbContext.Crear();
+        Parametro? marca = db.Parametros.FirstOrDefault(p => p.Clave == Clave);
         Version? guardada = Leer(marca?.Valor);
         if (guardada != null && guardada > Normalizar(actual))
         {
@@ -49,9 +49,9 @@ public static class VersionMinima
         // An equal version writes nothing, so the stored value only ever rises.
         if (guardada == null || Normalizar(actual) > guardada)
         {
-            if (marca == null) cn.Parametros.Add(new Parametro { Clave = Clave, Valor = Normalizar(actual).ToString(3) });
+            if (marca == null) db.Parametros.Add(new Parametro { Clave = Clave, Valor = Normalizar(actual).ToString(3) });
             else marca.Valor = Normalizar(actual).ToString(3);
-            cn.SaveChanges();
+            db.SaveChanges();
         }
         // Registering clears a block left by an earlier Revisar.
         Requerida = null;
@@ -63,8 +63,8 @@ public static class VersionMinima
     /// </summary>
     public static bool Revisar(Version actual)
     {
-        using GeneralDbContext cn = GeneralDbContext.Crear();
-        Version? pedida = Leer(cn.Parametros.AsNoTracking().Where(p => p.Clave == Clave).Select(p => p.Valor).FirstOrDefault());
+        using GeneralDbContext db = GeneralDbContext.Crear();
+        Version? pedida = Leer(db.Parametros.AsNoTracking().Where(p => p.Clave == Clave).Select(p => p.Valor).FirstOrDefault());
         // This only sets a block and never clears one. Only Registrar resets Requerida.
         if (pedida != null && pedida > Normalizar(actual)) Requerida = pedida.ToString(3);
         return Bloqueado;

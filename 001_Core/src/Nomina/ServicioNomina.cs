@@ -65,11 +65,11 @@ public static class ServicioNomina
         var meses = delAnio.GroupBy(f => Fecha(f).Month).OrderBy(g => g.Key)
             .Select(g =>
             {
-                var v = g.Where(f => !f.Cancelado).Select(f => f.R).ToList();
-                return new ResumenMesNomina(elAnio, g.Key, v.Count, v.Select(r => r.RfcEmpleado).Distinct().Count(),
-                    g.Count(f => f.Cancelado), v.Sum(r => r.TotalPercepciones), v.Sum(r => r.TotalGravado),
-                    v.Sum(r => r.TotalExento), v.Sum(r => r.TotalDeducciones), v.Sum(r => r.IsrRetenido),
-                    v.Sum(r => r.SubsidioEntregado), v.Sum(r => r.Neto));
+                var vigentes = g.Where(f => !f.Cancelado).Select(f => f.R).ToList();
+                return new ResumenMesNomina(elAnio, g.Key, vigentes.Count, vigentes.Select(r => r.RfcEmpleado).Distinct().Count(),
+                    g.Count(f => f.Cancelado), vigentes.Sum(r => r.TotalPercepciones), vigentes.Sum(r => r.TotalGravado),
+                    vigentes.Sum(r => r.TotalExento), vigentes.Sum(r => r.TotalDeducciones), vigentes.Sum(r => r.IsrRetenido),
+                    vigentes.Sum(r => r.SubsidioEntregado), vigentes.Sum(r => r.Neto));
             })
             .ToList();
 
@@ -112,7 +112,7 @@ public static class ServicioNomina
         // share the last place.
         static int Orden(string g) => g switch { "Grave" => 0, "Advertencia" => 1, _ => 2 };
 
-        static AlertaNomina A(string regla, string gravedad, ReciboNomina r, string detalle) =>
+        static AlertaNomina Alerta(string regla, string gravedad, ReciboNomina r, string detalle) =>
             new(regla, gravedad, r.Uuid, r.RfcEmpleado, r.NombreEmpleado, r.FechaPago, detalle);
         static string Periodo(ReciboNomina r) => r.FechaInicialPago is { } a && r.FechaFinalPago is { } b
             ? $"{a:dd/MM/yyyy} a {b:dd/MM/yyyy}" : "sin periodo";
@@ -134,7 +134,7 @@ public static class ServicioNomina
                 var hayOtro = porClave.TryGetValue((r.RfcEmpleado, r.FechaInicialPago, r.FechaFinalPago), out var o) && o.Count > 0;
                 // Non-ordinary receipts count as replaced only through sustituidos.
                 if (!sustituidos.Contains(r.Uuid) && !(r.TipoNomina == "O" && hayOtro))
-                    lista.Add(A("CanceladoSinSustituir", "Advertencia", r,
+                    lista.Add(Alerta("CanceladoSinSustituir", "Advertencia", r,
                         $"Recibo cancelado ({Periodo(r)}, neto {r.Neto:N2}) sin otro vigente que lo sustituya."));
                 // Cancelled receipts skip every other rule.
                 continue;
@@ -144,7 +144,7 @@ public static class ServicioNomina
             // por encima de una referencia conservadora: no es un incumplimiento, es algo que
             // se debe revisar.
             if (fila.FechaTimbrado.Date > (r.FechaPago ?? fila.FechaTimbrado.Date).AddDays(DiasToleranciaTimbrado))
-                lista.Add(A("TimbradoTardio", "Advertencia", r,
+                lista.Add(Alerta("TimbradoTardio", "Advertencia", r,
                     $"Se timbró el {fila.FechaTimbrado:dd/MM/yyyy}, {(fila.FechaTimbrado.Date - r.FechaPago!.Value).Days} " +
                     $"días después de la fecha de pago ({r.FechaPago:dd/MM/yyyy}). Revisa el plazo que te aplica."));
 
@@ -152,18 +152,18 @@ public static class ServicioNomina
             // supera la referencia, es la primera cifra a comprobar.
             if (r.TipoNomina == "O" && r.IsrRetenido == 0 && r.SubsidioCausado == 0
                 && r.NumDiasPagados > 0 && r.TotalGravado / r.NumDiasPagados * 30.4m > GravadoMensualRevisarIsr)
-                lista.Add(A("IsrEnCero", "Advertencia", r,
+                lista.Add(Alerta("IsrEnCero", "Advertencia", r,
                     $"Sin ISR retenido ni subsidio con {r.TotalGravado:N2} gravados en {r.NumDiasPagados:0.##} días " +
                     $"(≈ {r.TotalGravado / r.NumDiasPagados * 30.4m:N0} al mes)."));
 
             if (r.TotalSeparacionIndemnizacion > 0)
-                lista.Add(A("Finiquito", "Info", r,
+                lista.Add(Alerta("Finiquito", "Info", r,
                     $"Pago por separación o indemnización de {r.TotalSeparacionIndemnizacion:N2}."));
 
             // Los asimilados a salarios no cotizan, así que no tienen NSS: que se marque solo
             // cuando el régimen sí lo exige, en sueldos y salarios.
             if (r.TipoRegimen == "02" && r.NumSeguridadSocial is null)
-                lista.Add(A("SinNss", "Info", r,
+                lista.Add(Alerta("SinNss", "Info", r,
                     "Régimen de sueldos y salarios sin número de seguro social."));
         }
 
@@ -173,18 +173,18 @@ public static class ServicioNomina
         // el estatus, solo es un posible duplicado. La comparación de fechas se hace sobre el
         // campo crudo, no sobre Fecha(), que cae de vuelta a la fecha de timbrado cuando
         // FechaPago viene nulo y haría casar periodos distintos.
-        foreach (var t in porClave.Where(p => p.Value.Count > 1).Select(p => p.Value))
+        foreach (var grupo in porClave.Where(p => p.Value.Count > 1).Select(p => p.Value))
         {
             // A single row with unknown status lowers the whole group to a possible duplicate.
-            var sinCruce = t.Count(f => f.SinEstatus);
+            var sinCruce = grupo.Count(f => f.SinEstatus);
             // Alerts go only to receipts within the year, even when the group includes rows from
             // other years.
-            foreach (var r in t.Select(f => f.R).Where(r => delAnio.Any(f => f.R.Uuid == r.Uuid)))
+            foreach (var r in grupo.Select(f => f.R).Where(r => delAnio.Any(f => f.R.Uuid == r.Uuid)))
                 lista.Add(sinCruce == 0
-                    ? A("DuplicadoEnPeriodo", "Grave", r,
-                        $"El empleado tiene {t.Count} recibos ordinarios vigentes del periodo {Periodo(r)}.")
-                    : A("PosibleDuplicado", "Advertencia", r,
-                        $"El empleado tiene {t.Count} recibos ordinarios del periodo {Periodo(r)} y de {sinCruce} " +
+                    ? Alerta("DuplicadoEnPeriodo", "Grave", r,
+                        $"El empleado tiene {grupo.Count} recibos ordinarios vigentes del periodo {Periodo(r)}.")
+                    : Alerta("PosibleDuplicado", "Advertencia", r,
+                        $"El empleado tiene {grupo.Count} recibos ordinarios del periodo {Periodo(r)} y de {sinCruce} " +
                         "no se sabe si están cancelados. Si se cancelaron y se volvieron a timbrar es normal: " +
                         "actualiza el estatus en el SAT para confirmarlo."));
         }

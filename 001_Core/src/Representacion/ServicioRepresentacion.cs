@@ -134,7 +134,7 @@ public static class ServicioRepresentacion
 
         // Any Tipo other than "Retencion" is labelled as a transfer. A tax code missing from the
         // catalog is shown raw.
-        var impHist = detalle.Impuestos.Select(i => new ImpuestoDto(
+        var impuestos = detalle.Impuestos.Select(i => new ImpuestoDto(
             i.Tipo == "Retencion" ? "Retención" : "Traslado",
             CatalogosSat.Impuesto.GetValueOrDefault(i.Impuesto, i.Impuesto),
             Tasa(i.TipoFactor, i.TasaOCuota), i.Base, i.Importe)).ToList();
@@ -158,7 +158,7 @@ public static class ServicioRepresentacion
                 CatalogosSat.Con(CatalogosSat.UsoCfdi, A(receptor, "UsoCFDI"))),
             conceptos,
             cfdi.SubTotal, cfdi.Descuento,
-            impHist,
+            impuestos,
             detalle.Encabezado.LocalesTrasladados, detalle.Encabezado.LocalesRetenidos,
             cfdi.Total,
             // Los comprobantes de pago no llevan el importe con letra.

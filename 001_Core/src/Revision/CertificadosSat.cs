@@ -34,9 +34,7 @@ public static class CertificadosSat
     /// pasa darle la carpeta, el camino seguro queda como valor por defecto, no como un camino
     /// que solo funciona si el llamador se acuerda.</para>
     /// </summary>
-    public static string Carpeta { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, """
-        Datos
-        """, "CertificadosSat");
+    public static string Carpeta { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "Datos", "CertificadosSat");
 
     /// <summary>Para bajar los que no tengo.</summary>
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -78,7 +76,7 @@ public static class CertificadosSat
     }
 
     /// <summary>True si aquí tenemos el certificado AC del SAT con el que validar la cadena.</summary>
-    public static bool HayRaices => Ac().Conocidos.Length != 0;
+    public static bool HayRaices => Ac().Raices.Length != 0;
 
     /// <summary>
     /// Dice si un certificado de timbrado lo emitió el SAT, y si no, por qué no.
@@ -116,7 +114,7 @@ public static class CertificadosSat
         return valida;
     }
 
-    private static (X509Certificate2[] Conocidos, X509Certificate2[] Primo) Ac()
+    private static (X509Certificate2[] Raices, X509Certificate2[] Intermedios) Ac()
     {
         lock (CandadoAc)
         {
@@ -292,8 +290,8 @@ public static class CertificadosSat
         byte[] bytes;
         try
         {
-            /// Acepta tanto DER como PEM: un .cer suele mandarse en lo que el SAT descarga
-            /// (DER), pero no falta quien lo mande en PEM.
+            // Acepta tanto DER como PEM: un .cer suele mandarse en lo que el SAT descarga
+            // (DER), pero no falta quien lo mande en PEM.
             string texto = Encoding.ASCII.GetString(contenido);
             c = texto.Contains("-----BEGIN CERTIFICATE-----")
                 ? X509Certificate2.CreateFromPem(texto)
@@ -312,8 +310,8 @@ public static class CertificadosSat
             return new ResultadoSubir(false, no, $"El certificado {no} no es de timbrado del SAT: es de un contribuyente ({c.GetNameInfo(X509NameType.SimpleName, false)}). Aquí solo van certificados de timbrado.");
         }
 
-        /// Entrar al catálogo con un certificado cualquiera no sirve: su firma no cierra la
-        /// cadena hasta la raíz del SAT.
+        // Entrar al catálogo con un certificado cualquiera no sirve: su firma no cierra la
+        // cadena hasta la raíz del SAT.
         if (!EsDelSat(c, out string motivo))
         {
             return new ResultadoSubir(false, no, $"El certificado {no} no lo emitió el SAT: su cadena no cuadra contra la raíz del SAT. {motivo}".Trim());
@@ -334,7 +332,7 @@ public static class CertificadosSat
         CargarTimbrado();
         // The roots are the ones the chain check trusts: the self-signed .crt files in Carpeta.
         // If the database fails, the second value is 0.
-        int raices = Ac().Conocidos.Length;
+        int raices = Ac().Raices.Length;
         try
         {
             using GeneralDbContext bd = GeneralDbContext.Crear();

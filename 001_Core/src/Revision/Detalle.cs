@@ -33,8 +33,7 @@ public static class ServicioValidacion
 
         var estatus = ctx.EstatusSat.AsNoTracking().FirstOrDefault(e => e.Uuid == uuid);
 
-        var over = AlmacenXml.Abrir(baseDatos, xml);
-        var leido = LectorCfdi.Leer(over);
+        var leido = LectorCfdi.Leer(AlmacenXml.Abrir(baseDatos, xml));
         // The received flag is the negation of Emitido. The status is null when the CFDI has no
         // EstatusSat row.
         var puntos = PuntosValidacion.Evaluar(leido, ValidadorSello.Revisar(leido), !c.Emitido, estatus?.Estado);

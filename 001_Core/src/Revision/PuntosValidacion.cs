@@ -77,9 +77,9 @@ public static class PuntosValidacion
         string? Mensaje(params string[] reglas) => reglas.Where(porRegla.ContainsKey).Select(r => porRegla[r]).FirstOrDefault();
 
         var xml = cfdi.Documento.Root!;
-        var timbreUuid = LectorCfdi.Tfd + "TimbreFiscalDigital";
+        var nombreTimbre = LectorCfdi.Tfd + "TimbreFiscalDigital";
         // This is empty when there is no stamp, and point 4.4 then shows empty parentheses.
-        var noCertSat = xml.Descendants(timbreUuid).FirstOrDefault()?.Attribute("NoCertificadoSAT")?.Value ?? "";
+        var noCertSat = xml.Descendants(nombreTimbre).FirstOrDefault()?.Attribute("NoCertificadoSAT")?.Value ?? "";
 
         bool delPortalSat = EsDelPortalSat(xml.Attribute("Certificado")?.Value);
 
@@ -94,11 +94,11 @@ public static class PuntosValidacion
         string[] noEsDelSat = ["CertificadoNoEsDelSat", "CadenaNoRevisada"];
 
         // Desde el 1 de abril de 2023 solo vale la versión 4.0.
-        bool errorV = cfdi.Version == "3.3" && cfdi.Fecha >= new DateTime(2023, 4, 1);
+        bool errorVersion = cfdi.Version == "3.3" && cfdi.Fecha >= new DateTime(2023, 4, 1);
 
         // The structure is taken as intact only when no seal, certificate or stamp finding exists.
         // A not-reviewed seal also blocks it, because SelloNoRevisado is in certificadoInvalido.
-        bool sin33 = !Tiene(certificadoInvalido) && !Tiene("TimbreDeOtroCfdi", "SelloSatNoCoincide", "CertificadoSatNoValido");
+        bool estructuraIntacta = !Tiene(certificadoInvalido) && !Tiene("TimbreDeOtroCfdi", "SelloSatNoCoincide", "CertificadoSatNoValido");
 
         // The output keeps the order of Textos, and each code is resolved by exactly one case
         // below.
@@ -112,27 +112,27 @@ public static class PuntosValidacion
                 "1.1" or "1.2" => new PuntoValidacion(t.Codigo, descripcion, "OK"),
 
                 "1.3" => new PuntoValidacion(t.Codigo, descripcion,
-                    sin33 ? (timbrePendiente && !vigente ? "Pendiente" : "OK") : "Error",
-                    sin33 ? null : "El sello o el timbre no cuadran: no se puede asegurar que la estructura sea la que se timbró."),
+                    estructuraIntacta ? (timbrePendiente && !vigente ? "Pendiente" : "OK") : "Error",
+                    estructuraIntacta ? null : "El sello o el timbre no cuadran: no se puede asegurar que la estructura sea la que se timbró."),
 
-                "1.4" => new PuntoValidacion(t.Codigo, descripcion, errorV ? "Error" : "OK",
-                    errorV ? "Desde el 1 de abril de 2023 solo vale la versión 4.0." : null),
+                "1.4" => new PuntoValidacion(t.Codigo, descripcion, errorVersion ? "Error" : "OK",
+                    errorVersion ? "Desde el 1 de abril de 2023 solo vale la versión 4.0." : null),
 
-                "2.1" => Cpc(t.Codigo, descripcion, "NoCertificadoNoCoincide"),
-                "2.2" => Cpc(t.Codigo, descripcion, "CertificadoInvalido"),
-                "2.3" or "2.9" => Cpc(t.Codigo, descripcion, noEsDelSat),
-                "2.4" => Cpc(t.Codigo, descripcion, [.. noEsDelSat, "CertificadoNoVigente"]),
+                "2.1" => PuntoPorReglas(t.Codigo, descripcion, "NoCertificadoNoCoincide"),
+                "2.2" => PuntoPorReglas(t.Codigo, descripcion, "CertificadoInvalido"),
+                "2.3" or "2.9" => PuntoPorReglas(t.Codigo, descripcion, noEsDelSat),
+                "2.4" => PuntoPorReglas(t.Codigo, descripcion, [.. noEsDelSat, "CertificadoNoVigente"]),
                 // Si el sello es válido, se agrega la nota de acentos cuando la hay.
-                "2.8" => (Cpc(t.Codigo, descripcion, certificadoInvalido) is { Resultado: "OK", Detalle: null } c
+                "2.8" => (PuntoPorReglas(t.Codigo, descripcion, certificadoInvalido) is { Resultado: "OK", Detalle: null } c
                           && ValidadorSello.NotaDeAcento(cfdi) is { } nota)
-                    ? c with { Detalle = nota } : Cpc(t.Codigo, descripcion, certificadoInvalido),
-                "3.1" => Cpc(t.Codigo, descripcion, "CertificadoDeOtroRfc"),
+                    ? c with { Detalle = nota } : PuntoPorReglas(t.Codigo, descripcion, certificadoInvalido),
+                "3.1" => PuntoPorReglas(t.Codigo, descripcion, "CertificadoDeOtroRfc"),
 
                 "4.3" => new PuntoValidacion(t.Codigo, descripcion, "OK"),
-                "4.4" => new PuntoValidacion(t.Codigo, descripcion, Cpa("CertificadoSatNoValido"), Cpb("CertificadoSatNoValido")),
-                "4.7" => new PuntoValidacion(t.Codigo, descripcion, Cpa("SelloSatNoCoincide"), Cpb("SelloSatNoCoincide")),
-                "4.9" or "4.8" => new PuntoValidacion(t.Codigo, descripcion, Cpa("CertificadoSatNoValido"), Cpb("CertificadoSatNoValido")),
-                "4.1" => Cpc(t.Codigo, descripcion, "TimbreDeOtroCfdi"),
+                "4.4" => new PuntoValidacion(t.Codigo, descripcion, ResultadoTimbre("CertificadoSatNoValido"), DetalleTimbre("CertificadoSatNoValido")),
+                "4.7" => new PuntoValidacion(t.Codigo, descripcion, ResultadoTimbre("SelloSatNoCoincide"), DetalleTimbre("SelloSatNoCoincide")),
+                "4.9" or "4.8" => new PuntoValidacion(t.Codigo, descripcion, ResultadoTimbre("CertificadoSatNoValido"), DetalleTimbre("CertificadoSatNoValido")),
+                "4.1" => PuntoPorReglas(t.Codigo, descripcion, "TimbreDeOtroCfdi"),
 
                 _ => new PuntoValidacion(t.Codigo, descripcion, "OK"),
             };
@@ -140,15 +140,15 @@ public static class PuntosValidacion
 
         // Resultado de un punto del timbre: Error si hay hallazgo; Pendiente si falta el
         // certificado del proveedor y el SAT no confirma que esté vigente; si no, OK.
-        string? Cpa(params string[] errores) => Tiene(errores) ? "Error" : (timbrePendiente && !vigente ? "Pendiente" : "OK");
+        string? ResultadoTimbre(params string[] errores) => Tiene(errores) ? "Error" : (timbrePendiente && !vigente ? "Pendiente" : "OK");
         // The indexer cannot miss here, because timbrePendiente is true only when
         // SelloSatPendiente is a key of porRegla.
-        string? Cpb(params string[] errores) => Mensaje(errores) ?? (timbrePendiente
+        string? DetalleTimbre(params string[] errores) => Mensaje(errores) ?? (timbrePendiente
             ? (vigente ? "Falta el certificado del proveedor de timbrado; el SAT confirma que el CFDI está vigente." : porRegla["SelloSatPendiente"])
             : null);
 
         // Error si hay un hallazgo de las reglas; Pendiente si solo hay hallazgos de "no revisado"; si no, OK.
-        PuntoValidacion Cpc(string codigo, string descripcion, params string[] reglas)
+        PuntoValidacion PuntoPorReglas(string codigo, string descripcion, params string[] reglas)
         {
             // Errors take precedence, and a not-reviewed rule gives Pendiente only when no other
             // listed rule matched. With SelloInvalido and SelloNoRevisado both present, point 2.8

@@ -54,10 +54,10 @@ public static class RevisorCfdi
 
         // With 4 conceptos the tolerance is 0.02 + 4 × 0.005 = 0.04.
         decimal suma = 0, trasladados = 0;
-        foreach (var ea in conceptos)
+        foreach (var concepto in conceptos)
         {
-            suma += D(A(ea, "Importe"));
-            foreach (var traslado in ea.Element(c + "Impuestos")?.Element(c + "Traslados")?.Elements(c + "Traslado") ?? [])
+            suma += D(A(concepto, "Importe"));
+            foreach (var traslado in concepto.Element(c + "Impuestos")?.Element(c + "Traslados")?.Elements(c + "Traslado") ?? [])
             {
                 trasladados += D(A(traslado, "Importe"));
                 // Base 100.00 × TasaOCuota 0.160000 gives 16.00, so a declared Importe of 16.03 is
@@ -66,13 +66,13 @@ public static class RevisorCfdi
                 var teorico = Math.Round(D(A(traslado, "Base")) * D(A(traslado, "TasaOCuota")), 2, MidpointRounding.AwayFromZero);
                 if (A(traslado, "TipoFactor") == "Tasa" && A(traslado, "Importe") != "" && Math.Abs(teorico - D(A(traslado, "Importe"))) > 0.02m)
                     hallazgos.Add(new HallazgoRevision("TrasladoMalCalculado", "Advertencia",
-                        $"Concepto \"{Corto(A(ea, "Descripcion"))}\": traslado de {D(A(traslado, "Importe")):N2} pero Base × Tasa da {teorico:N2}."));
+                        $"Concepto \"{Corto(A(concepto, "Descripcion"))}\": traslado de {D(A(traslado, "Importe")):N2} pero Base × Tasa da {teorico:N2}."));
             }
 
             // En 4.0, ObjetoImp 02 (sí objeto de impuesto) exige desglosar impuestos en el concepto.
-            if (cfdi.Version == "4.0" && A(ea, "ObjetoImp") == "02" && ea.Element(c + "Impuestos") == null)
+            if (cfdi.Version == "4.0" && A(concepto, "ObjetoImp") == "02" && concepto.Element(c + "Impuestos") == null)
                 hallazgos.Add(new HallazgoRevision("ObjetoImpSinImpuestos", "Advertencia",
-                    $"Concepto \"{Corto(A(ea, "Descripcion"))}\" dice que es objeto de impuesto (02) y no desglosa impuestos."));
+                    $"Concepto \"{Corto(A(concepto, "Descripcion"))}\" dice que es objeto de impuesto (02) y no desglosa impuestos."));
         }
 
         decimal totalTrasladados = D(A(impuestos, "TotalImpuestosTrasladados"));

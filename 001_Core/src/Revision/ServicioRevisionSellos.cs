@@ -36,19 +36,19 @@ public static class ServicioRevisionSellos
             var nuevos = new List<Hallazgo>();
             foreach (var x in xml)
             {
-                List<HallazgoRevision> r;
-                try { r = ValidadorSello.Revisar(LectorCfdi.Leer(AlmacenXml.Abrir(baseDatos, x.Contenido))); }
+                List<HallazgoRevision> hallazgos;
+                try { hallazgos = ValidadorSello.Revisar(LectorCfdi.Leer(AlmacenXml.Abrir(baseDatos, x.Contenido))); }
                 catch (Exception ex)
                 {
                     Bitacora.Log.Warning(ex, "No se pudo volver a revisar el sello de {Uuid}", x.Uuid);
                     // A failed check is stored as a SelloNoRevisado finding, so the next
                     // rules-version run picks it up again.
-                    r = [new("SelloNoRevisado", "Advertencia", "No se pudo revisar el sello: " + ex.Message)];
+                    hallazgos = [new("SelloNoRevisado", "Advertencia", "No se pudo revisar el sello: " + ex.Message)];
                 }
                 // This also runs when the check threw, so the old findings are replaced by the
                 // warning. UUIDs with no stored XML keep their old findings and are not counted.
                 conXml.Add(x.Uuid);
-                nuevos.AddRange(r.Select(h => new Hallazgo
+                nuevos.AddRange(hallazgos.Select(h => new Hallazgo
                 {
                     Uuid = x.Uuid, LoteId = lotes.GetValueOrDefault(x.Uuid),
                     Regla = h.Regla, Gravedad = h.Gravedad, Mensaje = h.Mensaje, Fecha = DateTime.Now,

@@ -312,10 +312,10 @@ public static class ValidadorSello
     {
         var ruta = Path.Combine(CarpetaXslt, archivo);
         if (!File.Exists(ruta)) return null;
-        var tx = new XslCompiledTransform();
+        var transformacion = new XslCompiledTransform();
         // XsltSettings(false, false) turns off document() and embedded scripts. The XmlUrlResolver
         // lets xsl:include and xsl:import resolve relative to the XSLT file.
-        tx.Load(ruta, new XsltSettings(false, false), new XmlUrlResolver());
-        return tx;
+        transformacion.Load(ruta, new XsltSettings(false, false), new XmlUrlResolver());
+        return transformacion;
     }
 }

@@ -376,7 +376,7 @@ public class EmpresaDbContext(DbContextOptions<EmpresaDbContext> opciones) : DbC
     /// integer digits and 6 decimals. For example, 1234567890123.123456 fits, but a seventh decimal
     /// does not survive the round trip.
     /// </summary>
-    private static void Montos(params Microsoft.EntityFrameworkCore.Metadata.Builders.PropertyBuilder[] propiedades)
+    private static void Montos(params PropertyBuilder[] propiedades)
     {
         foreach (var p in propiedades) p.HasColumnType("decimal(19,6)");
     }
