@@ -39,7 +39,7 @@ public static partial class ServicioCancelacionesEnProceso
             return false;
 
         // A missing or unreadable last-run value means a check is due.
-        return !DateTime.TryParse(ultima, out var u) || u.Date < hoy;
+        return !DateTime.TryParse(ultima, out var fechaUltima) || fechaUltima.Date < hoy;
     }
 
     public static async Task<ResumenEnProceso> RevisarAsync(
@@ -158,10 +158,10 @@ public static partial class ServicioCancelacionesEnProceso
     private static void Pausar(string baseDatos, DateTime hasta)
     {
         using var db = EmpresaDbContext.Crear(baseDatos);
-        var clave = hasta.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
+        var valor = hasta.ToString("s", System.Globalization.CultureInfo.InvariantCulture);
         var fila = db.Parametros.Find(ClavePausa);
-        if (fila is null) db.Parametros.Add(new ParametroEmpresa { Clave = ClavePausa, Valor = clave });
-        else fila.Valor = clave;
+        if (fila is null) db.Parametros.Add(new ParametroEmpresa { Clave = ClavePausa, Valor = valor });
+        else fila.Valor = valor;
         db.SaveChanges();
     }
 
@@ -169,9 +169,9 @@ public static partial class ServicioCancelacionesEnProceso
     {
         using var db = EmpresaDbContext.Crear(baseDatos);
         var fila = db.Parametros.Find(ClaveUltima);
-        var clave = ahora.ToString("s");
-        if (fila is null) db.Parametros.Add(new ParametroEmpresa { Clave = ClaveUltima, Valor = clave });
-        else fila.Valor = clave;
+        var valor = ahora.ToString("s");
+        if (fila is null) db.Parametros.Add(new ParametroEmpresa { Clave = ClaveUltima, Valor = valor });
+        else fila.Valor = valor;
         db.SaveChanges();
     }
 
@@ -182,7 +182,7 @@ public static partial class ServicioCancelacionesEnProceso
     {
         using var db = EmpresaDbContext.Crear(baseDatos);
 
-        var crudos = db.EstatusSat.AsNoTracking()
+        return db.EstatusSat.AsNoTracking()
             .Where(s => s.EnProcesoDesde != null && s.Estado != "Cancelado")
             .Join(db.Comprobantes.AsNoTracking().Where(c => !c.Emitido),
                   s => s.Uuid, c => c.Uuid, (s, c) => new { s, c })
@@ -202,8 +202,6 @@ public static partial class ServicioCancelacionesEnProceso
                 // Plazo: 3 días hábiles después de la solicitud.
                 MasDiasHabiles(x.Desde.Date, 3)))
             .ToList();
-
-        return crudos;
     }
 
     /// <summary>Fecha de N días hábiles (lunes a viernes) después de <paramref name="desde"/>.</summary>

@@ -114,20 +114,20 @@ public static class ServicioCanceladasMesesAnteriores
             var cancelacion = lector.IsDBNull(8) ? (DateTime?)null : lector.GetDateTime(8);
             // The consultation date is read without a null check, so every listed status row must
             // carry one.
-            var cancelacionSat = lector.GetDateTime(9);
+            var fechaConsulta = lector.GetDateTime(9);
 
             // Without a SAT cancellation date, a row is held back until DiasTrasCargar days after
             // its batch was loaded; rows with no batch are never held back.
             if (cancelacion is null
                 && lector.IsDBNull(17) is var sinCarga
                 && !sinCarga
-                && cancelacionSat < lector.GetDateTime(17).AddDays(DiasTrasCargar))
+                && fechaConsulta < lector.GetDateTime(17).AddDays(DiasTrasCargar))
             {
                 continue;
             }
 
             var cfdiEl = lector.GetDateTime(7);
-            var canceladoEl = cancelacion ?? cancelacionSat;
+            var canceladoEl = cancelacion ?? fechaConsulta;
             var tipo = lector.GetString(2);
             // Columns 12 and 13 only count uncancelled payment complements; 13 is NULL when
             // nothing matches, hence 0.
@@ -152,7 +152,7 @@ public static class ServicioCanceladasMesesAnteriores
                 cfdiEl,
                 canceladoEl,
                 cancelacion is null,
-                cancelacionSat,
+                fechaConsulta,
                 canceladoEl.Year * 12 + canceladoEl.Month - (cfdiEl.Year * 12 + cfdiEl.Month),
                 lector.GetDecimal(10),
                 moneda,
@@ -162,7 +162,7 @@ public static class ServicioCanceladasMesesAnteriores
                 polizaDe,
                 refDe,
                 Implica(tipo, complementos, pagado, moneda, relacionadasDe, polizaDe, refDe),
-                cancelacionSat > marca));
+                fechaConsulta > marca));
         }
 
         // The two flags let the caller tell an empty policy or reference from a column that could

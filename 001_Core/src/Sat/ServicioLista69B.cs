@@ -106,11 +106,11 @@ namespace Core.Sat
         public static DateTime? FechaDescarga()
         {
             using var db = GeneralDbContext.Crear();
-            var p = db.Parametros.AsNoTracking().FirstOrDefault(x => x.Clave == ClaveFecha);
+            var parametro = db.Parametros.AsNoTracking().FirstOrDefault(x => x.Clave == ClaveFecha);
             // Guardar writes the value with the "s" format. A missing or unparseable value gives
             // null, which ActualizarSiHaceFaltaAsync treats as never downloaded.
-            return DateTime.TryParse(p?.Valor, System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out var f) ? f : null;
+            return DateTime.TryParse(parametro?.Valor, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out var fecha) ? fecha : null;
         }
 
         // ---------------- Actualización ----------------
@@ -123,10 +123,10 @@ namespace Core.Sat
         public static async Task ActualizarSiHaceFaltaAsync(
             System.Threading.CancellationToken cancelar = default)
         {
-            var f = FechaDescarga();
+            var fecha = FechaDescarga();
             // For example, a copy saved 6 days 23 hours ago is still fresh, and nothing is
             // downloaded.
-            if (f is DateTime cuando && DateTime.Now - cuando < Vigencia) return;
+            if (fecha is DateTime cuando && DateTime.Now - cuando < Vigencia) return;
 
             // The failure time lives only in this process's memory. After a restart it is MinValue
             // again, so the first attempt always goes ahead.
@@ -241,27 +241,27 @@ namespace Core.Sat
         static List<string> Partir(string linea)
         {
             var celdas = new List<string>();
-            var esc = new StringBuilder();
-            bool en_comillas = false;
+            var celda = new StringBuilder();
+            bool enComillas = false;
 
             for (int i = 0; i < linea.Length; i++)
             {
                 char c = linea[i];
-                if (en_comillas)
+                if (enComillas)
                 {
                     // Inside quotes a doubled quote is a literal quote. For example, "a""b" gives
                     // a"b.
-                    if (c == '"' && i + 1 < linea.Length && linea[i + 1] == '"') { esc.Append('"'); i++; }
-                    else if (c == '"') en_comillas = false;
-                    else esc.Append(c);
+                    if (c == '"' && i + 1 < linea.Length && linea[i + 1] == '"') { celda.Append('"'); i++; }
+                    else if (c == '"') enComillas = false;
+                    else celda.Append(c);
                 }
-                else if (c == '"') en_comillas = true;
-                else if (c == ',') { celdas.Add(esc.ToString()); esc.Clear(); }
-                else esc.Append(c);
+                else if (c == '"') enComillas = true;
+                else if (c == ',') { celdas.Add(celda.ToString()); celda.Clear(); }
+                else celda.Append(c);
             }
             // The last cell is added after the loop. So "a,b," gives three cells with an empty
             // last one, and an empty line gives one empty cell.
-            celdas.Add(esc.ToString());
+            celdas.Add(celda.ToString());
             return celdas;
         }
 

@@ -42,18 +42,18 @@ public sealed class ClienteDescargaSat : IClienteDescargaSat
     private readonly Dictionary<(string Rfc, bool Retenciones), (string Token, DateTime Hasta)> _tokens = [];
 
     public async Task<RespuestaSolicitud> SolicitarAsync(
-        EFirma efirma, PeticionDescarga p, CancellationToken cancelar)
+        EFirma efirma, PeticionDescarga peticion, CancellationToken cancelar)
     {
-        var operacion = MensajesDescarga.Operacion(p);
-        var destino = Url(UrlSolicitud, p.Retenciones);
+        var operacion = MensajesDescarga.Operacion(peticion);
+        var destino = Url(UrlSolicitud, peticion.Retenciones);
         // The operation name ends the SOAPAction, so the header always names the same operation
         // the envelope carries.
         var accion = "http://DescargaMasivaTerceros.sat.gob.mx/ISolicitaDescargaService/" + operacion;
-        var sobre = MensajesDescarga.Solicitud(efirma, p);
+        var sobre = MensajesDescarga.Solicitud(efirma, peticion);
 
         // The token only travels in the Authorization header. The envelope is signed without it,
         // so it can be built before the token is known.
-        var token = await TokenAsync(efirma, p.Retenciones, cancelar);
+        var token = await TokenAsync(efirma, peticion.Retenciones, cancelar);
         var respuesta = MensajesDescarga.LeerSolicitud(await LlamarAsync(destino, accion, sobre, token, cancelar));
         // Signature rejections come back as an ordinary reply with CodEstatus 300-305, not as a
         // SOAP fault, so LlamarAsync does not catch them and they are checked here after parsing.

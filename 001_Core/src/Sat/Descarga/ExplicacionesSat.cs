@@ -107,7 +107,7 @@ public static class ExplicacionesSat
                 QueSigue:
                     "No te alarmes: esta falla es del SAT, no tuya ni de tus datos. No tienes que hacer nada: " +
                     $"se vuelve a pedir sola {(cuando <= ahora ? "en la siguiente revisión (cada 5 minutos con el programa abierto)." : $"el {cuando:dd/MM/yyyy} a las {cuando:HH:mm}, si el programa está abierto.")}" +
-                    $" A la falla número {3} se deja de insistir.",
+                    $" A la falla número {ServicioDescargaSat.MaximoFallasSeguidas} se deja de insistir.",
                 Reintento: cuando,
                 SirveElBoton: false);
         }
@@ -249,13 +249,13 @@ public static class ExplicacionesSat
         // The kind of error is read from lowercase fragments of the exception texts that
         // ClienteDescargaSat and EFirma produce. Rewording those texts must keep the fragments, or
         // the message falls into the generic notice.
-        var m = mensaje.ToLowerInvariant();
+        var minusculas = mensaje.ToLowerInvariant();
 
-        if (m.Contains("e.firma"))
+        if (minusculas.Contains("e.firma"))
         {
             // "venci" matches both "venció" and "vencida". EFirma's "todavía no entra en vigor"
             // has no such fragment and goes to the next branch.
-            if (m.Contains("venci") || m.Contains("revocada"))
+            if (minusculas.Contains("venci") || minusculas.Contains("revocada"))
             {
                 return new(
                     "La e.firma ya no sirve",
@@ -272,7 +272,7 @@ public static class ExplicacionesSat
 
         // This also catches EFirma's "no trae un RFC" and the clock-skew message, which contains
         // "e.firma".
-        if (m.Contains("e.firma") || m.Contains("rfc"))
+        if (minusculas.Contains("e.firma") || minusculas.Contains("rfc"))
         {
             return new(
                 "El SAT no aceptó la e.firma",
@@ -287,7 +287,7 @@ public static class ExplicacionesSat
 
         // "intenta más tarde" matches every non-success status text from LlamarAsync, whatever the
         // code. The retry is set 5 minutes after the failure.
-        if (m.Contains("respondió 5") || m.Contains("respondió con un error") || m.Contains("intenta más tarde"))
+        if (minusculas.Contains("respondió 5") || minusculas.Contains("respondió con un error") || minusculas.Contains("intenta más tarde"))
         {
             return new(
                 "El servicio del SAT no respondió bien",
@@ -303,8 +303,8 @@ public static class ExplicacionesSat
 
         // DelSat is false here because the cause may be this computer's network. The fragments
         // cover both Spanish and English wording.
-        if (m.Contains("conexión") || m.Contains("conexion") || m.Contains("host") || m.Contains("timed out")
-            || m.Contains("tiempo de espera") || m.Contains("ssl"))
+        if (minusculas.Contains("conexión") || minusculas.Contains("conexion") || minusculas.Contains("host") || minusculas.Contains("timed out")
+            || minusculas.Contains("tiempo de espera") || minusculas.Contains("ssl"))
         {
             return new(
                 "No hubo comunicación con el SAT",

@@ -50,14 +50,14 @@ public static class MensajesDescarga {
         // emitted node list them identically.
         if (p.Folio is { } folio) return Sobre(efirma, Operacion(p), "solicitud", new(StringComparer.Ordinal) {
             ["Folio"] = folio.ToString(), ["RfcSolicitante"] = rfc });
-        var a = new SortedDictionary<string, string>(StringComparer.Ordinal) {
+        var atributos = new SortedDictionary<string, string>(StringComparer.Ordinal) {
             ["RfcSolicitante"] = rfc,
             ["TipoSolicitud"] = p.Contenido == ContenidoDescarga.CFDI ? "CFDI" : "Metadata",
             ["FechaInicial"] = FechaPeriodo(p.Desde), ["FechaFinal"] = FechaPeriodo(p.Hasta),
             ["EstadoComprobante"] = p.EstadoComprobante };
         // Added after creation; the sorted dictionary still places it in name order.
-        a[p.Tipo == TipoDescarga.Emitidos ? "RfcEmisor" : "RfcReceptor"] = rfc;
-        return Sobre(efirma, Operacion(p), "solicitud", a);
+        atributos[p.Tipo == TipoDescarga.Emitidos ? "RfcEmisor" : "RfcReceptor"] = rfc;
+        return Sobre(efirma, Operacion(p), "solicitud", atributos);
     }
 
     public static string Verificacion(EFirma efirma, string idSolicitud) =>

@@ -73,10 +73,10 @@ public static class ServicioAlDia
                 .Select(s => (s.Desde, s.Hasta))
                 .ToList());
             // ¿Falta en la carpeta algún XML de este lado sin fecha de emisión?
-            var huboCanceladas = fechas.Any(f => f.Emitido == emitido && f.Item1 == null);
+            var faltanSinFecha = fechas.Any(f => f.Emitido == emitido && f.Item1 == null);
             var fallasLado = fallas.Where(f => f.Ultima.Tipo == tipo).ToList();
-            var abiertas = solicitudes.Where(s => s.Tipo == tipo && !s.Folio.HasValue
-                                                  && s.Proposito is "Descarga" or "Periodo").ToList();
+            var solicitudesLado = solicitudes.Where(s => s.Tipo == tipo && !s.Folio.HasValue
+                                                         && s.Proposito is "Descarga" or "Periodo").ToList();
             var mesesLado = new List<MesDescarga>();
 
             foreach (var (mes, _) in ServicioDescargaSat.PorMes(new DateTime(desde.Year, desde.Month, 1), hoy))
@@ -89,12 +89,12 @@ public static class ServicioAlDia
                 var nombreMes = Es.DateTimeFormat.GetMonthName(inicio.Month);
 
                 // Los XML del mes que la lista del SAT trae y que no están en la carpeta.
-                var canceladas = fechas.Count(f => f.Emitido == emitido
+                var faltantes = fechas.Count(f => f.Emitido == emitido
                     && f.Item1 is { } fe && fe.Year == inicio.Year && fe.Month == inicio.Month);
                 // A month stays open until five days after its last second. For example, a month
                 // ending on the 31st at 23:59:59 is still open until 23:59:59 on the 5th of the
                 // next month, so documents stamped late can still arrive.
-                var isAbierto = hoy < finMes.AddDays(DiasAbierto);
+                var abierto = hoy < finMes.AddDays(DiasAbierto);
                 // For the current month, coverage is only demanded up to now, not up to the
                 // month's end.
                 var hastaLeido = hoy < finMes ? hoy : finMes;
@@ -102,24 +102,24 @@ public static class ServicioAlDia
                 // Un mes cerrado debe estar cubierto entero por los paquetes; uno abierto, hasta el último
                 // paquete, siempre que éste no se haya quedado más de dos días atrás.
                 bool cubierto = ultimo is { } u
-                    && (!isAbierto
+                    && (!abierto
                         ? Cubre(paquetes, inicio, finMes)
                         : u >= hastaLeido.AddDays(-2) && Cubre(paquetes, inicio, u < finMes ? u : finMes));
 
                 // The oldest open request whose range overlaps this month in any way.
-                var pedida = abiertas
+                var pedida = solicitudesLado
                     .Where(s => Abiertas.Contains(s.Estado) && s.Desde <= finMes && s.Hasta >= inicio)
                     .OrderBy(s => s.FechaSolicitud)
                     .FirstOrDefault();
 
                 // ¿El SAT dio por vencida o no respondió una solicitud de este mes?
-                var repetir = abiertas.Any(s => s.Estado == "Repetir" && s.Desde <= finMes && s.Hasta >= inicio);
+                var repetir = solicitudesLado.Any(s => s.Estado == "Repetir" && s.Desde <= finMes && s.Hasta >= inicio);
 
                 // Las fallas pendientes de reintento que tocan este mes.
-                var falla = fallasLado.Where(f => f.Ultima.Desde <= finMes && f.Ultima.Hasta >= inicio).ToList();
+                var fallasMes = fallasLado.Where(f => f.Ultima.Desde <= finMes && f.Ultima.Hasta >= inicio).ToList();
 
                 // La lista (metadata) del SAT de un mes ya cerrado terminó de llegar.
-                bool listaTerminada = !isAbierto && Cubre(metadata, inicio, finMes);
+                bool listaTerminada = !abierto && Cubre(metadata, inicio, finMes);
 
                 string estado;
                 string detalle;
@@ -128,16 +128,16 @@ public static class ServicioAlDia
                 // The order of these branches decides the state. A month covered by packages but
                 // with XML still missing is "Faltan", not closed. A pending request wins over a
                 // finished list, and a stopped failure wins over a scheduled retry.
-                if (cubierto && canceladas > 0)
+                if (cubierto && faltantes > 0)
                 {
                     estado = "Faltan";
-                    detalle = $"La lista del SAT trae {canceladas} XML de {nombreMes} que no llegaron en el paquete: se piden uno por uno (por folio).";
-                    faltan = canceladas;
+                    detalle = $"La lista del SAT trae {faltantes} XML de {nombreMes} que no llegaron en el paquete: se piden uno por uno (por folio).";
+                    faltan = faltantes;
                 }
                 else if (cubierto)
                 {
-                    estado = isAbierto ? "Abierto" : "Cerrado";
-                    detalle = isAbierto
+                    estado = abierto ? "Abierto" : "Cerrado";
+                    detalle = abierto
                         ? $"Descargado hasta el {(ultimo < finMes ? ultimo : finMes):dd/MM HH:mm}. " +
                           (hoy <= finMes ? "Es el mes en curso" : "Acaba de terminar") + ": lo que se timbre con fecha de " +
                           $"{nombreMes} se sigue descargando solo."
@@ -148,34 +148,33 @@ public static class ServicioAlDia
                     detalle = $"Pedido al SAT el {pedida.FechaSolicitud:dd/MM HH:mm}; el SAT lo está preparando (a veces tarda horas).";
                     estado = "Preparando";
                 }
-                else if (listaTerminada && canceladas == 0 && !huboCanceladas)
+                else if (listaTerminada && faltantes == 0 && !faltanSinFecha)
                 {
                     detalle = $"Completo: la lista del SAT de {nombreMes} terminó y ya llegaron todos sus XML vigentes (algunos uno por uno, por folio).";
                     estado = "Cerrado";
                 }
-                else if (listaTerminada && canceladas > 0)
+                else if (listaTerminada && faltantes > 0)
                 {
-                    var fc = $"La lista del SAT de {nombreMes} terminó; faltan {canceladas} XML que se piden uno por uno (por folio, unos cuantos por corrida).";
-                    detalle = fc;
+                    detalle = $"La lista del SAT de {nombreMes} terminó; faltan {faltantes} XML que se piden uno por uno (por folio, unos cuantos por corrida).";
                     estado = "Faltan";
-                    faltan = canceladas;
+                    faltan = faltantes;
                 }
                 else
                 {
                     // One stopped failure makes the whole month stopped, even when other failures
                     // still have a retry scheduled.
-                    var reintentoEn = falla.FirstOrDefault(f => f.Detenido != null);
-                    if (reintentoEn != null)
+                    var detenida = fallasMes.FirstOrDefault(f => f.Detenido != null);
+                    if (detenida != null)
                     {
-                        detalle = $"{reintentoEn.Detenido}. Ya no se pide solo: usa \"Volver a pedir\".";
+                        detalle = $"{detenida.Detenido}. Ya no se pide solo: usa \"Volver a pedir\".";
                         estado = "Detenido";
                     }
-                    else if (falla.Count > 0)
+                    else if (fallasMes.Count > 0)
                     {
                         // This is the earliest scheduled retry among this month's failures. The
                         // message shown comes from the most recent failed request.
-                        var cuando = falla.Min(f => f.Reintento)!.Value;
-                        string motivo = falla.OrderByDescending(f => f.Ultima.FechaSolicitud).First().Ultima.Mensaje;
+                        var cuando = fallasMes.Min(f => f.Reintento)!.Value;
+                        string motivo = fallasMes.OrderByDescending(f => f.Ultima.FechaSolicitud).First().Ultima.Mensaje;
                         detalle = $"El SAT rechazó la solicitud ({motivo}). Se vuelve a pedir solo " +
                                   (cuando <= hoy ? "en la siguiente revisión (minutos)."
                                       : cuando.Date == hoy.Date ? $"a las {cuando:HH:mm}." : $"el {cuando:dd/MM} a las {cuando:HH:mm}.");
@@ -225,22 +224,22 @@ public static class ServicioAlDia
         if (alDia) return "✅ Al día con el SAT. Lo nuevo se sigue descargando solo mientras el programa esté abierto.";
 
         var todos = lados.SelectMany(l => l.Meses).ToList();
-        var r = new List<string>();
+        var partes = new List<string>();
 
         var enCurso = todos.Where(m => m.Estado is "Preparando" or "Faltan").ToList();
-        if (enCurso is { Count: > 0 }) r.Add("Te estoy descargando " + Meses(enCurso) + ": el SAT a veces tarda horas en prepararlos; puedes seguir trabajando.");
+        if (enCurso is { Count: > 0 }) partes.Add("Te estoy descargando " + Meses(enCurso) + ": el SAT a veces tarda horas en prepararlos; puedes seguir trabajando.");
 
         var reintentando = todos.Where(m => m.Estado == "Reintentando").ToList();
-        if (reintentando is { Count: > 0 }) r.Add("Se vuelve a pedir solo " + Meses(reintentando) + ": el SAT lo rechazó (pasa el cursor sobre el mes para ver a qué hora).");
+        if (reintentando is { Count: > 0 }) partes.Add("Se vuelve a pedir solo " + Meses(reintentando) + ": el SAT lo rechazó (pasa el cursor sobre el mes para ver a qué hora).");
 
         var detenido = todos.Where(m => m.Estado == "Detenido").ToList();
-        if (detenido is { Count: > 0 }) r.Add("Detenido " + Meses(detenido) + ": el SAT lo rechazó varias veces y ya no se pide solo; usa \"Volver a pedir\".");
+        if (detenido is { Count: > 0 }) partes.Add("Detenido " + Meses(detenido) + ": el SAT lo rechazó varias veces y ya no se pide solo; usa \"Volver a pedir\".");
 
         var enFila = todos.Where(m => m.Estado == "EnFila").ToList();
-        if (enFila is { Count: > 0 }) r.Add("En fila: " + Meses(enFila) + "; se piden en cuanto termine alguno.");
+        if (enFila is { Count: > 0 }) partes.Add("En fila: " + Meses(enFila) + "; se piden en cuanto termine alguno.");
 
-        r.Add("Se sigue descargando mientras el programa esté abierto.");
-        return string.Join(" ", r);
+        partes.Add("Se sigue descargando mientras el programa esté abierto.");
+        return string.Join(" ", partes);
     }
 
     /// <summary>
@@ -290,22 +289,22 @@ public static class ServicioAlDia
     /// <summary>Períodos traslapados o contiguos se hacen uno.</summary>
     public static List<(DateTime Desde, DateTime Hasta)> Unir(IEnumerable<(DateTime Desde, DateTime Hasta)> periodos)
     {
-        var r = new List<(DateTime Desde, DateTime Hasta)>();
+        var unidos = new List<(DateTime Desde, DateTime Hasta)>();
         foreach (var p in periodos.OrderBy(p => p.Desde))
         {
             // Periods sort by start, so only the last merged entry can overlap. One that starts
             // within one second after it ends also joins: 00:00:00–23:59:59 followed by 00:00:00
             // the next day becomes one period. Without that second, back-to-back months would
             // never merge, and Cubre would fail for a range that spans them.
-            if (r.Count > 0 && p.Desde <= r[^1].Hasta.AddSeconds(1))
+            if (unidos.Count > 0 && p.Desde <= unidos[^1].Hasta.AddSeconds(1))
             {
                 // A period that lies entirely inside the last one leaves it unchanged. The end is
                 // only ever extended, never shortened.
-                if (p.Hasta > r[^1].Hasta) r[^1] = (r[^1].Desde, p.Hasta);
+                if (p.Hasta > unidos[^1].Hasta) unidos[^1] = (unidos[^1].Desde, p.Hasta);
             }
-            else r.Add(p);
+            else unidos.Add(p);
         }
-        return r;
+        return unidos;
     }
 
     /// <summary>¿Algún período unido cubre el rango completo (con un segundo de holgura)?</summary>

@@ -108,16 +108,16 @@ public static partial class ServicioDescargaSat
 
         // The period ends at the last second of hasta, then is cut back to one minute before now,
         // at whole seconds. Example: hasta today with now at 14:30:45.6 gives 14:29:45.
-        var d = hasta.Date.AddDays(1).AddSeconds(-1);
-        var h = Truncar(hoy.AddMinutes(-1));
-        if (d > h)
+        var finPeriodo = hasta.Date.AddDays(1).AddSeconds(-1);
+        var haceUnMinuto = Truncar(hoy.AddMinutes(-1));
+        if (finPeriodo > haceUnMinuto)
         {
-            d = h;
+            finPeriodo = haceUnMinuto;
         }
 
         // Compared after the cut. A period starting today passes once the first minute of the day
         // is over.
-        if (desde.Date >= d)
+        if (desde.Date >= finPeriodo)
         {
             throw new InvalidOperationException("La fecha inicial no puede ser futura.");
         }
@@ -130,7 +130,7 @@ public static partial class ServicioDescargaSat
             .ToList();
 
         var nuevas = 0;
-        foreach (var (inicio, fin) in PorMes(desde.Date, d))
+        foreach (var (inicio, fin) in PorMes(desde.Date, finPeriodo))
         {
             // Insertion order is month, then recibidos before emitidos, then metadata before CFDI.
             foreach (var tipo in new[] { (recibidos, TipoDescarga.Recibidos), (emitidos, TipoDescarga.Emitidos) }
@@ -185,7 +185,7 @@ public static partial class ServicioDescargaSat
         using var db = EmpresaDbContext.Crear(baseDatos);
         // A stored value that does not parse counts as never reviewed, which leaves that year
         // available.
-        var avisos = db.Parametros.AsNoTracking()
+        var revisiones = db.Parametros.AsNoTracking()
             .Where(p => p.Clave.StartsWith(ClaveRevisionEjercicio))
             .ToList()
             .ToDictionary(p => p.Clave,
@@ -205,7 +205,7 @@ public static partial class ServicioDescargaSat
         // is never listed.
         for (var anio = hoy.Year - 1; anio >= Minimo(hoy).Year; anio--)
         {
-            var ultima = avisos.GetValueOrDefault(ClaveRevisionEjercicio + anio.ToString());
+            var ultima = revisiones.GetValueOrDefault(ClaveRevisionEjercicio + anio.ToString());
             // DisponibleDesde is set only while the last review is under seven days old, and then
             // equals that review plus seven days.
             DateTime? disponible = ultima is { } v && hoy - v < EntreRevisionesEjercicio ? v + EntreRevisionesEjercicio : null;
@@ -428,7 +428,7 @@ public static partial class ServicioDescargaSat
         // at desde itself and the last one is cut at hasta. Example: desde 15 March 10:00 and
         // hasta 20 May 12:00 give three windows: 15 Mar 10:00–31 Mar 23:59:59, 1 Apr 00:00–30 Apr
         // 23:59:59 and 1 May 00:00–20 May 12:00. If desde is not before hasta, nothing is yielded.
-        for (var c = desde; c < hasta; c = new DateTime(c.Year, c.Month, 1).AddMonths(1).AddSeconds(-1).AddSeconds(1))
+        for (var c = desde; c < hasta; c = new DateTime(c.Year, c.Month, 1).AddMonths(1))
         {
             var fin = new DateTime(c.Year, c.Month, 1).AddMonths(1).AddSeconds(-1);
             yield return (c, fin < hasta ? fin : hasta);
@@ -439,12 +439,12 @@ public static partial class ServicioDescargaSat
     public static QueDescargar Que(string baseDatos)
     {
         using var db = EmpresaDbContext.Crear(baseDatos);
-        var valor = db.Parametros.AsNoTracking()
+        var valores = db.Parametros.AsNoTracking()
             .Where(x => x.Clave.StartsWith("Descarga."))
             .ToDictionary(x => x.Clave, x => x.Valor);
         // A missing key falls back to the default: recibidos and emitidos on, retenciones off. Any
         // stored value other than "1" means off.
-        bool Valor(string clave, bool omision) => valor.TryGetValue(clave, out var v) ? v == "1" : omision;
+        bool Valor(string clave, bool omision) => valores.TryGetValue(clave, out var v) ? v == "1" : omision;
         return new QueDescargar(Valor(ClaveRecibidos, true), Valor(ClaveEmitidos, true), Valor(ClaveRetenciones, false));
     }
 
@@ -860,8 +860,8 @@ public static partial class ServicioDescargaSat
             throw new ErrorEFirmaException($"La e.firma guardada es del RFC {efirma.Rfc}, no de esta empresa ({rfcEmpresa}).");
         }
 
-        var ahora0 = ahora ?? DateTime.Now;
-        if (ahora0 > efirma.VigenteHasta)
+        var hoy = ahora ?? DateTime.Now;
+        if (hoy > efirma.VigenteHasta)
         {
             throw new ErrorEFirmaException($"La e.firma venció el {efirma.VigenteHasta:dd/MM/yyyy}. Captura la nueva en Descargar del SAT.");
         }
@@ -877,7 +877,7 @@ public static partial class ServicioDescargaSat
 
         // La primera automática del día corre sin espera; las siguientes esperan su turno.
         var espera = automatica
-            ? (PrimeraDelDia(baseDatos, ahora0) ? TimeSpan.Zero : EntreAutomaticas)
+            ? (PrimeraDelDia(baseDatos, hoy) ? TimeSpan.Zero : EntreAutomaticas)
             : EntreManuales;
         await corrida.PedirAsync(espera);
 
@@ -925,14 +925,14 @@ public static partial class ServicioDescargaSat
             ServicioConciliacion.Recalcular(baseDatos);
         }
 
-        var revisadaHasta = UltimaPedida(baseDatos);
+        var ultimaPedida = UltimaPedida(baseDatos);
         var minimo = EntreManuales;
         // PuedePedirDesde is the last Descarga request plus EntreManuales, whatever kind of run
         // this was.
         return corrida.Resumen() with
         {
-            UltimaPedida = revisadaHasta,
-            PuedePedirDesde = revisadaHasta is { } t ? t + minimo : null,
+            UltimaPedida = ultimaPedida,
+            PuedePedirDesde = ultimaPedida is { } t ? t + minimo : null,
         };
     }
 
@@ -1105,8 +1105,8 @@ public static partial class ServicioDescargaSat
         /// </summary>
         private async Task RevisarUnaAsync(SolicitudSat s, int i, int total)
         {
-            var v = await sat.VerificarAsync(efirma, s.IdSolicitud!, cancelar, s.Proposito == "Retenciones");
-            if (v.EstadoSolicitud is 1 or 2)
+            var verificacion = await sat.VerificarAsync(efirma, s.IdSolicitud!, cancelar, s.Proposito == "Retenciones");
+            if (verificacion.EstadoSolicitud is 1 or 2)
             {
                 // Age is measured from the run's start, not the current clock. Past SinRespuesta
                 // the request becomes Repetir and is not counted in EnEspera, so it no longer
@@ -1130,20 +1130,20 @@ public static partial class ServicioDescargaSat
                     EnEspera++;
                 }
             }
-            else if (v.EstadoSolicitud == 3)
+            else if (verificacion.EstadoSolicitud == 3)
             {
                 Marcar(s.Id, x =>
                 {
                     x.Estado = "Descargando";
-                    x.NumeroCfdis = v.NumeroCfdis;
-                    x.Paquetes = string.Join(",", v.Paquetes);
+                    x.NumeroCfdis = verificacion.NumeroCfdis;
+                    x.Paquetes = string.Join(",", verificacion.Paquetes);
                     x.FechaRevision = DateTime.Now;
                 });
                 // The state and package list are committed before downloading, so an interrupted
                 // download leaves the request as Descargando with its packages listed.
                 await BajarPaquetesAsync(s.Id, i, total);
             }
-            else if (v.CodigoEstadoSolicitud == 5004)
+            else if (verificacion.CodigoEstadoSolicitud == 5004)
             {
                 Marcar(s.Id, x =>
                 {
@@ -1153,7 +1153,7 @@ public static partial class ServicioDescargaSat
                     x.FechaRevision = DateTime.Now;
                 });
             }
-            else if (v.CodigoEstadoSolicitud == 5003)
+            else if (verificacion.CodigoEstadoSolicitud == 5003)
             {
                 // Demasiados CFDI: se parte a la mitad.
                 Marcar(s.Id, x =>
@@ -1167,16 +1167,16 @@ public static partial class ServicioDescargaSat
             else
             {
                 // Venció o error transitorio del SAT: se vuelve a pedir.
-                var repetir = v.EstadoSolicitud == 6 || v.CodigoEstadoSolicitud == 404;
+                var repetir = verificacion.EstadoSolicitud == 6 || verificacion.CodigoEstadoSolicitud == 404;
                 // Estado 6 or code 404 becomes Repetir and is not added to Fallidas. Anything else
                 // is a failure carrying the SAT's explained message.
-                var motivo = v.EstadoSolicitud == 6
+                var motivo = verificacion.EstadoSolicitud == 6
                     ? "Venció (el SAT guarda los paquetes 72 horas). Se vuelve a pedir."
-                    : Explicar(v.CodigoEstadoSolicitud, v.Mensaje);
+                    : Explicar(verificacion.CodigoEstadoSolicitud, verificacion.Mensaje);
                 Marcar(s.Id, x =>
                 {
                     x.Estado = repetir ? "Repetir" : "Fallida";
-                    x.Codigo = v.CodigoEstadoSolicitud;
+                    x.Codigo = verificacion.CodigoEstadoSolicitud;
                     x.Mensaje = Recortar(motivo, 500);
                     x.FechaRevision = DateTime.Now;
                 });
