@@ -9,16 +9,9 @@ using System.Windows.Forms;
 using Core.Logging;
 using Core.Storage;
 using LicenseCore;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using UI.Bridge;
-using WebViewCore = Microsoft.Web.WebView2.Core.CoreWebView2;
-using WebEnvironment = Microsoft.Web.WebView2.Core.CoreWebView2Environment;
-using WebSettings = Microsoft.Web.WebView2.Core.CoreWebView2EnvironmentOptions;
-using WebViewException = Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException;
-using WebViewInitializingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2InitializationCompletedEventArgs;
-using WebNavigationStartingEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs;
-using WebNewWindowRequestedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs;
-using HostResourceAccessKind = Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind;
 using Timer = System.Windows.Forms.Timer;
 using LicenseManager = LicenseCore.LicenseManager;
 
@@ -28,7 +21,7 @@ public sealed class FormPrincipal : Form
 {
     internal const string HostVirtual = "xmlauditorpro.local";
 
-    private readonly global::Microsoft.Web.WebView2.WinForms.WebView2 _webView;
+    private readonly WebView2 _webView;
     // Revisa la licencia cada ocho horas; si ya no vale, avisa y cierra el
     // programa en cuanto termine lo que está haciendo.
     private readonly Timer _timerLicencia;
@@ -51,10 +44,10 @@ public sealed class FormPrincipal : Form
     [DllImport("user32.dll")]
     private static extern bool ShutdownBlockReasonDestroy(IntPtr hWnd);
 
-    internal WebViewCore? Navegador => _webView.CoreWebView2;
+    internal CoreWebView2? Navegador => _webView.CoreWebView2;
 
     // El entorno del navegador incrustado; se guarda para reusarlo.
-    internal WebEnvironment? Entorno { get; private set; }
+    internal CoreWebView2Environment? Entorno { get; private set; }
 
     // Cambia el fondo de la web entre blanco y el gris azulado de la interfaz.
     internal void FondoBlanco(bool blanco)
@@ -202,7 +195,7 @@ public sealed class FormPrincipal : Form
         BackColor = System.Drawing.Color.FromArgb(243, 245, 249);
         AplicarIcono();
 
-        _webView = new global::Microsoft.Web.WebView2.WinForms.WebView2
+        _webView = new WebView2
         {
             Dock = DockStyle.Fill,
             DefaultBackgroundColor = System.Drawing.Color.FromArgb(243, 245, 249),
@@ -235,14 +228,14 @@ public sealed class FormPrincipal : Form
             return;
         }
 
-        WebEnvironment entorno;
+        CoreWebView2Environment entorno;
         try
         {
             // A null browser folder means the installed Evergreen runtime is used.
-            entorno = await WebEnvironment.CreateAsync(null, CarpetaDatosWebView());
+            entorno = await CoreWebView2Environment.CreateAsync(null, CarpetaDatosWebView());
             await _webView.EnsureCoreWebView2Async(entorno);
         }
-        catch (Exception ex) when (ex is WebViewException or System.ComponentModel.Win32Exception
+        catch (Exception ex) when (ex is WebView2RuntimeNotFoundException or System.ComponentModel.Win32Exception
                                     or System.Runtime.InteropServices.COMException
                                     or InvalidOperationException)
         {
@@ -277,7 +270,7 @@ public sealed class FormPrincipal : Form
         core.AddHostObjectToScript("contpaqi", new ContpaqiBridge());
         core.AddHostObjectToScript("documentos", new DocumentosBridge(this));
         core.AddHostObjectToScript("descargas", new DescargasBridge(this));
-        core.SetVirtualHostNameToFolderMapping(HostVirtual, carpetaInterfaz, HostResourceAccessKind.Allow);
+        core.SetVirtualHostNameToFolderMapping(HostVirtual, carpetaInterfaz, CoreWebView2HostResourceAccessKind.Allow);
         core.Navigate($"https://{HostVirtual}/index.html");
     }
 
@@ -285,8 +278,7 @@ public sealed class FormPrincipal : Form
     // datos del programa.
     private static string CarpetaDatosWebView()
     {
-        var carpeta = Path.Combine(CarpetasApp.Datos, "WebView2");
-        return carpeta;
+        return Path.Combine(CarpetasApp.Datos, "WebView2");
     }
 
     // Como la UI se despacha desde un .exe publicado, los controles de

@@ -1,15 +1,7 @@
 // Sustituto de los argumentos de eventos de Microsoft.Web.WebView2.Core (WebView2 de Microsoft):
-// CoreWebView2InitializationCompletedEventArgs, CoreWebView2NavigationStartingEventArgs,
-// CoreWebView2NavigationCompletedEventArgs y CoreWebView2NewWindowRequestedEventArgs.
+// CoreWebView2NavigationStartingEventArgs, CoreWebView2NavigationCompletedEventArgs y
+// CoreWebView2NewWindowRequestedEventArgs.
 namespace Microsoft.Web.WebView2.Core;
-
-/// <summary>
-/// Cómo terminó EnsureCoreWebView2Async del control. Nadie en el programa lo recibe (FormPrincipal solo
-/// nombra el tipo), así que aquí no lleva nada.
-/// </summary>
-public class CoreWebView2InitializationCompletedEventArgs : EventArgs
-{
-}
 
 /// <summary>Se va a navegar a <see cref="Uri"/>; quien atiende el evento puede cancelarlo.</summary>
 public class CoreWebView2NavigationStartingEventArgs : EventArgs
