@@ -150,10 +150,10 @@ public class AppBridge
             {
                 await Task.Run(() =>
                 {
-                    using var probar = GeneralDbContext.Crear(cadena);
+                    using var contexto = GeneralDbContext.Crear(cadena);
                     // Migrate creates the general database if it is missing and applies pending
                     // migrations, so a successful test leaves the schema current.
-                    probar.Database.Migrate();
+                    contexto.Database.Migrate();
                 });
             }
             catch (Exception ex)

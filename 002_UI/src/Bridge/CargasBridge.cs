@@ -115,8 +115,7 @@ public class CargasBridge
     public async Task<string> PorConsultarSat() => await Puente.EjecutarAsync(async () =>
     {
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        // The cast to object? gives the lambda the return type EjecutarAsync expects.
-        return (object?)await Task.Run(() => Core.Sat.ServicioEstatusSat.Pendientes(empresa.BaseDatos, null));
+        return await Task.Run(() => Core.Sat.ServicioEstatusSat.Pendientes(empresa.BaseDatos, null));
     }, nameof(PorConsultarSat));
 
     /// <summary>El avance de la carga en curso, que la pantalla pregunta cada tanto.</summary>
@@ -133,7 +132,7 @@ public class CargasBridge
     {
         Permisos.RequerirTotal();
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() => ServicioConsultas.Lotes(empresa.BaseDatos));
+        return await Task.Run(() => ServicioConsultas.Lotes(empresa.BaseDatos));
     }, nameof(Lotes));
 
     /// <summary>El detalle de un lote: cada XML que intentó meter y si se pudo.</summary>
@@ -141,6 +140,6 @@ public class CargasBridge
     {
         Permisos.RequerirTotal();
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() => ServicioConsultas.Archivos(empresa.BaseDatos, loteId, soloProblemas));
+        return await Task.Run(() => ServicioConsultas.Archivos(empresa.BaseDatos, loteId, soloProblemas));
     }, nameof(Archivos));
 }

@@ -23,7 +23,7 @@ public class ConciliacionBridge
         // The required permission depends on whether emitted or received invoices are asked for.
         Permisos.RequerirFacturas(emitido);
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() => ServicioConsultas.Tablero(empresa.BaseDatos, emitido, Core.Sat.ServicioLista69B.Consultor()));
+        return await Task.Run(() => ServicioConsultas.Tablero(empresa.BaseDatos, emitido, Core.Sat.ServicioLista69B.Consultor()));
     }, nameof(Tablero));
 
     /// <summary>Guarda si la empresa trabaja solo con el ejercicio actual.</summary>
@@ -32,7 +32,7 @@ public class ConciliacionBridge
         Permisos.RequerirAdministrador();
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
         await Task.Run(() => ServicioConsultas.GuardarSoloEjercicioActual(empresa.BaseDatos, solo));
-        return (object?)null;
+        return null;
     }, nameof(SoloEjercicioActual));
 
     /// <summary>Facturas ya cargadas a la empresa que esté abierta, con sus filtros.</summary>
@@ -42,7 +42,7 @@ public class ConciliacionBridge
         FiltroFacturas filtro = Puente.Leer<FiltroFacturas>(filtroJson);
         // The filter has to be read first, because the permission depends on filtro.Emitido.
         Permisos.RequerirFacturas(filtro.Emitido);
-        return (object?)await Task.Run(() => ServicioConsultas.Facturas(empresa.BaseDatos, filtro));
+        return await Task.Run(() => ServicioConsultas.Facturas(empresa.BaseDatos, filtro));
     }, nameof(Facturas));
 
     /// <summary>El detalle de una factura.</summary>
@@ -52,7 +52,7 @@ public class ConciliacionBridge
         // Access to this CFDI is checked before reading it. A malformed uuid makes Guid.Parse
         // throw before any query.
         Permisos.RequerirCfdi(empresa.BaseDatos, Guid.Parse(uuid));
-        return (object?)await Task.Run(() => ServicioConsultas.Detalle(empresa.BaseDatos, Guid.Parse(uuid)));
+        return await Task.Run(() => ServicioConsultas.Detalle(empresa.BaseDatos, Guid.Parse(uuid)));
     }, nameof(Detalle));
 
     /// <summary>Los hallazgos de la empresa, solo los de los CFDI que el usuario puede ver.</summary>
@@ -60,7 +60,7 @@ public class ConciliacionBridge
     {
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
         // The results are narrowed to the CFDI the user can see, matched by each item's Uuid.
-        return (object?)await Task.Run(() =>
+        return await Task.Run(() =>
             Permisos.Filtrar(empresa.BaseDatos, ServicioConsultas.Hallazgos(empresa.BaseDatos), h => h.Uuid));
     }, nameof(Hallazgos));
 
@@ -68,7 +68,7 @@ public class ConciliacionBridge
     public async Task<string> NotasHuerfanas() => await Puente.EjecutarAsync(async () =>
     {
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() =>
+        return await Task.Run(() =>
             Permisos.Filtrar(empresa.BaseDatos, ServicioConsultas.NotasHuerfanas(empresa.BaseDatos), n => n.Uuid));
     }, nameof(NotasHuerfanas));
 
@@ -76,7 +76,7 @@ public class ConciliacionBridge
     public async Task<string> NotasNoCuadran() => await Puente.EjecutarAsync(async () =>
     {
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() =>
+        return await Task.Run(() =>
             Permisos.Filtrar(empresa.BaseDatos, RevisionNotasCredito.NoCuadran(empresa.BaseDatos), n => n.Uuid));
     }, nameof(NotasNoCuadran));
 
@@ -84,7 +84,7 @@ public class ConciliacionBridge
     public async Task<string> DiferenciasSistemas() => await Puente.EjecutarAsync(async () =>
     {
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() =>
+        return await Task.Run(() =>
             Permisos.Filtrar(empresa.BaseDatos, RevisionSistemas.Diferencias(empresa.BaseDatos), n => n.Uuid));
     }, nameof(DiferenciasSistemas));
 
@@ -92,7 +92,7 @@ public class ConciliacionBridge
     public async Task<string> ComprasConFacturaCancelada() => await Puente.EjecutarAsync(async () =>
     {
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
-        return (object?)await Task.Run(() =>
+        return await Task.Run(() =>
             Permisos.Filtrar(empresa.BaseDatos, RevisionSistemas.ComprasConFacturaCancelada(empresa.BaseDatos), n => n.Uuid));
     }, nameof(ComprasConFacturaCancelada));
 
@@ -102,7 +102,7 @@ public class ConciliacionBridge
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
         // These are matched by the complement's UUID, since the invoice they point to is not
         // loaded.
-        return (object?)await Task.Run(() =>
+        return await Task.Run(() =>
             Permisos.Filtrar(empresa.BaseDatos, ServicioConsultas.PagosHuerfanos(empresa.BaseDatos), p => p.UuidComplemento));
     }, nameof(PagosHuerfanos));
 
@@ -149,7 +149,7 @@ public class ConciliacionBridge
         EmpresaDto empresa = ContextoUI.RequerirEmpresa();
         Guid id = Guid.Parse(uuid);
         Permisos.RequerirCfdi(empresa.BaseDatos, id);
-        return (object?)await Task.Run(() => Core.Revision.ServicioValidacion.Obtener(empresa.BaseDatos, id));
+        return await Task.Run(() => Core.Revision.ServicioValidacion.Obtener(empresa.BaseDatos, id));
     }, nameof(Validacion));
 
     /// <summary>Abre el XML original en el Bloc de notas.</summary>

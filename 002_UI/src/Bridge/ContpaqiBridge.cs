@@ -152,7 +152,7 @@ public class ContpaqiBridge
 
             // GroupBy avoids a duplicate-key exception when two links share a GuidAdd; the first
             // name wins. The keys limit trash entries to this company's ADDs.
-            var borrados = estados
+            var nombrePorGuidAdd = estados
                 .Where(e => e.GuidAdd is not null)
                 .GroupBy(e => e.GuidAdd!.Value, e => e.Nombre)
                 .ToDictionary(g => g.Key, g => g.First());
@@ -162,7 +162,7 @@ public class ContpaqiBridge
             var fantasma = estados.FirstOrDefault(e => !e.Existe);
 
             var enPapelera = Core.Contpaqi.SincronizacionAdd.NoEnviados(empresa.BaseDatos)
-                .Where(n => borrados.ContainsKey(n.GuidAdd)).ToList();
+                .Where(n => nombrePorGuidAdd.ContainsKey(n.GuidAdd)).ToList();
             var lados = Core.Contpaqi.SincronizacionAdd.LadoDe(
                 empresa.BaseDatos, enPapelera.Select(n => n.Uuid));
 
@@ -178,7 +178,7 @@ public class ContpaqiBridge
                     detalle = n.Detalle,
                     fecha = n.Fecha,
                     guid = n.GuidAdd,
-                    empresa = borrados.GetValueOrDefault(n.GuidAdd, ""),
+                    empresa = nombrePorGuidAdd.GetValueOrDefault(n.GuidAdd, ""),
                     // true = emitido a cliente · false = recibido de proveedor · null = sin saber
                     emitido = lados.TryGetValue(n.Uuid, out var lado) ? lado : (bool?)null
                 }).ToList(),
@@ -204,7 +204,7 @@ public class ContpaqiBridge
                 "");
         }
 
-        var ad = SincronizacionAdd.Resolver(enlace);
+        var add = SincronizacionAdd.Resolver(enlace);
         var (uso, sistemas) = SincronizacionAdd.UsoDelEnlace(enlace);
         // A closed company never reports a pending first read.
         var enLaEspera = !empresa.Cerrada
@@ -212,12 +212,12 @@ public class ContpaqiBridge
         var ultima = SincronizacionAdd.UltimaVuelta(empresa.BaseDatos, enlace);
         var papeleraMasiva = SincronizacionAdd.PapeleraMasiva(empresa.BaseDatos, enlace);
 
-        return new EstadoEnlace(enlace, ad.BaseContabilidad, sistemas,
-            ad.GuidAdd, true, enLaEspera,
+        return new EstadoEnlace(enlace, add.BaseContabilidad, sistemas,
+            add.GuidAdd, true, enLaEspera,
             enLaEspera ? MotivoLecturaPendiente : ultima?.Detenida,
             ultima, Regla(uso),
             papeleraMasiva?.Item2, papeleraMasiva?.Item1,
-            SincronizacionAdd.MotivoEmitidoEnEspera(ad.GuidAdd, empresa.Rfc));
+            SincronizacionAdd.MotivoEmitidoEnEspera(add.GuidAdd, empresa.Rfc));
     }
 
     /// <summary>Qué le toca a este ADD, dicho para alguien que no revisa el código.</summary>
@@ -551,14 +551,14 @@ public class ContpaqiBridge
 
             // Los que no pueden sincronizarse no entran a la tarea; su última vuelta se anota
             // aquí mismo con el motivo, para que "Ver por qué se detiene" diga lo mismo que el aviso.
-            var existe = enlaces.Where(SincronizacionAdd.Existe)
+            var existentes = enlaces.Where(SincronizacionAdd.Existe)
                 .ToDictionary(e => e, e => SincronizacionAdd.UsoDelEnlace(e));
             var listos = new List<string>();
             foreach (var enlace in enlaces)
             {
                 // Links that no longer exist get a round with MotivoNoExiste, so the status and
                 // the round say the same thing.
-                if (!existe.TryGetValue(enlace, out var uso))
+                if (!existentes.TryGetValue(enlace, out var uso))
                 {
                     SincronizacionAdd.RegistrarVuelta(empresa.BaseDatos, enlace,
                         new VueltaAdd(DateTime.Now, MotivoNoExiste, 0, 0, 0, 0, 0));
@@ -568,7 +568,7 @@ public class ContpaqiBridge
                 // Comercial and the catalogs were read without failures. Otherwise it stays and is
                 // recorded as stopped, with the catalog failure when there is one.
                 if (uso.Item2 == "Sin sistema"
-                    && existe.Any(o => o.Key != enlace && o.Value.Item1.Comercial)
+                    && existentes.Any(o => o.Key != enlace && o.Value.Item1.Comercial)
                     && SincronizacionAdd.FallasDeCatalogos().Count == 0)
                 {
                     QuitarAbandonado(empresa, enlace);

@@ -188,7 +188,7 @@ public class DescargasBridge
                 empresa.BaseDatos, inicio, fin, recibidos, emitidos, usuario.Clave);
 
             Arrancar(automatica: false);
-            return (object)pendientes;
+            return pendientes;
         });
 
     /// <summary>Pedirle al SAT los XML de unos UUIDs concretos. Van a la misma cola que
@@ -212,7 +212,7 @@ public class DescargasBridge
             // y los XML aparecen solos en la pantalla.
             if (apuntados > 0 && !TrabajoEnCurso.Sat.Ocupado)
                 Arrancar(automatica: false);
-            return (object)apuntados;
+            return apuntados;
         });
 
     /// <summary>Volver a pedir un mes ya descargado (recibido o emitido) y arrancar el
@@ -233,7 +233,7 @@ public class DescargasBridge
             var apuntados = ServicioDescargaSat.VolverAPedir(empresa.BaseDatos, anio, mes, emitido, usuario.Clave);
 
             Arrancar(automatica: false);
-            return (object)apuntados;
+            return apuntados;
         });
 
     /// <summary>Los ejercicios de la empresa que se pueden revisar contra el SAT y si
@@ -264,7 +264,7 @@ public class DescargasBridge
             // Queued even when the SAT is busy; the run is started only if it is free.
             if (!TrabajoEnCurso.Sat.Ocupado)
                 Arrancar(automatica: false);
-            return (object)apuntados;
+            return apuntados;
         });
 
     /// <summary>Los cancelados fuera de plazo, filtrados por los permisos del
@@ -302,7 +302,7 @@ public class DescargasBridge
     {
         ServicioCanceladasMesesAnteriores.MarcarVista(
             ContextoUI.RequerirEmpresa().BaseDatos, ContextoUI.RequerirUsuario().Clave);
-        return (object)true;
+        return true;
     });
 
     /// <summary>El avance de lo que está corriendo ahora mismo con el SAT, para que la
@@ -441,12 +441,12 @@ public class DescargasBridge
             // inside this async method.
             var ruta = (string?)_ventana.Invoke(() =>
             {
-                using var d = new OpenFileDialog
+                using var dialogo = new OpenFileDialog
                 {
                     Title = "Elige el certificado de timbrado del SAT (.cer)",
                     Filter = "Certificado (*.cer;*.crt;*.pem)|*.cer;*.crt;*.pem|Todos los archivos (*.*)|*.*"
                 };
-                return d.ShowDialog(_ventana) == DialogResult.OK ? d.FileName : null;
+                return dialogo.ShowDialog(_ventana) == DialogResult.OK ? dialogo.FileName : null;
             });
             // A cancelled dialog returns null without reading any file or writing to the business
             // log.

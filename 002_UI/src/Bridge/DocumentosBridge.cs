@@ -264,14 +264,14 @@ public class DocumentosBridge
     private static PedidoDocumentos Acotar(PedidoDocumentos pedido)
     {
         Permisos.RequerirLado(pedido.Emitido);
-        var al = Permisos.Alcance;
-        var (base_, sistemas) = Contexto();
+        var alcance = Permisos.Alcance;
+        var (baseContabilidad, sistemas) = Contexto();
         // The scope is always overwritten, never merged: contabilidad, systems and allowed types
         // come from the session, so a request cannot widen what it sees. A total scope clears
         // TiposPermitidos to null.
-        pedido = pedido with { BaseContabilidad = base_, Sistemas = sistemas };
-        return !al.EsTotal
-            ? pedido with { TiposPermitidos = al.Tipos.ToList() }
+        pedido = pedido with { BaseContabilidad = baseContabilidad, Sistemas = sistemas };
+        return !alcance.EsTotal
+            ? pedido with { TiposPermitidos = alcance.Tipos.ToList() }
             : pedido with { TiposPermitidos = null };
     }
 

@@ -36,7 +36,7 @@ public class EmpresasBridge
         // is the one open.
         if (ContextoUI.Empresa?.Id == id)
             ContextoUI.Empresa = ServicioEmpresas.Obtener(id);
-        return (object?)null;
+        return null;
     }, "CambiarRazonSocial");
 
     public Task<string> NombreEnXml(int id) => Puente.EjecutarAsync(async () =>

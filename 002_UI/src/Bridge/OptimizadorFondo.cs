@@ -75,27 +75,27 @@ public static class OptimizadorFondo
                     var fila = Siguiente();
                     if (fila != null && fila.Count > 0)
                     {
-                        var e = fila[0];
+                        var empresa = fila[0];
                         // Only the first database in the queue gets a batch of 500 per round. The
                         // queue is rebuilt every round, so opening a company moves it ahead.
-                        var av = OptimizadorEspacio.ConvertirLote(e.BaseDatos, 500, cancelar);
-                        if (av.Terminada)
+                        var avance = OptimizadorEspacio.ConvertirLote(empresa.BaseDatos, 500, cancelar);
+                        if (avance.Terminada)
                         {
-                            Listas.Add(e.BaseDatos);
+                            Listas.Add(empresa.BaseDatos);
                             Bitacora.Log.Information("Espacio optimizado en {Base}: {Mb:N1} MB menos en los XML",
-                                e.BaseDatos, av.Ahorro / 1024.0 / 1024.0);
+                                empresa.BaseDatos, avance.Ahorro / 1024.0 / 1024.0);
                         }
-                        else if (av.Ocupada || av.Pospuesta)
+                        else if (avance.Ocupada || avance.Pospuesta)
                         {
                             // Postponed waits one hour, busy waits ten minutes. Any other
                             // unfinished result is retried after 300 ms.
-                            Posponer[e.BaseDatos] = DateTime.Now + (av.Pospuesta ? TimeSpan.FromHours(1) : TimeSpan.FromMinutes(10));
+                            Posponer[empresa.BaseDatos] = DateTime.Now + (avance.Pospuesta ? TimeSpan.FromHours(1) : TimeSpan.FromMinutes(10));
                         }
 
                         // With 3 in the queue and the first finished: Activa is true and
                         // Pendientes is 2. With 1 finished: Activa is false and Pendientes is 0.
-                        var activa = !av.Terminada || fila.Count > 1;
-                        _estado = new EstadoOptimizacionDto(activa, e.RazonSocial, av.Anio, av.Ahorro, fila.Count - (av.Terminada ? 1 : 0));
+                        var activa = !avance.Terminada || fila.Count > 1;
+                        _estado = new EstadoOptimizacionDto(activa, empresa.RazonSocial, avance.Anio, avance.Ahorro, fila.Count - (avance.Terminada ? 1 : 0));
                         // Lo pendiente sigue en cola, así que el ciclo se repite pronto.
                     }
                     else

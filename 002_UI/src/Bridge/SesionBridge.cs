@@ -78,7 +78,7 @@ public class SesionBridge
             await Task.Run(() => ControlSesiones.Ocupar(usuario.Clave));
 
             ContextoUI.Usuario = usuario; ContextoUI.Empresa = null;
-            return (object?)ADto(usuario);
+            return ADto(usuario);
         }, nameof(CrearPrimerAdministrador));
 
     public Task<string> Entrar(string clave, string contrasena)
@@ -98,7 +98,7 @@ public class SesionBridge
             // The company is cleared so a new session does not inherit the one opened before.
             ContextoUI.Usuario = usuario; ContextoUI.Empresa = null; ContextoUI.Bloqueada = false;
 
-            return (object?)ADto(usuario);
+            return ADto(usuario);
         }, nameof(Entrar));
 
     /// <summary>Termina la sesión de inmediato y la deja anotada en la bitácora.</summary>
@@ -112,35 +112,35 @@ public class SesionBridge
             ControlSesiones.Liberar();
             ContextoUI.Usuario = null; ContextoUI.Empresa = null; ContextoUI.Bloqueada = false;
 
-            return (object?)null;
+            return null;
         }, nameof(Salir));
 
     /// <summary>Oculta el sistema; la sesión sigue abierta y se recupera con la contraseña.</summary>
     public string Bloquear()
         => Puente.Ejecutar(() =>
         {
-            var u = ContextoUI.RequerirUsuario();
+            var usuario = ContextoUI.RequerirUsuario();
             // Returns without logging, so a user with no password can never be locked out.
-            if (!u.TieneContrasena) return (object?)null;    // no hay clave que pedir: no se bloquea
+            if (!usuario.TieneContrasena) return null;    // no hay clave que pedir: no se bloquea
             // Logs only on the change into the locked state. Repeated calls while locked add no
             // entries.
             if (!ContextoUI.Bloqueada)
-                BitacoraNegocio.Registrar(u.Clave, "Bloqueo por inactividad");
+                BitacoraNegocio.Registrar(usuario.Clave, "Bloqueo por inactividad");
             ContextoUI.Bloqueada = true;
-            return (object?)null;
+            return null;
         }, nameof(Bloquear));
 
     public Task<string> Desbloquear(string contrasena)
         => Puente.EjecutarAsync(async () =>
         {
-            var u = ContextoUI.RequerirUsuario();
+            var usuario = ContextoUI.RequerirUsuario();
             // A wrong password here uses up the same three attempts as sign-in.
-            if (!await Task.Run(() => ServicioUsuarios.Verificar(u, contrasena)))
-                throw new InvalidOperationException(Fallido(u.Clave, "Contraseña incorrecta."));
+            if (!await Task.Run(() => ServicioUsuarios.Verificar(usuario, contrasena)))
+                throw new InvalidOperationException(Fallido(usuario.Clave, "Contraseña incorrecta."));
             _fallidos = 0;                              // acertó: empieza a contar desde cero
 
             ContextoUI.Bloqueada = false;
-            return (object?)null;
+            return null;
         }, nameof(Desbloquear));
 
     public Task<string> CambiarContrasena(string actual, string nueva)
@@ -150,7 +150,7 @@ public class SesionBridge
             // The context takes the user returned by the change, so later reads see that state
             // instead of the one from sign-in.
             ContextoUI.Usuario = nuevoUsuario;
-            return (object?)ADto(nuevoUsuario);
+            return ADto(nuevoUsuario);
         }, nameof(CambiarContrasena));
 
     public Task<string> RestablecerAdministrador(string contrasenaSql, string claveAdministrador, string nueva)
@@ -158,7 +158,7 @@ public class SesionBridge
         {
             // No session is required. Only the SQL password and the administrator key are passed.
             await Task.Run(() => ServicioUsuarios.RestablecerAdministradorConSql(contrasenaSql, claveAdministrador, nueva));
-            return (object?)null;
+            return null;
         }, nameof(RestablecerAdministrador));
 
     // ── Usuarios ─────────────────────────────────────────────────
@@ -166,7 +166,7 @@ public class SesionBridge
         => Puente.EjecutarAsync(async () =>
         {
             ServicioUsuarios.ExigirAdministrador(ContextoUI.Usuario);
-            return (object)await Task.Run(ServicioUsuarios.Listar);
+            return await Task.Run(ServicioUsuarios.Listar);
         }, nameof(ListarUsuarios));
 
     public Task<string> AltaUsuario(string clave, string nombre, string rol, string contrasenaTemporal, string permisosJson)
@@ -175,7 +175,7 @@ public class SesionBridge
             var quien = ContextoUI.RequerirUsuario();
             var permisos = Puente.Leer<PermisosUsuario>(permisosJson);
             await Task.Run(() => ServicioUsuarios.Alta(quien, clave, nombre, rol, contrasenaTemporal, permisos));
-            return (object?)null;
+            return null;
         }, nameof(AltaUsuario));
 
     public Task<string> ModificarUsuario(int id, string nombre, string rol, bool activo, string permisosJson)
@@ -184,7 +184,7 @@ public class SesionBridge
             var quien = ContextoUI.RequerirUsuario();
             var permisos = Puente.Leer<PermisosUsuario>(permisosJson);
             await Task.Run(() => ServicioUsuarios.Modificar(quien, id, nombre, rol, activo, permisos));
-            return (object?)null;
+            return null;
         }, nameof(ModificarUsuario));
 
     public Task<string> RestablecerContrasena(int id, string contrasenaTemporal)
@@ -192,7 +192,7 @@ public class SesionBridge
         {
             var quien = ContextoUI.RequerirUsuario();
             await Task.Run(() => ServicioUsuarios.Restablecer(quien, id, contrasenaTemporal));
-            return (object?)null;
+            return null;
         }, nameof(RestablecerContrasena));
 
     // ── Conversión ───────────────────────────────────────────────

@@ -21,7 +21,7 @@ public class TercerosBridge
             EmpresaDto empresa = ContextoUI.RequerirEmpresa();
             List<TerceroDto> lista = await Task.Run(() =>
                 ServicioConsultas.Terceros(empresa.BaseDatos, clientes, ServicioLista69B.Consultor()));
-            return (object)lista;
+            return lista;
         }, nameof(Listar));
 
     /// <summary>
@@ -44,12 +44,12 @@ public class TercerosBridge
                 : null;
 
             await Task.Run(() => Core.Conciliacion.ServicioCapturas.DiasCredito(empresa.BaseDatos, cliente, clave, valor));
-            return (object?)null;
+            return null;
         }, nameof(DiasCredito));
 
     /// <summary>Cuándo se descargó la lista 69-B.</summary>
     public string FechaLista69B()
-        => Puente.Ejecutar(() => (object?)ServicioLista69B.FechaDescarga(), nameof(FechaLista69B));
+        => Puente.Ejecutar(() => ServicioLista69B.FechaDescarga(), nameof(FechaLista69B));
 
     public Task<string> Lista69B(bool clientes)
         => Puente.EjecutarAsync(async () =>
@@ -63,6 +63,6 @@ public class TercerosBridge
                 estado = ServicioLista69B.Resumen(),
                 terceros = ServicioConsultas.Relacionados69B(empresa.BaseDatos, clientes, ServicioLista69B.Consultor()),
             });
-            return (object)r;
+            return r;
         }, nameof(Lista69B));
 }

@@ -243,7 +243,7 @@ namespace UI.Forms
                 Padding = new Padding(26, 8, 26, 4),     // mismo margen izquierdo (26) que el cuerpo
             };
             // Título del proceso: ASISTENTE DE ACTIVACIÓN, en color principal de la marca.
-            Label lblNombre = new Label
+            Label lblTitulo = new Label
             {
                 Text = "ASISTENTE DE ACTIVACIÓN",
                 Dock = DockStyle.Right,
@@ -255,7 +255,7 @@ namespace UI.Forms
             };
             // Both are docked right. The product logo, added later, takes the right edge and the
             // title sits to its left.
-            cabecera.Controls.Add(lblNombre);
+            cabecera.Controls.Add(lblTitulo);
 
             Image? logo = MarcaActivacion.CargarLogo(LogoProducto);
             if (logo != null)
@@ -327,7 +327,7 @@ namespace UI.Forms
                 BackColor = MarcaActivacion.Superficie,
                 Margin = Padding.Empty,
             };
-            LinkLabel gitLink = new LinkLabel
+            LinkLabel lnkSitioWeb = new LinkLabel
             {
                 Text = "allatix.mx",
                 AutoSize = true,
@@ -335,8 +335,8 @@ namespace UI.Forms
                 LinkColor = MarcaActivacion.AzulAcento,
                 Margin = new Padding(0, 6, 0, 0),
             };
-            gitLink.LinkClicked += (_, _) => MarcaActivacion.AbrirSitioWeb();
-            contactoPie.Controls.Add(gitLink);
+            lnkSitioWeb.LinkClicked += (_, _) => MarcaActivacion.AbrirSitioWeb();
+            contactoPie.Controls.Add(lnkSitioWeb);
 
             // Aviso legal: se muestra SOLO si hay URL configurada (nunca enlace roto).
             if (UrlAvisoPrivacidad.Length > 0)
@@ -495,7 +495,7 @@ namespace UI.Forms
         private static Label Texto(string texto, float tamano = 10F, bool negrita = false,
                                     Color? color = null, int bajo = 8)
         {
-            Label l = new Label
+            return new Label
             {
                 Text = texto,
                 AutoSize = true,
@@ -504,7 +504,6 @@ namespace UI.Forms
                 ForeColor = color ?? MarcaActivacion.TextoPrincipal,
                 Margin = new Padding(0, 0, 0, bajo),
             };
-            return l;
         }
 
         private static Label Etiqueta(string texto, int bajo = 3) => Texto(texto, 10F, negrita: true, bajo: bajo);

@@ -68,8 +68,8 @@ internal static class MarcaActivacion
         };
         contenedor.Paint += (_, e) =>
         {
-            using var fondo = new SolidBrush(AzulAcento);
-            e.Graphics.FillRectangle(fondo, 0, contenedor.Height - 5, contenedor.Width, 5);
+            using var franja = new SolidBrush(AzulAcento);
+            e.Graphics.FillRectangle(franja, 0, contenedor.Height - 5, contenedor.Width, 5);
         };
         interior.Dock = DockStyle.Fill;
         contenedor.Controls.Add(interior);
@@ -315,12 +315,12 @@ internal sealed class BotonMarca : Button
         var r = new Rectangle(0, 0, Width - 1, Height - 1);
         // AddArc takes the ellipse size, so 12 is the diameter and the visible corner radius is 6
         // px.
-        var radio = 12;
+        var diametro = 12;
         using var ruta = new System.Drawing.Drawing2D.GraphicsPath();
-        ruta.AddArc(r.X, r.Y, radio, radio, 180, 90);
-        ruta.AddArc(r.Right - radio, r.Y, radio, radio, 270, 90);
-        ruta.AddArc(r.Right - radio, r.Bottom - radio, radio, radio, 0, 90);
-        ruta.AddArc(r.X, r.Bottom - radio, radio, radio, 90, 90);
+        ruta.AddArc(r.X, r.Y, diametro, diametro, 180, 90);
+        ruta.AddArc(r.Right - diametro, r.Y, diametro, diametro, 270, 90);
+        ruta.AddArc(r.Right - diametro, r.Bottom - diametro, diametro, diametro, 0, 90);
+        ruta.AddArc(r.X, r.Bottom - diametro, diametro, diametro, 90, 90);
         ruta.CloseFigure();
 
         // Primario: azul de acento plano, más oscuro al pasar o presionar.
