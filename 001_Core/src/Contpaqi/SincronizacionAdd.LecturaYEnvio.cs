@@ -141,7 +141,7 @@ public static partial class SincronizacionAdd
 		{
 			var info = Resolver(enlace);
 			var empresas = EmpresasDe(info.GuidAdd);
-			return (UsoDe(info.GuidAdd), NombresDeSistemas(empresas.Select(e => e.Item1)));
+			return (UsoDe(info.GuidAdd), NombresDeSistemas(empresas.Select(e => e.Sistema)));
 		}
 		catch (Exception ex) when (ex is SqlException or InvalidOperationException or FormatException)
 		{

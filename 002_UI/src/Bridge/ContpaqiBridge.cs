@@ -216,7 +216,7 @@ public class ContpaqiBridge
             add.GuidAdd, true, enLaEspera,
             enLaEspera ? MotivoLecturaPendiente : ultima?.Detenida,
             ultima, Regla(uso),
-            papeleraMasiva?.Item2, papeleraMasiva?.Item1,
+            papeleraMasiva?.Cuantos, papeleraMasiva?.Fecha,
             SincronizacionAdd.MotivoEmitidoEnEspera(add.GuidAdd, empresa.Rfc));
     }
 
@@ -567,14 +567,14 @@ public class ContpaqiBridge
                 // A link with no system is removed on its own only when another existing link uses
                 // Comercial and the catalogs were read without failures. Otherwise it stays and is
                 // recorded as stopped, with the catalog failure when there is one.
-                if (uso.Item2 == "Sin sistema"
-                    && existentes.Any(o => o.Key != enlace && o.Value.Item1.Comercial)
+                if (uso.Sistemas == "Sin sistema"
+                    && existentes.Any(o => o.Key != enlace && o.Value.Uso.Comercial)
                     && SincronizacionAdd.FallasDeCatalogos().Count == 0)
                 {
                     QuitarAbandonado(empresa, enlace);
                     continue;
                 }
-                if (uso.Item2 == "Sin sistema")
+                if (uso.Sistemas == "Sin sistema")
                 {
                     var falla = SincronizacionAdd.FallasDeCatalogos()?.FirstOrDefault();
                     SincronizacionAdd.RegistrarVuelta(empresa.BaseDatos, enlace, new VueltaAdd(DateTime.Now,

@@ -73,7 +73,7 @@ public static class ServicioAlDia
                 .Select(s => (s.Desde, s.Hasta))
                 .ToList());
             // ¿Falta en la carpeta algún XML de este lado sin fecha de emisión?
-            var faltanSinFecha = fechas.Any(f => f.Emitido == emitido && f.Item1 == null);
+            var faltanSinFecha = fechas.Any(f => f.Emitido == emitido && f.Fecha == null);
             var fallasLado = fallas.Where(f => f.Ultima.Tipo == tipo).ToList();
             var solicitudesLado = solicitudes.Where(s => s.Tipo == tipo && !s.Folio.HasValue
                                                          && s.Proposito is "Descarga" or "Periodo").ToList();
@@ -90,7 +90,7 @@ public static class ServicioAlDia
 
                 // Los XML del mes que la lista del SAT trae y que no están en la carpeta.
                 var faltantes = fechas.Count(f => f.Emitido == emitido
-                    && f.Item1 is { } fe && fe.Year == inicio.Year && fe.Month == inicio.Month);
+                    && f.Fecha is { } fe && fe.Year == inicio.Year && fe.Month == inicio.Month);
                 // A month stays open until five days after its last second. For example, a month
                 // ending on the 31st at 23:59:59 is still open until 23:59:59 on the 5th of the
                 // next month, so documents stamped late can still arrive.
